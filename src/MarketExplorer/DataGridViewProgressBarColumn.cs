@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+public class DataGridViewProgressBarColumn : DataGridViewColumn
+{
+    public DataGridViewProgressBarColumn()
+    {
+        this.CellTemplate = new DataGridViewProgressBarCell();
+    }
+}

@@ -1,0 +1,48 @@
+namespace MarketExplorerWinForms
+{
+    partial class SelectStockForm
+    {
+        /// <summary>
+        ///  Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        ///  Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Windows Form Designer generated code
+
+        /// <summary>
+        ///  Required method for Designer support - do not modify
+        ///  the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SelectStockForm));
+            SuspendLayout();
+            // 
+            // SelectStockForm
+            // 
+            AutoScaleDimensions = new SizeF(8F, 20F);
+            AutoScaleMode = AutoScaleMode.Font;
+            ClientSize = new Size(800, 450);
+            Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
+            Name = "SelectStockForm";
+            RightToLeft = RightToLeft.Yes;
+            Text = "شاشة اضافة الاسهم ";
+            ResumeLayout(false);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,12 @@
+namespace MarketExplorerWinForms;
+
+static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+
+        Application.Run(new LoginForm());
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+namespace MarketExplorerWinForms;
+
+public static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        // Set application icon for the entire application
+        try
+        {
+            var exePath = Application.ExecutablePath;
+            if (System.IO.File.Exists(exePath))
+            {
+                System.Drawing.Icon? icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+                if (icon != null)
+                {
+                    MarketExplorerWinForms.AppForm_Settings.ApplicationIcon = icon;
+                }
+            }
+        }
+        catch { }
+        
+        Application.Run(new MarketExplorerMain());
+    }
+}

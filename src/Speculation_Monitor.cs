@@ -1,0 +1,9 @@
+using System.Data.SqlClient;
+using System.Windows.Forms;
+
+namespace MarketExplorerWinForms
+{
+    public partial class Speculation_Monitor : Form
+    {
+    }
+}
