@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace MarketExplorerWinForms;
 
-public static class Program
+static class Program
 {
     [STAThread]
     static void Main()
@@ -25,6 +25,8 @@ public static class Program
         }
         catch { }
         
-        Application.Run(new MarketExplorerMain());
+        using var login = new LoginForm();
+        if (login.ShowDialog() == DialogResult.OK)
+            Application.Run(new MarketWatchForm());
     }
 }

@@ -9,12 +9,12 @@ public static class UpdateManager
     /// <summary>
     /// عنوان ملف التحديث (يحتوي فقط على رقم الإصدار كنص مثل "2.1.4")
     /// </summary>
-    public const string VersionUrl = "https://updates.example/Update/Index";
+    public static string VersionUrl => (System.Configuration.ConfigurationManager.AppSettings["UpdateServiceUrl"] ?? "https://updates.example/") + "Update/Index";
 
     /// <summary>
     /// رابط تحميل ملف التثبيت
     /// </summary>
-    public const string InstallerUrl = "https://updates.example/files/MarketExplorerInstaller.exe";
+    public static string InstallerUrl => (System.Configuration.ConfigurationManager.AppSettings["UpdateServiceUrl"] ?? "https://updates.example/") + "files/MarketExplorerInstaller.exe";
 
     /// <summary>
     /// الإصدار الحالي للتطبيق (من الخصائص)

@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 
 using MarketExplorerWinForms.Services;
-using ScottPlot.Plottables;
 
 
 

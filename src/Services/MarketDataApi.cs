@@ -14,7 +14,7 @@ internal static class MarketDataApi
 {
     private static readonly HttpClient Http = new HttpClient
     {
-        BaseAddress = new Uri("https://api.market-data.example/"),
+        BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["MarketDataApiUrl"] ?? "https://api.market-data.example/"),
         Timeout = TimeSpan.FromSeconds(90)
     };
 

@@ -9,9 +9,24 @@ public static class AuthService
 {
     static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://api.market-service.example/"),
+        BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["MarketServiceApiUrl"] ?? "https://api.market-service.example/"),
         Timeout = TimeSpan.FromSeconds(20),
     };
+
+    public static async Task<(LoginResponse? Account, string Error)> LoginAsync(string userName, string password)
+    {
+        try
+        {
+            using var response = await Http.PostAsJsonAsync("api/auth/login", new { userName, password }).ConfigureAwait(false);
+            if (response.IsSuccessStatusCode)
+                return (await response.Content.ReadFromJsonAsync<LoginResponse>().ConfigureAwait(false), "");
+            var error = await response.Content.ReadFromJsonAsync<LoginError>().ConfigureAwait(false);
+            return (null, error?.Message ?? "تعذر تسجيل الدخول.");
+        }
+        catch (HttpRequestException) { return (null, "تعذر الاتصال بخادم الخدمة."); }
+        catch (TaskCanceledException) { return (null, "انتهت مهلة الاتصال بخادم الخدمة."); }
+        catch (JsonException) { return (null, "رد غير صالح من خادم الخدمة."); }
+    }
 
     public static async Task<bool> IsSessionValidAsync() =>
         await ValidateSessionAsync().ConfigureAwait(false) == SessionValidationState.Valid;
@@ -80,8 +95,25 @@ public static class AuthService
         public bool IsAdmin { get; set; }
     }
 
+    public sealed class LoginResponse
+    {
+        public Guid UserId { get; set; }
+        public string UserName { get; set; } = "";
+        public int UserAcc { get; set; }
+        public string Token { get; set; } = "";
+        public DateTime ExpiryDate { get; set; }
+        public int DaysLeft { get; set; }
+    }
+
+    private sealed class LoginError
+    {
+        public string? Message { get; set; }
+    }
+
     private sealed class LogoutResponse
     {
         public bool Success { get; set; }
     }
 }
+
+public enum SessionValidationState { Valid, Invalid, Unavailable }

@@ -2,7 +2,7 @@ using System.Net.Http.Headers; using System.Net.Http.Json;
 namespace MarketExplorerWinForms.Services;
 internal static class PersonalDataApi
 {
- static readonly HttpClient Http=new() { BaseAddress=new Uri("https://api.market-service.example/"), Timeout=TimeSpan.FromSeconds(30)};
+ static readonly HttpClient Http=new() { BaseAddress=new Uri(System.Configuration.ConfigurationManager.AppSettings["MarketServiceApiUrl"] ?? "https://api.market-service.example/"), Timeout=TimeSpan.FromSeconds(30)};
  internal static void VerifyUser(Guid userId){
   if (!(Helpers.Session.IsAuthenticated&&userId!=Guid.Empty) || userId!=Helpers.Session.CurrentUserId) throw new UnauthorizedAccessException("العملية متاحة لصاحب الجلسة الحالية فقط.");
  }

@@ -8,7 +8,7 @@ namespace MarketExplorerWinForms.Services;
 /// <summary>Owner-bound client for wallet reads and mutations. Headers inherit nothing from ambient application state.</summary>
 internal static class PortfolioHttp
 {
-    static readonly HttpClient Http = new() { BaseAddress = new Uri("https://api.market-service.example/"), Timeout = TimeSpan.FromSeconds(90) };
+    static readonly HttpClient Http = new() { BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["MarketServiceApiUrl"] ?? "https://api.market-service.example/"), Timeout = TimeSpan.FromSeconds(90) };
     internal static void VerifyUser(Guid userId)
     {
         if (userId == Guid.Empty || userId != Helpers.Session.CurrentUserId || string.IsNullOrWhiteSpace(Helpers.Session.AccessToken))

@@ -13,7 +13,7 @@ internal static class SmartAdvisorApi
     internal sealed class ReadyReply { public bool Success { get; set; } }
     static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://api.market-service.example/"),
+        BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["MarketServiceApiUrl"] ?? "https://api.market-service.example/"),
         Timeout = TimeSpan.FromSeconds(90),
     };
     internal static async Task<T> SendAsync<T>(HttpMethod method, string route, object? body, CancellationToken ct)

@@ -8,7 +8,7 @@ namespace MarketExplorerWinForms;
 
 internal sealed class AdminUsersForm : Form
 {
-    static readonly HttpClient Http = new() { BaseAddress = new("https://api.admin-service.example/"), Timeout = TimeSpan.FromSeconds(25) };
+    static readonly HttpClient Http = new() { BaseAddress = new(System.Configuration.ConfigurationManager.AppSettings["AdminServiceApiUrl"] ?? "https://api.admin-service.example/"), Timeout = TimeSpan.FromSeconds(25) };
     const string Route = "api/admin/users/";
     readonly CancellationTokenSource lifetime = new();
     readonly DataGridView grid = new() { Dock = DockStyle.Fill, ReadOnly = true, MultiSelect = false, AutoGenerateColumns = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, ShowCellToolTips = false };

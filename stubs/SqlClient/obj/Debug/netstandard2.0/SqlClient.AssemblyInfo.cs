@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Microsoft.Data.SqlClient")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b699e640706ea3cf0b35208e10b4bdd840480d06")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+e14fc65cfdadf80ff83cf607110776a3779e6cde")]
 [assembly: System.Reflection.AssemblyProductAttribute("Microsoft.Data.SqlClient")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Microsoft.Data.SqlClient")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

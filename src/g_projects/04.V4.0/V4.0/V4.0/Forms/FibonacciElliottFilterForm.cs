@@ -5,7 +5,7 @@ using System.Text.Json;
 using MarketExplorerWinForms.Services;
 namespace MarketExplorerWinForms;
 public sealed class FibonacciElliottFilterForm : Form {
-    static readonly HttpClient LiveHttp = new() { BaseAddress = new Uri("https://api.market-data.example/"), Timeout = TimeSpan.FromSeconds(90) };
+    static readonly HttpClient LiveHttp = new() { BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["MarketDataApiUrl"] ?? "https://api.market-data.example/"), Timeout = TimeSpan.FromSeconds(90) };
     private readonly DataGridView grid=new(){Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,RowHeadersVisible=false,AutoGenerateColumns=true,SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,EnableHeadersVisualStyles=false};
     private readonly NumericUpDown pivot=new(){Minimum=2,Maximum=100,Value=21,Width=60},lookback=new(){Minimum=30,Maximum=500,Value=300,Width=65},buckets=new(){Minimum=20,Maximum=300,Value=200,Width=65};
     private readonly ComboBox filter=new(){Width=220,DropDownStyle=ComboBoxStyle.DropDownList};private readonly TextBox search=new(){Width=140,PlaceholderText="الرمز أو الشركة"};

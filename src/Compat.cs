@@ -1,0 +1,45 @@
+// Members that the files call and that .NET Framework 4.8 lacks (the BCL ones come from Polyfill).
+using System.Runtime.CompilerServices;
+
+namespace MarketExplorerWinForms
+{
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+
+    public static class AppForm_Settings
+    {
+        public static Icon? ApplicationIcon { get; set; }
+    }
+}
+
+internal static class TextBoxCompat
+{
+    private static readonly ConditionalWeakTable<TextBox, Label> Placeholders = new();
+
+    extension(TextBox box)
+    {
+        // نص إرشادي رمادي يظهر داخل المربع ما دام فارغًا.
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out var label) ? label.Text : "";
+            set
+            {
+                var label = Placeholders.GetValue(box, b =>
+                {
+                    var hint = new Label { ForeColor = SystemColors.GrayText, BackColor = Color.Transparent, Dock = DockStyle.Fill, Cursor = Cursors.IBeam };
+                    hint.Click += (_, _) => b.Focus();
+                    b.TextChanged += (_, _) => hint.Visible = b.TextLength == 0;
+                    b.Controls.Add(hint);
+                    return hint;
+                });
+                label.Text = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System.Data;
+using MarketExplorerWinForms.Helpers;
+using MarketExplorerWinForms.Services;
+
+namespace MarketExplorerWinForms
+{
+    public partial class MarketWatchForm : Form
+    {
+        private System.ComponentModel.IContainer components = null!;
+        private DataGridView dgvMarket = null!;
+        private BindingSource bindingSource1 = null!;
+        private BindingSource bindingSource => bindingSource1;
+        private System.Windows.Forms.Timer timer1 = null!;
+        private System.Windows.Forms.Timer? backgroundTimer;
+        private bool recommendationUpdateBusy;
+        private DataTable originalData = new();
+        private readonly ComboBox cmbFilter = new() { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly Label lblStatus = new() { Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleRight };
+
+        // خيارات التصفية: عناوين المجموعات بلا شرط، وكل خيار شرط على جدول السوق.
+        private readonly FilterOption[] filterOptions =
+        {
+            new() { Text = "كل الأسهم", SqlWhereClause = "" },
+            new() { Text = "— حركة السعر —" },
+            new() { Text = "الأسهم المرتفعة", SqlWhereClause = "[التغير] > 0" },
+            new() { Text = "الأسهم المنخفضة", SqlWhereClause = "[التغير] < 0" },
+            new() { Text = "— السيولة —" },
+            new() { Text = "سيولة يومية موجبة", SqlWhereClause = "[سيولة يومية] > 0" },
+        };
+
+        public MarketWatchForm()
+        {
+            InitializeComponent();
+            dgvMarket.CellFormatting += DgvMarket_CellFormatting;
+            dgvMarket.ContextMenuStrip = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
+            dgvMarket.ContextMenuStrip.Items.Add("🧭 المرشد الذكي للسهم", null, OpenStockGuideForm);
+            cmbFilter.Items.AddRange(filterOptions);
+            cmbFilter.SelectedIndex = 0;
+            cmbFilter.SelectedIndexChanged += (_, _) => ApplyFilter();
+            timer1.Interval = 60000;
+            timer1.Tick += (_, _) => LoadMarketDataAsync(autoPickFirst: false);
+            timer1.Start();
+            Controls.Add(cmbFilter);
+            Controls.Add(lblStatus);
+            Text += " — " + Session.CurrentUserName + " (" + Session.SubscriptionType + ")";
+        }
+
+        private async void LoadMarketDataAsync(bool autoPickFirst)
+        {
+            lblStatus.Text = "جارٍ تحميل بيانات السوق…";
+            try
+            {
+                originalData = await MarketDataApi.ReadTableAsync("api/market/watch");
+                bindingSource.DataSource = originalData;
+                ApplyFilter();
+                if (autoPickFirst && dgvMarket.Rows.Count > 0)
+                    dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+                lblStatus.Text = $"عدد الأسهم: {originalData.Rows.Count} — آخر تحديث {DateTime.Now:HH:mm:ss}";
+            }
+            catch (Exception ex) when (ex is HttpRequestException or UnauthorizedAccessException or TimeoutException or FormatException or InvalidOperationException or System.Text.Json.JsonException)
+            {
+                lblStatus.Text = "❌ تعذر تحميل بيانات السوق: " + ex.Message;
+            }
+        }
+
+        private void ApplyFilter()
+        {
+            if (cmbFilter.SelectedItem is not FilterOption option) return;
+            if (option.IsGroupHeader)
+            {
+                cmbFilter.SelectedIndex = Math.Min(cmbFilter.SelectedIndex + 1, cmbFilter.Items.Count - 1);
+                return;
+            }
+            bindingSource.Filter = originalData.Columns.Count > 0 ? option.SqlWhereClause : "";
+        }
+
+        // ألوان الخلايا حسب سمة السوق: كما هي في السمة الفاتحة، وداكنة/فاتحة النص في السمة الداكنة.
+        private static Color MarketColor(Color color, bool isFore) =>
+            !ThemeManager.IsDark ? color
+            : isFore ? ControlPaint.LightLight(color)
+            : Color.FromArgb(color.R / 5 + 24, color.G / 5 + 24, color.B / 5 + 28);
+    }
+}
