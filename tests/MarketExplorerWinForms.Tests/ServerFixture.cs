@@ -1,0 +1,123 @@
+using System.Configuration;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using MarketExplorerWinForms.Helpers;
+using MarketExplorerWinForms.Services;
+using Microsoft.Data.SqlClient;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MarketExplorerWinForms.Tests;
+
+[CollectionDefinition("server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
+
+/// <summary>Starts stubs/MarketServer on a free loopback port with a fresh database, and points the program's settings at it.</summary>
+public sealed class ServerFixture : IDisposable
+{
+    private readonly Process server;
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "market-tests-" + Guid.NewGuid().ToString("N"));
+
+    public string DatabasePath => Path.Combine(folder, "market.db");
+    public string BaseUrl { get; }
+
+    public ServerFixture()
+    {
+        Directory.CreateDirectory(folder);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}/";
+
+        string root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "MarketExplorer.sln"))) root = Path.GetDirectoryName(root)!;
+        string dll = Directory.GetFiles(Path.Combine(root, "stubs", "MarketServer", "bin"), "MarketServer.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {BaseUrl.TrimEnd('/')} --db \"{DatabasePath}\"")
+        {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+        })!;
+        server.OutputDataReceived += (_, _) => { };
+        server.ErrorDataReceived += (_, _) => { };
+        server.BeginOutputReadLine();
+        server.BeginErrorReadLine();
+
+        using var http = new HttpClient();
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (true)
+        {
+            try { http.GetAsync(BaseUrl + "api/market/watch").GetAwaiter().GetResult(); break; }
+            catch (HttpRequestException) when (DateTime.UtcNow < until && !server.HasExited) { Thread.Sleep(200); }
+        }
+
+        var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+        foreach (var key in new[] { "MarketDataApiUrl", "MarketServiceApiUrl", "AdminServiceApiUrl", "UpdateServiceUrl" })
+            config.AppSettings.Settings[key].Value = BaseUrl;
+        config.ConnectionStrings.ConnectionStrings["MarketDB"].ConnectionString = "Data Source=" + DatabasePath;
+        config.Save(ConfigurationSaveMode.Modified);
+        ConfigurationManager.RefreshSection("appSettings");
+        ConfigurationManager.RefreshSection("connectionStrings");
+    }
+
+    public int Execute(string sql, params (string Name, object? Value)[] values)
+    {
+        using var connection = new SqlConnection("Data Source=" + DatabasePath);
+        connection.Open();
+        using var command = new SqlCommand(sql, connection);
+        foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        return command.ExecuteNonQuery();
+    }
+
+    /// <summary>Writes an account row; the test's own call, as the schema ships with none.</summary>
+    public void AddAccount(string userName, string password, int level, DateTime expiry, bool active = true) =>
+        Execute("INSERT INTO dbo.UserAccount (UserId, UserName, [Password], Phone, UserAcc, StartDate, ExpiryDate, IsActive) VALUES (@id, @name, @pwd, '', @acc, @start, @expiry, @active)",
+            ("@id", Guid.NewGuid()), ("@name", userName), ("@pwd", password), ("@acc", level), ("@start", DateTime.Today.AddMonths(-1)), ("@expiry", expiry), ("@active", active));
+
+    /// <summary>Logs in through the server as the login window does.</summary>
+    public void LoginAs(int level)
+    {
+        string name = "user" + level + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        AddAccount(name, "secret", level, DateTime.Today.AddDays(30));
+        var (account, error) = AuthService.LoginAsync(name, "secret").GetAwaiter().GetResult();
+        Assert.True(account != null, error);
+        Session.SetApiSession(account!.UserId, account.UserName, account.UserAcc, account.Token, account.ExpiryDate, account.DaysLeft);
+    }
+
+    /// <summary>Writes a daily series ending today: history rows for earlier weekdays and the live row of today.</summary>
+    public void WritePrices(string symbol, string name, IReadOnlyList<decimal> closes, decimal volume = 100_000m)
+    {
+        var days = new List<DateTime>();
+        for (var day = DateTime.Today; days.Count < closes.Count; day = day.AddDays(-1))
+            if (day.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday)) days.Insert(0, day);
+        for (int i = 0; i < closes.Count; i++)
+        {
+            decimal close = closes[i], open = i > 0 ? closes[i - 1] : close;
+            decimal high = Math.Max(open, close) * 1.01m, low = Math.Min(open, close) * 0.99m;
+            var values = new (string, object?)[] { ("@id", symbol), ("@name", name), ("@date", i < closes.Count - 1 ? days[i] : DateTime.Now), ("@open", open), ("@high", high), ("@low", low), ("@last", close), ("@volume", volume), ("@chg", close - open) };
+            Execute(i < closes.Count - 1
+                ? "INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @date, @open, @high, @low, @last, @volume, @chg)"
+                : "INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @name, @date, @open, @high, @low, @last, @volume, @chg)", values);
+        }
+    }
+
+    /// <summary>Pumps the window messages until the condition holds (the forms load asynchronously).</summary>
+    public static void WaitFor(Func<bool> condition, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "انتهت مهلة الانتظار");
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { if (!server.HasExited) server.Kill(); } catch (InvalidOperationException) { }
+        server.Dispose();
+        try { Directory.Delete(folder, true); } catch (IOException) { }
+    }
+}
