@@ -12,7 +12,7 @@ CREATE TABLE dbo.UserAccount
     [Password]  NVARCHAR(200)    NOT NULL,
     Phone       NVARCHAR(30)     NULL,
     UserAcc     INT              NOT NULL DEFAULT 1,
-    StartDate   DATETIME         NOT NULL DEFAULT GETDATE(),
+    StartDate   DATETIME         NULL,
     ExpiryDate  DATETIME         NULL,
     IsActive    BIT              NOT NULL DEFAULT 1
 );
@@ -23,7 +23,7 @@ CREATE TABLE dbo.UserSession
 (
     Token       NVARCHAR(128)    NOT NULL PRIMARY KEY,
     UserId      UNIQUEIDENTIFIER NOT NULL REFERENCES dbo.UserAccount(UserId),
-    CreatedAt   DATETIME         NOT NULL DEFAULT GETDATE(),
+    CreatedAt   DATETIME         NOT NULL,
     EndedAt     DATETIME         NULL
 );
 GO
@@ -43,7 +43,7 @@ CREATE TABLE dbo.DailyPrice
     VOLUME      BIGINT           NULL,
     CHG         DECIMAL(18,4)    NULL,
     TRADES      INT              NULL,
-    go1m_1      DATETIME         NOT NULL DEFAULT GETDATE()
+    go1m_1      DATETIME         NOT NULL
 );
 GO
 CREATE INDEX IX_DailyPrice_ID ON dbo.DailyPrice(ID, go1m_1);
