@@ -26,9 +26,9 @@ internal static class Db
     /// <summary>Rows as name → value (DBNull read as null), names case-insensitive.</summary>
     public static async Task<List<Dictionary<string, object?>>> QueryAsync(string sql, params (string Name, object? Value)[] parameters)
     {
-        await using var connection = await OpenAsync();
-        await using var command = Command(connection, sql, parameters);
-        await using var reader = await command.ExecuteReaderAsync();
+        using var connection = await OpenAsync();
+        using var command = Command(connection, sql, parameters);
+        using var reader = await command.ExecuteReaderAsync();
         var rows = new List<Dictionary<string, object?>>();
         while (await reader.ReadAsync())
         {
@@ -42,8 +42,8 @@ internal static class Db
 
     public static async Task<int> ExecuteAsync(string sql, params (string Name, object? Value)[] parameters)
     {
-        await using var connection = await OpenAsync();
-        await using var command = Command(connection, sql, parameters);
+        using var connection = await OpenAsync();
+        using var command = Command(connection, sql, parameters);
         return await command.ExecuteNonQueryAsync();
     }
 
