@@ -56,6 +56,20 @@ namespace Microsoft.Data.SqlClient
             c.CreateFunction("LOG10", (double x) => Math.Log10(x), true);
             c.CreateFunction("EXP", (double x) => Math.Exp(x), true);
             c.CreateFunction("PI", () => Math.PI, true);
+
+            // STDEV / STDEVP / VAR / VARP as aggregates (NULLs are skipped, as in SQL Server)
+            AddSpread(c, "STDEV", (ss, n) => n > 1 ? Math.Sqrt(ss / (n - 1)) : (double?)null);
+            AddSpread(c, "STDEVP", (ss, n) => n > 0 ? Math.Sqrt(ss / n) : (double?)null);
+            AddSpread(c, "VAR", (ss, n) => n > 1 ? ss / (n - 1) : (double?)null);
+            AddSpread(c, "VARP", (ss, n) => n > 0 ? ss / n : (double?)null);
+        }
+
+        static void AddSpread(SqliteConnection c, string name, Func<double, int, double?> result)
+        {
+            // the accumulator is a value: (count, sum, sum of squares)
+            c.CreateAggregate(name, (N: 0, Sum: 0.0, Squares: 0.0),
+                ((int N, double Sum, double Squares) acc, object? v) => Values.AsNumber(v) is double d ? (acc.N + 1, acc.Sum + d, acc.Squares + d * d) : acc,
+                acc => acc.N == 0 ? null : result(Math.Max(0, acc.Squares - acc.Sum * acc.Sum / acc.N), acc.N));
         }
 
         static string Text(DateTime d) => d.ToString(Values.DateFormat, Inv);

@@ -360,7 +360,7 @@ namespace Microsoft.Data.SqlClient
         object Query(List<Token> t, Scope scope)
         {
             var used = new List<string>();
-            string sql = TSqlRewriter.Translate(t, scope.Tables, used);
+            string sql = TSqlRewriter.Translate(t, scope.Tables, used, v => scope.Types.TryGetValue(v, out var ty) ? ty : null);
             object result = DBNull.Value;
             Sqlite(sql, Binds(used, scope), r => { if (r.Read()) result = r.GetValue(0); });
             return result;
@@ -406,13 +406,14 @@ namespace Microsoft.Data.SqlClient
             }
             if (t[0].Is("ALTER") && t.Any(x => x.IsAny("CONSTRAINT", "FOREIGN", "CHECK", "NOCHECK"))) return; // constraints: foreign keys are off
             if (t[0].Is("CREATE") && t.Count > 2 && t[1].Is("TABLE") && t[2].Kind == Tk.Temp) _tempTables.Add(t[2].Text);
-            if (t[0].Is("SELECT") && t.Count > 2 && t[1].Kind == Tk.Var && t[2].Is("=")) { SelectAssign(t, scope); return; }
+            int first = FirstItem(t);
+            if (t[0].Is("SELECT") && first + 1 < t.Count && t[first].Kind == Tk.Var && t[first + 1].Is("=")) { SelectAssign(t, first, scope); return; }
             if (t[0].Is("SELECT") && t.FindIndex(x => x.Is("INTO")) is int into && into > 0 && into + 1 < t.Count && t[into + 1].Kind == Tk.Temp)
                 _tempTables.Add(t[into + 1].Text);
 
             var hints = TSqlRewriter.Hints(t, v => scope.Types.TryGetValue(v, out var ty) ? ty : null);
             var used = new List<string>();
-            string sql = TSqlRewriter.Translate(t, scope.Tables, used);
+            string sql = TSqlRewriter.Translate(t, scope.Tables, used, v => scope.Types.TryGetValue(v, out var ty) ? ty : null);
             bool dml = t[0].IsAny("INSERT", "UPDATE", "DELETE", "MERGE") || (t[0].Is("WITH") && t.Any(x => x.IsAny("INSERT", "UPDATE", "DELETE")));
             Sqlite(sql, Binds(used, scope), r =>
             {
@@ -428,27 +429,38 @@ namespace Microsoft.Data.SqlClient
         }
 
         // SELECT @a = x, @b = y FROM ... : the variables take the last row's values.
-        void SelectAssign(List<Token> t, Scope scope)
+        // Index of the first select item after SELECT [DISTINCT] [TOP n | TOP (n)].
+        static int FirstItem(List<Token> t)
+        {
+            int k = 1;
+            if (k < t.Count && t[k].IsAny("DISTINCT", "ALL")) k++;
+            if (k + 1 < t.Count && t[k].Is("TOP")) k = t[k + 1].Is("(") ? TSqlTokens.Close(t, k + 1) + 1 : k + 2;
+            return k;
+        }
+
+        void SelectAssign(List<Token> t, int first, Scope scope)
         {
             int depth = 0, end = t.Count;
-            for (int j = 1; j < t.Count; j++)
+            for (int j = first; j < t.Count; j++)
             {
                 if (t[j].Is("(")) depth++;
                 else if (t[j].Is(")")) depth--;
                 else if (depth == 0 && t[j].IsAny("FROM", "WHERE", "GROUP", "ORDER", "UNION", ";")) { end = j; break; }
             }
-            var items = TSqlTokens.SplitCommas(t, 1, end);
-            var q = new List<Token> { new Token(Tk.Word, "SELECT") };
+            var items = TSqlTokens.SplitCommas(t, first, end);
+            var q = t.GetRange(0, first);
             var names = new List<string>();
             foreach (var item in items)
             {
                 if (names.Count > 0) q.Add(new Token(Tk.Sym, ","));
+                if (item.Count < 3 || item[0].Kind != Tk.Var || !item[1].Is("="))
+                    throw new SqlException("A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.", 141, null);
                 names.Add(item[0].Text);
                 q.AddRange(item.Skip(2));
             }
             q.AddRange(t.Skip(end));
             var used = new List<string>();
-            string sql = TSqlRewriter.Translate(q, scope.Tables, used);
+            string sql = TSqlRewriter.Translate(q, scope.Tables, used, v => scope.Types.TryGetValue(v, out var ty) ? ty : null);
             long rows = 0;
             Sqlite(sql, Binds(used, scope), r =>
             {
@@ -658,7 +670,7 @@ namespace Microsoft.Data.SqlClient
             }
             for (int i = 0; i < n; i++)
             {
-                hints.TryGetValue(rs.Names[i], out var hint);
+                if (!hints.TryGetValue(rs.Names[i], out var hint)) hints.TryGetValue("#" + i, out hint);
                 rs.Types[i] = Values.ClrType(declared[i]) ?? Values.ClrType(hint)
                     ?? ((seen[i] & 4) != 0 ? typeof(string) : (seen[i] & 8) != 0 ? typeof(byte[]) : (seen[i] & 2) != 0 ? typeof(double)
                     : (seen[i] & 1) != 0 ? typeof(long) : typeof(string));

@@ -17,18 +17,20 @@ namespace Microsoft.Data.SqlClient
         static readonly string[] ClauseEnd = { "FROM", "INTO", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "OPTION", ";" };
 
         // Rewrites a T-SQL statement. tableVars maps @table variables to temp table names; used gets the @variables left as parameters.
-        public static string Translate(List<Token> input, IDictionary<string, string> tableVars, List<string> used)
+        public static string Translate(List<Token> input, IDictionary<string, string> tableVars, List<string> used, Func<string, string?>? varType = null)
         {
             var t = new List<Token>(input);
             StripHints(t);
             Names(t);
             Variables(t, tableVars);
             SelectInto(t);
+            Output(t);
             Ddl(t);
+            DateLiterals(t);
             Top(t);
             OffsetFetch(t);
+            Concat(t, varType ?? (_ => null));
             t = Functions(t);
-            Concat(t);
             foreach (var v in t.Where(x => x.Kind == Tk.Var)) if (!used.Contains(v.Text, StringComparer.OrdinalIgnoreCase)) used.Add(v.Text);
             return TSqlTokens.Join(t);
         }
@@ -45,6 +47,7 @@ namespace Microsoft.Data.SqlClient
                     i--;
                 }
                 else if (t[i].Is("WITH") && i + 1 < t.Count && t[i + 1].Is("TIES")) { t.RemoveRange(i, 2); i--; }
+                else if (t[i].Is("(") && i + 2 < t.Count && t[i + 1].IsAny("NOLOCK", "READPAST", "UPDLOCK", "ROWLOCK", "HOLDLOCK") && t[i + 2].Is(")")) { t.RemoveRange(i, 3); i--; }
             }
         }
 
@@ -119,6 +122,46 @@ namespace Microsoft.Data.SqlClient
             }
         }
 
+        // INSERT/UPDATE/DELETE ... OUTPUT INSERTED.a, DELETED.b ... -> ... RETURNING a, b
+        static void Output(List<Token> t)
+        {
+            if (t.Count == 0 || !t[0].IsAny("INSERT", "UPDATE", "DELETE")) return;
+            int depth = 0, at = -1;
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (t[i].Is("(")) depth++;
+                else if (t[i].Is(")")) depth--;
+                else if (depth == 0 && t[i].Is("OUTPUT")) { at = i; break; }
+            }
+            if (at < 0) return;
+            int end = at + 1;
+            for (depth = 0; end < t.Count; end++)
+            {
+                if (t[end].Is("(")) depth++;
+                else if (t[end].Is(")")) depth--;
+                else if (depth == 0 && t[end].IsAny("VALUES", "SELECT", "FROM", "WHERE", "DEFAULT", ";")) break;
+            }
+            var cols = t.GetRange(at + 1, end - at - 1);
+            t.RemoveRange(at, end - at);
+            for (int i = 0; i + 1 < cols.Count; i++)
+                if (cols[i].IsAny("INSERTED", "DELETED") && cols[i + 1].Is(".")) cols.RemoveRange(i, 2);
+            int stop = t.Count > 0 && t[t.Count - 1].Is(";") ? t.Count - 1 : t.Count;
+            t.Insert(stop, new Token(Tk.Word, "RETURNING"));
+            t.InsertRange(stop + 1, cols);
+        }
+
+        // '2024-05-01' and '2024-05-01 10:00:00' become the stored date text '2024-05-01 00:00:00.000'.
+        static void DateLiterals(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (t[i].Kind != Tk.String) continue;
+                string v = t[i].Text.Substring(1, t[i].Text.Length - 2);
+                if (System.Text.RegularExpressions.Regex.IsMatch(v, @"^\d{4}-\d{2}-\d{2}([ T]\d{2}:\d{2}(:\d{2}(\.\d{1,3})?)?)?$") && Values.AsDate(v) is DateTime d)
+                    t[i] = new Token(Tk.String, "'" + d.ToString(Values.DateFormat, System.Globalization.CultureInfo.InvariantCulture) + "'", t[i].Pos);
+            }
+        }
+
         // CREATE TABLE / CREATE INDEX: IDENTITY, (MAX), CLUSTERED, ON [PRIMARY], INCLUDE (..), COLLATE, DEFAULT f().
         static void Ddl(List<Token> t)
         {
@@ -129,7 +172,7 @@ namespace Microsoft.Data.SqlClient
                 if (t[i].Is("(") && i + 2 < t.Count && t[i + 1].Is("MAX") && t[i + 2].Is(")")) { t.RemoveRange(i, 3); i--; continue; }
                 if ((t[i].Is("ON") || t[i].Is("TEXTIMAGE_ON")) && i + 1 < t.Count && t[i + 1].Bare.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase)) { t.RemoveRange(i, 2); i--; continue; }
                 if (t[i].Is("INCLUDE") && i + 1 < t.Count && t[i + 1].Is("(")) { t.RemoveRange(i, TSqlTokens.Close(t, i + 1) - i + 1); i--; continue; }
-                if (t[i].Is("COLLATE") && i + 1 < t.Count) { t.RemoveRange(i, 2); i--; continue; }
+                if (t[i].Is("COLLATE") && i + 1 < t.Count && !t[i + 1].IsAny("NOCASE", "BINARY", "RTRIM")) { t[i + 1] = new Token(Tk.Word, t[i + 1].Text.Contains("_CS_") ? "BINARY" : "NOCASE"); continue; }
                 if (t[i].Is("DEFAULT") && i + 2 < t.Count && t[i + 1].Kind == Tk.Word && t[i + 2].Is("("))
                 {
                     int close = TSqlTokens.Close(t, i + 2);
@@ -145,8 +188,27 @@ namespace Microsoft.Data.SqlClient
             if (open < 0) return;
             int end = TSqlTokens.Close(t, open);
             var defs = TSqlTokens.SplitCommas(t, open + 1, end);
+            foreach (var d in defs)
+            {
+                // SQL Server compares text without regard to case: so do these columns
+                if (d.Count > 1 && d[0].IsNameLike && d[1].IsAny("NVARCHAR", "VARCHAR", "NCHAR", "CHAR", "NTEXT", "TEXT", "SYSNAME") && !d.Any(x => x.Is("COLLATE")))
+                {
+                    int at = d.Count > 2 && d[2].Is("(") ? TSqlTokens.Close(d, 2) + 1 : 2;
+                    d.InsertRange(at, TSqlTokens.Read("COLLATE NOCASE"));
+                }
+            }
             var identity = defs.FirstOrDefault(d => d.Any(x => x.Is("IDENTITY")));
-            if (identity == null) return;
+            if (identity != null)
+                MakeIdentity(defs, identity);
+            var body = new List<Token>();
+            foreach (var d in defs) { if (body.Count > 0) body.Add(new Token(Tk.Sym, ",")); body.AddRange(d); }
+            t.RemoveRange(open + 1, end - open - 1);
+            t.InsertRange(open + 1, body);
+        }
+
+        // Id INT IDENTITY(1,1) [PRIMARY KEY] -> Id INTEGER PRIMARY KEY AUTOINCREMENT (also when the key is a table constraint).
+        static void MakeIdentity(List<List<Token>> defs, List<Token> identity)
+        {
             string idName = identity[0].Bare;
             var pk = defs.FirstOrDefault(d => d != identity && d.Any(x => x.Is("PRIMARY")));
             bool pkIsIdentity = identity.Any(x => x.Is("PRIMARY"));
@@ -159,10 +221,6 @@ namespace Microsoft.Data.SqlClient
             var column = new List<Token> { identity[0], new Token(Tk.Word, "INTEGER") };
             if (pkIsIdentity) column.AddRange(TSqlTokens.Read("PRIMARY KEY AUTOINCREMENT"));
             defs[defs.IndexOf(identity)] = column;
-            var body = new List<Token>();
-            foreach (var d in defs) { if (body.Count > 0) body.Add(new Token(Tk.Sym, ",")); body.AddRange(d); }
-            t.RemoveRange(open + 1, end - open - 1);
-            t.InsertRange(open + 1, body);
         }
 
         // SELECT [DISTINCT] TOP n | TOP (expr) ... -> SELECT ... LIMIT (expr), at the end of that SELECT.
@@ -275,6 +333,16 @@ namespace Microsoft.Data.SqlClient
                         o.AddRange(TSqlTokens.Read(NewId)); i = close; continue;
                     case "SCOPE_IDENTITY": case "IDENT_CURRENT":
                         o.AddRange(TSqlTokens.Read("last_insert_rowid()")); i = close; continue;
+                    case "OBJECT_ID":
+                    {
+                        // OBJECT_ID('[db].dbo.T') / OBJECT_ID('tempdb..#t'): 1 when SQLite has that table, view or index, else NULL
+                        string obj = t[i + 2].Kind == Tk.String ? t[i + 2].Text.Trim('\'').Replace("''", "'") : "";
+                        obj = obj.Substring(obj.LastIndexOf('.') + 1).Trim('[', ']');
+                        string q = "'" + obj.Replace("'", "''") + "'";
+                        o.AddRange(TSqlTokens.Read($"(SELECT 1 FROM (SELECT name FROM sqlite_master UNION ALL SELECT name FROM sqlite_temp_master) WHERE name = {q} COLLATE NOCASE LIMIT 1)"));
+                        i = close;
+                        continue;
+                    }
                     case "ERROR_MESSAGE": o.Add(new Token(Tk.Var, "@__error_message")); i = close; continue;
                     case "ERROR_NUMBER": o.Add(new Token(Tk.Var, "@__error_number")); i = close; continue;
                     case "ISNULL": o.Add(new Token(Tk.Word, "IFNULL")); continue;
@@ -297,12 +365,54 @@ namespace Microsoft.Data.SqlClient
             return o;
         }
 
-        // '+' next to a string literal joins strings: SQLite's '||'.
-        static void Concat(List<Token> t)
+        static readonly string[] StringFunctions =
+        {
+            "LEFT", "RIGHT", "SUBSTRING", "REPLACE", "LTRIM", "RTRIM", "TRIM", "UPPER", "LOWER", "CONCAT", "FORMAT", "REPLICATE",
+            "SPACE", "STUFF", "REVERSE", "TRANSLATE", "NCHAR", "CHAR", "STRING_AGG", "QUOTENAME"
+        };
+        static readonly string[] CharTypes = { "NVARCHAR", "VARCHAR", "NCHAR", "CHAR", "NTEXT", "TEXT", "SYSNAME" };
+
+        // '+' joins strings when an operand is plainly a string (a literal, a string function, a cast to a character type,
+        // a character variable): SQLite's '||'.
+        static void Concat(List<Token> t, Func<string, string?> varType)
         {
             for (int i = 1; i + 1 < t.Count; i++)
-                if (t[i].Is("+") && (t[i - 1].Kind == Tk.String || t[i + 1].Kind == Tk.String))
-                    t[i] = new Token(Tk.Sym, "||");
+            {
+                if (!t[i].Is("+")) continue;
+                int open = -1;
+                if (t[i - 1].Is(")"))
+                {
+                    int depth = 0;
+                    for (int j = i - 1; j >= 0; j--)
+                    {
+                        if (t[j].Is(")")) depth++;
+                        else if (t[j].Is("(") && --depth == 0) { open = j; break; }
+                    }
+                }
+                bool left = Stringy(t, i - 1, open, varType);
+                bool right = t[i + 1].Kind == Tk.Word && i + 2 < t.Count && t[i + 2].Is("(")
+                    ? Stringy(t, TSqlTokens.Close(t, i + 2), i + 2, varType)
+                    : Stringy(t, i + 1, -1, varType);
+                if (left || right) t[i] = new Token(Tk.Sym, "||");
+            }
+        }
+
+        // Is the operand ending at 'last' (a call whose '(' is at 'open', or a single token) a string?
+        static bool Stringy(List<Token> t, int last, int open, Func<string, string?> varType)
+        {
+            var x = t[last];
+            if (open < 0)
+                return x.Kind == Tk.String || (x.Kind == Tk.Var && varType(x.Text) is string vt && CharTypes.Contains(Values.BaseName(vt)));
+            if (open == 0 || t[open - 1].Kind != Tk.Word) return false;
+            string name = t[open - 1].Text.ToUpperInvariant();
+            if (StringFunctions.Contains(name)) return true;
+            if (name == "CAST" || name == "TRY_CAST")
+            {
+                int asAt = t.FindLastIndex(last, last - open, k => k.Is("AS"));
+                return asAt > 0 && CharTypes.Contains(t[asAt + 1].Bare.ToUpperInvariant());
+            }
+            if (name == "CONVERT" || name == "TRY_CONVERT") return CharTypes.Contains(t[open + 1].Bare.ToUpperInvariant());
+            return false;
         }
 
         static Token Literal(string s) => new Token(Tk.String, "'" + s.Replace("'", "''") + "'");
@@ -314,9 +424,16 @@ namespace Microsoft.Data.SqlClient
         public static Dictionary<string, string> Hints(List<Token> t, Func<string, string?> varType)
         {
             var hints = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            bool mainDone = false;
+            int level = 0;
             for (int s = 0; s < t.Count; s++)
             {
+                if (t[s].Is("(")) level++;
+                else if (t[s].Is(")")) level--;
                 if (!t[s].Is("SELECT")) continue;
+                bool main = level == 0 && !mainDone;
+                if (main) mainDone = true;
+                int position = -1;
                 int k = s + 1;
                 if (k < t.Count && t[k].IsAny("DISTINCT", "ALL")) k++;
                 if (k < t.Count && t[k].Is("TOP")) k = k + 1 < t.Count && t[k + 1].Is("(") ? TSqlTokens.Close(t, k + 1) + 1 : k + 2;
@@ -329,7 +446,10 @@ namespace Microsoft.Data.SqlClient
                 }
                 foreach (var item in TSqlTokens.SplitCommas(t, k, Math.Min(end, t.Count)))
                 {
+                    position++;
                     if (item.Count == 0) continue;
+                    if (item[item.Count - 1].Is("*")) main = false; // positions after * are unknown
+                    if (main && CastType(item) is string positional) hints["#" + position] = positional;
                     string? alias = null;
                     if (item.Count >= 3 && item[item.Count - 2].Is("AS") && item[item.Count - 1].IsNameLike) alias = item[item.Count - 1].Bare;
                     else if (item.Count >= 3 && item[0].IsNameLike && item[1].Is("=")) alias = item[0].Bare;
@@ -348,6 +468,23 @@ namespace Microsoft.Data.SqlClient
 
         static string? CastType(List<Token> item)
         {
+            if (item.Count > 1 && item[0].Kind == Tk.Word && item[1].Is("("))
+            {
+                switch (item[0].Text.ToUpperInvariant())
+                {
+                    case "COUNT": case "LEN": case "DATEDIFF": case "DATEPART": case "YEAR": case "MONTH": case "DAY": case "CHARINDEX": return "int";
+                    case "COUNT_BIG": case "ROW_NUMBER": case "RANK": case "DENSE_RANK": return "bigint";
+                    case "DATEADD": case "GETDATE": case "SYSDATETIME": case "GETUTCDATE": case "SYSUTCDATETIME": case "EOMONTH": case "DATEFROMPARTS": return "datetime";
+                    case "NEWID": return "uniqueidentifier";
+                    case "SCOPE_IDENTITY": return "decimal(38,0)";
+                    case "CAST": case "TRY_CAST": case "CONVERT": case "TRY_CONVERT":
+                    case "COALESCE": case "ISNULL": case "NULLIF": case "ABS": case "ROUND": case "FLOOR": case "CEILING":
+                    case "MIN": case "MAX": case "SUM": case "AVG":
+                        break;
+                    default:
+                        return StringFunctions.Contains(item[0].Text.ToUpperInvariant()) ? "nvarchar" : null;
+                }
+            }
             for (int i = 0; i + 1 < item.Count; i++)
             {
                 if (!item[i + 1].Is("(")) continue;
