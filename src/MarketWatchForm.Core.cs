@@ -15,7 +15,7 @@ namespace MarketExplorerWinForms
         private bool recommendationUpdateBusy;
         private DataTable originalData = new();
         private readonly ComboBox cmbFilter = new() { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly Label lblStatus = new() { Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleRight };
+        private readonly Label lblStatus = new() { Name = "lblStatus", Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleRight };
 
         // خيارات التصفية: عناوين المجموعات بلا شرط، وكل خيار شرط على جدول السوق.
         private readonly FilterOption[] filterOptions =
@@ -52,6 +52,8 @@ namespace MarketExplorerWinForms
             {
                 originalData = await MarketDataApi.ReadTableAsync("api/market/watch");
                 bindingSource.DataSource = originalData;
+                dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
+                dgvMarket.DataSource = bindingSource;
                 ApplyFilter();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);

@@ -1,7 +1,5 @@
 using System.Configuration;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using MarketExplorerWinForms.Helpers;
 using MarketExplorerWinForms.Services;
 using Microsoft.Data.SqlClient;
@@ -17,19 +15,17 @@ public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
 public sealed class ServerFixture : IDisposable
 {
     private readonly Process server;
-    private readonly string folder = Path.Combine(Path.GetTempPath(), "market-tests-" + Guid.NewGuid().ToString("N"));
 
-    public string DatabasePath => Path.Combine(folder, "market.db");
-    public string BaseUrl { get; }
+    /// <summary>The database file named by this test project's App.config (MarketDB), made fresh for each run.</summary>
+    public string DatabasePath { get; } = Path.GetFullPath(ConfigurationManager.ConnectionStrings["MarketDB"].ConnectionString.Substring("Data Source=".Length));
+
+    /// <summary>The loopback address that this test project's App.config gives every back-end host.</summary>
+    public string BaseUrl { get; } = ConfigurationManager.AppSettings["MarketDataApiUrl"];
 
     public ServerFixture()
     {
-        Directory.CreateDirectory(folder);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}/";
+        foreach (var file in new[] { DatabasePath, DatabasePath + "-wal", DatabasePath + "-shm" })
+            File.Delete(file);
 
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "MarketExplorer.sln"))) root = Path.GetDirectoryName(root)!;
@@ -51,14 +47,6 @@ public sealed class ServerFixture : IDisposable
             try { http.GetAsync(BaseUrl + "api/market/watch").GetAwaiter().GetResult(); break; }
             catch (HttpRequestException) when (DateTime.UtcNow < until && !server.HasExited) { Thread.Sleep(200); }
         }
-
-        var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-        foreach (var key in new[] { "MarketDataApiUrl", "MarketServiceApiUrl", "AdminServiceApiUrl", "UpdateServiceUrl" })
-            config.AppSettings.Settings[key].Value = BaseUrl;
-        config.ConnectionStrings.ConnectionStrings["MarketDB"].ConnectionString = "Data Source=" + DatabasePath;
-        config.Save(ConfigurationSaveMode.Modified);
-        ConfigurationManager.RefreshSection("appSettings");
-        ConfigurationManager.RefreshSection("connectionStrings");
     }
 
     public int Execute(string sql, params (string Name, object? Value)[] values)
@@ -118,6 +106,5 @@ public sealed class ServerFixture : IDisposable
     {
         try { if (!server.HasExited) server.Kill(); } catch (InvalidOperationException) { }
         server.Dispose();
-        try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 }
