@@ -43,3 +43,19 @@ internal static class TextBoxCompat
         }
     }
 }
+
+internal static class NumberCompat
+{
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+}
+
+internal static class HttpStatusCompat
+{
+    extension(System.Net.HttpStatusCode)
+    {
+        public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+    }
+}

@@ -4,10 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using Microsoft.Data.SqlClient;
 using MarketExplorer;
-using ScottPlot;
-using ScottPlot.Plottables;
-using ScottPlot.TickGenerators;
-using static MarketExplorer.SmartVwapEngine;
+using static MarketExplorerWinForms.SmartVwapEngine;
 using static System.Linq.Enumerable;
 
 namespace MarketExplorerWinForms;

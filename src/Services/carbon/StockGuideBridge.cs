@@ -2,18 +2,6 @@ using System.Data;
 
 namespace MarketExplorerWinForms;
 
-public sealed class StockGuideSignal
-{
-    public string Source { get; set; } = "";
-    public string State { get; set; } = "غير متاح";
-    public string Reason { get; set; } = "";
-    public int Tone { get; set; } = 2;
-    public decimal? Level { get; set; }
-    public DateTime? Session { get; set; }
-
-    public static StockGuideSignal Missing(string source, string reason) => new() { Source = source, Reason = reason };
-}
-
 internal sealed class StockGuideSnapshot
 {
     public bool IntradayFresh => SessionConfirmed && Session == StockGuideService.RiyadhNow.Date && SourceTime.HasValue && SourceTime.Value.TimeOfDay != TimeSpan.Zero && SourceTime.Value >= StockGuideService.RiyadhNow.AddMinutes(-3) && SourceTime.Value <= StockGuideService.RiyadhNow.AddMinutes(1);
