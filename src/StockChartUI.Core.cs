@@ -125,7 +125,8 @@ public partial class StockChartUI : Form
         scroll.ValueChanged += (_, _) => { if (syncingScroll) return; start = scroll.Value; followBox.Checked = false; Redraw(); };
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape && pending != null) { pending = null; ShowStatus("أُلغيت الأداة"); surface.Invalidate(); } };
         refreshTimer.Tick += async (_, _) => await RefreshLatestAsync();
-        FormClosed += (_, _) => { closed = true; refreshTimer.Stop(); refreshTimer.Dispose(); picksWindow?.Close(); };
+        FormClosed += (_, _) => { closed = true; refreshTimer.Stop(); picksWindow?.Close(); };
+        Disposed += (_, _) => { closed = true; refreshTimer.Dispose(); };
         SelectTool(PanTool);
         ShowStatus("جاهز");
     }
