@@ -261,7 +261,15 @@ public partial class StockChartUI : Form
         bool archiveLoading = false;
         var historyCache = new SmartHistoryCacheV2();
         DateTime archiveRetryAfter = DateTime.MinValue;
-        Action show = () => { if (grid.Columns["الرمز"] != null) grid.Columns["الرمز"]!.Frozen = true; };
+        Action show = () => TryInvoke(form, () =>
+        {
+            if (currentData == null) return;
+            string text = search.Text.Trim().Replace("'", "''").Replace("[", "[[]").Replace("%", "[%]").Replace("*", "[*]");
+            string kind = filter.SelectedIndex == 0 ? "[التصنيف] <> 'غير مرشح'" : filter.SelectedIndex == 3 ? "1=1" : "[التصنيف] = '" + filter.SelectedItem + "'";
+            currentData.DefaultView.RowFilter = kind + " AND ([الرمز] LIKE '%" + text + "%' OR [الشركة] LIKE '%" + text + "%')";
+            grid.DataSource = currentData.DefaultView;
+            if (grid.Columns["الرمز"] != null) grid.Columns["الرمز"]!.Frozen = true;
+        });
         Func<System.Threading.Tasks.Task> reload = async () =>
         {
             if (archiveLoading) return;
