@@ -1,84 +1,26 @@
-using System.Configuration;
-using System.Data;
-using MarketExplorerWinForms;
-using MarketExplorerWinForms.Helpers;
-using MarketExplorerWinForms.Services;
-using Microsoft.Data.SqlClient;
-using Xunit;
 
 namespace MarketExplorerWinForms.Tests;
 
 // The stock chart, the liquidity breakout scan and the SMART VWAP radar over series the tests write.
-[Collection("Server")]
-public sealed class ChartTests
+[Collection("server")]
+public sealed class ChartTests(ServerFixture server)
 {
     static readonly DateTime Today = DateTime.UtcNow.AddHours(3).Date;
 
-    static void Exec(string sql, params (string, object)[] values)
-    {
-        using var c = new SqlConnection(ConfigurationManager.ConnectionStrings["MarketDB"].ConnectionString);
-        c.Open();
-        using var cmd = new SqlCommand(sql, c);
-        foreach (var (n, v) in values) cmd.Parameters.AddWithValue(n, v);
-        cmd.ExecuteNonQuery();
-    }
-
     /// <summary>Closed daily candles ending yesterday: (open, high, low, close, volume) per session.</summary>
-    static void WriteHistory(string id, IList<(double O, double H, double L, double C, long V)> bars)
+    void WriteHistory(string id, IList<(double O, double H, double L, double C, long V)> bars)
     {
-        Exec("DELETE FROM dbo.DailyPrice_History WHERE ID = @id", ("@id", id));
+        server.Execute("DELETE FROM dbo.DailyPrice_History WHERE ID = @id", ("@id", id));
         for (int i = 0; i < bars.Count; i++)
-            Exec("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @d, @o, @h, @l, @c, @v)",
+            server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @d, @o, @h, @l, @c, @v)",
                 ("@id", id), ("@d", Today.AddDays(i - bars.Count)), ("@o", bars[i].O), ("@h", bars[i].H), ("@l", bars[i].L), ("@c", bars[i].C), ("@v", bars[i].V));
     }
 
-    static void WriteLive(string id, string name, double o, double h, double l, double c, long v)
+    void WriteLive(string id, string name, double o, double h, double l, double c, long v)
     {
-        Exec("DELETE FROM dbo.DailyPrice WHERE ID = @id", ("@id", id));
-        Exec("INSERT INTO dbo.DailyPrice (ID, NAME, OPEN_Price, HIGH, LOW, LAST, VOLUME, go1m_1) VALUES (@id, @n, @o, @h, @l, @c, @v, @t)",
+        server.Execute("DELETE FROM dbo.DailyPrice WHERE ID = @id", ("@id", id));
+        server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, OPEN_Price, HIGH, LOW, LAST, VOLUME, go1m_1) VALUES (@id, @n, @o, @h, @l, @c, @v, @t)",
             ("@id", id), ("@n", name), ("@o", o), ("@h", h), ("@l", l), ("@c", c), ("@v", v), ("@t", Today.AddHours(11)));
-    }
-
-    static async Task LoginAsync(int level)
-    {
-        string user = "chart" + level + Guid.NewGuid().ToString("N").Substring(0, 6);
-        Exec("INSERT INTO dbo.UserAccount (UserId, UserName, [Password], UserAcc, StartDate, ExpiryDate, IsActive) VALUES (@u, @n, 'pw', @a, @s, @e, 1)",
-            ("@u", Guid.NewGuid()), ("@n", user), ("@a", level), ("@s", Today.AddDays(-1)), ("@e", Today.AddDays(30)));
-        var (account, error) = await AuthService.LoginAsync(user, "pw");
-        Assert.True(account != null, error);
-        Session.SetApiSession(account!.UserId, account.UserName, account.UserAcc, account.Token, account.ExpiryDate, account.DaysLeft);
-    }
-
-    static void PumpUntil(Func<bool> done, int seconds = 20)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
-    }
-
-    // One UI thread for every form of these tests (Mono's WinForms posts awaits back to the first UI thread).
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUi();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
-    {
-        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            foreach (var action in work.GetConsumingEnumerable()) action();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return work;
-    }
-
-    /// <summary>Runs a form's part of a test on the UI thread, where the form's awaits come back.</summary>
-    static void RunUi(Action body)
-    {
-        Exception? failure = null;
-        using var done = new ManualResetEventSlim();
-        UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
-        done.Wait();
-        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     static double Ema20(IEnumerable<double> closes)
@@ -89,19 +31,19 @@ public sealed class ChartTests
     }
 
     [Fact]
-    public async Task ChartShowsLastCloseAndIndicatorReadings()
+    public void ChartShowsLastCloseAndIndicatorReadings()
     {
-        await LoginAsync(2);
+        server.LoginAs(2);
         var bars = Enumerable.Range(0, 60).Select(i => { double c = 20 + i * 0.1 + (i % 3) * 0.05; return (c - 0.05, c + 0.2, c - 0.2, c, 1000L + i); }).ToList();
         WriteHistory("7101", bars);
-        Exec("DELETE FROM dbo.DailyPrice WHERE ID = '7101'");
-        RunUi(() =>
+        server.Execute("DELETE FROM dbo.DailyPrice WHERE ID = '7101'");
+        ServerFixture.OnUi(() =>
         {
             using var chart = new StockChartUI();
             chart.LoadChartForSymbol("شركة الشارت", "7101", null);
             chart.Show();
             var quote = (Label)chart.Controls.Find("quote", true).Single();
-            PumpUntil(() => quote.Text.Contains("الإغلاق"));
+            ServerFixture.WaitFor(() => quote.Text.Contains("الإغلاق"));
             Assert.Contains("الإغلاق " + bars[^1].Item4.ToString("0.00"), quote.Text);
             Assert.Contains("EMA20 " + Ema20(bars.Select(b => b.Item4)).ToString("0.00"), quote.Text);
             Assert.Contains("RSI ", quote.Text);
@@ -110,9 +52,9 @@ public sealed class ChartTests
     }
 
     [Fact]
-    public async Task LiquidityBreakoutScanReturnsItsColumnsForABreakingOutStock()
+    public void LiquidityBreakoutScanReturnsItsColumnsForABreakingOutStock()
     {
-        await LoginAsync(2);
+        server.LoginAs(2);
         // 30 falling sessions to a swing low, then a steady climb; today closes at its high above the low's trigger
         var bars = new List<(double, double, double, double, long)>();
         for (int i = 0; i < 30; i++) { double c = 20 - i * 0.2; bars.Add((c + 0.1, c + 0.15, c - 0.05, c, 5000)); }
@@ -131,21 +73,21 @@ public sealed class ChartTests
     }
 
     [Fact]
-    public async Task SmartVwapRadarListsAStockThatCrossedItsVwap()
+    public void SmartVwapRadarListsAStockThatCrossedItsVwap()
     {
-        await LoginAsync(2);
+        server.LoginAs(2);
         // 70 falling sessions to a low that Swing (55 each side) confirms, then 60 rising sessions back over the anchored VWAP
         var bars = new List<(double, double, double, double, long)>();
         for (int i = 0; i < 70; i++) { double c = 60 - i * 0.3; bars.Add((c + 0.2, c + 0.3, c - 0.1, c, 3000)); }
         for (int i = 0; i < 60; i++) { double c = 39.5 + i * 0.2; bars.Add((c - 0.1, c + 0.2, c - 0.2, c, 3000)); }
         WriteHistory("7103", bars);
         WriteLive("7103", "شركة الفيواب", bars[^1].Item4, bars[^1].Item4 + 0.3, bars[^1].Item4 - 0.1, bars[^1].Item4 + 0.2, 3000);
-        RunUi(() =>
+        ServerFixture.OnUi(() =>
         {
             using var radar = new StructureVwapForm();
             radar.Show();
             var grid = radar.Controls.OfType<DataGridView>().Single();
-            PumpUntil(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["Symbol"].Value) == "7103"));
+            ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["Symbol"].Value) == "7103"));
             var row = grid.Rows.Cast<DataGridViewRow>().SingleOrDefault(r => Convert.ToString(r.Cells["Symbol"].Value) == "7103");
             Assert.True(row != null, string.Join(" | ", radar.Controls.OfType<Label>().Select(l => l.Text)));
             Assert.Equal("صاعد", row!.Cells["Trend"].Value);

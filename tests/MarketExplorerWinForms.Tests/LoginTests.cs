@@ -7,6 +7,13 @@ public sealed class LoginTests(ServerFixture server)
 {
     private static (DialogResult Result, string Message) TryLogin(string userName, string password)
     {
+        (DialogResult, string) outcome = default;
+        ServerFixture.OnUi(() => outcome = TryLoginOnUi(userName, password));
+        return outcome;
+    }
+
+    private static (DialogResult Result, string Message) TryLoginOnUi(string userName, string password)
+    {
         Session.Clear();
         using var form = new LoginForm();
         form.Show();

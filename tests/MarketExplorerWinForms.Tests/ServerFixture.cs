@@ -90,6 +90,32 @@ public sealed class ServerFixture : IDisposable
         }
     }
 
+    // One UI thread for every form of the tests: Mono's WinForms posts a form's awaits back to the first UI thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUi();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    /// <summary>Runs a test's forms on the UI thread, where their awaits come back.</summary>
+    public static void OnUi(Action body)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
     /// <summary>Pumps the window messages until the condition holds (the forms load asynchronously).</summary>
     public static void WaitFor(Func<bool> condition, int seconds = 20)
     {
