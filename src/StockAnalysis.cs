@@ -9,10 +9,11 @@ using System.Threading.Tasks;
 using MarketExplorerWinForms.Services;
 using Indicators = MarketExplorerWinForms.Services.Indicators;
 using System.ComponentModel;
+using Timer = System.Windows.Forms.Timer;
 
 namespace MarketExplorerWinForms
 {
-    public class StockAnalysis : Form
+    public class StockVisualAnalysisForm : Form
     {
         private TextBox txtSymbol;
         private Button btnAnalyze;
@@ -31,7 +32,13 @@ namespace MarketExplorerWinForms
 
         private IContainer components = null;
 
-        public StockAnalysis()
+        public StockVisualAnalysisForm(string symbol) : this()
+        {
+            txtSymbol.Text = symbol;
+            Shown += async (s, e) => await AnalyzeStock();
+        }
+
+        public StockVisualAnalysisForm()
         {
             InitializeComponent();
             SetupUI();
@@ -358,7 +365,7 @@ namespace MarketExplorerWinForms
             components = new Container();
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(800, 450);
-            this.Text = "StockAnalysis";
+            this.Text = "StockVisualAnalysisForm";
         }
     }
 }
