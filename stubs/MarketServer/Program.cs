@@ -34,4 +34,6 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+VisualRoutes.Map(app);
+ChartHistoryRoutes.Map(app);
 app.Run();
