@@ -124,7 +124,8 @@ namespace MarketExplorerWinForms
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Padding = new Padding(5),
-                    Alignment = DataGridViewContentAlignment.MiddleCenter
+                    Alignment = DataGridViewContentAlignment.MiddleCenter,
+                    Font = new Font("Segoe UI", 10) // Mono لا يرث خط الجدول في نمط الخلية المستبدل
                 }
             };
             dgvResults.Columns.Add("Indicator", "المؤشر");

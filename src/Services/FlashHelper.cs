@@ -33,7 +33,8 @@ namespace MarketExplorerWinForms
                 dwTimeout = 0
             };
 
-            FlashWindowEx(ref info);
+            try { FlashWindowEx(ref info); }
+            catch (DllNotFoundException) { } // Mono على لينكس: لا user32 ولا وميض لشريط المهام
         }
     }
 
