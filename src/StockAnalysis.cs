@@ -125,9 +125,10 @@ namespace MarketExplorerWinForms
                 {
                     Padding = new Padding(5),
                     Alignment = DataGridViewContentAlignment.MiddleCenter,
-                    Font = new Font("Segoe UI", 10) // Mono لا يرث خط الجدول في نمط الخلية المستبدل
+                    Font = new Font("Segoe UI", 10), ForeColor = Color.Black // Mono لا يرث خط الجدول ولونه في نمط الخلية المستبدل
                 }
             };
+            dgvResults.RowTemplate.Height = 32; // يتسع للنص مع الحشوة (Mono لا يرسم النص المقصوص)
             dgvResults.Columns.Add("Indicator", "المؤشر");
             dgvResults.Columns.Add("Value", "القيمة");
             dgvResults.Columns.Add("Signal", "الإشارة");

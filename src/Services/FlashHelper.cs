@@ -34,7 +34,7 @@ namespace MarketExplorerWinForms
             };
 
             try { FlashWindowEx(ref info); }
-            catch (DllNotFoundException) { } // Mono على لينكس: لا user32 ولا وميض لشريط المهام
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { } // Mono على لينكس: لا user32 ولا وميض لشريط المهام
         }
     }
 
