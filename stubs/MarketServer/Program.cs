@@ -35,5 +35,5 @@ app.Use(async (context, next) =>
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
 VisualRoutes.Map(app);
-ChartHistoryRoutes.Map(app);
+ChartRoutes.Map(app);
 app.Run();
