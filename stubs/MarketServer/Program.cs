@@ -34,5 +34,6 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 app.Run();
