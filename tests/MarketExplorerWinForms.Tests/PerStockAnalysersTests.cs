@@ -30,100 +30,118 @@ public sealed class PerStockAnalysersTests(ServerFixture server)
     [Fact]
     public void SmartAnalyserAnalysesTheSymbolItIsOpenedWith()
     {
-        server.LoginAs(2);
-        var closes = Wave(70);
-        server.WritePrices("5101", "تحليل ذكي", closes);
-        using var form = new StockVisualAnalysisForm("5101");
-        form.Show();
-        var status = Field<Label>(form, "lblStatus");
-        ServerFixture.WaitFor(() => status.Text.StartsWith("تم تحليل السهم 5101"));
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var closes = Wave(70);
+            server.WritePrices("5101", "تحليل ذكي", closes);
+            using var form = new StockVisualAnalysisForm("5101");
+            form.Show();
+            var status = Field<Label>(form, "lblStatus");
+            ServerFixture.WaitFor(() => status.Text.StartsWith("تم تحليل السهم 5101"));
 
-        // the last 60 closed sessions (the live row is not history): the price is the last closed one
-        var history = closes.Take(closes.Count - 1).ToList();
-        var results = Results(form);
-        Assert.Equal(history.Last().ToString("N2") + "|", results["السعر الحالي"]);
-        // price channel over 14 sessions: highs are max(open, close) × 1.01 as written
-        var highs = history.Select((c, i) => Math.Max(i > 0 ? history[i - 1] : c, c) * 1.01m).ToList();
-        Assert.Equal(((double)highs.Skip(highs.Count - 14).Max()).ToString("N2") + "|", results["قناة السعر العليا"]);
-        Assert.Contains("RSI", results.Keys);
+            // the last 60 closed sessions (the live row is not history): the price is the last closed one
+            var history = closes.Take(closes.Count - 1).ToList();
+            var results = Results(form);
+            Assert.Equal(history.Last().ToString("N2") + "|", results["السعر الحالي"]);
+            // price channel over 14 sessions: highs are max(open, close) × 1.01 as written
+            var highs = history.Select((c, i) => Math.Max(i > 0 ? history[i - 1] : c, c) * 1.01m).ToList();
+            Assert.Equal(((double)highs.Skip(highs.Count - 14).Max()).ToString("N2") + "|", results["قناة السعر العليا"]);
+            Assert.Contains("RSI", results.Keys);
+        });
     }
 
     [Fact]
     public void SmartAnalyserWarnsWhenHistoryIsShort()
     {
-        server.LoginAs(2);
-        server.WritePrices("5102", "تاريخ قصير", new[] { 10m, 10.2m, 10.1m, 10.3m });
-        using var form = new StockVisualAnalysisForm("5102");
-        form.Show();
-        var status = Field<Label>(form, "lblStatus");
-        ServerFixture.WaitFor(() => status.Text == "بيانات غير كافية");
-        Assert.Equal(0, Field<DataGridView>(form, "dgvResults").Rows.Count);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            server.WritePrices("5102", "تاريخ قصير", new[] { 10m, 10.2m, 10.1m, 10.3m });
+            using var form = new StockVisualAnalysisForm("5102");
+            form.Show();
+            var status = Field<Label>(form, "lblStatus");
+            ServerFixture.WaitFor(() => status.Text == "بيانات غير كافية");
+            Assert.Equal(0, Field<DataGridView>(form, "dgvResults").Rows.Count);
+        });
     }
 
     [Fact]
     public void TargetsWindowShowsTheResistanceAboveTheLastPrice()
     {
-        server.LoginAs(2);
-        decimal[] closes = { 10m, 10.1m, 10.2m, 10.3m, 10.4m, 10.3m, 10.2m, 10.1m, 10m, 10.1m, 10m, 10.1m };
-        var bars = closes.Select((c, i) =>
+        ServerFixture.OnUi(() =>
         {
-            decimal open = i > 0 ? closes[i - 1] : c;
-            return (open, i == 4 ? 12m : Math.Max(open, c) + 0.05m, Math.Min(open, c) - 0.05m, c);
-        }).ToList();
-        WriteCandles("5103", bars);
-        using var form = new Enter_Day("5103", "أهداف");
-        form.Show();
-        var status = Field<Label>(form, "lblStatus");
-        ServerFixture.WaitFor(() => status.Text.StartsWith("عدد الأهداف"));
-        var rows = Field<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().ToList();
-        var resistance = rows.Single(r => Convert.ToString(r.Cells["Source"].Value)!.Contains("مقاومة سابقة"));
-        Assert.Equal(12m.ToString("N2"), resistance.Cells["Target"].Value);
-        Assert.Equal((100m * (12m / 10.1m - 1m)).ToString("N2"), resistance.Cells["Distance"].Value);
+            server.LoginAs(2);
+            decimal[] closes = { 10m, 10.1m, 10.2m, 10.3m, 10.4m, 10.3m, 10.2m, 10.1m, 10m, 10.1m, 10m, 10.1m };
+            var bars = closes.Select((c, i) =>
+            {
+                decimal open = i > 0 ? closes[i - 1] : c;
+                return (open, i == 4 ? 12m : Math.Max(open, c) + 0.05m, Math.Min(open, c) - 0.05m, c);
+            }).ToList();
+            WriteCandles("5103", bars);
+            using var form = new Enter_Day("5103", "أهداف");
+            form.Show();
+            var status = Field<Label>(form, "lblStatus");
+            ServerFixture.WaitFor(() => status.Text.StartsWith("عدد الأهداف"));
+            var rows = Field<DataGridView>(form, "grid").Rows.Cast<DataGridViewRow>().ToList();
+            var resistance = rows.Single(r => Convert.ToString(r.Cells["Source"].Value)!.Contains("مقاومة سابقة"));
+            Assert.Equal(12m.ToString("N2"), resistance.Cells["Target"].Value);
+            Assert.Equal((100m * (12m / 10.1m - 1m)).ToString("N2"), resistance.Cells["Distance"].Value);
+        });
     }
 
     [Fact]
     public void TargetsWindowWarnsWhenHistoryIsShort()
     {
-        server.LoginAs(2);
-        WriteCandles("5104", new[] { (10m, 10.2m, 9.9m, 10.1m), (10.1m, 10.3m, 10m, 10.2m) });
-        using var form = new Enter_Day("5104", "قصير");
-        form.Show();
-        var status = Field<Label>(form, "lblStatus");
-        ServerFixture.WaitFor(() => status.Text.StartsWith("بيانات غير كافية"));
-        Assert.Equal(0, Field<DataGridView>(form, "grid").Rows.Count);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            WriteCandles("5104", new[] { (10m, 10.2m, 9.9m, 10.1m), (10.1m, 10.3m, 10m, 10.2m) });
+            using var form = new Enter_Day("5104", "قصير");
+            form.Show();
+            var status = Field<Label>(form, "lblStatus");
+            ServerFixture.WaitFor(() => status.Text.StartsWith("بيانات غير كافية"));
+            Assert.Equal(0, Field<DataGridView>(form, "grid").Rows.Count);
+        });
     }
 
     [Fact]
     public void StockGuideShowsTheSnapshotOfTheWrittenRows()
     {
-        server.LoginAs(2);
-        var closes = Wave(60);
-        server.WritePrices("5105", "مرشد", closes);
-        using var form = new StockGuideForm("5105");
-        form.Show();
-        var signals = Field<DataGridView>(form, "gridSignals");
-        ServerFixture.WaitFor(() => signals.Rows.Count > 0);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var closes = Wave(60);
+            server.WritePrices("5105", "مرشد", closes);
+            using var form = new StockGuideForm("5105");
+            form.Show();
+            var signals = Field<DataGridView>(form, "gridSignals");
+            ServerFixture.WaitFor(() => signals.Rows.Count > 0);
 
-        Assert.Contains("مرشد (5105)", Field<Label>(form, "lblHeader").Text);
-        Assert.Contains("آخر سعر " + closes.Last().ToString("N2"), Field<Label>(form, "lblHeader").Text);
-        // the 20-session high before today's candle: highs are max(open, close) × 1.01 as written
-        var highs = closes.Select((c, i) => Math.Max(i > 0 ? closes[i - 1] : c, c) * 1.01m).ToList();
-        var top = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "قمة 20 جلسة سابقة");
-        Assert.Equal(highs.Skip(highs.Count - 21).Take(20).Max().ToString("N2"), top.Cells[2].Value);
-        Assert.NotEmpty(Field<TextBox>(form, "txtGuidance").Text);
-        Assert.True(Field<DataGridView>(form, "gridLevels").Rows.Count > 0);
+            Assert.Contains("مرشد (5105)", Field<Label>(form, "lblHeader").Text);
+            Assert.Contains("آخر سعر " + closes.Last().ToString("N2"), Field<Label>(form, "lblHeader").Text);
+            // the 20-session high before today's candle: highs are max(open, close) × 1.01 as written
+            var highs = closes.Select((c, i) => Math.Max(i > 0 ? closes[i - 1] : c, c) * 1.01m).ToList();
+            var top = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "قمة 20 جلسة سابقة");
+            Assert.Equal(highs.Skip(highs.Count - 21).Take(20).Max().ToString("N2"), top.Cells[2].Value);
+            Assert.NotEmpty(Field<TextBox>(form, "txtGuidance").Text);
+            Assert.True(Field<DataGridView>(form, "gridLevels").Rows.Count > 0);
+        });
     }
 
     [Fact]
     public void StockGuideSaysWhatShortHistoryCannotRead()
     {
-        server.LoginAs(2);
-        server.WritePrices("5106", "مرشد قصير", new[] { 10m, 10.2m, 10.1m });
-        using var form = new StockGuideForm("5106");
-        form.Show();
-        var signals = Field<DataGridView>(form, "gridSignals");
-        ServerFixture.WaitFor(() => signals.Rows.Count > 0);
-        var launch = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value)!.StartsWith("رادار الانطلاقة"));
-        Assert.Equal("يلزم 51 جلسة على الأقل.", launch.Cells[4].Value);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            server.WritePrices("5106", "مرشد قصير", new[] { 10m, 10.2m, 10.1m });
+            using var form = new StockGuideForm("5106");
+            form.Show();
+            var signals = Field<DataGridView>(form, "gridSignals");
+            ServerFixture.WaitFor(() => signals.Rows.Count > 0);
+            var launch = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value)!.StartsWith("رادار الانطلاقة"));
+            Assert.Equal("يلزم 51 جلسة على الأقل.", launch.Cells[4].Value);
+        });
     }
 }

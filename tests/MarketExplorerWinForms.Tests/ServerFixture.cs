@@ -26,6 +26,7 @@ public sealed class ServerFixture : IDisposable
     {
         foreach (var file in new[] { DatabasePath, DatabasePath + "-wal", DatabasePath + "-shm" })
             File.Delete(file);
+        WaitUntilPortIsFree(new Uri(BaseUrl).Port);
 
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "MarketExplorer.sln"))) root = Path.GetDirectoryName(root)!;
@@ -46,6 +47,23 @@ public sealed class ServerFixture : IDisposable
         {
             try { http.GetAsync(BaseUrl + "api/market/watch").GetAwaiter().GetResult(); break; }
             catch (HttpRequestException) when (DateTime.UtcNow < until && !server.HasExited) { Thread.Sleep(200); }
+        }
+    }
+
+    /// <summary>Another run's server may still hold the port of App.config: wait for it rather than talk to it.</summary>
+    private static void WaitUntilPortIsFree(int port)
+    {
+        var until = DateTime.UtcNow.AddMinutes(5);
+        while (true)
+        {
+            try
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return;
+            }
+            catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < until) { Thread.Sleep(1000); }
         }
     }
 
