@@ -18,7 +18,7 @@ namespace MarketExplorerWinForms
             var snapshot = monitorSnapshot!;
             var plan = monitorPlan!;
             this.monitorTitle.Text = "مستكشف السوق   /   " + snapshot.Name + "  •  " + monitorSymbol;
-            this.monitorPrice.Text = "السعر الحالي\n" + this.F(snapshot.Last);
+            this.monitorPrice.Text = "السعر الحالي\n" + F(snapshot.Last);
             this.monitorPrice.ForeColor = snapshot.Last >= plan.Entry ? this.Green : this.Red;
             var changePercent = snapshot.Open.HasValue && (decimal)snapshot.Open > 0 ? (snapshot.Last - snapshot.Open.Value) / snapshot.Open.Value * 100m : (decimal?)null;
             this.monitorChange.Text = "التغير من الافتتاح\n" + (changePercent.HasValue ? ((decimal)changePercent).ToString("+0.00;-0.00;0.00") + "%" : "غير متاح");
@@ -38,7 +38,7 @@ namespace MarketExplorerWinForms
             if (snapshot.Last <= plan.Stop && !plan.Stopped) AddAnalysis("السعر حاليا عند الوقف أو أسفله؛ لم يرصد عبور من أعلى خلال هذه الخطة.", Red);
             if (snapshot.Last >= plan.Target1 && !plan.Hit1) AddAnalysis("السعر حاليا عند الهدف الأول أو فوقه؛ لم يرصد عبور من أسفل خلال هذه الخطة.", Green);
             AddAnalysis("المسافة الحالية للهدف الأول: " + ((plan.Target1 / snapshot.Last - 1m) * 100m).ToString("+0.00;-0.00;0.00") + "%", Blue);
-            AddAnalysis("إشارة : " + this.Field(snapshot.Values, "Advice"), this.Ink);
+            AddAnalysis("إشارة : " + Field(snapshot.Values, "Advice"), this.Ink);
             if (snapshot.Technical.Count > 0)
             {
                 var technical = snapshot.Technical;

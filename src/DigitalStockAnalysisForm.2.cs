@@ -62,7 +62,7 @@ public decimal Last=>N("LAST")??0; public string Name=>Text("NAME"); }
 
             string m=stale?"بيانات سابقة | ":"";
             if(!string.IsNullOrEmpty(historyError)) m+="تعذر تحديث التاريخ | ";
-            chartSummary.Text=m+this.WaveState(chartBars)+"\n"+this.AttentionText(chartBars);
+            chartSummary.Text=m+WaveState(chartBars)+"\n"+AttentionText(chartBars);
             chartSummary.ForeColor=(!stale&&historyError.Length==0)?ink:darkTheme?Color.FromArgb(255,146,163):Color.Maroon;
 
             var labels=new[]{"الافتتاح","الإغلاق / آخر سعر","الأعلى","الأدنى","السيولة اليومية","حجم التداول"};

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using ClosedXML.Excel;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
+using Timer = System.Windows.Forms.Timer;
 namespace MarketExplorerWinForms
 {
     // شاشة متابعة تنفيذ خطة المضارب والاستثمار.

@@ -1,7 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using ScottPlot;
-using ScottPlot.Plottables;
 
 namespace MarketExplorerWinForms;
 
