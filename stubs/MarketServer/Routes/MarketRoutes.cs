@@ -157,9 +157,9 @@ internal static class MarketRoutes
     }
 
     /// <summary>Signed money flow of a candle: close location ((C−L)−(H−C))/(H−L) × VOLUME × typical price.</summary>
-    static decimal Flow(Bar b) => b.High == b.Low ? 0 : ((b.Close - b.Low) - (b.High - b.Close)) / (b.High - b.Low) * b.Volume * ((b.High + b.Low + b.Close) / 3m);
+    internal static decimal Flow(Bar b) => b.High == b.Low ? 0 : ((b.Close - b.Low) - (b.High - b.Close)) / (b.High - b.Low) * b.Volume * ((b.High + b.Low + b.Close) / 3m);
 
-    static decimal? Rsi(List<decimal> closes, int n)
+    internal static decimal? Rsi(List<decimal> closes, int n)
     {
         if (closes.Count <= n) return null;
         decimal gain = 0, loss = 0;
@@ -181,7 +181,7 @@ internal static class MarketRoutes
         return hh == ll ? -50 : Math.Round((hh - bars[^1].Close) / (hh - ll) * -100, 2);
     }
 
-    static (decimal? Macd, decimal? Signal) Macd(List<decimal> closes)
+    internal static (decimal? Macd, decimal? Signal) Macd(List<decimal> closes)
     {
         if (closes.Count < 26) return (null, null);
         var e12 = Ema(closes, 12); var e26 = Ema(closes, 26);
