@@ -1,4 +1,5 @@
--- Market Explorer database, part 4: the daily technical snapshot of each stock.
+-- Market Explorer database, part 4: the per-stock monitors' data: the daily technical snapshot of
+-- each stock and the intraday observations that the liquidity reversal watcher reads.
 -- CentralTechnicalPublisher computes it from dbo.DailyPrice (the session row, dated go1m_1) and the
 -- closed candles of dbo.DailyPrice_History before it, and saves it through dbo.SaveStockTechnicalSnapshot;
 -- the speculation monitor (Speculation_Monitor) reads the latest row of the stock.
@@ -43,4 +44,21 @@ BEGIN
         (@Symbol, @SessionDate, @SourcePrice, @HistoricalCandleCount, @AlgorithmVersion, @EMA20, @EMA50, @EMA200, @RSI14, @MACD,
          @MACDSignal, @StochK, @StochD, @SuperTrend, @SuperTrendBullish, @TechnicalState);
 END
+GO
+
+-- The stock's session row as the central collector observed it, one row per observation (dbo.DailyPrice
+-- keeps only the latest). api/market/monitor-tools/watcher-samples computes the watcher's readings from them.
+CREATE TABLE dbo.LiquidityWatcherSample
+(
+    SampleId    BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    ID          NVARCHAR(20)     NOT NULL,
+    ObservedAt  DATETIME         NOT NULL,
+    OPEN_Price  DECIMAL(18,4)    NULL,
+    HIGH        DECIMAL(18,4)    NULL,
+    LOW         DECIMAL(18,4)    NULL,
+    LAST        DECIMAL(18,4)    NULL,
+    VOLUME      BIGINT           NULL
+);
+GO
+CREATE INDEX IX_LiquidityWatcherSample_ID ON dbo.LiquidityWatcherSample(ID, ObservedAt);
 GO

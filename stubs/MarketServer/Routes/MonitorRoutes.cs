@@ -1,7 +1,7 @@
 // Stand-in for the real back end: the per-stock monitor tools (api/market/monitor-tools/…) read by
 // LiquidityWatcherForm and DigitalStockAnalysisForm, and the digital analyst's quote (api/digital/quote),
-// computed from the stock's dbo.DailyPrice rows (each row is one observation of the session, dated
-// go1m_1) and its closed candles in dbo.DailyPrice_History.
+// computed from the stock's dbo.DailyPrice row (the session, dated go1m_1), the collector's observations
+// of it in dbo.LiquidityWatcherSample, and its closed candles in dbo.DailyPrice_History.
 using static MarketServer.Routes.MarketRoutes;
 
 namespace MarketServer.Routes;
@@ -39,14 +39,15 @@ internal static class MonitorRoutes
             return t.ToResult();
         });
 
-        // one reading per DailyPrice row of the session, in time order; SampleId = go1m_1 as yyyyMMddHHmmss
+        // one reading per stored observation of the session, in time order
         app.MapGet("/api/market/monitor-tools/watcher-samples", async (string? symbol, DateTime session) =>
         {
             var t = new TableAnswer().Column("SampleId", "Int64").Column("ObservedAt", "DateTime").Column("Daily", "Decimal")
                 .Column("Price", "Decimal").Column("Weekly", "Decimal").Column("Monthly", "Decimal").Column("Advice", "String")
                 .Column("Whale", "String").Column("Macd", "String").Column("Stochastic", "String");
             var prior = (await CandlesAsync(symbol)).Where(b => b.Date.Date < session.Date).ToList();
-            foreach (var o in (await ObservationsAsync(symbol)).Where(o => o.Bar.Date.Date == session.Date))
+            var samples = await Db.QueryAsync("SELECT SampleId, ObservedAt, OPEN_Price, HIGH, LOW, LAST, VOLUME FROM dbo.LiquidityWatcherSample WHERE ID = @id AND LAST IS NOT NULL", ("@id", (symbol ?? "").Trim()));
+            foreach (var o in samples.Select(r => (Id: Db.Long(r["SampleId"])!.Value, Bar: ToBar(r, "ObservedAt"))).Where(o => o.Bar.Date.Date == session.Date).OrderBy(o => o.Bar.Date).ThenBy(o => o.Id))
             {
                 var bars = prior.Append(o.Bar).ToList();
                 var closes = bars.Select(b => b.Close).ToList();
@@ -64,7 +65,7 @@ internal static class MonitorRoutes
                 string? macdText = macd is null ? null : macd.Value.ToString("0.####") + " | " + (macd > signal ? "صاعد" : "هابط");
                 // Stochastic: %K(14) of the last close in the 14-session range, %D = mean of the last 3 %K
                 string? stochastic = StochasticText(bars);
-                t.Row(long.Parse(o.Bar.Date.ToString("yyyyMMddHHmmss")), o.Bar.Date, Math.Round(daily, 2), o.Bar.Close,
+                t.Row(o.Id, o.Bar.Date, Math.Round(daily, 2), o.Bar.Close,
                     Math.Round(bars.TakeLast(5).Sum(Flow), 2), Math.Round(bars.TakeLast(22).Sum(Flow), 2),   // Weekly/Monthly = money flow over the last 5/22 sessions
                     advice, whale, macdText, stochastic);
             }
@@ -131,25 +132,21 @@ internal static class MonitorRoutes
     static async Task<List<Observation>> ObservationsAsync(string? symbol)
     {
         var rows = await Db.QueryAsync("SELECT ID, NAME, OPEN_Price, HIGH, LOW, LAST, VOLUME, go1m_1 FROM dbo.DailyPrice WHERE ID = @id AND LAST IS NOT NULL", ("@id", (symbol ?? "").Trim()));
-        return rows.Select(r =>
-            {
-                decimal last = Db.Dec(r["LAST"])!.Value;
-                return new Observation(Convert.ToString(r["ID"])!.Trim(), Convert.ToString(r["NAME"]) ?? "", new Bar(Db.Date(r["go1m_1"])!.Value,
-                    Db.Dec(r["OPEN_Price"]) ?? last, Db.Dec(r["HIGH"]) ?? last, Db.Dec(r["LOW"]) ?? last, last, Db.Long(r["VOLUME"]) ?? 0));
-            })
-            .OrderBy(o => o.Bar.Date).ToList();
+        return rows.Select(r => new Observation(Convert.ToString(r["ID"])!.Trim(), Convert.ToString(r["NAME"]) ?? "", ToBar(r, "go1m_1"))).OrderBy(o => o.Bar.Date).ToList();
     }
 
     /// <summary>The stock's closed daily candles, oldest first.</summary>
     static async Task<List<Bar>> CandlesAsync(string? symbol)
     {
         var rows = await Db.QueryAsync("SELECT History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME FROM dbo.DailyPrice_History WHERE ID = @id AND LAST IS NOT NULL", ("@id", (symbol ?? "").Trim()));
-        return rows.Select(r =>
-            {
-                decimal last = Db.Dec(r["LAST"])!.Value;
-                return new Bar(Db.Date(r["History_date"])!.Value, Db.Dec(r["OPEN_Price"]) ?? last, Db.Dec(r["HIGH"]) ?? last, Db.Dec(r["LOW"]) ?? last, last, Db.Long(r["VOLUME"]) ?? 0);
-            })
-            .OrderBy(b => b.Date).ToList();
+        return rows.Select(r => ToBar(r, "History_date")).OrderBy(b => b.Date).ToList();
+    }
+
+    /// <summary>A price row as a candle; a missing open/high/low stands at the last price.</summary>
+    static Bar ToBar(Dictionary<string, object?> r, string dateColumn)
+    {
+        decimal last = Db.Dec(r["LAST"])!.Value;
+        return new Bar(Db.Date(r[dateColumn])!.Value, Db.Dec(r["OPEN_Price"]) ?? last, Db.Dec(r["HIGH"]) ?? last, Db.Dec(r["LOW"]) ?? last, last, Db.Long(r["VOLUME"]) ?? 0);
     }
 
     static string? StochasticText(List<Bar> bars)
