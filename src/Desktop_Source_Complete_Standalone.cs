@@ -168,12 +168,14 @@ namespace MarketExplorerWinForms
         }
         private void AddAnalysis(string text, Color color)
         {
-            this.monitorAnalysis.SelectionStart = this.monitorAnalysis.TextLength;
+            // النص يضاف أولا ثم يلون مداه: تلوين موضع فارغ في نهاية النص يتعطل في RichTextBox على Mono.
+            int start = this.monitorAnalysis.TextLength;
+            this.monitorAnalysis.AppendText(text + "\n\n");
+            this.monitorAnalysis.Select(start, text.Length);
             this.monitorAnalysis.SelectionColor = color;
             this.monitorAnalysis.SelectionAlignment = HorizontalAlignment.Right;
             this.monitorAnalysis.SelectionIndent = 6;
             this.monitorAnalysis.SelectionRightIndent = 6;
-            this.monitorAnalysis.AppendText(text + "\n\n");
         }
 
         private void UpdateStatus()

@@ -41,7 +41,7 @@ namespace MarketExplorerWinForms
             monitorTimer.Tick += async (_, _) => await RefreshMonitorAsync(false);
             BuildMonitor();
             ApplyMonitorTheme(this);
-            monitorSearch.Text = (symbol ?? "").Trim();
+            monitorSymbol = monitorSearch.Text = (symbol ?? "").Trim();
             Shown += async (_, _) => { await RefreshMonitorAsync(true); monitorTimer.Enabled = monitorAuto.Checked; };
             FormClosing += (_, _) => { monitorTimer.Stop(); monitorCancel.Cancel(); };
         }
