@@ -65,7 +65,7 @@ public partial class DigitalStockAnalysisForm : Form
         box.SelectionBackColor = box.BackColor;
         box.SelectionFont = box.Font;
         bool dark = box.BackColor.GetBrightness() < 0.5f;
-        using var bold = new Font(box.Font, FontStyle.Bold);
+        var bold = new Font(box.Font, FontStyle.Bold); // يبقى حيا: RichTextBox في Mono يرسم بالخط نفسه لاحقا
         foreach (Match sentence in Regex.Matches(text, "[^\\r\\n.!؟]+(?:\\.(?=\\d)[^\\r\\n.!؟]*)*"))
         {
             if (!Regex.IsMatch(sentence.Value, "(?<![\\p{L}\\p{N}_])(?:سالبة|سالب|سلبية|سلبي|السلبية|السلبي|مقاومة|المقاومة|مقاومات|المقاومات|ملاحظة|الملاحظة|ملاحظات|الملاحظات|تحذير|التحذير|تنبيه|انخفض|هبوطا|هابط|هابطة|ضعفا|ضعيفة|تعذر)(?![\\p{L}\\p{N}_])")) continue;
