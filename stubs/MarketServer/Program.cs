@@ -35,4 +35,5 @@ app.Use(async (context, next) =>
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
 MonitorRoutes.Map(app);
+ChartRoutes.Map(app);
 app.Run();
