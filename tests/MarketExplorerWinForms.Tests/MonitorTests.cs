@@ -1,4 +1,3 @@
-global using System.Net.Http;
 using System.Reflection;
 
 namespace MarketExplorerWinForms.Tests;
