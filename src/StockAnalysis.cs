@@ -9,10 +9,11 @@ using System.Threading.Tasks;
 using MarketExplorerWinForms.Services;
 using Indicators = MarketExplorerWinForms.Services.Indicators;
 using System.ComponentModel;
+using Timer = System.Windows.Forms.Timer;
 
 namespace MarketExplorerWinForms
 {
-    public class StockAnalysis : Form
+    public class StockVisualAnalysisForm : Form
     {
         private TextBox txtSymbol;
         private Button btnAnalyze;
@@ -31,7 +32,13 @@ namespace MarketExplorerWinForms
 
         private IContainer components = null;
 
-        public StockAnalysis()
+        public StockVisualAnalysisForm(string symbol) : this()
+        {
+            txtSymbol.Text = symbol;
+            Shown += async (s, e) => await AnalyzeStock();
+        }
+
+        public StockVisualAnalysisForm()
         {
             InitializeComponent();
             SetupUI();
@@ -117,9 +124,11 @@ namespace MarketExplorerWinForms
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Padding = new Padding(5),
-                    Alignment = DataGridViewContentAlignment.MiddleCenter
+                    Alignment = DataGridViewContentAlignment.MiddleCenter,
+                    Font = new Font("Segoe UI", 10), ForeColor = Color.Black // Mono لا يرث خط الجدول ولونه في نمط الخلية المستبدل
                 }
             };
+            dgvResults.RowTemplate.Height = 32; // يتسع للنص مع الحشوة (Mono لا يرسم النص المقصوص)
             dgvResults.Columns.Add("Indicator", "المؤشر");
             dgvResults.Columns.Add("Value", "القيمة");
             dgvResults.Columns.Add("Signal", "الإشارة");
@@ -358,7 +367,7 @@ namespace MarketExplorerWinForms
             components = new Container();
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(800, 450);
-            this.Text = "StockAnalysis";
+            this.Text = "StockVisualAnalysisForm";
         }
     }
 }
