@@ -34,5 +34,6 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+MonitorRoutes.Map(app);
 ChartRoutes.Map(app);
 app.Run();
