@@ -35,5 +35,6 @@ app.Use(async (context, next) =>
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
 MonitorRoutes.Map(app);
+VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 app.Run();
