@@ -464,7 +464,7 @@ sealed class Rebound20Form : Form
       }
       else
         last = row.Candles.Length - 1;
-      Rebound20Scanner.Candle[] candles = row.Candles[first..(last + 1)];
+      Rebound20Scanner.Candle[] candles = row.Candles.Skip(first).Take(last + 1 - first).ToArray();
       (double?[] k, double?[] d) = Rebound20Scanner.CalculateStochastic(row.Candles);
       Rebound20Scanner.ExitWatch warning = row.Warning;
       string str1 = warning == null ? "" : $"تنبيه {row.Candles[warning.Index].Date:MM-dd} • قاع شمعة التنبيه {row.Candles[warning.Index].Low:0.00}";

@@ -757,7 +757,7 @@ namespace MarketExplorerWinForms
                 flowReadings = next; flowNote = "قراءات مركزية: " + next.Count + " | مقارنة سيولة متاحة: " + next.Values.Count(x => Finite(x.Baseline));
             }
             catch (OperationCanceledException) { throw; }
-            catch (HttpRequestException ex) { flowReadings.Clear(); flowNote = "تعذرت مقارنة السيولة المركزية (" + ex.StatusCode + ")؛ يستمر فحص الارتداد"; }
+            catch (HttpRequestException ex) { flowReadings.Clear(); flowNote = "تعذرت مقارنة السيولة المركزية (" + ex.Message + ")؛ يستمر فحص الارتداد"; }
         }
         private void ApplyFlow(Signal signal)
         {
