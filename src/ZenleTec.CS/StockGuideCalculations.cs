@@ -5,11 +5,9 @@ namespace MarketExplorerWinForms { internal static class StockGuideCalculations 
         var a = s.Analysis;
         using var quote = StockGuideBridge.QuoteRow(s.Quote, a, s.Symbol, s.Name);
         void Add(string name, Func<StockGuideSignal> load) { token.ThrowIfCancellationRequested(); try { s.Signals.Add(load()); } catch (OperationCanceledException) { throw; } catch (Exception ex) { s.Signals.Add(StockGuideSignal.Missing(name, ex.Message)); } }
-#if STOCK_GUIDE_SOURCES // ينتظر ExplorerRadarForm وReboundMonitorForm (issue 6) وStockChartUI (issue 3) في البناء
         Add("رادار مستكشف", () => ExplorerRadarForm.ReadForStockGuide(quote.Rows[0], a));
         Add("الارتداد الثلاثي", () => ReboundMonitorForm.ReadForStockGuide(quote.Rows[0], a));
         Add("الاختراق اللحظي المدعوم بالسيولة", () => StockChartUI.ReadBreakoutForStockGuide(a, token));
-#endif
         Add("رادار الانطلاقة — عبور SMA50 الجديد", () => {
             var rows = a.Candles.Select(b => new EarlyLaunchRadarBacktest.Row { Date = b.Date, Open = b.Open, High = b.High, Low = b.Low, Close = b.Close, Volume = b.Volume }).ToList();
             var avg = EarlyLaunchRadarBacktest.CalculateAverages(rows);
