@@ -9,10 +9,11 @@ using System.Threading.Tasks;
 using MarketExplorerWinForms.Services;
 using Indicators = MarketExplorerWinForms.Services.Indicators;
 using System.ComponentModel;
+using Timer = System.Windows.Forms.Timer;
 
 namespace MarketExplorerWinForms
 {
-    public class StockAnalysis : Form
+    public class StockVisualAnalysisForm : Form
     {
         private TextBox txtSymbol;
         private Button btnAnalyze;
@@ -31,7 +32,13 @@ namespace MarketExplorerWinForms
 
         private IContainer components = null;
 
-        public StockAnalysis()
+        public StockVisualAnalysisForm(string symbol) : this()
+        {
+            txtSymbol.Text = symbol;
+            Shown += async (s, e) => await AnalyzeStock();
+        }
+
+        public StockVisualAnalysisForm()
         {
             InitializeComponent();
             SetupUI();
@@ -117,7 +124,8 @@ namespace MarketExplorerWinForms
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Padding = new Padding(5),
-                    Alignment = DataGridViewContentAlignment.MiddleCenter
+                    Alignment = DataGridViewContentAlignment.MiddleCenter,
+                    Font = new Font("Segoe UI", 10) // Mono لا يرث خط الجدول في نمط الخلية المستبدل
                 }
             };
             dgvResults.Columns.Add("Indicator", "المؤشر");
@@ -358,7 +366,7 @@ namespace MarketExplorerWinForms
             components = new Container();
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(800, 450);
-            this.Text = "StockAnalysis";
+            this.Text = "StockVisualAnalysisForm";
         }
     }
 }

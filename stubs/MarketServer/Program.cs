@@ -36,4 +36,6 @@ AuthRoutes.Map(app);
 MarketRoutes.Map(app);
 ChartRoutes.Map(app);
 MonitorRoutes.Map(app);
+VisualRoutes.Map(app);
+ChartHistoryRoutes.Map(app);
 app.Run();
