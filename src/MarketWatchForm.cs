@@ -306,6 +306,7 @@ namespace MarketExplorerWinForms
             }
 
             DataTable dtToSend = currentData.DefaultView.ToTable(false, columnsToShow);
+            if (dtToSend.Columns.Contains("الاعلى")) dtToSend.Columns["الاعلى"].ColumnName = "أعلى"; // النافذة تقرأ عمود "أعلى"
 
             var weeklyForm = new WeeklyTraderForm(dtToSend);
             weeklyForm.StartPosition = FormStartPosition.CenterScreen;

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("MarketExplorerWinForms")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+1e6e481c54a75e7b5fe36aad51f705f7b5a2a0d4")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+371ce93956762049e5cbc7f5424d3c50a2df0b4e")]
 [assembly: System.Reflection.AssemblyProductAttribute("MarketExplorerWinForms")]
 [assembly: System.Reflection.AssemblyTitleAttribute("MarketExplorerWinForms")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
