@@ -42,7 +42,7 @@ namespace MarketExplorerWinForms
         private CancellationTokenSource? activeLoad;
         private bool busy, paused;
         private DateTime lastHistoryLoadUtc = DateTime.MinValue;
-        private Dictionary<string, List<Candle>>? historyCache;
+        private Dictionary<string, List<MarketHistoricalAnalysisEngine.Candle>>? historyCache;
         private readonly List<(TableLayoutPanel Panel, Label Title, Label Body)> detailCards = new();
         private string? lastDetailSymbol;
         private StockInfo? lastDetailStock;
@@ -240,7 +240,7 @@ namespace MarketExplorerWinForms
             if (historyRebuilt)
             {
                 using DataTable historyTable = await MarketDataApi.ReadTableAsync("api/monitors/modareb/history", token);
-                Dictionary<string, List<Candle>> cache = new();
+                Dictionary<string, List<MarketHistoricalAnalysisEngine.Candle>> cache = new();
                 foreach (DataRow r in historyTable.Rows)
                 {
                     token.ThrowIfCancellationRequested();
@@ -250,8 +250,8 @@ namespace MarketExplorerWinForms
                     if (!IsTradingDay(day) || day > now.Date || !o.HasValue || !h.HasValue || !l.HasValue || !c.HasValue || !v.HasValue || c <= 0) continue;
                     string id = Convert.ToString(r["ID"])?.Trim() ?? "";
                     if (id.Length == 0) continue;
-                    if (!cache.TryGetValue(id, out List<Candle>? candles)) cache[id] = candles = new();
-                    candles.Add(new Candle { Date = day, Open = o.Value, High = h.Value, Low = l.Value, Close = c.Value, Volume = v.Value });
+                    if (!cache.TryGetValue(id, out List<MarketHistoricalAnalysisEngine.Candle>? candles)) cache[id] = candles = new();
+                    candles.Add(new MarketHistoricalAnalysisEngine.Candle { Date = day, Open = o.Value, High = h.Value, Low = l.Value, Close = c.Value, Volume = v.Value });
                 }
                 historyCache = cache;
                 lastHistoryLoadUtc = DateTime.UtcNow;
@@ -259,8 +259,8 @@ namespace MarketExplorerWinForms
             foreach (StockInfo s in rows)
             {
                 token.ThrowIfCancellationRequested();
-                historyCache!.TryGetValue(s.Symbol, out List<Candle>? history);
-                List<Candle> bars = history ?? new();
+                historyCache!.TryGetValue(s.Symbol, out List<MarketHistoricalAnalysisEngine.Candle>? history);
+                List<MarketHistoricalAnalysisEngine.Candle> bars = history ?? new();
                 if (!historyRebuilt && previous.TryGetValue(s.Symbol, out StockInfo? old) && old.Price == s.Price && old.Open == s.Open && old.High == s.High && old.Low == s.Low && old.Volume == s.Volume && old.Session == s.Session)
                 {
                     s.Analysis = old.Analysis; s.Score = old.Score; s.Positive = old.Positive; s.Negative = old.Negative; s.Valid = old.Valid;
@@ -271,10 +271,10 @@ namespace MarketExplorerWinForms
                     s.LiquidityState = old.LiquidityState; s.TradeState = old.TradeState;
                     continue;
                 }
-                Candle? live = null;
+                MarketHistoricalAnalysisEngine.Candle? live = null;
                 if (s.Session.HasValue && IsTradingDay(s.Session.Value) && s.Session.Value.Date <= now.Date && s.Open > 0 && s.High >= Math.Max(s.Open, s.Price) && s.Low > 0 && s.Low <= Math.Min(s.Open, s.Price))
                 {
-                    if (!bars.Any(b => b.Date.Date == s.Session.Value.Date)) live = new Candle { Date = s.Session.Value.Date, Open = s.Open, High = s.High, Low = s.Low, Close = s.Price, Volume = s.Volume };
+                    if (!bars.Any(b => b.Date.Date == s.Session.Value.Date)) live = new MarketHistoricalAnalysisEngine.Candle { Date = s.Session.Value.Date, Open = s.Open, High = s.High, Low = s.Low, Close = s.Price, Volume = s.Volume };
                 }
                 try { s.Analysis = MarketHistoricalAnalysisEngine.Calculate(bars, live); Evaluate(s, now); EvaluateCandleLiquidity(s, bars, live); }
                 catch (Exception ex) { s.State = "غير متاح"; s.Warning = "تعذر تحليل السهم: " + ex.Message; }
@@ -284,7 +284,7 @@ namespace MarketExplorerWinForms
         private static void Evaluate(StockInfo s, DateTime now)
         {
             Result? x = s.Analysis; if (x == null || x.Candles.Count < 20) { s.State = "بيانات غير كافية"; s.Warning = "يلزم 20 شمعة صالحة على الأقل"; return; }
-            Candle last = x.Candles.Last(); s.Valid = s.Session.HasValue && last.Date.Date == s.Session.Value.Date && last.Close == s.Price && IsTradingDay(last.Date);
+            MarketHistoricalAnalysisEngine.Candle last = x.Candles.Last(); s.Valid = s.Session.HasValue && last.Date.Date == s.Session.Value.Date && last.Close == s.Price && IsTradingDay(last.Date);
             if (!s.Valid) { s.State = "غير موثق"; s.Warning = "سعر التحليل لا يطابق جلسة DailyPrice أو آخر سعر"; return; }
             List<string> positive = new(), negative = new(); int gained = 0, available = 0;
             void Check(bool? ok, int weight, string good, string bad)
@@ -315,10 +315,10 @@ namespace MarketExplorerWinForms
             s.State = s.Score >= 75 ? "مرشح للمراقبة" : s.Score >= 55 ? "ينتظر تأكيدًا" : "ضعيف فنيًا";
             s.Warning = "الدرجة توافق مؤشرات، وليست توصية تنفيذ أو احتمال ربح. السيولة Chaikin تقديرية.";
         }
-        private static void EvaluateCandleLiquidity(StockInfo s, List<Candle> history, Candle? live)
+        private static void EvaluateCandleLiquidity(StockInfo s, List<MarketHistoricalAnalysisEngine.Candle> history, MarketHistoricalAnalysisEngine.Candle? live)
         {
             if (!s.Valid) return;
-            List<Candle> bars = history.OrderBy(b => b.Date).ToList();
+            List<MarketHistoricalAnalysisEngine.Candle> bars = history.OrderBy(b => b.Date).ToList();
             if (live != null && !bars.Any(b => b.Date.Date == live.Date.Date)) bars.Add(live);
             bars = bars.OrderBy(b => b.Date).ToList();
             if (bars.Count < 3) return;
