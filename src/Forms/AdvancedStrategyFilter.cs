@@ -49,6 +49,7 @@ public class AdvancedStrategyFilter : Form
 
         // cmbStrategies
         this.cmbStrategies.Dock = System.Windows.Forms.DockStyle.Fill;
+        this.cmbStrategies.SelectedIndexChanged += new System.EventHandler(this.cmbStrategies_SelectedIndexChanged);
         this.tableLayoutPanel1.Controls.Add(this.cmbStrategies, 0, 0);
 
         // btnSaveStrategy
@@ -114,7 +115,7 @@ public class AdvancedStrategyFilter : Form
             HeaderText = "العمود",
             Name = "colField"
         };
-        colField.Items.AddRange("الإغلاق", "مقاومة قوية", "VWAP", "السيولة يومية", "السيولة الاسبوعية", "MACD");
+        colField.Items.AddRange("الإغلاق", "مقاومة قوية", "VWAP", "سيولة يومية", "سيولة أسبوعية", "MACD");
         dgvConditions.Columns.Add(colField);
 
         var colOperator = new DataGridViewComboBoxColumn
@@ -236,6 +237,27 @@ public class AdvancedStrategyFilter : Form
         this.cmbStrategies.SelectedIndex = -1;
         dgvConditions.Rows.Clear();
         LoadStrategies();
+    }
+
+    // يعيد شروط الاستراتيجية المختارة إلى جدول الشروط.
+    private void cmbStrategies_SelectedIndexChanged(object? sender, EventArgs e)
+    {
+        string? selected = this.cmbStrategies.SelectedItem?.ToString();
+        if (string.IsNullOrEmpty(selected))
+        {
+            return;
+        }
+
+        dgvConditions.Rows.Clear();
+        using SqlConnection conn = MarketExplorer.Database.GetConnection();
+        using SqlCommand cmd = new("SELECT ColumnName, Operator, Value FROM StrategyFilters WHERE StrategyName = @n ORDER BY Id", conn);
+        _ = cmd.Parameters.AddWithValue("@n", selected);
+        conn.Open();
+        using SqlDataReader r = cmd.ExecuteReader();
+        while (r.Read())
+        {
+            _ = dgvConditions.Rows.Add(r.GetString(0), r.GetString(1), r.GetString(2));
+        }
     }
 
     private void LoadStrategies()

@@ -38,4 +38,5 @@ ChartRoutes.Map(app);
 MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartHistoryRoutes.Map(app);
+ScannerToolsRoutes.Map(app);
 app.Run();
