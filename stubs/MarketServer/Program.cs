@@ -38,4 +38,5 @@ MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 RadarRoutes.Map(app);
+ScannerToolsRoutes.Map(app);
 app.Run();
