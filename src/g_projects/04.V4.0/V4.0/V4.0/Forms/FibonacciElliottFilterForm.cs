@@ -88,7 +88,7 @@ public sealed class FibonacciElliottFilterForm : Form {
             t.Rows.Add(row);}return t;}
     static void VFlow(DataRow row,(double d,double w,double m)flow){row["سيولة يومية"]=double.IsFinite(flow.d)?flow.d:DBNull.Value;row["سيولة أسبوعية"]=double.IsFinite(flow.w)?flow.w:DBNull.Value;row["سيولة شهرية"]=double.IsFinite(flow.m)?flow.m:DBNull.Value;}
     static Dictionary<string,(double d,double w,double m)>ReadFlows(DataTable watch,bool current){var result=new Dictionary<string,(double,double,double)>();if(!current||!watch.Columns.Contains("📌 الرمز"))return result;
-        double Num(DataRow row,string key)=>watch.Columns.Contains(key)?N(row,key):double.NaN;foreach(DataRow row in watch.Rows)result[S(row,"")]=(Num(row,"سيولة يومية"),Num(row,"سيولة أسبوعية"),Num(row,"سيولة شهرية"));return result;}
+        double Num(DataRow row,string key)=>watch.Columns.Contains(key)?N(row,key):double.NaN;foreach(DataRow row in watch.Rows)result[S(row,"📌 الرمز")]=(Num(row,"سيولة يومية"),Num(row,"سيولة أسبوعية"),Num(row,"سيولة شهرية"));return result;}
     private async Task RefreshQuotesAsync() {
         if (busy || quoteBusy || closing || table is null || loadedDate != DateTime.UtcNow.AddHours(3).Date || date.Value.Date != loadedDate) return;
         quoteBusy = true;
