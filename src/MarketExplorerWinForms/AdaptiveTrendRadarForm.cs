@@ -213,7 +213,7 @@ public sealed class AdaptiveTrendRadarForm : Form
                         stocks = results; loadedAt = now; loadedMinutes = minutes;
                         var boundary = now.Date.AddMinutes((int)now.TimeOfDay.TotalMinutes / 15 * 15);
                         bool current = stocks.Any(x => { var b = x.Data.Bars[^1]; return b.Start.AddMinutes(minutes) >= boundary; });
-                        bool sessionOpen = now.Hour >= 10 && now.Hour < 15 && now.DayOfWeek is not DayOfWeek.Saturday and not DayOfWeek.Sunday;
+                        bool sessionOpen = now.Hour >= 10 && now.Hour < 15 && now.DayOfWeek is not DayOfWeek.Friday and not DayOfWeek.Saturday;
                         nextScan = minutes == DailyFrame
                             ? dailyHistoryExpires
                             : !current && sessionOpen ? now.AddSeconds(30) : boundary.AddMinutes(15).AddSeconds(5);
@@ -275,7 +275,7 @@ public sealed class AdaptiveTrendRadarForm : Form
                 {
                     ct.ThrowIfCancellationRequested();
                     if (!DateTime.TryParse(Convert.ToString(row["Date"]), out var date) || date.Date > cutoff ||
-                        date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday) continue;
+                        date.DayOfWeek is DayOfWeek.Friday or DayOfWeek.Saturday) continue;
                     var open = Number(row, "Open"); var high = Number(row, "High"); var low = Number(row, "Low"); var close = Number(row, "Close");
                     if (open is null || high is null || low is null || close is null || low <= 0 || high < Math.Max(open.Value, close.Value) || low > Math.Min(open.Value, close.Value)) continue;
                     var volume = Number(row, "Volume"); bars[date.Date] = new AdaptiveTrendEngine.Bar(date.Date, open.Value, high.Value, low.Value, close.Value, volume is >= 0 ? volume : null);
@@ -289,7 +289,7 @@ public sealed class AdaptiveTrendRadarForm : Form
         dailyHistory = found.OrderBy(s => s.Symbol).ToList(); dailyFailures = failures;
         var archiveTime = now.Date.AddHours(15).AddMinutes(30);
         var latestDate = dailyHistory.Select(s => s.Bars[^1].Start).DefaultIfEmpty().Max();
-        bool tradingDay = now.DayOfWeek is not DayOfWeek.Saturday and not DayOfWeek.Sunday;
+        bool tradingDay = now.DayOfWeek is not DayOfWeek.Friday and not DayOfWeek.Saturday;
         dailyHistoryExpires = failures == 0 && tradingDay && now >= archiveTime && latestDate < now.Date ? now.AddMinutes(5)
             : now < archiveTime ? archiveTime : archiveTime.AddDays(1);
     }

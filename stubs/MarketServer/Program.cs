@@ -39,4 +39,6 @@ VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 RadarRoutes.Map(app);
 ScannerToolsRoutes.Map(app);
+WaveRoutes.Map(app);
+EarlyLaunchRoutes.Map(app);
 app.Run();
