@@ -12,6 +12,6 @@ internal static class WaveRoutes
         app.MapGet("/api/market/prices", async () => Results.Json(new
         {
             rows = (await ReadLiveAsync()).Select(l => new { ID = l.Id, go1m_1 = l.Bar.Date, OPEN_Price = l.Bar.Open, HIGH = l.Bar.High, LOW = l.Bar.Low, LAST = l.Bar.Close }),
-        }));
+        }, new System.Text.Json.JsonSerializerOptions()));   // names as written (the web default would camel-case them)
     }
 }
