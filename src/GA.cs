@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Net.Http;
 using MarketExplorerWinForms.Services;
 using ClosedXML.Excel;
-using ScottPlot;
-using ScottPlot.WinForms;
 
 namespace MarketExplorerWinForms;
 

@@ -22,7 +22,7 @@ namespace MarketExplorerWinForms
         }
         sealed class CellHit
         {
-            public Rectangle Rect;
+            public RectangleF Rect;
             public decimal Value;
         }
         sealed partial class GannCanvas : Panel
