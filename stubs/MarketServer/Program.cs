@@ -34,4 +34,6 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+GannRoutes.Map(app);
+VisualRoutes.Map(app);
 app.Run();

@@ -1241,8 +1241,6 @@ namespace MarketExplorerWinForms
                 .ThenByDescending(r => Number(r["CHG"]))
                 .Take(50);
             DataTable output = filtered.Any() ? filtered.CopyToDataTable() : result.Clone();
-            if (output.Columns.Contains("قوة الإشارة")) output.Columns.Remove("قوة الإشارة");
-            if (output.Columns.Contains("السبب")) output.Columns.Remove("السبب");
             return output;
         }
 
