@@ -157,7 +157,8 @@ namespace MarketExplorerWinForms
             chartMode.Items.AddRange(new object[] { "دائرة جان", "مخطط السعر والزمن", "شارت الإغلاقات" });
             chartMode.SelectedIndex = 0;
             var modeBar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-            modeBar.Controls.AddRange(new Control[] { chartMode, polygons });
+            modeBar.Controls.AddRange(new Control[] { chartMode, polygons, showGrid, showSquare, showPentagon, showHexagon, showRays, zoomLabel });
+            toolbar.Controls.Add(modeBar);
             chartMode.SelectedIndexChanged += (_, _) =>
             {
                 foreach (CheckBox option in new[] { polygons, showGrid, showSquare, showPentagon, showHexagon, showRays })
@@ -165,7 +166,8 @@ namespace MarketExplorerWinForms
                 ResetView();
                 chart.Invalidate();
             };
-            polygons.CheckedChanged += (_, _) => chart.Invalidate();
+            foreach (CheckBox option in new[] { polygons, showGrid, showSquare, showPentagon, showHexagon, showRays })
+                option.CheckedChanged += (_, _) => chart.Invalidate();
 
             AutoScaleMode = AutoScaleMode.Dpi;
             Font = new Font("Tahoma", 9f, FontStyle.Regular);
@@ -314,6 +316,10 @@ namespace MarketExplorerWinForms
             chart.Margin = new Padding(3);
             body.Controls.Add(chart, 1, 0);
             body.Controls.Add(BuildFibonacciPanel(), 2, 0);
+            body.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
+            body.Controls.Add(rows, 0, 1);
+            body.SetColumnSpan(rows, 3);
+            rows.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && rows.Rows[e.RowIndex].Tag is AngleReview review) { activeReview = review; chartMode.SelectedIndex = 2; chart.Invalidate(); } };
             toolbar.Controls.Remove(run);
 
             quoteStatus.AutoSize = false;
