@@ -182,7 +182,7 @@ namespace MarketExplorerWinForms
                 BackColor = this.BackColor,
                 RightToLeft = RightToLeft.No
             };
-            foreach (int height in new[] { 38, 68, 80, 50 })
+            foreach (int height in new[] { 38, 68, 80, 84 })
                 layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 0f));
