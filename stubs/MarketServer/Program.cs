@@ -34,6 +34,7 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+ChartRoutes.Map(app);
 GannRoutes.Map(app);
 VisualRoutes.Map(app);
 app.Run();
