@@ -1,7 +1,7 @@
 using System;
 using ClosedXML.Excel;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Windows.Forms;
 using System.Drawing;
 

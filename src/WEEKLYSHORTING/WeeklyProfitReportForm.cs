@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using ClosedXML.Excel;
 using MarketExplorer; 
 namespace MarketExplorerWinForms

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Drawing;
 using System.Dynamic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace MarketExplorerWinForms;
 public class WeeklyRobotForm : Form
@@ -1015,7 +1016,7 @@ FROM DailyPrice
 
         using SqlCommand cmd = new(@"
         SELECT *
-        FROM [Cyneto].WeeklyRobotPortfolio
+        FROM WeeklyRobotPortfolio
         WHERE ExitDate IS NULL
         ORDER BY EntryDate DESC", conn);
 
@@ -1032,7 +1033,7 @@ FROM DailyPrice
 
         using SqlCommand cmd = new(@"
         SELECT *
-        FROM [Cyneto].WeeklyRobotPortfolio
+        FROM WeeklyRobotPortfolio
         WHERE Status = 'Closed'
         ORDER BY ExitDate DESC", conn);
 

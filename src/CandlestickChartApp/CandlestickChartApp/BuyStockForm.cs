@@ -179,13 +179,13 @@ namespace MarketExplorerWinForms
             if (SmartPortfolioForm.Instance != null)
             {
                 var result = await SmartPortfolioForm.Instance.TryGetOrderBookAsync(symbol);
-                if (result.success)
+                if (result.ok)
                 {
-                    lblOfferPrice.Text = $"سعر العرض: {result.offerPrice:N2}";
+                    lblOfferPrice.Text = $"سعر العرض: {result.offer:N2}";
                     lblOfferQty.Text = $"كمية العرض: {result.offerQty}";
-                    lblBidPrice.Text = $"سعر الطلب: {result.bidPrice:N2}";
+                    lblBidPrice.Text = $"سعر الطلب: {result.bid:N2}";
                     lblBidQty.Text = $"كمية الطلب: {result.bidQty}";
-                    txtPrice.Text = result.offerPrice.ToString("N2");
+                    txtPrice.Text = result.offer.ToString("N2");
                 }
                 else
                 {

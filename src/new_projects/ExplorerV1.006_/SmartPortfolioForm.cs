@@ -644,7 +644,7 @@ public class SmartPortfolioForm : Form
         // Never persist against the index of a list rebuilt during refresh.
         // The command names the exact buy lot identifier chosen here.
         System.Func<StockTransaction?> chosen=()=>list.SelectedIndex>=0?lots[list.SelectedIndex]:null;
-        edit.Click+=async(_,_)=>{var p=chosen();if(p==null)return;if(p.Quantity!=p.RemainingQuantity){MessageBox.Show(f,"لا يمكن تعديل دفعة بيع منها جزء.");return;}using var d=Dialog("تصحيح دفعة الشراء",280);var t=Fields(d);var q=Number(p.Quantity,true),u=Number(p.PurchasePrice,false);var s=new Button{Text="حفظ التصحيح",Dock=DockStyle.Fill,DialogResult=DialogResult.OK};Field(t,"الكمية",q);Field(t,"سعر الشراء",u);Field(t,"",s);if(d.ShowDialog(f)!=DialogResult.OK)return;
+        edit.Click+=async(_,_)=>{var p=chosen();if(p==null)return;if(p.Quantity!=p.RemainingQuantity){MessageBox.Show(f,"لا يمكن تعديل دفعة بيع منها جزء.");return;}using var d=Dialog("تصحيح دفعة الشراء",280);var t=Fields(d);var q=Number(p.Quantity,true);var u=Number(p.PurchasePrice,false);var s=new Button{Text="حفظ التصحيح",Dock=DockStyle.Fill,DialogResult=DialogResult.OK};Field(t,"الكمية",q);Field(t,"سعر الشراء",u);Field(t,"",s);if(d.ShowDialog(f)!=DialogResult.OK)return;
             edit.Enabled=delete.Enabled=false;f.ControlBox=false;var ok=await ExecuteMutationAsync(new PortfolioCommand{Action="edit-lot",Id=p.TransactionId,Quantity=(int)q.Value,Price=u.Value});f.ControlBox=true;if(ok)f.Close();else {edit.Enabled=delete.Enabled=true;}
         };
         delete.Click+=async(_,_)=>{var p=chosen();if(p==null)return;if(p.Quantity!=p.RemainingQuantity){MessageBox.Show(f,"لا يمكن حذف دفعة بيع منها جزء.");return;}
