@@ -43,3 +43,12 @@ internal static class TextBoxCompat
         }
     }
 }
+
+internal static class HttpRequestExceptionCompat
+{
+    extension(HttpRequestException ex)
+    {
+        // رمز حالة HTTP الذي حفظه مرسل الطلب في Data (خاصية net48 غير موجودة).
+        public System.Net.HttpStatusCode? StatusCode => ex.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+}

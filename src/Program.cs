@@ -27,6 +27,9 @@ static class Program
         
         using var login = new LoginForm();
         if (login.ShowDialog() == DialogResult.OK)
+        {
+            if (UpdateManager.IsUpdateAvailable(out string latestVersion)) UpdateManager.ShowUpdatePrompt(latestVersion);
             Application.Run(new MarketWatchForm());
+        }
     }
 }

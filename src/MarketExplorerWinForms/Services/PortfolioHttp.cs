@@ -25,7 +25,7 @@ internal static class PortfolioHttp
             try { using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
                 if (doc.RootElement.TryGetProperty("title", out var title)) message += " | " + title.GetString();
                 else if (doc.RootElement.TryGetProperty("message", out var m)) message += " | " + m.GetString(); } catch (JsonException) { }
-            throw new HttpRequestException(message, null, response.StatusCode);
+            throw new HttpRequestException(message) { Data = { ["StatusCode"] = response.StatusCode } };
         }
         if (userId != Helpers.Session.CurrentUserId || token != Helpers.Session.AccessToken) throw new UnauthorizedAccessException("تغيرت الجلسة أثناء الطلب. حدّث المحفظة بعد تسجيل الدخول.");
         if (response.StatusCode == System.Net.HttpStatusCode.NoContent) return default!;

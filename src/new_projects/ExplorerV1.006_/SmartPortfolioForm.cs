@@ -87,6 +87,13 @@ public class SmartPortfolioForm : Form
         save.Click+=async(_,_)=>{save.Enabled=amount.Enabled=false;f.ControlBox=false;var ok=await ExecuteMutationAsync(new PortfolioCommand{Action="capital",Capital=amount.Value});f.ControlBox=true;save.Enabled=amount.Enabled=true;if(ok)f.Close();};
         f.FormClosing+=(_,e)=>{if(busy)e.Cancel=true;};dialogOpen=true;try{f.ShowDialog(this);}finally{dialogOpen=false;}
     }
+    // The order-book buy dialog records its buy through the same command as the trade dialog.
+    private void OpenBuyStockForm()
+    {
+        if(!ready||busy||dialogOpen)return;
+        using var f=new BuyStockForm(async(symbol,qty,price)=>await ExecuteMutationAsync(new PortfolioCommand{Action="buy",Symbol=StockKey(symbol),Quantity=qty,Price=price,Date=DateTime.SpecifyKind(DateTime.Now,DateTimeKind.Unspecified)}));
+        dialogOpen=true;try{f.ShowDialog(this);}finally{dialogOpen=false;}
+    }
     // Quote cells may arrive as native numbers or as text written in the
     // current or the invariant culture.
     private static decimal QuoteNumber(object? value)
@@ -194,6 +201,7 @@ public class SmartPortfolioForm : Form
             else OpenLots(true);
         },red);
         AddAction(actionsHost,"رأس مال المحفظة",OpenCapitalDialog,green);
+        AddAction(actionsHost,"🛒 شراء من دفتر الأوامر",OpenBuyStockForm,green);
         cashSummary=new Label{AutoSize=true,Margin=new Padding(10),ForeColor=green};
         actionsHost.Controls.Add(cashSummary);
         root.Controls.Add(actionsHost,0,2);
