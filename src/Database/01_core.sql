@@ -43,7 +43,62 @@ CREATE TABLE dbo.DailyPrice
     VOLUME      BIGINT           NULL,
     CHG         DECIMAL(18,4)    NULL,
     TRADES      INT              NULL,
-    go1m_1      DATETIME         NOT NULL
+    go1m_1      DATETIME         NOT NULL,
+    -- Best bid and offer of the order book (SmartPortfolioForm's quotes, BuyStockForm).
+    BID_PRICE   DECIMAL(18,4)    NULL,
+    BID_QTY     BIGINT           NULL,
+    OFFER_PRICE DECIMAL(18,4)    NULL,
+    OFFER_QTY   BIGINT           NULL,
+    -- The collector's readings that WeeklyRobotForm selects by name (its aliases in comments).
+    s20DaySMA_1 DECIMAL(18,4) NULL,        -- التغير
+    Advice NVARCHAR(50) NULL,              -- النصيحة
+    Arrow_case NVARCHAR(50) NULL,          -- حالة السهم
+    ENTER_PRICE DECIMAL(18,4) NULL,        -- سعر الدخول
+    EXIT_PRICE DECIMAL(18,4) NULL,         -- سعر الخروج
+    uptrid_1 NVARCHAR(50) NULL,            -- الاتجاه
+    Weekly_Close NVARCHAR(50) NULL,        -- الاختراق
+    zon_6_2 NVARCHAR(50) NULL,             -- التداول الصاعد
+    ZON_5 NVARCHAR(50) NULL,               -- عدد ايام الدخول
+    zon_4 NVARCHAR(50) NULL,               -- اشارة السهم
+    dowen1m_1 NVARCHAR(50) NULL,           -- التفال
+    dam2_yster DECIMAL(18,4) NULL,         -- ايقاف الخسارة / S2
+    s10daysma_1 DECIMAL(18,4) NULL,        -- Williams %R
+    zon6yster NVARCHAR(50) NULL,           -- MACD
+    trand1 NVARCHAR(50) NULL,              -- BUY ABOVE EMA
+    trand2 NVARCHAR(50) NULL,              -- stochastic
+    monyrisk NVARCHAR(50) NULL,            -- MOMENTUM
+    trand3 NVARCHAR(50) NULL,              -- SUPER TREND
+    OFFER_TRADES_VOL DECIMAL(18,4) NULL,   -- RSI
+    go2ag_1 DECIMAL(18,4) NULL,            -- OBV
+    ZON_3 NVARCHAR(50) NULL,               -- VWAP
+    DAM_3 DECIMAL(18,4) NULL,              -- VWAP_PRICE
+    rate_under DECIMAL(18,4) NULL,         -- ENTER_PRICE
+    mins1_1 NVARCHAR(50) NULL,             -- ENTER_DATE
+    Strong DECIMAL(18,4) NULL,             -- مخطط السيولة%
+    expert DECIMAL(18,4) NULL,             -- سيولة يومية
+    trgg2 DECIMAL(18,4) NULL,              -- سيولة أسبوعية
+    zon4yster DECIMAL(18,4) NULL,          -- سيولة شهرية
+    First_resistance DECIMAL(18,4) NULL,   -- بيع مؤكد
+    QUA_DIFFERENCE DECIMAL(18,4) NULL,     -- بيع ثالث
+    EXPECTED_DOWEN DECIMAL(18,4) NULL,     -- بيع ثاني
+    rty10 DECIMAL(18,4) NULL,              -- بيع اول
+    AVG_1 DECIMAL(18,4) NULL,              -- مقاومة قوية
+    Monthly_1 DECIMAL(18,4) NULL,          -- شراء اول
+    Daily_1 DECIMAL(18,4) NULL,            -- شراء ثاني
+    sweekly_5 DECIMAL(18,4) NULL,          -- شراء ثالث
+    sWEEKLY_1 DECIMAL(18,4) NULL,          -- شراء رابع
+    sig_1 DECIMAL(18,4) NULL,              -- قاع متوقع
+    targer1 INT NULL,                      -- شراء أسبوعي (1 = signal)
+    mg3yster DECIMAL(18,4) NULL,           -- R3
+    mg2yster DECIMAL(18,4) NULL,           -- R2
+    mg1yster DECIMAL(18,4) NULL,           -- R1
+    artkaz_yster DECIMAL(18,4) NULL,       -- Pivot Point
+    dam3_yster DECIMAL(18,4) NULL,         -- S1
+    dam1_yster DECIMAL(18,4) NULL,         -- S3
+    TUESDAY4 NVARCHAR(50) NULL,            -- الهامور
+    SATYRDAY1 NVARCHAR(50) NULL,           -- المتداولين
+    zon1yster DECIMAL(18,4) NULL,          -- هدف 7%
+    Collectiondisposal_1 DECIMAL(18,4) NULL -- هدف 5%
 );
 GO
 CREATE INDEX IX_DailyPrice_ID ON dbo.DailyPrice(ID, go1m_1);

@@ -1,7 +1,7 @@
 // Stand-in for the real Market Explorer back end: one loopback server for the API hosts the
 // client calls (market data, market service, admin service, updates). It keeps its data in the
 // SQLite file given by --db, read and written only through the Microsoft.Data.SqlClient stand-in.
-// Start: dotnet run --project stubs/MarketServer -- --urls http://127.0.0.1:5080 --db FILE [--schema DIR]
+// Start: dotnet run --project stubs/MarketServer -- --urls http://127.0.0.1:5080 --db FILE [--schema DIR] [--updates DIR]
 using MarketServer;
 using MarketServer.Routes;
 
@@ -15,10 +15,10 @@ builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Encoder =
     System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping);
 var app = builder.Build();
 
-// Every route outside api/auth/ needs a live session token (Authorization: Bearer …).
+// Every route outside api/auth/ and the public updates routes needs a live session token (Authorization: Bearer …).
 app.Use(async (context, next) =>
 {
-    if (!context.Request.Path.StartsWithSegments("/api/auth"))
+    if (!context.Request.Path.StartsWithSegments("/api/auth") && !UpdateRoutes.IsPublic(context.Request.Path))
     {
         var user = await Sessions.CheckAsync(context);
         if (user is null)
@@ -34,4 +34,7 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+PortfolioRoutes.Map(app);
+AdminRoutes.Map(app);
+UpdateRoutes.Map(app, builder.Configuration["updates"] ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dbFile))!, "updates"));
 app.Run();

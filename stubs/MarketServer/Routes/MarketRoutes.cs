@@ -60,7 +60,7 @@ internal static class MarketRoutes
             .GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.Select(x => x.Bar).OrderBy(b => b.Date).ToList());
     }
 
-    static TableAnswer Watch(List<Live> live, Dictionary<string, List<Bar>> history)
+    internal static TableAnswer Watch(List<Live> live, Dictionary<string, List<Bar>> history)
     {
         var t = new TableAnswer()
             .Column("📌 الرمز", "String").Column("الاسم", "String").Column("الإغلاق", "Decimal")

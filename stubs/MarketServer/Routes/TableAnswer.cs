@@ -4,8 +4,8 @@ namespace MarketServer.Routes;
 
 internal sealed class TableAnswer
 {
-    readonly List<(string Name, string Type)> columns = new();
-    readonly List<object?[]> rows = new();
+    internal readonly List<(string Name, string Type)> columns = new();
+    internal readonly List<object?[]> rows = new();
 
     /// <summary>Adds a column; type is the .NET type name ToTable maps (String, Decimal, Int32, Int64, DateTime, …).</summary>
     public TableAnswer Column(string name, string type) { columns.Add((name, type)); return this; }
