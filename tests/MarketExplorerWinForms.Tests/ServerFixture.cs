@@ -59,6 +59,9 @@ public sealed class ServerFixture : IDisposable
         config.Save(ConfigurationSaveMode.Modified);
         ConfigurationManager.RefreshSection("appSettings");
         ConfigurationManager.RefreshSection("connectionStrings");
+        // Mono's RefreshSection does not reread the file: drop its cached configuration so the next read does.
+        var system = typeof(ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null);
+        system?.GetType().GetField("cfg", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(system, null);
     }
 
     public int Execute(string sql, params (string Name, object? Value)[] values)

@@ -332,7 +332,7 @@ public class SmartPortfolioForm : Form
     {
         var g = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows=false, MultiSelect=false, SelectionMode=DataGridViewSelectionMode.FullRowSelect, RowHeadersVisible=false, BackgroundColor=Color.White, BorderStyle=BorderStyle.None, AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.None, EnableHeadersVisualStyles=false, ColumnHeadersVisible=true, ColumnHeadersHeight=44, ColumnHeadersHeightSizeMode=DataGridViewColumnHeadersHeightSizeMode.DisableResizing, RightToLeft=RightToLeft.Yes, AllowUserToOrderColumns=true };
         g.ColumnHeadersDefaultCellStyle=new DataGridViewCellStyle{BackColor=ink,ForeColor=Color.White,SelectionBackColor=ink,SelectionForeColor=Color.White,Font=Font,Alignment=DataGridViewContentAlignment.MiddleCenter};
-        g.DefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.White,ForeColor=ink,SelectionBackColor=Color.FromArgb(218,234,248),SelectionForeColor=ink,Padding=new Padding(4),NullValue="—",Alignment=DataGridViewContentAlignment.MiddleCenter};
+        g.DefaultCellStyle=new DataGridViewCellStyle{Font=Font,BackColor=Color.White,ForeColor=ink,SelectionBackColor=Color.FromArgb(218,234,248),SelectionForeColor=ink,Padding=new Padding(4),NullValue="—",Alignment=DataGridViewContentAlignment.MiddleCenter};
         g.AlternatingRowsDefaultCellStyle.BackColor=Color.FromArgb(246,249,252);g.RowTemplate.Height=37;
         g.CellFormatting += (_, e) =>
         {

@@ -77,7 +77,7 @@ internal static class PortfolioRoutes
             return table.ToResult();
         });
 
-        app.MapGet("/api/smart-portfolio/state", async (HttpContext context) => Results.Ok(await ReplayAsync(Sessions.User(context).UserId)));
+        app.MapGet("/api/smart-portfolio/state", async (HttpContext context) => { return Results.Ok(await ReplayAsync(Sessions.User(context).UserId)); });
 
         // A command already stored (same OperationId) is answered as replayed; one made against another revision
         // is refused (409); one the replayed state cannot take is refused (400); otherwise it is stored.
