@@ -36,11 +36,11 @@ namespace MarketExplorerWinForms
                 string reason = row.Cells["ExitReason"]?.Value?.ToString();
                 if (!string.IsNullOrEmpty(reason))
                 {
-                    if (reason.Contains("ربح 6%"))
+                    if (reason.Contains("ربح 5%"))
                         row.DefaultCellStyle.BackColor = Color.LightGreen;
                     else if (reason.Contains("خسارة") || reason.Contains("-3"))
                         row.DefaultCellStyle.BackColor = Color.MistyRose;
-                    else if (reason.Contains("كن حذر"))
+                    else if (reason.Contains("نية المضارب"))
                         row.DefaultCellStyle.BackColor = Color.LemonChiffon;
                     else
                         row.DefaultCellStyle.BackColor = Color.LightGray;
@@ -164,7 +164,7 @@ namespace MarketExplorerWinForms
                 string reason = row["ExitReason"]?.ToString()?.Trim();
                 double profit = Convert.ToDouble(row["ProfitInSAR"]);
               
-                if (reason?.Contains("كن حذر") ?? false)
+                if (reason?.Contains("نية المضارب") ?? false)
                     countExitWithCaution++;
                 else if (profit > 0)
                     countProfit++;

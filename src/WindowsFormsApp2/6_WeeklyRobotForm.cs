@@ -781,7 +781,7 @@ FROM DailyPrice
             double entry = trade.Field<double>("EntryPrice");
             double tradeAmount = trade.Field<double>("TradeAmount");
             string stockName = trade["StockName"].ToString();
-            int tradeId = trade.Field<int>("Id");
+            int tradeId = Convert.ToInt32(trade["Id"]);
             DateTime entryDate = trade.Field<DateTime>("EntryDate");
 
             var currentRow = _marketData.AsEnumerable()
