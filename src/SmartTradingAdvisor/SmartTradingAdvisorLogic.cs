@@ -21,7 +21,7 @@ namespace MarketExplorerWinForms
                 {
                     stockId = x.StockId,
                     stockName = x.Name,
-                    tradingMode = x.Mode == SmartAdvisorMode.Intraday ? "مضارب لحظي" : "مضارب يومي",
+                    tradingMode = x.Mode == AdvisorTradingMode.Intraday ? "مضارب لحظي" : "مضارب يومي",
                     entryLow = x.EntryLow,
                     entryHigh = x.EntryHigh,
                     stopLoss = x.StopLoss,

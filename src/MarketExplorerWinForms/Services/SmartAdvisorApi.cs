@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using MarketExplorerWinForms.Helpers;
-using StatisticManager;
 
 namespace MarketExplorerWinForms.Services;
 
@@ -35,7 +34,7 @@ internal static class SmartAdvisorApi
                 if (error.RootElement.TryGetProperty("title", out var value)) title = value.GetString() ?? title;
             }
             catch (JsonException) { }
-            throw new HttpRequestException($"API {route} | HTTP {(int)response.StatusCode} | {title}", null, response.StatusCode);
+            throw new HttpRequestException($"API {route} | HTTP {(int)response.StatusCode} | {title}");
         }
         var result = await response.Content.ReadFromJsonAsync<T>(ct).ConfigureAwait(false);
         if (Session.CurrentUserId != userId ||
