@@ -34,4 +34,5 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+AdvisorRoutes.Map(app);
 app.Run();
