@@ -53,6 +53,7 @@ namespace MarketExplorerWinForms
                 originalData = await MarketDataApi.ReadTableAsync("api/market/watch");
                 bindingSource.DataSource = originalData;
                 ApplyFilter();
+                GenerateDailyRecommendationsFromMarketWatch();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
                 lblStatus.Text = $"عدد الأسهم: {originalData.Rows.Count} — آخر تحديث {DateTime.Now:HH:mm:ss}";

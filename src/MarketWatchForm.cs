@@ -368,8 +368,8 @@ namespace MarketExplorerWinForms
 
             foreach (var row in recommendations)
             {
-                string symbol = GetSafeValue(row, "StockName");
-                if (!double.TryParse(GetSafeValue(row, "Close"), out double closePrice))
+                string symbol = GetSafeValue(row, "📌 الرمز");
+                if (!double.TryParse(GetSafeValue(row, "الإغلاق"), out double closePrice))
                     continue;
 
                 try
@@ -450,6 +450,7 @@ namespace MarketExplorerWinForms
         {
             this.bindingSource.DataSource = this.originalData;
             this.dgvMarket.DataSource = this.bindingSource;
+            AddMarketRequestBox();
 
             LoadMarketDataAsync(autoPickFirst: true);
             StartRecommendationUpdater(); // يعمل بالخلفية فوراً عند الدخول

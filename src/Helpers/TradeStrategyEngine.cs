@@ -13,6 +13,7 @@ namespace MarketExplorerWinForms.Helpers
         public static string ClassifyAndExecute(DataTable data, string userInput)
         {
             userInput = userInput.ToLower().Trim();
+            LastCategory = string.Empty;
 
             // تحقق إذا المستخدم أعطى رمز سهم مباشر (مثل 1120)
             string digits = new string(userInput.Where(char.IsDigit).ToArray());
@@ -40,7 +41,12 @@ namespace MarketExplorerWinForms.Helpers
             var sbGlobal = new StringBuilder();
             List<DataRow> resultRows;
 
-            if (userInput.Contains("مضار") || userInput.Contains("شراء"))
+            var requestType = UserRequestClassifier.Classify(userInput);
+            bool speculation = userInput.Contains("مضار") || userInput.Contains("شراء") || requestType == RequestType.Speculation;
+            if (requestType == RequestType.Unknown && !speculation)
+                return "❓ لم أفهم الطلب؛ اكتب مثلًا: فرصة اليوم، استثمار، تحليل، أو رمز السهم.";
+
+            if (speculation)
             {
                 resultRows = GetSpeculationCandidates(data);
                 LastCategory = "مضاربة";
@@ -58,7 +64,7 @@ namespace MarketExplorerWinForms.Helpers
                 }
                 else return "❌ لم نجد أسهم مضاربة حسب الشروط.";
             }
-            else if (userInput.Contains("استثمار") || userInput.Contains("rsi أقل"))
+            else if (userInput.Contains("استثمار") || userInput.Contains("rsi أقل") || requestType == RequestType.Investment)
             {
                 resultRows = GetInvestmentCandidates(data);
                 LastCategory = "استثمار";
