@@ -1,6 +1,7 @@
 using System.Configuration;
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using MarketExplorerWinForms.Helpers;
 using MarketExplorerWinForms.Services;
