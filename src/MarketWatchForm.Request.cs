@@ -37,6 +37,8 @@ namespace MarketExplorerWinForms
                 _ => null
             };
             bindingSource.DataSource = candidates ?? originalData;
+            dgvMarket.DataSource = null;
+            dgvMarket.DataSource = bindingSource;
             ApplyFilter();
             lblStatus.Text = candidates == null
                 ? $"عدد الأسهم: {originalData.Rows.Count}"

@@ -43,16 +43,19 @@ public sealed class SmartAdvisorTests(ServerFixture server)
         server.LoginAs(2);
         WriteBreakout("2001", "اختراق بسيولة عالية", 300_000);
         WriteBreakout("2002", "اختراق بسيولة أقل", 120_000);
-        using var form = new SmartTradingAdvisorForm();
-        form.Show();
-        foreach (AdvisorTradingMode mode in Enum.GetValues(typeof(AdvisorTradingMode)))
+        ServerFixture.OnUi(() =>
         {
-            form.SelectedMode = mode;
-            Run(form.ScanAsync());
-            var rows = ((DataTable)form.gridCandidates.DataSource).Rows.Cast<DataRow>().ToList();
-            Assert.Equal("2001", Convert.ToString(rows[0]["الرمز"]));
-            Assert.Contains(rows, r => Convert.ToString(r["الرمز"]) == "2002");
-        }
+            using var form = new SmartTradingAdvisorForm();
+            form.Show();
+            foreach (AdvisorTradingMode mode in Enum.GetValues(typeof(AdvisorTradingMode)))
+            {
+                form.SelectedMode = mode;
+                Run(form.ScanAsync());
+                var rows = ((DataTable)form.gridCandidates.DataSource).Rows.Cast<DataRow>().ToList();
+                Assert.Equal("2001", Convert.ToString(rows[0]["الرمز"]));
+                Assert.Contains(rows, r => Convert.ToString(r["الرمز"]) == "2002");
+            }
+        });
     }
 
     [Fact]
@@ -60,25 +63,28 @@ public sealed class SmartAdvisorTests(ServerFixture server)
     {
         server.LoginAs(2);
         WriteBreakout("2101", "سهم المتابعة", 300_000);
-        using var form = new SmartTradingAdvisorForm();
-        form.Show();
-        form.SelectedMode = AdvisorTradingMode.ConfirmedBuy;
-        Run(form.ScanAsync());
-        var grid = form.gridCandidates;
-        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "2101").Cells["الاسم"];
-        decimal target1 = decimal.Parse(Convert.ToString(Row(grid, "الرمز", "2101")["الهدف 1"]), System.Globalization.CultureInfo.InvariantCulture);
+        ServerFixture.OnUi(() =>
+        {
+            using var form = new SmartTradingAdvisorForm();
+            form.Show();
+            form.SelectedMode = AdvisorTradingMode.ConfirmedBuy;
+            Run(form.ScanAsync());
+            var grid = form.gridCandidates;
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "2101").Cells["الاسم"];
+            decimal target1 = decimal.Parse(Convert.ToString(Row(grid, "الرمز", "2101")["الهدف 1"]), System.Globalization.CultureInfo.InvariantCulture);
 
-        Run(form.FollowSelectedAsync());
-        Assert.Equal("بانتظار الدخول", Row(form.gridFollows, "الرمز", "2101")["الحالة"]);
+            Run(form.FollowSelectedAsync());
+            Assert.Equal("بانتظار الدخول", Row(form.gridFollows, "الرمز", "2101")["الحالة"]);
 
-        Run(form.LoadFollowsAsync(updateStatuses: true));          // 12.24 lies inside the entry zone
-        Assert.Equal("مفعلة", Row(form.gridFollows, "الرمز", "2101")["الحالة"]);
+            Run(form.LoadFollowsAsync(updateStatuses: true));          // 12.24 lies inside the entry zone
+            Assert.Equal("مفعلة", Row(form.gridFollows, "الرمز", "2101")["الحالة"]);
 
-        WriteLive("2101", "سهم المتابعة", 12.24m, target1 + 0.05m, 12.20m, target1 + 0.02m, 400_000, secondsLater: 5);
-        Run(form.LoadFollowsAsync(updateStatuses: true));
-        var row = Row(form.gridFollows, "الرمز", "2101");
-        Assert.Equal("تحقق الهدف الأول", row["الحالة"]);
-        Assert.Equal("12.24", row["سعر الدخول"]);
+            WriteLive("2101", "سهم المتابعة", 12.24m, target1 + 0.05m, 12.20m, target1 + 0.02m, 400_000, secondsLater: 5);
+            Run(form.LoadFollowsAsync(updateStatuses: true));
+            var row = Row(form.gridFollows, "الرمز", "2101");
+            Assert.Equal("تحقق الهدف الأول", row["الحالة"]);
+            Assert.Equal("12.24", row["سعر الدخول"]);
+        });
     }
 
     [Fact]
@@ -98,14 +104,15 @@ public sealed class SmartAdvisorTests(ServerFixture server)
         };
 
         // The main window of an admin stores the day's picks as it loads.
-        using (var main = new MarketWatchForm())
+        ServerFixture.OnUi(() =>
         {
+            using var main = new MarketWatchForm();
             main.Show();
             ServerFixture.WaitFor(() => stored() > 0);
-        }
+        });
 
         WriteLive("2201", "سهم التوصية", 20m, 21.5m, 20m, 21.4m, 1_100_000, secondsLater: 5);
-        var picks = Run(RecommendationService.UpdateRecommendationsAsync());
+        var picks = RecommendationService.UpdateRecommendationsAsync().GetAwaiter().GetResult();
         Assert.Equal(1, stored());
         var pick = Assert.Single(picks, p => p.Symbol == "2201");
         Assert.Equal(21.0, pick.EntryPrice, 2);
