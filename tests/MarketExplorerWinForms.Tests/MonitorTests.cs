@@ -42,30 +42,36 @@ public sealed class MonitorTests(ServerFixture server)
         server.LoginAs(2);
         var closes = Rising(40, 20m);
         WriteSeries("4101", "مراقبة صاعدة", closes);
-        using var form = new Speculation_Monitor("4101");
-        form.Show();
-        var analysis = Get<RichTextBox>(form, "monitorAnalysis");
-        ServerFixture.WaitFor(() => analysis.Text.Contains("الحالة الفنية"));
+        ServerFixture.OnUi(() =>
+        {
+            using var form = new Speculation_Monitor("4101");
+            form.Show();
+            var analysis = Get<RichTextBox>(form, "monitorAnalysis");
+            ServerFixture.WaitFor(() => analysis.Text.Contains("الحالة الفنية"));
 
-        Assert.Equal("السعر الحالي\n" + closes[^1].ToString("0.00##"), Get<Label>(form, "monitorPrice").Text);
-        using var saved = MarketExplorer.Database.ExecuteQuery("SELECT SessionDate, SourcePrice, EMA20 FROM dbo.StockTechnicalSnapshot WHERE Symbol = 4101");
-        Assert.Equal(SessionDay(), Convert.ToDateTime(saved.Rows[0]["SessionDate"]).Date);
-        Assert.Equal(closes[^1], Convert.ToDecimal(saved.Rows[0]["SourcePrice"]));
-        // every session closes higher: no loss, so RSI(14) is 100, and the price stands above its averages
-        Assert.Contains("القوة النسبية RSI (14): 100.00 | تشبع شرائي", analysis.Text);
-        Assert.Contains("المتوسط الأسي 20: " + Convert.ToDecimal(saved.Rows[0]["EMA20"]).ToString("0.00##") + " | السعر فوقه", analysis.Text);
-        Assert.Contains("الحالة الفنية: مطابق للسعر والجلسة", analysis.Text);
+            Assert.Equal("السعر الحالي\n" + closes[^1].ToString("0.00##"), Get<Label>(form, "monitorPrice").Text);
+            using var saved = MarketExplorer.Database.ExecuteQuery("SELECT SessionDate, SourcePrice, EMA20 FROM dbo.StockTechnicalSnapshot WHERE Symbol = 4101");
+            Assert.Equal(SessionDay(), Convert.ToDateTime(saved.Rows[0]["SessionDate"]).Date);
+            Assert.Equal(closes[^1], Convert.ToDecimal(saved.Rows[0]["SourcePrice"]));
+            // every session closes higher: no loss, so RSI(14) is 100, and the price stands above its averages
+            Assert.Contains("القوة النسبية RSI (14): 100.00 | تشبع شرائي", analysis.Text);
+            Assert.Contains("المتوسط الأسي 20: " + Convert.ToDecimal(saved.Rows[0]["EMA20"]).ToString("0.00##") + " | السعر فوقه", analysis.Text);
+            Assert.Contains("الحالة الفنية: مطابق للسعر والجلسة", analysis.Text);
+        });
     }
 
     [Fact]
     public void SpeculationMonitorReportsAnUnknownSymbol()
     {
         server.LoginAs(2);
-        using var form = new Speculation_Monitor("4999");
-        form.Show();
-        var status = Get<Label>(form, "monitorStatus");
-        ServerFixture.WaitFor(() => status.Text.Contains("فشل التحديث"));
-        Assert.Contains("لا يوجد سعر حالي للرمز 4999", status.Text);
+        ServerFixture.OnUi(() =>
+        {
+            using var form = new Speculation_Monitor("4999");
+            form.Show();
+            var status = Get<Label>(form, "monitorStatus");
+            ServerFixture.WaitFor(() => status.Text.Contains("فشل التحديث"));
+            Assert.Contains("لا يوجد سعر حالي للرمز 4999", status.Text);
+        });
     }
 
     [Fact]
@@ -74,18 +80,21 @@ public sealed class MonitorTests(ServerFixture server)
         server.LoginAs(2);
         var closes = new[] { 40m, 41m, 40.5m, 42m, 41.2m, 43m, 42.4m, 44m, 43.1m, 45m, 44.2m, 46m };
         WriteSeries("4102", "تحليل رقمي", closes);
-        using var form = new DigitalStockAnalysisForm("4102");
-        form.Show();
-        var levels = Get<DataGridView>(form, "levels");
-        ServerFixture.WaitFor(() => levels.Rows.Count > 0);
+        ServerFixture.OnUi(() =>
+        {
+            using var form = new DigitalStockAnalysisForm("4102");
+            form.Show();
+            var levels = Get<DataGridView>(form, "levels");
+            ServerFixture.WaitFor(() => levels.Rows.Count > 0);
 
-        Assert.Equal("مستكشف السوق\nآخر سعر: 46", Get<Label>(form, "priceCard").Text);
-        // الارتكاز: the floor pivot of the previous session, (H + L + C) / 3
-        decimal open = closes[^3], close = closes[^2];
-        decimal pivot = Math.Round((Math.Max(open, close) * 1.01m + Math.Min(open, close) * 0.99m + close) / 3m, 4);
-        var row = levels.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "الارتكاز");
-        Assert.Equal(pivot.ToString("0.####"), Convert.ToString(row.Cells[1].Value));
-        Assert.Contains("العينة: 11 جلسة صالحة", Get<RichTextBox>(form, "tradingRange").Text);
+            Assert.Equal("مستكشف السوق\nآخر سعر: 46", Get<Label>(form, "priceCard").Text);
+            // الارتكاز: the floor pivot of the previous session, (H + L + C) / 3
+            decimal open = closes[^3], close = closes[^2];
+            decimal pivot = Math.Round((Math.Max(open, close) * 1.01m + Math.Min(open, close) * 0.99m + close) / 3m, 4);
+            var row = levels.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "الارتكاز");
+            Assert.Equal(pivot.ToString("0.####"), Convert.ToString(row.Cells[1].Value));
+            Assert.Contains("العينة: 11 جلسة صالحة", Get<RichTextBox>(form, "tradingRange").Text);
+        });
     }
 
     [Fact]
@@ -93,13 +102,16 @@ public sealed class MonitorTests(ServerFixture server)
     {
         server.LoginAs(2);
         WriteSeries("4103", "بلا تاريخ", new[] { 12.5m });
-        using var form = new DigitalStockAnalysisForm("4103");
-        form.Show();
-        var range = Get<RichTextBox>(form, "tradingRange");
-        ServerFixture.WaitFor(() => range.Text.Contains("البيانات التاريخية"));
-        Assert.Equal("مستكشف السوق\nآخر سعر: 12.5", Get<Label>(form, "priceCard").Text);
-        Assert.Contains("لا توجد جلسات تاريخية صالحة حتى يوم الخادم الحالي.", range.Text);
-        Assert.Equal("لا تتوفر جلسات تاريخية كافية لاستخراج قمم وقيعان موجية.", Get<RichTextBox>(form, "waves").Text);
+        ServerFixture.OnUi(() =>
+        {
+            using var form = new DigitalStockAnalysisForm("4103");
+            form.Show();
+            var range = Get<RichTextBox>(form, "tradingRange");
+            ServerFixture.WaitFor(() => range.Text.Contains("البيانات التاريخية"));
+            Assert.Equal("مستكشف السوق\nآخر سعر: 12.5", Get<Label>(form, "priceCard").Text);
+            Assert.Contains("لا توجد جلسات تاريخية صالحة حتى يوم الخادم الحالي.", range.Text);
+            Assert.Equal("لا تتوفر جلسات تاريخية كافية لاستخراج قمم وقيعان موجية.", Get<RichTextBox>(form, "waves").Text);
+        });
     }
 
     [Fact]
@@ -113,24 +125,27 @@ public sealed class MonitorTests(ServerFixture server)
             server.Execute("INSERT INTO dbo.LiquidityWatcherSample (ID, ObservedAt, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES ('4104', @at, @o, @h, @l, @c, @v)",
                 ("@at", session.AddHours(10).AddMinutes(s.Minutes)), ("@o", s.Open), ("@h", s.High), ("@l", s.Low), ("@c", s.Last), ("@v", s.Volume));
 
-        using var main = new MarketWatchForm();
-        main.Show();
-        var grid = (DataGridView)main.Controls.Find("dgvMarket", true)[0];
-        ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104"));
-        var stock = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104");
-        grid.CurrentCell = stock.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
-        grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "💧 راصد انعكاس السيولة").PerformClick();
+        ServerFixture.OnUi(() =>
+        {
+            using var main = new MarketWatchForm();
+            main.Show();
+            var grid = (DataGridView)main.Controls.Find("dgvMarket", true)[0];
+            ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104"));
+            var stock = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104");
+            grid.CurrentCell = stock.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+            grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "💧 راصد انعكاس السيولة").PerformClick();
 
-        using var watcher = Application.OpenForms.OfType<LiquidityWatcherForm>().Single(f => f.Symbol == "4104");
-        var summary = Get<Label>(watcher, "summary");
-        ServerFixture.WaitFor(() => summary.Text.StartsWith("جلسة"));
-        Assert.Contains("عدد القراءات: 2", summary.Text);
-        Assert.Contains("سعر آخر قراءة: 32.50", summary.Text);
-        // اليومية: the signed money flow of the observed session candle, ((C−L)−(H−C))/(H−L) × VOLUME × (H+L+C)/3
-        var last = samples[^1];
-        decimal flow = ((last.Last - last.Low) - (last.High - last.Last)) / (last.High - last.Low) * last.Volume * ((last.High + last.Low + last.Last) / 3m);
-        var table = Get<DataTable>(watcher, "table");
-        Assert.Equal(Math.Round(flow, 2), Convert.ToDecimal(table.Select("", "SampleId DESC")[0]["اليومية"]));
+            using var watcher = Application.OpenForms.OfType<LiquidityWatcherForm>().Single(f => f.Symbol == "4104");
+            var summary = Get<Label>(watcher, "summary");
+            ServerFixture.WaitFor(() => summary.Text.StartsWith("جلسة"));
+            Assert.Contains("عدد القراءات: 2", summary.Text);
+            Assert.Contains("سعر آخر قراءة: 32.50", summary.Text);
+            // اليومية: the signed money flow of the observed session candle, ((C−L)−(H−C))/(H−L) × VOLUME × (H+L+C)/3
+            var last = samples[^1];
+            decimal flow = ((last.Last - last.Low) - (last.High - last.Last)) / (last.High - last.Low) * last.Volume * ((last.High + last.Low + last.Last) / 3m);
+            var table = Get<DataTable>(watcher, "table");
+            Assert.Equal(Math.Round(flow, 2), Convert.ToDecimal(table.Select("", "SampleId DESC")[0]["اليومية"]));
+        });
     }
 
     [Fact]
@@ -138,10 +153,13 @@ public sealed class MonitorTests(ServerFixture server)
     {
         server.LoginAs(2);
         WriteSeries("4105", "بلا قراءات", Rising(5, 15m));
-        using var owner = new Form();
-        LiquidityWatcherForm.OpenForStock(owner, "4105", "بلا قراءات");
-        using var watcher = Application.OpenForms.OfType<LiquidityWatcherForm>().Single(f => f.Symbol == "4105");
-        var summary = Get<Label>(watcher, "summary");
-        ServerFixture.WaitFor(() => summary.Text == "لا توجد قراءات محفوظة لهذا السهم.");
+        ServerFixture.OnUi(() =>
+        {
+            using var owner = new Form();
+            LiquidityWatcherForm.OpenForStock(owner, "4105", "بلا قراءات");
+            using var watcher = Application.OpenForms.OfType<LiquidityWatcherForm>().Single(f => f.Symbol == "4105");
+            var summary = Get<Label>(watcher, "summary");
+            ServerFixture.WaitFor(() => summary.Text == "لا توجد قراءات محفوظة لهذا السهم.");
+        });
     }
 }
