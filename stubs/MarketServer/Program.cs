@@ -34,6 +34,7 @@ app.Use(async (context, next) =>
 
 AuthRoutes.Map(app);
 MarketRoutes.Map(app);
+MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
