@@ -52,3 +52,19 @@ internal static class HttpRequestExceptionCompat
         public System.Net.HttpStatusCode? StatusCode => ex.Data["StatusCode"] as System.Net.HttpStatusCode?;
     }
 }
+
+internal static class NumberCompat
+{
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+}
+
+internal static class HttpStatusCompat
+{
+    extension(System.Net.HttpStatusCode)
+    {
+        public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+    }
+}

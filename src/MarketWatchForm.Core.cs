@@ -15,7 +15,7 @@ namespace MarketExplorerWinForms
         private bool recommendationUpdateBusy;
         private DataTable originalData = new();
         private readonly ComboBox cmbFilter = new() { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly Label lblStatus = new() { Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleRight };
+        private readonly Label lblStatus = new() { Name = "lblStatus", Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleRight };
 
         // خيارات التصفية: عناوين المجموعات بلا شرط، وكل خيار شرط على جدول السوق.
         private readonly FilterOption[] filterOptions =
@@ -37,6 +37,7 @@ namespace MarketExplorerWinForms
             dgvMarket.ContextMenuStrip.Items.Add("🛠️ إظهار/إخفاء الأعمدة", null, (_, _) => { using var chooser = new ColumnChooserForm(dgvMarket); chooser.ShowDialog(this); });
             dgvMarket.ContextMenuStrip.Items.Add("🤖 روبوت التداول الأسبوعي", null, (_, _) => new WeeklyRobotForm().Show());
             dgvMarket.ContextMenuStrip.Items.Add("🔐 إعدادات الحساب", null, (_, _) => { using var settings = new AccountSettingsForm(); settings.ShowDialog(this); });
+            dgvMarket.ContextMenuStrip.Items.Add("💧 راصد انعكاس السيولة", null, (_, _) => { if (dgvMarket.CurrentRow is DataGridViewRow row) LiquidityWatcherForm.OpenForStock(this, Convert.ToString(row.Cells["📌 الرمز"].Value) ?? "", Convert.ToString(row.Cells["الاسم"].Value) ?? ""); });
             cmbFilter.Items.AddRange(filterOptions);
             cmbFilter.SelectedIndex = 0;
             cmbFilter.SelectedIndexChanged += (_, _) => ApplyFilter();
@@ -55,7 +56,10 @@ namespace MarketExplorerWinForms
             {
                 originalData = await MarketDataApi.ReadTableAsync("api/market/watch");
                 bindingSource.DataSource = originalData;
+                dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
+                dgvMarket.DataSource = bindingSource;
                 ApplyFilter();
+                GenerateDailyRecommendationsFromMarketWatch();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
                 lblStatus.Text = $"عدد الأسهم: {originalData.Rows.Count} — آخر تحديث {DateTime.Now:HH:mm:ss}";

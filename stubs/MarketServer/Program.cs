@@ -37,4 +37,8 @@ MarketRoutes.Map(app);
 PortfolioRoutes.Map(app);
 AdminRoutes.Map(app);
 UpdateRoutes.Map(app, builder.Configuration["updates"] ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dbFile))!, "updates"));
+MonitorRoutes.Map(app);
+VisualRoutes.Map(app);
+ChartRoutes.Map(app);
+AdvisorRoutes.Map(app);
 app.Run();

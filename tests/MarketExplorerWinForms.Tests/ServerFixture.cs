@@ -1,7 +1,5 @@
 using System.Configuration;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using MarketExplorerWinForms.Helpers;
 using MarketExplorerWinForms.Services;
 using Microsoft.Data.SqlClient;
@@ -17,19 +15,18 @@ public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
 public sealed class ServerFixture : IDisposable
 {
     private readonly Process server;
-    private readonly string folder = Path.Combine(Path.GetTempPath(), "market-tests-" + Guid.NewGuid().ToString("N"));
 
-    public string DatabasePath => Path.Combine(folder, "market.db");
-    public string BaseUrl { get; }
+    /// <summary>The database file named by this test project's App.config (MarketDB), made fresh for each run.</summary>
+    public string DatabasePath { get; } = Path.GetFullPath(ConfigurationManager.ConnectionStrings["MarketDB"].ConnectionString.Substring("Data Source=".Length));
+
+    /// <summary>The loopback address that this test project's App.config gives every back-end host.</summary>
+    public string BaseUrl { get; } = ConfigurationManager.AppSettings["MarketDataApiUrl"];
 
     public ServerFixture()
     {
-        Directory.CreateDirectory(folder);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}/";
+        foreach (var file in new[] { DatabasePath, DatabasePath + "-wal", DatabasePath + "-shm" })
+            File.Delete(file);
+        WaitUntilPortIsFree(new Uri(BaseUrl).Port);
 
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "MarketExplorer.sln"))) root = Path.GetDirectoryName(root)!;
@@ -51,17 +48,23 @@ public sealed class ServerFixture : IDisposable
             try { http.GetAsync(BaseUrl + "api/market/watch").GetAwaiter().GetResult(); break; }
             catch (HttpRequestException) when (DateTime.UtcNow < until && !server.HasExited) { Thread.Sleep(200); }
         }
+    }
 
-        var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-        foreach (var key in new[] { "MarketDataApiUrl", "MarketServiceApiUrl", "AdminServiceApiUrl", "UpdateServiceUrl" })
-            config.AppSettings.Settings[key].Value = BaseUrl;
-        config.ConnectionStrings.ConnectionStrings["MarketDB"].ConnectionString = "Data Source=" + DatabasePath;
-        config.Save(ConfigurationSaveMode.Modified);
-        ConfigurationManager.RefreshSection("appSettings");
-        ConfigurationManager.RefreshSection("connectionStrings");
-        // Mono's RefreshSection does not reread the file: drop its cached configuration so the next read does.
-        var system = typeof(ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.GetValue(null);
-        system?.GetType().GetField("cfg", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(system, null);
+    /// <summary>Another run's server may still hold the port of App.config: wait for it rather than talk to it.</summary>
+    private static void WaitUntilPortIsFree(int port)
+    {
+        var until = DateTime.UtcNow.AddMinutes(5);
+        while (true)
+        {
+            try
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return;
+            }
+            catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < until) { Thread.Sleep(1000); }
+        }
     }
 
     public int Execute(string sql, params (string Name, object? Value)[] values)
@@ -105,6 +108,32 @@ public sealed class ServerFixture : IDisposable
         }
     }
 
+    // One UI thread for every form of the tests: Mono's WinForms posts a form's awaits back to the first UI thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUi();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    /// <summary>Runs a test's forms on the UI thread, where their awaits come back.</summary>
+    public static void OnUi(Action body)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
     /// <summary>Pumps the window messages until the condition holds (the forms load asynchronously).</summary>
     public static void WaitFor(Func<bool> condition, int seconds = 20)
     {
@@ -121,6 +150,5 @@ public sealed class ServerFixture : IDisposable
     {
         try { if (!server.HasExited) server.Kill(); } catch (InvalidOperationException) { }
         server.Dispose();
-        try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 }
