@@ -34,72 +34,81 @@ public sealed class PortfolioTests(ServerFixture server)
     [Fact]
     public void BuyThenSaleLeavesTheFirstInFirstOutRemainder()
     {
-        server.LoginAs(2);
-        server.WritePrices("2222", "شركة المحفظة", new[] { 14m, 15m });
-        using var form = new SmartPortfolioForm(Session.CurrentUserId);
-        form.Show();
-        ServerFixture.WaitFor(() => Field<bool>(form, "ready") && !Field<bool>(form, "busy"));
-
-        var day = DateTime.Today.AddDays(-3);
-        foreach (var command in new[]
+        ServerFixture.OnUi(() =>
         {
-            new PortfolioCommand { Action = "capital", Capital = 100_000m },
-            new PortfolioCommand { Action = "buy", Symbol = "2222", Quantity = 10, Price = 10m, Date = day },
-            new PortfolioCommand { Action = "buy", Symbol = "2222", Quantity = 5, Price = 12m, Date = day.AddDays(1) },
-            new PortfolioCommand { Action = "sell", Symbol = "2222", Quantity = 12, Price = 15m, Date = day.AddDays(2) },
-        })
-            Assert.True(Run<bool>(form, "ExecuteMutationAsync", command));
+            server.LoginAs(2);
+            server.WritePrices("2222", "شركة المحفظة", new[] { 14m, 15m });
+            using var form = new SmartPortfolioForm(Session.CurrentUserId);
+            form.Show();
+            ServerFixture.WaitFor(() => Field<bool>(form, "ready") && !Field<bool>(form, "busy"));
 
-        var holdings = Field<DataTable>(form, "holdingsTable");
-        var row = Assert.Single(holdings.Rows.Cast<DataRow>());
-        Assert.Equal(3m, (decimal)row["الكمية المتبقية"]);
-        Assert.Equal(12m, (decimal)row["متوسط سعر الشراء"]);
-        Assert.Equal(15m, (decimal)row["سعر الإغلاق"]);
-        var sales = Field<DataTable>(form, "historyTable").Rows.Cast<DataRow>().OrderBy(r => (decimal)r["سعر الشراء"]).ToList();
-        Assert.Equal(new[] { 10m, 2m }, sales.Select(r => (decimal)r["الكمية"]));
-        Assert.Equal(56m, sales.Sum(r => (decimal)r["الربح / الخسارة"]));
+            var day = DateTime.Today.AddDays(-3);
+            foreach (var command in new[]
+            {
+                new PortfolioCommand { Action = "capital", Capital = 100_000m },
+                new PortfolioCommand { Action = "buy", Symbol = "2222", Quantity = 10, Price = 10m, Date = day },
+                new PortfolioCommand { Action = "buy", Symbol = "2222", Quantity = 5, Price = 12m, Date = day.AddDays(1) },
+                new PortfolioCommand { Action = "sell", Symbol = "2222", Quantity = 12, Price = 15m, Date = day.AddDays(2) },
+            })
+                Assert.True(Run<bool>(form, "ExecuteMutationAsync", command));
+
+            var holdings = Field<DataTable>(form, "holdingsTable");
+            var row = Assert.Single(holdings.Rows.Cast<DataRow>());
+            Assert.Equal(3m, (decimal)row["الكمية المتبقية"]);
+            Assert.Equal(12m, (decimal)row["متوسط سعر الشراء"]);
+            Assert.Equal(15m, (decimal)row["سعر الإغلاق"]);
+            var sales = Field<DataTable>(form, "historyTable").Rows.Cast<DataRow>().OrderBy(r => (decimal)r["سعر الشراء"]).ToList();
+            Assert.Equal(new[] { 10m, 2m }, sales.Select(r => (decimal)r["الكمية"]));
+            Assert.Equal(56m, sales.Sum(r => (decimal)r["الربح / الخسارة"]));
+        });
     }
 
     [Fact]
     public void SaleBeyondTheHeldQuantityIsRefusedAndStateKept()
     {
-        server.LoginAs(2);
-        using var form = new SmartPortfolioForm(Session.CurrentUserId);
-        form.Show();
-        ServerFixture.WaitFor(() => Field<bool>(form, "ready") && !Field<bool>(form, "busy"));
-        Assert.True(Run<bool>(form, "ExecuteMutationAsync", new PortfolioCommand { Action = "capital", Capital = 1_000m }));
-        Assert.True(Run<bool>(form, "ExecuteMutationAsync", new PortfolioCommand { Action = "buy", Symbol = "2223", Quantity = 4, Price = 10m, Date = DateTime.Today }));
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            using var form = new SmartPortfolioForm(Session.CurrentUserId);
+            form.Show();
+            ServerFixture.WaitFor(() => Field<bool>(form, "ready") && !Field<bool>(form, "busy"));
+            Assert.True(Run<bool>(form, "ExecuteMutationAsync", new PortfolioCommand { Action = "capital", Capital = 1_000m }));
+            Assert.True(Run<bool>(form, "ExecuteMutationAsync", new PortfolioCommand { Action = "buy", Symbol = "2223", Quantity = 4, Price = 10m, Date = DateTime.Today }));
 
-        var refused = Assert.ThrowsAsync<HttpRequestException>(() => PortfolioHttp.SendAsync<PortfolioCommandReply>(Session.CurrentUserId, HttpMethod.Post,
-            "api/smart-portfolio/command", new PortfolioCommand { Action = "sell", Symbol = "2223", Quantity = 5, Price = 11m, Date = DateTime.Today, Revision = "2" }));
-        ServerFixture.WaitFor(() => refused.IsCompleted);
-        Assert.Equal(System.Net.HttpStatusCode.BadRequest, refused.Result.StatusCode);
-        var state = PortfolioHttp.SendAsync<PortfolioStateReply>(Session.CurrentUserId, HttpMethod.Get, "api/smart-portfolio/state").GetAwaiter().GetResult();
-        Assert.Equal(4, Assert.Single(state.Positions).RemainingQuantity);
-        Assert.Empty(state.Sales);
+            var refused = Assert.ThrowsAsync<HttpRequestException>(() => PortfolioHttp.SendAsync<PortfolioCommandReply>(Session.CurrentUserId, HttpMethod.Post,
+                "api/smart-portfolio/command", new PortfolioCommand { Action = "sell", Symbol = "2223", Quantity = 5, Price = 11m, Date = DateTime.Today, Revision = "2" }));
+            ServerFixture.WaitFor(() => refused.IsCompleted);
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, refused.Result.StatusCode);
+            var state = PortfolioHttp.SendAsync<PortfolioStateReply>(Session.CurrentUserId, HttpMethod.Get, "api/smart-portfolio/state").GetAwaiter().GetResult();
+            Assert.Equal(4, Assert.Single(state.Positions).RemainingQuantity);
+            Assert.Empty(state.Sales);
+        });
     }
 
     [Fact]
     public void FavouriteAddedIsListedAndRemoved()
     {
-        server.LoginAs(2);
-        server.WritePrices("3333", "شركة المفضلة", new[] { 20m, 21m });
-        using (var select = new SelectStockForm(Session.CurrentUserId))
+        ServerFixture.OnUi(() =>
         {
-            var offered = Field<DataGridView>(select, "dgvStocks");
-            Assert.Contains(offered.Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["رقم السهم"].Value) == "3333");
-        }
-        FavoriteStockService.AddFavorite(Session.CurrentUserId, "3333", "شركة المفضلة");
+            server.LoginAs(2);
+            server.WritePrices("3333", "شركة المفضلة", new[] { 20m, 21m });
+            using (var select = new SelectStockForm(Session.CurrentUserId))
+            {
+                var offered = Field<DataGridView>(select, "dgvStocks");
+                Assert.Contains(offered.Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["رقم السهم"].Value) == "3333");
+            }
+            FavoriteStockService.AddFavorite(Session.CurrentUserId, "3333", "شركة المفضلة");
 
-        using var form = new MyPortfolioForm(Session.CurrentUserId);
-        form.Show();
-        var grid = form.Controls.OfType<DataGridView>().Single();
-        ServerFixture.WaitFor(() => grid.Rows.Count == 1);
-        Assert.Equal("شركة المفضلة", Convert.ToString(grid.Rows[0].Cells["الاسم"].Value));
+            using var form = new MyPortfolioForm(Session.CurrentUserId);
+            form.Show();
+            var grid = form.Controls.OfType<DataGridView>().Single();
+            ServerFixture.WaitFor(() => grid.Rows.Count == 1);
+            Assert.Equal("شركة المفضلة", Convert.ToString(grid.Rows[0].Cells["الاسم"].Value));
 
-        grid.CurrentCell = grid.Rows[0].Cells[0];
-        form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text.Contains("حذف")).PerformClick();
-        ServerFixture.WaitFor(() => grid.Rows.Count == 0);
-        Assert.Empty(FavoriteStockService.GetFavorites(Session.CurrentUserId));
+            grid.CurrentCell = grid.Rows[0].Cells[0];
+            form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text.Contains("حذف")).PerformClick();
+            ServerFixture.WaitFor(() => grid.Rows.Count == 0);
+            Assert.Empty(FavoriteStockService.GetFavorites(Session.CurrentUserId));
+        });
     }
 }

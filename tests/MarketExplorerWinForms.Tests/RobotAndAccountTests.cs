@@ -15,85 +15,94 @@ public sealed class RobotAndAccountTests(ServerFixture server)
     [Fact]
     public void RobotClosedTradesAppearInTheReportWithMatchingCounts()
     {
-        server.LoginAs(2);
-        foreach (var symbol in new[] { "7001", "7002", "7003" }) WriteRobotStock(symbol, 10m);
-        using var robot = new WeeklyRobotForm();
-        Run<object>(robot, "LoadMarketDataAsync");
-        Run<object>(robot, "EvaluateBuyAsync");
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            foreach (var symbol in new[] { "7001", "7002", "7003" }) WriteRobotStock(symbol, 10m);
+            using var robot = new WeeklyRobotForm();
+            Run<object>(robot, "LoadMarketDataAsync");
+            Run<object>(robot, "EvaluateBuyAsync");
 
-        server.Execute("UPDATE dbo.DailyPrice SET LAST = 10.6 WHERE ID = '7001'");                       // +6%: profit target
-        server.Execute("UPDATE dbo.DailyPrice SET LAST = 9.6 WHERE ID = '7002'");                        // −4%: stop loss
-        server.Execute("UPDATE dbo.DailyPrice SET LAST = 10.1, Advice = 'كن حذر' WHERE ID = '7003'");     // caution with a gain
-        Run<object>(robot, "LoadMarketDataAsync");
-        Run<object>(robot, "EvaluateExitAsync");
-        foreach (var toast in Application.OpenForms.OfType<ToastForm>().ToList()) toast.Close();
+            server.Execute("UPDATE dbo.DailyPrice SET LAST = 10.6 WHERE ID = '7001'");                       // +6%: profit target
+            server.Execute("UPDATE dbo.DailyPrice SET LAST = 9.6 WHERE ID = '7002'");                        // −4%: stop loss
+            server.Execute("UPDATE dbo.DailyPrice SET LAST = 10.1, Advice = 'كن حذر' WHERE ID = '7003'");     // caution with a gain
+            Run<object>(robot, "LoadMarketDataAsync");
+            Run<object>(robot, "EvaluateExitAsync");
+            foreach (var toast in Application.OpenForms.OfType<ToastForm>().ToList()) toast.Close();
 
-        using var report = new WeeklyProfitReportForm();
-        var grid = report.Controls.OfType<DataGridView>().Single();
-        Assert.Equal(3, ((DataTable)grid.DataSource).Rows.Count);
-        var counts = report.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Label>().Single(l => l.Text.Contains("حذر"));
-        Assert.Equal("✔️ ربح: 1 | ❌ خسارة: 1 | ⚠️ حذر: 1", counts.Text);
+            using var report = new WeeklyProfitReportForm();
+            var grid = report.Controls.OfType<DataGridView>().Single();
+            Assert.Equal(3, ((DataTable)grid.DataSource).Rows.Count);
+            var counts = report.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Label>().Single(l => l.Text.Contains("حذر"));
+            Assert.Equal("✔️ ربح: 1 | ❌ خسارة: 1 | ⚠️ حذر: 1", counts.Text);
+        });
     }
 
     [Fact]
     public void PasswordChangeLogsInWithTheNewPassword()
     {
-        server.LoginAs(2);
-        string name = Session.CurrentUserName;
-        Properties.Settings.Default.RememberMe = true;
-        try
+        ServerFixture.OnUi(() =>
         {
-            using var form = new AccountSettingsForm();
-            form.Show();
-            var password = form.Controls.OfType<TextBox>().Single(t => !t.ReadOnly);
-            Assert.Equal("secret", password.Text);
-            password.Text = "new-secret";
-            using (AnswerMessageBoxes(DialogResult.Yes))
+            server.LoginAs(2);
+            string name = Session.CurrentUserName;
+            Properties.Settings.Default.RememberMe = true;
+            try
             {
-                form.Controls.OfType<Button>().Single().PerformClick();
-                ServerFixture.WaitFor(() => form.IsDisposed || !form.Visible);
+                using var form = new AccountSettingsForm();
+                form.Show();
+                var password = form.Controls.OfType<TextBox>().Single(t => !t.ReadOnly);
+                Assert.Equal("secret", password.Text);
+                password.Text = "new-secret";
+                using (AnswerMessageBoxes(DialogResult.Yes))
+                {
+                    form.Controls.OfType<Button>().Single().PerformClick();
+                    ServerFixture.WaitFor(() => form.IsDisposed || !form.Visible);
+                }
+                Assert.Equal("new-secret", Properties.Settings.Default.SavedPassword);
             }
-            Assert.Equal("new-secret", Properties.Settings.Default.SavedPassword);
-        }
-        finally { Properties.Settings.Default.RememberMe = false; Properties.Settings.Default.SavedPassword = ""; Properties.Settings.Default.Save(); }
+            finally { Properties.Settings.Default.RememberMe = false; Properties.Settings.Default.SavedPassword = ""; Properties.Settings.Default.Save(); }
 
-        Assert.NotNull(AuthService.LoginAsync(name, "new-secret").GetAwaiter().GetResult().Account);
-        Assert.Null(AuthService.LoginAsync(name, "secret").GetAwaiter().GetResult().Account);
+            Assert.NotNull(AuthService.LoginAsync(name, "new-secret").GetAwaiter().GetResult().Account);
+            Assert.Null(AuthService.LoginAsync(name, "secret").GetAwaiter().GetResult().Account);
+        });
     }
 
     [Fact]
     public void AdminEditOfTheExpiryRefusesTheNextLogin()
     {
-        server.AddAccount("member-x", "pw-x", 2, DateTime.Today.AddDays(30));
-        Assert.NotNull(AuthService.LoginAsync("member-x", "pw-x").GetAwaiter().GetResult().Account);
-        server.LoginAs(3);
-
-        using var form = new AdminUsersForm(false);
-        form.Show();
-        var grid = AllControls(form).OfType<DataGridView>().Single();
-        ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells[1].Value) == "member-x") && grid.Enabled);
-        var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[1].Value) == "member-x");
-        grid.ClearSelection();
-        row.Selected = true;
-
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        ServerFixture.OnUi(() =>
         {
-            var editor = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("تعديل"));
-            if (editor == null) return;
-            timer.Stop();
-            AllControls(editor).OfType<DateTimePicker>().Last().Value = DateTime.Today.AddDays(-2);
-            AllControls(editor).OfType<Button>().Single(b => b.Text == "حفظ").PerformClick();
-        };
-        timer.Start();
-        AllControls(form).OfType<Button>().Single(b => b.Text == "تعديل البيانات والباقة").PerformClick();
-        var status = AllControls(form).OfType<Label>().Last();
-        ServerFixture.WaitFor(() => status.Text == "تم حفظ العملية." && grid.Enabled);
-        timer.Dispose();
+            server.AddAccount("member-x", "pw-x", 2, DateTime.Today.AddDays(30));
+            Assert.NotNull(AuthService.LoginAsync("member-x", "pw-x").GetAwaiter().GetResult().Account);
+            server.LoginAs(3);
 
-        var (account, error) = AuthService.LoginAsync("member-x", "pw-x").GetAwaiter().GetResult();
-        Assert.Null(account);
-        Assert.Contains("انتهى الاشتراك", error);
+            using var form = new AdminUsersForm(false);
+            form.Show();
+            var grid = AllControls(form).OfType<DataGridView>().Single();
+            ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells[1].Value) == "member-x") && grid.Enabled);
+            var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells[1].Value) == "member-x");
+            grid.ClearSelection();
+            row.Selected = true;
+
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                var editor = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("تعديل"));
+                if (editor == null) return;
+                timer.Stop();
+                AllControls(editor).OfType<DateTimePicker>().Last().Value = DateTime.Today.AddDays(-2);
+                AllControls(editor).OfType<Button>().Single(b => b.Text == "حفظ").PerformClick();
+            };
+            timer.Start();
+            AllControls(form).OfType<Button>().Single(b => b.Text == "تعديل البيانات والباقة").PerformClick();
+            var status = AllControls(form).OfType<Label>().Last();
+            ServerFixture.WaitFor(() => status.Text == "تم حفظ العملية." && grid.Enabled);
+            timer.Dispose();
+
+            var (account, error) = AuthService.LoginAsync("member-x", "pw-x").GetAwaiter().GetResult();
+            Assert.Null(account);
+            Assert.Contains("انتهى الاشتراك", error);
+        });
     }
 
     [Fact]
