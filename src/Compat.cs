@@ -59,3 +59,11 @@ internal static class HttpStatusCompat
         public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
     }
 }
+
+internal static class EnvironmentCompat
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+}
