@@ -217,7 +217,9 @@ namespace MarketExplorerWinForms
             btnExportCsv = CreateModernButton("تصدير CSV", Color.FromArgb(38, 112, 100));
             btnUsageHelp = CreateModernButton("شرح الاستخدام", Color.FromArgb(45, 89, 128));
             btnUsageHelp.Click += (sender, args) => ShowUsageHelp();
-            toolbar.Controls.AddRange(new Control[] { txtSearch, cmbOpportunityFilter, btnScanDefault, btnScanWithParams, btnExportCsv, btnUsageHelp });
+            btnAutoBuy = CreateModernButton("📥 شراء أفضل الأسهم", Color.FromArgb(38, 112, 100));
+            btnAutoBuy.Click += btnAutoBuy_Click;
+            toolbar.Controls.AddRange(new Control[] { txtSearch, cmbOpportunityFilter, btnScanDefault, btnScanWithParams, btnExportCsv, btnAutoBuy, btnUsageHelp });
 
             lblLastRefresh = new Label { AutoSize = true, Margin = new Padding(8), ForeColor = Color.FromArgb(55, 65, 81), Text = "جار تحميل البيانات..." };
             lblResultCount = new Label { AutoSize = true, Margin = new Padding(8), ForeColor = Color.FromArgb(45, 89, 128) };

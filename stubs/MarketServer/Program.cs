@@ -37,4 +37,5 @@ MarketRoutes.Map(app);
 MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
+TrendRoutes.Map(app);
 app.Run();

@@ -234,10 +234,10 @@ ORDER BY ID, DT ASC;";
                     }
                 }
 
-                var nameById = liveNow.AsEnumerable().ToDictionary(r => r.Field<int>("ID"), r => r.Field<string>("NAME"));
-                var lastById = liveNow.AsEnumerable().ToDictionary(r => r.Field<int>("ID"), r => Convert.ToDouble(r.Field<decimal>("LAST")));
+                var nameById = liveNow.AsEnumerable().ToDictionary(r => Convert.ToInt32(r["ID"]), r => r.Field<string>("NAME"));
+                var lastById = liveNow.AsEnumerable().ToDictionary(r => Convert.ToInt32(r["ID"]), r => Convert.ToDouble(r.Field<decimal>("LAST")));
 
-                var groups = allBars.AsEnumerable().GroupBy(r => r.Field<int>("ID"));
+                var groups = allBars.AsEnumerable().GroupBy(r => Convert.ToInt32(r["ID"]));
                 var result = new DataTable();
                 result.Columns.Add("الرمز", typeof(int));
                 result.Columns.Add("الاسم", typeof(string));
@@ -1591,7 +1591,7 @@ ORDER BY ID, DT ASC;";
 
                 var groups = allBars
                     .AsEnumerable()
-                    .GroupBy(r => r.Field<int>("ID"))
+                    .GroupBy(r => Convert.ToInt32(r["ID"]))
                     .ToDictionary(
                         g => g.Key,
                         g => g.Select(r => new OHLC(
@@ -1620,8 +1620,8 @@ ORDER BY ID, DT ASC;";
                 object locker = new object();
 
                 // خرائط الاسم/السعر الحالي
-                var nameById = liveNow.AsEnumerable().ToDictionary(r => r.Field<int>("ID"), r => r.Field<string>("NAME"));
-                var lastById = liveNow.AsEnumerable().ToDictionary(r => r.Field<int>("ID"), r => Convert.ToDouble(r.Field<decimal>("LAST")));
+                var nameById = liveNow.AsEnumerable().ToDictionary(r => Convert.ToInt32(r["ID"]), r => r.Field<string>("NAME"));
+                var lastById = liveNow.AsEnumerable().ToDictionary(r => Convert.ToInt32(r["ID"]), r => Convert.ToDouble(r.Field<decimal>("LAST")));
 
                 await Task.Run(() =>
                 {
@@ -1768,8 +1768,8 @@ ORDER BY ID, DT;";
                     using (var reader = await cmdHistory.ExecuteReaderAsync(ct)) history.Load(reader);
                 }
 
-                var liveById = live.AsEnumerable().ToDictionary(r => r.Field<int>("ID"));
-                var groups = history.AsEnumerable().GroupBy(r => r.Field<int>("ID")).ToList();
+                var liveById = live.AsEnumerable().ToDictionary(r => Convert.ToInt32(r["ID"]));
+                var groups = history.AsEnumerable().GroupBy(r => Convert.ToInt32(r["ID"])).ToList();
                 var result = CreateSmartResultTable();
                 object locker = new object();
                 int total = groups.Count, done = 0;
