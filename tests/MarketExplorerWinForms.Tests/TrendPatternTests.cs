@@ -157,8 +157,10 @@ public sealed class TrendPatternTests(ServerFixture server)
         form.Show();
         var grid = Get<DataGridView>(form, "dgvWatchlist");
         ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804"), 60);
-        var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804");
-        Assert.False(string.IsNullOrWhiteSpace(Convert.ToString(row.Cells["حالة الاختراق"].Value)));
+        var row = (DataRowView)grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804").DataBoundItem;
+        // the analysis reads the stock's stored sessions (three-part names, INDEX hint) as well as the scan's row
+        ServerFixture.WaitFor(() => row["ATR_14"] != DBNull.Value && Convert.ToString(row["حالة الاختراق"]) != "");
+        Assert.StartsWith("اختراق", Convert.ToString(row["حالة الاختراق"]));
         form.Close();
     }
 }
