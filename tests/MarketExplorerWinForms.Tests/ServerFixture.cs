@@ -26,6 +26,7 @@ public sealed class ServerFixture : IDisposable
     {
         foreach (var file in new[] { DatabasePath, DatabasePath + "-wal", DatabasePath + "-shm" })
             File.Delete(file);
+        WaitUntilPortIsFree(new Uri(BaseUrl).Port);
 
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "MarketExplorer.sln"))) root = Path.GetDirectoryName(root)!;
@@ -46,6 +47,23 @@ public sealed class ServerFixture : IDisposable
         {
             try { http.GetAsync(BaseUrl + "api/market/watch").GetAwaiter().GetResult(); break; }
             catch (HttpRequestException) when (DateTime.UtcNow < until && !server.HasExited) { Thread.Sleep(200); }
+        }
+    }
+
+    /// <summary>Another run's server may still hold the port of App.config: wait for it rather than talk to it.</summary>
+    private static void WaitUntilPortIsFree(int port)
+    {
+        var until = DateTime.UtcNow.AddMinutes(5);
+        while (true)
+        {
+            try
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+                probe.Start();
+                probe.Stop();
+                return;
+            }
+            catch (System.Net.Sockets.SocketException) when (DateTime.UtcNow < until) { Thread.Sleep(1000); }
         }
     }
 
@@ -88,6 +106,32 @@ public sealed class ServerFixture : IDisposable
                 ? "INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @date, @open, @high, @low, @last, @volume, @chg)"
                 : "INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @name, @date, @open, @high, @low, @last, @volume, @chg)", values);
         }
+    }
+
+    // One UI thread for every form of the tests: Mono's WinForms posts a form's awaits back to the first UI thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUi();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    /// <summary>Runs a test's forms on the UI thread, where their awaits come back.</summary>
+    public static void OnUi(Action body)
+    {
+        Exception? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+        done.Wait();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     /// <summary>Pumps the window messages until the condition holds (the forms load asynchronously).</summary>
