@@ -57,37 +57,43 @@ public sealed class TrendPatternTests(ServerFixture server)
     [Fact]
     public void TrendAnalyzerListsTheBreakoutAndChartsItsCandles()
     {
-        server.LoginAs(2);
-        var bars = Breakout();
-        WriteBars("8801", "اتجاه صاعد", bars);
-        using var form = new TrendAnalyzerForm();
-        form.Show();
-        var grid = Get<DataGridView>(form, "dgvStocks");
-        ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["الرمز"].Value) == "8801"), 60);
-        var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "8801");
-        Assert.Equal("جاهز اختراق", row.Cells["حالة الفرصة"].Value);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var bars = Breakout();
+            WriteBars("8801", "اتجاه صاعد", bars);
+            using var form = new TrendAnalyzerForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgvStocks");
+            ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["الرمز"].Value) == "8801"), 60);
+            var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "8801");
+            Assert.Equal("جاهز اختراق", row.Cells["حالة الفرصة"].Value);
 
-        Get<TextBox>(form, "txtStockSearch").Text = "8801";
-        var chart = All(form).OfType<ScottPlot.FormsPlot>().Single();
-        var candles = chart.Plot.GetPlottables().OfType<FinancePlot>().First();
-        Assert.Equal(bars.Skip(150).Select(b => b.C), candles.OHLCs.Select(o => o.Close));
-        Assert.Equal(DateTime.Today, candles.OHLCs.Last().DateTime);
-        Assert.Contains(chart.Plot.GetPlottables().OfType<ScatterPlot>(), s => s.Label == "EMA 20" && s.Xs.Length == 20);
-        form.Close();
+            Get<TextBox>(form, "txtStockSearch").Text = "8801";
+            var chart = All(form).OfType<ScottPlot.FormsPlot>().Single();
+            var candles = chart.Plot.GetPlottables().OfType<FinancePlot>().First();
+            Assert.Equal(bars.Skip(150).Select(b => b.C), candles.OHLCs.Select(o => o.Close));
+            Assert.Equal(DateTime.Today, candles.OHLCs.Last().DateTime);
+            Assert.Contains(chart.Plot.GetPlottables().OfType<ScatterPlot>(), s => s.Label == "EMA 20" && s.Xs.Length == 20);
+            form.Close();
+        });
     }
 
     [Fact]
     public void FiboScannerListsTheTwentySessionBreakout()
     {
-        server.LoginAs(2);
-        WriteBars("8802", "اختراق فيبو", Breakout());
-        using var form = new FiboTrendAnalyzerForm();
-        form.Show();
-        var grid = Get<DataGridView>(form, "dgvStocks");
-        ServerFixture.WaitFor(() => grid.Columns.Contains("الإشارة") && grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["الرمز"].Value) == "8802"), 60);
-        var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "8802");
-        Assert.EndsWith("اختراق 20 جلسة", Convert.ToString(row.Cells["الإشارة"].Value));
-        form.Close();
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            WriteBars("8802", "اختراق فيبو", Breakout());
+            using var form = new FiboTrendAnalyzerForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgvStocks");
+            ServerFixture.WaitFor(() => grid.Columns.Contains("الإشارة") && grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["الرمز"].Value) == "8802"), 60);
+            var row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "8802");
+            Assert.EndsWith("اختراق 20 جلسة", Convert.ToString(row.Cells["الإشارة"].Value));
+            form.Close();
+        });
     }
 
     /// <summary>Falling bearish sessions, a point lower each, down to a close of 81 (open half a point above).</summary>
@@ -130,37 +136,43 @@ public sealed class TrendPatternTests(ServerFixture server)
     [Fact]
     public void BullishScannerListsTheEngulfingOfTheLatestSession()
     {
-        server.LoginAs(2);
-        // archive only: falling sessions ending yesterday in a bullish engulfing on double volume
-        var bars = Then(40, (80.8, 82.0, 80.6, 81.95));
-        var today = DateTime.UtcNow.AddHours(3).Date;
-        for (int i = 0; i < bars.Count; i++)
-            server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES ('8803', @d, @o, @h, @l, @c, @v)",
-                ("@d", today.AddDays(i - bars.Count)), ("@o", bars[i].Open), ("@h", bars[i].High), ("@l", bars[i].Low), ("@c", bars[i].Close), ("@v", i == bars.Count - 1 ? 200_000 : 100_000));
-        using var form = new BullishPatternsForm();
-        form.Show();
-        var grid = Get<DataGridView>(form, "dgv");
-        static object? Prop(DataGridViewRow r, string name) => r.DataBoundItem?.GetType().GetProperty(name)!.GetValue(r.DataBoundItem);
-        ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string?)Prop(r, "Symbol") == "8803"), 60);
-        var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string?)Prop(r, "Symbol") == "8803");
-        Assert.Equal("الابتلاع الصاعد", Prop(row, "Pattern"));
-        Assert.Equal("SETUP", Prop(row, "StatusCode"));
-        form.Close();
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            // archive only: falling sessions ending yesterday in a bullish engulfing on double volume
+            var bars = Then(40, (80.8, 82.0, 80.6, 81.95));
+            var today = DateTime.UtcNow.AddHours(3).Date;
+            for (int i = 0; i < bars.Count; i++)
+                server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES ('8803', @d, @o, @h, @l, @c, @v)",
+                    ("@d", today.AddDays(i - bars.Count)), ("@o", bars[i].Open), ("@h", bars[i].High), ("@l", bars[i].Low), ("@c", bars[i].Close), ("@v", i == bars.Count - 1 ? 200_000 : 100_000));
+            using var form = new BullishPatternsForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgv");
+            static object? Prop(DataGridViewRow r, string name) => r.DataBoundItem?.GetType().GetProperty(name)!.GetValue(r.DataBoundItem);
+            ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string?)Prop(r, "Symbol") == "8803"), 60);
+            var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string?)Prop(r, "Symbol") == "8803");
+            Assert.Equal("الابتلاع الصاعد", Prop(row, "Pattern"));
+            Assert.Equal("SETUP", Prop(row, "StatusCode"));
+            form.Close();
+        });
     }
 
     [Fact]
     public void WolfeWatchlistListsTheBreakoutWithItsAnalysis()
     {
-        server.LoginAs(2);
-        WriteBars("8804", "اختراق ولفي", Breakout());
-        using var form = new WolfeWatchlistForm();
-        form.Show();
-        var grid = Get<DataGridView>(form, "dgvWatchlist");
-        ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804"), 60);
-        var row = (DataRowView)grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804").DataBoundItem;
-        // the analysis reads the stock's stored sessions (three-part names, INDEX hint) as well as the scan's row
-        ServerFixture.WaitFor(() => row["ATR_14"] != DBNull.Value && Convert.ToString(row["حالة الاختراق"]) != "");
-        Assert.StartsWith("اختراق", Convert.ToString(row["حالة الاختراق"]));
-        form.Close();
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            WriteBars("8804", "اختراق ولفي", Breakout());
+            using var form = new WolfeWatchlistForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgvWatchlist");
+            ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804"), 60);
+            var row = (DataRowView)grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["رقم الشركة"].Value) == "8804").DataBoundItem;
+            // the analysis reads the stock's stored sessions (three-part names, INDEX hint) as well as the scan's row
+            ServerFixture.WaitFor(() => row["ATR_14"] != DBNull.Value && Convert.ToString(row["حالة الاختراق"]) != "");
+            Assert.StartsWith("اختراق", Convert.ToString(row["حالة الاختراق"]));
+            form.Close();
+        });
     }
 }
