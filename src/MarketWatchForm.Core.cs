@@ -56,6 +56,7 @@ namespace MarketExplorerWinForms
                 dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
                 dgvMarket.DataSource = bindingSource;
                 ApplyFilter();
+                GenerateDailyRecommendationsFromMarketWatch();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
                 lblStatus.Text = $"عدد الأسهم: {originalData.Rows.Count} — آخر تحديث {DateTime.Now:HH:mm:ss}";

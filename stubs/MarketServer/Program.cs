@@ -37,5 +37,6 @@ MarketRoutes.Map(app);
 MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
+AdvisorRoutes.Map(app);
 TrendRoutes.Map(app);
 app.Run();
