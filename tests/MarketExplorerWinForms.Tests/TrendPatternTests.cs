@@ -20,19 +20,15 @@ public sealed class TrendPatternTests(ServerFixture server)
         return days;
     }
 
-    /// <summary>History rows for all bars but the last, which is the session's live row.</summary>
-    void WriteBars(string id, string name, IReadOnlyList<(double O, double H, double L, double C, long V)> bars)
+    /// <summary>History rows for all bars but the last (also the last when archiveLast), which is the session's live row.</summary>
+    void WriteBars(string id, string name, IReadOnlyList<(double O, double H, double L, double C, long V)> bars, bool archiveLast = false)
     {
         var days = TradingDays(bars.Count);
-        for (int i = 0; i < bars.Count; i++)
-        {
-            var b = bars[i];
-            var values = new (string, object?)[] { ("@id", id), ("@name", name), ("@date", i < bars.Count - 1 ? days[i] : days[i].AddHours(11)),
-                ("@o", b.O), ("@h", b.H), ("@l", b.L), ("@c", b.C), ("@v", b.V) };
-            server.Execute(i < bars.Count - 1
-                ? "INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @date, @o, @h, @l, @c, @v)"
-                : "INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @name, @date, @o, @h, @l, @c, @v)", values);
-        }
+        (string, object?)[] Values(int i) => new (string, object?)[] { ("@id", id), ("@name", name), ("@date", i < bars.Count - 1 ? days[i] : days[i].AddHours(11)),
+            ("@o", bars[i].O), ("@h", bars[i].H), ("@l", bars[i].L), ("@c", bars[i].C), ("@v", bars[i].V) };
+        for (int i = 0; i < bars.Count - (archiveLast ? 0 : 1); i++)
+            server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @date, @o, @h, @l, @c, @v)", Values(i));
+        server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @name, @date, @o, @h, @l, @c, @v)", Values(bars.Count - 1));
     }
 
     /// <summary>
@@ -85,7 +81,8 @@ public sealed class TrendPatternTests(ServerFixture server)
         ServerFixture.OnUi(() =>
         {
             server.LoginAs(2);
-            WriteBars("8802", "اختراق فيبو", Breakout());
+            // the scanner reads the archive only: today's breakout session is archived as well as live
+            WriteBars("8802", "اختراق فيبو", Breakout(), archiveLast: true);
             using var form = new FiboTrendAnalyzerForm();
             form.Show();
             var grid = Get<DataGridView>(form, "dgvStocks");
@@ -147,6 +144,8 @@ public sealed class TrendPatternTests(ServerFixture server)
                     ("@d", today.AddDays(i - bars.Count)), ("@o", bars[i].Open), ("@h", bars[i].High), ("@l", bars[i].Low), ("@c", bars[i].Close), ("@v", i == bars.Count - 1 ? 200_000 : 100_000));
             using var form = new BullishPatternsForm();
             form.Show();
+            // searched by symbol: the session filters leave it out once another test archives a later session
+            Get<TextBox>(form, "txtSearch").Text = "8803";
             var grid = Get<DataGridView>(form, "dgv");
             static object? Prop(DataGridViewRow r, string name) => r.DataBoundItem?.GetType().GetProperty(name)!.GetValue(r.DataBoundItem);
             ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => (string?)Prop(r, "Symbol") == "8803"), 60);

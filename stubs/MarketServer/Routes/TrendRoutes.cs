@@ -16,19 +16,13 @@ internal static class TrendRoutes
             return t.ToResult();
         });
 
-        // per stock, its last `take` daily candles: the closed sessions, then today's live candle when newer than the last one
+        // per stock, its last `take` closed daily candles from the archive (the scanner adds no live candle of today)
         app.MapGet("/api/fibo/history", async (int? take) =>
         {
-            var history = await ReadHistoryAsync();
-            var live = (await ReadLiveAsync()).ToDictionary(l => l.Id);
             var t = new TableAnswer().Column("Symbol", "String").Column("DT", "DateTime").Column("Open", "Decimal").Column("High", "Decimal")
                 .Column("Low", "Decimal").Column("Close", "Decimal").Column("Volume", "Int64");
-            foreach (var id in history.Keys.Union(live.Keys).OrderBy(k => k, StringComparer.Ordinal))
-            {
-                var bars = history.TryGetValue(id, out var h) ? h.ToList() : new List<Bar>();
-                if (live.TryGetValue(id, out var l) && (bars.Count == 0 || l.Bar.Date.Date > bars[^1].Date.Date)) bars.Add(l.Bar with { Date = l.Bar.Date.Date });
+            foreach (var (id, bars) in (await ReadHistoryAsync()).OrderBy(h => h.Key, StringComparer.Ordinal))
                 foreach (var b in bars.TakeLast(Math.Max(1, take ?? 320))) t.Row(id, b.Date, b.Open, b.High, b.Low, b.Close, b.Volume);
-            }
             return t.ToResult();
         });
 
