@@ -41,4 +41,5 @@ MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
+TrendRoutes.Map(app);
 app.Run();
