@@ -3,7 +3,7 @@
 -- Ships empty: no rows, no accounts. Later parts add their tables in 02_… .sql and on.
 
 -- Accounts. UserAcc: 1 basic, 2 full package, 3 admin. [Password] is compared as stored
--- (AccountSettingsForm reads it back and shows it). ExpiryDate NULL: no end date.
+-- (AccountSettingsForm reads it back and shows it). ExpiryDate ends the subscription.
 CREATE TABLE dbo.UserAccount
 (
     UserId      UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
@@ -13,7 +13,7 @@ CREATE TABLE dbo.UserAccount
     Phone       NVARCHAR(30)     NULL,
     UserAcc     INT              NOT NULL DEFAULT 1,
     StartDate   DATETIME         NULL,
-    ExpiryDate  DATETIME         NULL,
+    ExpiryDate  DATETIME         NOT NULL,
     IsActive    BIT              NOT NULL DEFAULT 1
 );
 GO
