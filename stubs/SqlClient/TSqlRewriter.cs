@@ -198,16 +198,22 @@ namespace Microsoft.Data.SqlClient
                 }
             }
             var identity = defs.FirstOrDefault(d => d.Any(x => x.Is("IDENTITY")));
-            if (identity != null)
-                MakeIdentity(defs, identity);
+            bool keyIdentity = identity != null && MakeIdentity(defs, identity);
             var body = new List<Token>();
             foreach (var d in defs) { if (body.Count > 0) body.Add(new Token(Tk.Sym, ",")); body.AddRange(d); }
             t.RemoveRange(open + 1, end - open - 1);
             t.InsertRange(open + 1, body);
+            // an IDENTITY column that is not the key: numbered after each insert by a trigger
+            if (identity != null && !keyIdentity)
+            {
+                string table = t[tableAt + 1].Text, column = identity[0].Text;
+                t.AddRange(TSqlTokens.Read($"; CREATE TRIGGER [__identity_{t[tableAt + 1].Bare}] AFTER INSERT ON {table} WHEN NEW.{column} IS NULL BEGIN " +
+                    $"UPDATE {table} SET {column} = (SELECT IFNULL(MAX({column}), 0) + 1 FROM {table}) WHERE rowid = NEW.rowid; END"));
+            }
         }
 
         // Id INT IDENTITY(1,1) [PRIMARY KEY] -> Id INTEGER PRIMARY KEY AUTOINCREMENT (also when the key is a table constraint).
-        static void MakeIdentity(List<List<Token>> defs, List<Token> identity)
+        static bool MakeIdentity(List<List<Token>> defs, List<Token> identity)
         {
             string idName = identity[0].Bare;
             var pk = defs.FirstOrDefault(d => d != identity && d.Any(x => x.Is("PRIMARY")));
@@ -221,6 +227,7 @@ namespace Microsoft.Data.SqlClient
             var column = new List<Token> { identity[0], new Token(Tk.Word, "INTEGER") };
             if (pkIsIdentity) column.AddRange(TSqlTokens.Read("PRIMARY KEY AUTOINCREMENT"));
             defs[defs.IndexOf(identity)] = column;
+            return pkIsIdentity;
         }
 
         // SELECT [DISTINCT] TOP n | TOP (expr) ... -> SELECT ... LIMIT (expr), at the end of that SELECT.

@@ -128,8 +128,8 @@ namespace Microsoft.Data.SqlClient
                 case "TIME": return typeof(TimeSpan);
                 case "BIT": case "BOOL": case "BOOLEAN": return typeof(bool);
                 case "DECIMAL": case "NUMERIC": case "MONEY": case "SMALLMONEY": return typeof(decimal);
-                case "INT": return typeof(int);
-                case "INTEGER": case "BIGINT": return typeof(long);
+                case "INT": case "INTEGER": return typeof(int);
+                case "BIGINT": return typeof(long);
                 case "SMALLINT": return typeof(short);
                 case "TINYINT": return typeof(byte);
                 case "FLOAT": case "REAL": case "DOUBLE": return typeof(double);

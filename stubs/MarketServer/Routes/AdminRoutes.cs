@@ -15,9 +15,6 @@ internal static class AdminRoutes
         app.MapGet("/api/admin/users/", async (HttpContext context, int? after, string? search) =>
         {
             if (Sessions.User(context).UserAcc != 3) return Forbidden();
-            // The SqlClient stand-in leaves a non-key IDENTITY column empty: number such accounts in the order stored.
-            foreach (var unnumbered in await Db.QueryAsync("SELECT UserId FROM dbo.UserAccount WHERE Number IS NULL"))
-                await Db.ExecuteAsync("UPDATE dbo.UserAccount SET Number = (SELECT ISNULL(MAX(Number), 0) + 1 FROM dbo.UserAccount) WHERE UserId = @id", ("@id", unnumbered["UserId"]));
             var rows = await Db.QueryAsync(
                 @"SELECT TOP (@take) u.Number, u.UserId, u.UserName, u.Phone, u.StartDate, u.ExpiryDate, u.IsActive, u.UserAcc,
                          (SELECT COUNT(*) FROM dbo.UserSession s WHERE s.UserId = u.UserId AND s.EndedAt IS NULL) AS Sessions
