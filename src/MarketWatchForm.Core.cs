@@ -36,6 +36,9 @@ namespace MarketExplorerWinForms
             dgvMarket.ContextMenuStrip.Items.Add("🧭 المرشد الذكي للسهم", null, OpenStockGuideForm);
             dgvMarket.ContextMenuStrip.Items.Add("📈 المضارب الأسبوعي", null, (_, _) => OpenWeeklyTraderForm());
             dgvMarket.ContextMenuStrip.Items.Add("🔎 فلترة الاستراتيجيات المتقدمة", null, (_, _) => new AdvancedStrategyFilter { OriginalData = originalData }.Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🛠️ إظهار/إخفاء الأعمدة", null, (_, _) => { using var chooser = new ColumnChooserForm(dgvMarket); chooser.ShowDialog(this); });
+            dgvMarket.ContextMenuStrip.Items.Add("🤖 روبوت التداول الأسبوعي", null, (_, _) => new WeeklyRobotForm().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🔐 إعدادات الحساب", null, (_, _) => { using var settings = new AccountSettingsForm(); settings.ShowDialog(this); });
             dgvMarket.ContextMenuStrip.Items.Add("💧 راصد انعكاس السيولة", null, (_, _) => { if (dgvMarket.CurrentRow is DataGridViewRow row) LiquidityWatcherForm.OpenForStock(this, Convert.ToString(row.Cells["📌 الرمز"].Value) ?? "", Convert.ToString(row.Cells["الاسم"].Value) ?? ""); });
             cmbFilter.Items.AddRange(filterOptions);
             cmbFilter.SelectedIndex = 0;
@@ -58,6 +61,7 @@ namespace MarketExplorerWinForms
                 dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
                 dgvMarket.DataSource = bindingSource;
                 ApplyFilter();
+                GenerateDailyRecommendationsFromMarketWatch();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
                 lblStatus.Text = $"عدد الأسهم: {originalData.Rows.Count} — آخر تحديث {DateTime.Now:HH:mm:ss}";
