@@ -820,7 +820,7 @@ namespace MarketExplorerWinForms
         {
             if (grid == null || _closed) return;
             string selected = (grid.CurrentRow?.Tag as RadarResult)?.Symbol ?? _selectedSymbol;
-            string topSymbol = grid.FirstDisplayedScrollingRowIndex >= 0
+            string topSymbol = grid.FirstDisplayedScrollingRowIndex >= 0 && grid.Rows.Count > 0
                 && grid.Rows[grid.FirstDisplayedScrollingRowIndex].Tag is RadarResult top
                     ? top.Symbol : "";
             int horizontal = grid.HorizontalScrollingOffset;

@@ -13,6 +13,10 @@ public sealed class RadarTests(ServerFixture server)
     static T Get<T>(object form, string field) =>
         (T)form.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
 
+    /// <summary>Xvfb has no window manager to maximize a window as these forms ask (Mono's grid then lays its Fill
+    /// columns out in a small window over and over): give the form the screen.</summary>
+    static void Maximize(Form form) => form.Bounds = Screen.PrimaryScreen.Bounds;
+
     static decimal[] Flat(int count, decimal price) => Enumerable.Repeat(price, count).ToArray();
 
     /// <summary>55 sessions climbing 0.5% a day, four 1% pullbacks to the EMA20, then today's up candle just above it (24.65).</summary>
@@ -35,6 +39,7 @@ public sealed class RadarTests(ServerFixture server)
         ServerFixture.OnUi(() =>
         {
             using var radar = new ExplorerRadarForm();
+            Maximize(radar);
             radar.Show();
             ServerFixture.WaitFor(() => Get<Label>(radar, "status").Text.StartsWith("تم الفحص"));
             var results = Get<DataTable>(radar, "results");
@@ -55,12 +60,14 @@ public sealed class RadarTests(ServerFixture server)
         ServerFixture.OnUi(() =>
         {
             using var radar = new ReboundRadarForm();
+            Maximize(radar);
             radar.Show();
             var grid = Get<DataGridView>(radar, "grid");
-            ServerFixture.WaitFor(() => Get<Label>(radar, "lblStatus").Text.StartsWith("اكتمل الفحص"), 60);
-            var symbols = grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value) + Convert.ToString(r.Cells[1].Value)).ToList();
-            Assert.Contains(symbols, s => s.Contains("6111"));
-            Assert.DoesNotContain(symbols, s => s.Contains("6112"));
+            List<string> Symbols() => grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["Symbol"].Value)).ToList();
+            // the grid is bound once the whole market is scanned
+            ServerFixture.WaitFor(() => Symbols().Contains("6111"), 60);
+            var symbols = Symbols();
+            Assert.DoesNotContain("6112", symbols);
             radar.Close();
         });
         using var stored = MarketExplorer.Database.ExecuteQuery("SELECT Method, EntryPrice, TargetPrice FROM dbo.ReboundRadarTarget WHERE Symbol = '6111' AND Method = 'KELTNER'");
@@ -101,6 +108,7 @@ public sealed class RadarTests(ServerFixture server)
             ServerFixture.OnUi(() =>
             {
                 using var monitor = new ReboundMonitorForm();
+                Maximize(monitor);
                 monitor.Show();
                 ServerFixture.WaitFor(() => Get<Label>(monitor, "status").Text.StartsWith("تم الفحص"), 40);
                 var results = Get<DataTable>(monitor, "results");
