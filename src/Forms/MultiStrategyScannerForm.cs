@@ -271,7 +271,7 @@ namespace MarketExplorerWinForms
             }
 
             var first = dgvAll.FirstDisplayedScrollingRowIndex;
-            if (first >= 0)
+            if (first >= 0 && first < dgvAll.Rows.Count) // Mono gives 0 for an empty grid
             {
                 _firstRowBefore = first;
                 _topRowKeyBefore = RowKey(dgvAll.Rows[first]);

@@ -12,6 +12,54 @@ public sealed class ScannerToolsTests(ServerFixture server)
 
     static decimal[] Series(int count, decimal first, decimal step) => Enumerable.Range(0, count).Select(i => first + i * step).ToArray();
 
+    static string Cell(DataGridViewRow row, string column) => Convert.ToString(row.Cells[column].Value, System.Globalization.CultureInfo.InvariantCulture) ?? "";
+
+    static DataGridViewRow RowOf(DataGridView grid, string column, string symbol) =>
+        grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Cell(r, column) == symbol)!;
+
+    /// <summary>The trading day of the written live row (today, or the Thursday before a weekend).</summary>
+    static DateTime SessionDay()
+    {
+        var day = DateTime.Today;
+        while (day.DayOfWeek is DayOfWeek.Friday or DayOfWeek.Saturday) day = day.AddDays(-1);
+        return day;
+    }
+
+    /// <summary>Closed candles on the trading days before the session and the session's live row; open = previous close, high/low ±1%.</summary>
+    void WriteSeries(string id, string name, IReadOnlyList<(decimal Close, long Volume)> bars)
+    {
+        var days = new List<DateTime>();
+        for (var day = SessionDay().AddDays(-1); days.Count < bars.Count - 1; day = day.AddDays(-1))
+            if (day.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday)) days.Insert(0, day);
+        for (int i = 0; i < bars.Count; i++)
+        {
+            decimal close = bars[i].Close, open = i > 0 ? bars[i - 1].Close : close;
+            var values = new (string, object?)[] { ("@id", id), ("@name", name), ("@date", i < days.Count ? days[i] : SessionDay().AddHours(11)), ("@open", open),
+                ("@high", Math.Max(open, close) * 1.01m), ("@low", Math.Min(open, close) * 0.99m), ("@last", close), ("@volume", bars[i].Volume) };
+            server.Execute(i < days.Count
+                ? "INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @date, @open, @high, @low, @last, @volume)"
+                : "INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @name, @date, @open, @high, @low, @last, @volume)", values);
+        }
+    }
+
+    static List<(decimal, long)> Bars(params decimal[] closes) => closes.Select(c => (c, 100_000L)).ToList();
+
+    /// <summary>Closes the message boxes the forms raise while the test runs, keeping their captions.</summary>
+    static System.Windows.Forms.Timer CloseMessageBoxes(List<string> captions)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+            {
+                captions.Add(box.Text);
+                box.Close();
+            }
+        };
+        timer.Start();
+        return timer;
+    }
+
     static MarketWatchForm OpenMainWindow(string symbol)
     {
         var form = new MarketWatchForm();
@@ -40,5 +88,123 @@ public sealed class ScannerToolsTests(ServerFixture server)
         var shown = grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["📌 الرمز"].Value)).ToList();
         Assert.Contains("7101", shown);
         Assert.DoesNotContain("7102", shown);
+    }
+
+    [Fact]
+    public void CandleControlListsBuyersControlWithItsPlan()
+    {
+        server.LoginAs(2);
+        WriteSeries("7201", "سيطرة شموع", Bars(20m, 21m, 22m, 21.5m, 21.8m, 22.5m)); // 21.5 is the last bearish candle (high 22.22); 22.5 closes over it
+        using var form = new CandleControlForm();
+        form.Show();
+        var grid = Get<DataGridView>(form, "grid");
+        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "7201") != null);
+        var row = RowOf(grid, "Symbol", "7201");
+        Assert.Equal("1", Cell(row, "Signal"));
+        Assert.Equal("1", Cell(row, "Direction"));
+        Assert.Equal("0", Cell(row, "Age"));
+        Assert.Equal(22.22m, Math.Round(Convert.ToDecimal(row.Cells["EntryPrice"].Value), 4));
+        Assert.Equal(21.582m, Math.Round(Convert.ToDecimal(row.Cells["StopPrice"].Value), 4));   // the low of the last bullish candle (open 21.8 − 1%)
+        Assert.Equal(22.858m, Math.Round(Convert.ToDecimal(row.Cells["Target1"].Value), 4));     // entry + risk
+        Assert.Equal("نشطة", Cell(row, "PlanState"));
+
+        Get<CheckBox>(form, "includeLive").Checked = false; // the closed candles alone: no bearish high broken yet
+        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "7201") is { } r && Cell(r, "Direction") == "0");
+    }
+
+    [Fact]
+    public void AlModarebShowsTheCandleBreakoutWithEntryStopAndTarget()
+    {
+        server.LoginAs(2);
+        var closes = Enumerable.Range(0, 25).Select(i => 20m + i * 0.1m).Concat(new[] { 22.2m, 22.3m, 22.9m }).ToArray();
+        WriteSeries("7301", "المضارب", Bars(closes));
+        using var form = new AlModarebForm();
+        Get<CheckBox>(form, "showAll").Checked = true;
+        Get<ComboBox>(form, "strategy").SelectedIndex = 0;
+        form.Show();
+        var grid = Get<DataGridView>(form, "grid");
+        ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "7301") != null, 40);
+        var row = RowOf(grid, "الرمز", "7301");
+        Assert.Contains("سيطرة المشترين", Cell(row, "إشارة الشموع"));
+        Assert.Contains("غير مؤكدة", Cell(row, "إشارة الشموع"));          // the session's candle is still open
+        Assert.Equal(22.624m, Math.Round(Convert.ToDecimal(row.Cells["الاختراق"].Value), 4)); // high of the bearish 22.2 candle
+        Assert.Equal(22.9m, Convert.ToDecimal(row.Cells["الدخول"].Value));
+        Assert.Equal(22.077m, Math.Round(Convert.ToDecimal(row.Cells["الوقف"].Value), 4));   // low of the bullish session candle
+        Assert.Equal(24.1345m, Math.Round(Convert.ToDecimal(row.Cells["هدف 1.5R"].Value), 4));
+        Assert.NotEqual("", Cell(row, "التقييم"));
+    }
+
+    [Fact]
+    public void FilterReaderWeighsTheMatchedFilters()
+    {
+        server.LoginAs(2);
+        var closes = Enumerable.Range(0, 34).Select(i => 20m + i * 0.1m).Append(24.5m).ToArray();
+        WriteSeries("7401", "قارئ الفلاتر", Bars(closes));
+        using var form = new FilterReaderForm();
+        form.Show();
+        var grid = Get<DataGridView>(form, "dgvFilters");
+        Get<ComboBox>(form, "cboViewMode").SelectedItem = "جميع الأسهم";
+        ServerFixture.WaitFor(() => RowOf(grid, "الرقم", "7401") != null);
+        var row = RowOf(grid, "الرقم", "7401");
+        Assert.Equal(24.5m, Convert.ToDecimal(row.Cells["سعر الإغلاق"].Value));
+        foreach (var matched in new[] { "سيولة يومية", "سيولة أسبوعية", "سيولة شهرية", "اختراق جديد", "مؤشر دخول", "فوق متوسط 20", "إغلاق أعلى" })
+            Assert.True(Cell(row, matched) == "مطابق", matched);
+        Assert.Equal("غير مطابق", Cell(row, "شراء فوري")); // RSI is 100 after closes that only rise
+        Assert.Equal("7", Cell(row, "عدد الفلاتر المطابقة"));
+        Assert.Equal("13", Cell(row, "نقاط القوة"));        // 1+2+2 liquidity, +2 all three, 2 breakout, 2 entry, 1+1 others
+        Assert.Equal("فرصة قوية", Cell(row, "التصنيف"));
+    }
+
+    [Fact]
+    public void MultiStrategyScannerListsTheBreakoutWithVolume()
+    {
+        server.LoginAs(2);
+        var bars = Enumerable.Repeat((30m, 100_000L), 21).Append((31m, 300_000L)).ToList();
+        WriteSeries("7501", "راصد الاختراق", bars);
+        var boxes = new List<string>();
+        using var closer = CloseMessageBoxes(boxes);
+        using var form = new MultiStrategyScannerForm();
+        form.Show();
+        var source = Get<BindingSource>(form, "_bsAll");
+        ServerFixture.WaitFor(() => boxes.Count > 0 || source.DataSource is DataTable t && t.AsEnumerable().Any(r => Convert.ToString(r["رقم الشركة"]) == "7501"));
+        Assert.Empty(boxes);
+        var row = ((DataTable)source.DataSource).AsEnumerable().First(r => Convert.ToString(r["رقم الشركة"]) == "7501");
+        Assert.Equal("اختراق مع حجم", Convert.ToString(row["Signal"]));
+        Assert.Equal(30.3m, Math.Round(Convert.ToDecimal(row["سعر الدخول"], System.Globalization.CultureInfo.InvariantCulture), 4));  // the 20-session high
+        Assert.Equal(29.7m, Math.Round(Convert.ToDecimal(row["وقف الخسارة"], System.Globalization.CultureInfo.InvariantCulture), 4)); // the 5-session low
+        Assert.Equal(31.5m, Math.Round(Convert.ToDecimal(row["الهدف 1"], System.Globalization.CultureInfo.InvariantCulture), 4));
+        Assert.Equal("3.0×", Convert.ToString(row["قوة الحجم"]));
+        Assert.Equal(20000, Get<System.Windows.Forms.Timer>(form, "_timer").Interval);
+    }
+
+    [Fact]
+    public void StrategyFilterFiltersTheMarketTableAndSavesAndLoadsItsConditions()
+    {
+        server.LoginAs(2);
+        server.WritePrices("7601", "استراتيجية صاعدة", Series(30, 60m, 0.2m));
+        server.WritePrices("7602", "استراتيجية هابطة", Series(30, 70m, -0.2m));
+        using var main = OpenMainWindow("7602");
+        ClickMenu(main, "🔎 فلترة الاستراتيجيات المتقدمة");
+        using var filter = Application.OpenForms.OfType<AdvancedStrategyFilter>().Single();
+        var conditions = Get<DataGridView>(filter, "dgvConditions");
+        var results = Get<DataGridView>(filter, "dgvResults");
+        conditions.Rows.Add("سيولة يومية", ">", "0");
+        conditions.Rows.Add("الإغلاق", ">", "50");
+        conditions.Rows.Add("VWAP", ">");                 // no value: refused, neither applied nor saved
+        Get<Button>(filter, "btnApplyFilter").PerformClick();
+        List<string> Shown() => results.Rows.Cast<DataGridViewRow>().Select(r => Cell(r, "📌 الرمز")).ToList();
+        Assert.Contains("7601", Shown());
+        Assert.DoesNotContain("7602", Shown());
+
+        var boxes = new List<string>();
+        using var closer = CloseMessageBoxes(boxes);
+        var strategies = Get<ComboBox>(filter, "cmbStrategies");
+        string name = "سيولة فوق 50 " + Guid.NewGuid().ToString("N").Substring(0, 4);
+        strategies.Text = name;
+        Get<Button>(filter, "btnSaveStrategy").PerformClick();
+        conditions.Rows.Clear();
+        strategies.SelectedItem = name;
+        Assert.Equal(new[] { "سيولة يومية|>|0", "الإغلاق|>|50" },
+            conditions.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}|{r.Cells[1].Value}|{r.Cells[2].Value}"));
     }
 }
