@@ -207,4 +207,53 @@ public sealed class ScannerToolsTests(ServerFixture server)
         Assert.Equal(new[] { "سيولة يومية|>|0", "الإغلاق|>|50" },
             conditions.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}|{r.Cells[1].Value}|{r.Cells[2].Value}"));
     }
+
+    /// <summary>An uptrend (+1%, +1%, −0.5% on high/high/low volume), then a tight base just under its top, then the session's candle.</summary>
+    static List<(decimal, long)> PreMoveSeries()
+    {
+        var bars = new List<(decimal, long)>();
+        decimal close = 20m;
+        for (int i = 0; i < 55; i++) { close *= i % 3 == 2 ? 0.995m : 1.01m; bars.Add((Math.Round(close, 4), i % 3 == 2 ? 60_000 : 150_000)); }
+        for (int i = 0; i < 14; i++) { close *= i % 2 == 0 ? 1.002m : 0.998m; bars.Add((Math.Round(close, 4), i % 2 == 0 ? 120_000 : 60_000)); }
+        bars.Add((Math.Round(close * 1.003m, 4), 100_000));
+        return bars;
+    }
+
+    [Fact]
+    public void PreMoveScannerScoresTheBaseAndSavesTheStockToItsList()
+    {
+        server.LoginAs(2);
+        var bars = PreMoveSeries();
+        WriteSeries("7701", "قبل التحرك", bars);
+        string home = Path.Combine(Path.GetTempPath(), "premove-" + Guid.NewGuid().ToString("N"));
+        string? userHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var boxes = new List<string>();
+        using var closer = CloseMessageBoxes(boxes);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home); // the form keeps its list under LocalApplicationData, read when it is made
+        using var form = new PreMoveStockScannerForm();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", userHome);
+        form.Show();
+        var grid = Get<DataGridView>(form, "dgv");
+        Get<ComboBox>(form, "cmbResultMode").SelectedItem = "كل النتائج";
+        Get<NumericUpDown>(form, "nudMinimumScore").Value = 0;
+        try { ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "7701") != null, 40); }
+        catch (Exception) { Assert.Fail(Get<Label>(form, "lblStatus").Text + " rows=" + grid.Rows.Count + " boxes=" + string.Join(",", boxes)); }
+        var row = RowOf(grid, "الرمز", "7701");
+        Assert.Equal("True", Cell(row, "مؤهل"));
+        Assert.Equal("قبل التحرك", Cell(row, "التصنيف"));
+        Assert.InRange(int.Parse(Cell(row, "الدرجة")), 65, 100);
+        Assert.Equal(bars[^2].Item1, Math.Round(Convert.ToDecimal(row.Cells["الإغلاق"].Value), 4));      // the last closed session
+        Assert.Equal(bars[^1].Item1, Math.Round(Convert.ToDecimal(row.Cells["السعر الحالي"].Value), 4)); // the session's live price
+
+        Get<Button>(form, "btnBestCandidates").PerformClick();
+        ServerFixture.WaitFor(() => Application.OpenForms.OfType<BestCandidatesForm>().Any(), 40);
+        using var best = Application.OpenForms.OfType<BestCandidatesForm>().Single();
+        Assert.NotNull(RowOf(Get<DataGridView>(best, "dgvCandidates"), "الرمز", "7701"));
+
+        form.GetType().GetField("contextStockId", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, 7701); // the row under the right click
+        form.GetType().GetField("contextStockName", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, "قبل التحرك");
+        Get<ContextMenuStrip>(form, "stockContextMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "📥 حفظ في المحفظة").PerformClick();
+        Assert.Equal(new[] { "7701\tقبل التحرك" }, File.ReadAllLines(Path.Combine(home, "MarketExplorer", "Portfolio", "stocks.tsv")));
+        Assert.Equal(new[] { "تم الحفظ" }, boxes);
+    }
 }

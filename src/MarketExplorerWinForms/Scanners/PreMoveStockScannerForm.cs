@@ -619,7 +619,7 @@ namespace MarketExplorerWinForms
             if (_allResults == null || _closing) return;
             int? selectedId = GetSelectedId();
             int scroll = dgv.FirstDisplayedScrollingRowIndex;
-            int? topId = scroll < 0 ? null : SafeInt(dgv.Rows[scroll].Cells["الرمز"].Value);
+            int? topId = scroll < 0 || scroll >= dgv.Rows.Count ? null : SafeInt(dgv.Rows[scroll].Cells["الرمز"].Value); // Mono gives 0 for an empty grid
             int horizontalOffset = dgv.HorizontalScrollingOffset;
             string savedSort = (dgv.DataSource as DataView)?.Sort;
             string savedCurrentColumn = dgv.CurrentCell?.OwningColumn.Name;
