@@ -76,30 +76,30 @@ public sealed class ScannerToolsTests(ServerFixture server)
     public void WeeklyTraderOpensFromTheMainWindowAndFiltersItsTable()
     {
         server.LoginAs(2);
-        server.WritePrices("7101", "أسبوعي صاعد", Series(30, 20m, 0.2m));
-        server.WritePrices("7102", "أسبوعي هابط", Series(30, 30m, -0.2m));
-        using var main = OpenMainWindow("7102");
+        server.WritePrices("9711", "أسبوعي صاعد", Series(30, 20m, 0.2m));
+        server.WritePrices("9712", "أسبوعي هابط", Series(30, 30m, -0.2m));
+        using var main = OpenMainWindow("9712");
         ClickMenu(main, "📈 المضارب الأسبوعي");
         using var weekly = Application.OpenForms.OfType<WeeklyTraderForm>().Single();
         var grid = Get<DataGridView>(weekly, "dgv");
-        var rising = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "7101");
+        var rising = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "9711");
         Assert.Equal(Math.Round(25.8m * 1.01m, 4), Math.Round(Convert.ToDecimal(rising.Cells["أعلى"].Value), 4)); // the high the main window hands over
         Get<CheckBox>(weekly, "chkDaily").Checked = true; // سيولة يومية > 0: the rising candle closes at its top, the falling one at its bottom
         var shown = grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["📌 الرمز"].Value)).ToList();
-        Assert.Contains("7101", shown);
-        Assert.DoesNotContain("7102", shown);
+        Assert.Contains("9711", shown);
+        Assert.DoesNotContain("9712", shown);
     }
 
     [Fact]
     public void CandleControlListsBuyersControlWithItsPlan()
     {
         server.LoginAs(2);
-        WriteSeries("7201", "سيطرة شموع", Bars(20m, 21m, 22m, 21.5m, 21.8m, 22.5m)); // 21.5 is the last bearish candle (high 22.22); 22.5 closes over it
+        WriteSeries("9721", "سيطرة شموع", Bars(20m, 21m, 22m, 21.5m, 21.8m, 22.5m)); // 21.5 is the last bearish candle (high 22.22); 22.5 closes over it
         using var form = new CandleControlForm();
         form.Show();
         var grid = Get<DataGridView>(form, "grid");
-        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "7201") != null);
-        var row = RowOf(grid, "Symbol", "7201");
+        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "9721") != null);
+        var row = RowOf(grid, "Symbol", "9721");
         Assert.Equal("1", Cell(row, "Signal"));
         Assert.Equal("1", Cell(row, "Direction"));
         Assert.Equal("0", Cell(row, "Age"));
@@ -109,7 +109,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
         Assert.Equal("نشطة", Cell(row, "PlanState"));
 
         Get<CheckBox>(form, "includeLive").Checked = false; // the closed candles alone: no bearish high broken yet
-        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "7201") is { } r && Cell(r, "Direction") == "0");
+        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "9721") is { } r && Cell(r, "Direction") == "0");
     }
 
     [Fact]
@@ -117,14 +117,14 @@ public sealed class ScannerToolsTests(ServerFixture server)
     {
         server.LoginAs(2);
         var closes = Enumerable.Range(0, 25).Select(i => 20m + i * 0.1m).Concat(new[] { 22.2m, 22.3m, 22.9m }).ToArray();
-        WriteSeries("7301", "المضارب", Bars(closes));
+        WriteSeries("9731", "المضارب", Bars(closes));
         using var form = new AlModarebForm();
         Get<CheckBox>(form, "showAll").Checked = true;
         Get<ComboBox>(form, "strategy").SelectedIndex = 0;
         form.Show();
         var grid = Get<DataGridView>(form, "grid");
-        ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "7301") != null, 40);
-        var row = RowOf(grid, "الرمز", "7301");
+        ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9731") != null, 40);
+        var row = RowOf(grid, "الرمز", "9731");
         Assert.Contains("سيطرة المشترين", Cell(row, "إشارة الشموع"));
         Assert.Contains("غير مؤكدة", Cell(row, "إشارة الشموع"));          // the session's candle is still open
         Assert.Equal(22.624m, Math.Round(Convert.ToDecimal(row.Cells["الاختراق"].Value), 4)); // high of the bearish 22.2 candle
@@ -139,13 +139,13 @@ public sealed class ScannerToolsTests(ServerFixture server)
     {
         server.LoginAs(2);
         var closes = Enumerable.Range(0, 34).Select(i => 20m + i * 0.1m).Append(24.5m).ToArray();
-        WriteSeries("7401", "قارئ الفلاتر", Bars(closes));
+        WriteSeries("9741", "قارئ الفلاتر", Bars(closes));
         using var form = new FilterReaderForm();
         form.Show();
         var grid = Get<DataGridView>(form, "dgvFilters");
         Get<ComboBox>(form, "cboViewMode").SelectedItem = "جميع الأسهم";
-        ServerFixture.WaitFor(() => RowOf(grid, "الرقم", "7401") != null);
-        var row = RowOf(grid, "الرقم", "7401");
+        ServerFixture.WaitFor(() => RowOf(grid, "الرقم", "9741") != null);
+        var row = RowOf(grid, "الرقم", "9741");
         Assert.Equal(24.5m, Convert.ToDecimal(row.Cells["سعر الإغلاق"].Value));
         foreach (var matched in new[] { "سيولة يومية", "سيولة أسبوعية", "سيولة شهرية", "اختراق جديد", "مؤشر دخول", "فوق متوسط 20", "إغلاق أعلى" })
             Assert.True(Cell(row, matched) == "مطابق", matched);
@@ -160,15 +160,15 @@ public sealed class ScannerToolsTests(ServerFixture server)
     {
         server.LoginAs(2);
         var bars = Enumerable.Repeat((30m, 100_000L), 21).Append((31m, 300_000L)).ToList();
-        WriteSeries("7501", "راصد الاختراق", bars);
+        WriteSeries("9751", "راصد الاختراق", bars);
         var boxes = new List<string>();
         using var closer = CloseMessageBoxes(boxes);
         using var form = new MultiStrategyScannerForm();
         form.Show();
         var source = Get<BindingSource>(form, "_bsAll");
-        ServerFixture.WaitFor(() => boxes.Count > 0 || source.DataSource is DataTable t && t.AsEnumerable().Any(r => Convert.ToString(r["رقم الشركة"]) == "7501"));
+        ServerFixture.WaitFor(() => boxes.Count > 0 || source.DataSource is DataTable t && t.AsEnumerable().Any(r => Convert.ToString(r["رقم الشركة"]) == "9751"));
         Assert.Empty(boxes);
-        var row = ((DataTable)source.DataSource).AsEnumerable().First(r => Convert.ToString(r["رقم الشركة"]) == "7501");
+        var row = ((DataTable)source.DataSource).AsEnumerable().First(r => Convert.ToString(r["رقم الشركة"]) == "9751");
         Assert.Equal("اختراق مع حجم", Convert.ToString(row["Signal"]));
         Assert.Equal(30.3m, Math.Round(Convert.ToDecimal(row["سعر الدخول"], System.Globalization.CultureInfo.InvariantCulture), 4));  // the 20-session high
         Assert.Equal(29.7m, Math.Round(Convert.ToDecimal(row["وقف الخسارة"], System.Globalization.CultureInfo.InvariantCulture), 4)); // the 5-session low
@@ -181,9 +181,9 @@ public sealed class ScannerToolsTests(ServerFixture server)
     public void StrategyFilterFiltersTheMarketTableAndSavesAndLoadsItsConditions()
     {
         server.LoginAs(2);
-        server.WritePrices("7601", "استراتيجية صاعدة", Series(30, 60m, 0.2m));
-        server.WritePrices("7602", "استراتيجية هابطة", Series(30, 70m, -0.2m));
-        using var main = OpenMainWindow("7602");
+        server.WritePrices("9761", "استراتيجية صاعدة", Series(30, 60m, 0.2m));
+        server.WritePrices("9762", "استراتيجية هابطة", Series(30, 70m, -0.2m));
+        using var main = OpenMainWindow("9762");
         ClickMenu(main, "🔎 فلترة الاستراتيجيات المتقدمة");
         using var filter = Application.OpenForms.OfType<AdvancedStrategyFilter>().Single();
         var conditions = Get<DataGridView>(filter, "dgvConditions");
@@ -193,8 +193,8 @@ public sealed class ScannerToolsTests(ServerFixture server)
         conditions.Rows.Add("VWAP", ">");                 // no value: refused, neither applied nor saved
         Get<Button>(filter, "btnApplyFilter").PerformClick();
         List<string> Shown() => results.Rows.Cast<DataGridViewRow>().Select(r => Cell(r, "📌 الرمز")).ToList();
-        Assert.Contains("7601", Shown());
-        Assert.DoesNotContain("7602", Shown());
+        Assert.Contains("9761", Shown());
+        Assert.DoesNotContain("9762", Shown());
 
         var boxes = new List<string>();
         using var closer = CloseMessageBoxes(boxes);
@@ -224,7 +224,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
     {
         server.LoginAs(2);
         var bars = PreMoveSeries();
-        WriteSeries("7701", "قبل التحرك", bars);
+        WriteSeries("9771", "قبل التحرك", bars);
         string home = Path.Combine(Path.GetTempPath(), "premove-" + Guid.NewGuid().ToString("N"));
         string? userHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         var boxes = new List<string>();
@@ -236,9 +236,9 @@ public sealed class ScannerToolsTests(ServerFixture server)
         var grid = Get<DataGridView>(form, "dgv");
         Get<ComboBox>(form, "cmbResultMode").SelectedItem = "كل النتائج";
         Get<NumericUpDown>(form, "nudMinimumScore").Value = 0;
-        try { ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "7701") != null, 40); }
+        try { ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9771") != null, 40); }
         catch (Exception) { Assert.Fail(Get<Label>(form, "lblStatus").Text + " rows=" + grid.Rows.Count + " boxes=" + string.Join(",", boxes)); }
-        var row = RowOf(grid, "الرمز", "7701");
+        var row = RowOf(grid, "الرمز", "9771");
         Assert.Equal("True", Cell(row, "مؤهل"));
         Assert.Equal("قبل التحرك", Cell(row, "التصنيف"));
         Assert.InRange(int.Parse(Cell(row, "الدرجة")), 65, 100);
@@ -248,12 +248,12 @@ public sealed class ScannerToolsTests(ServerFixture server)
         Get<Button>(form, "btnBestCandidates").PerformClick();
         ServerFixture.WaitFor(() => Application.OpenForms.OfType<BestCandidatesForm>().Any(), 40);
         using var best = Application.OpenForms.OfType<BestCandidatesForm>().Single();
-        Assert.NotNull(RowOf(Get<DataGridView>(best, "dgvCandidates"), "الرمز", "7701"));
+        Assert.NotNull(RowOf(Get<DataGridView>(best, "dgvCandidates"), "الرمز", "9771"));
 
-        form.GetType().GetField("contextStockId", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, 7701); // the row under the right click
+        form.GetType().GetField("contextStockId", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, 9771); // the row under the right click
         form.GetType().GetField("contextStockName", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, "قبل التحرك");
         Get<ContextMenuStrip>(form, "stockContextMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "📥 حفظ في المحفظة").PerformClick();
-        Assert.Equal(new[] { "7701\tقبل التحرك" }, File.ReadAllLines(Path.Combine(home, "MarketExplorer", "Portfolio", "stocks.tsv")));
+        Assert.Equal(new[] { "9771\tقبل التحرك" }, File.ReadAllLines(Path.Combine(home, "MarketExplorer", "Portfolio", "stocks.tsv")));
         Assert.Equal(new[] { "تم الحفظ" }, boxes);
     }
 }
