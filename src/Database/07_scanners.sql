@@ -16,7 +16,7 @@ GO
 
 -- Stocks whose session high reached within 2.5% of the resistance: the highest HIGH of the 20 closed sessions
 -- before the session, times @PrevHighFactor (Entry). AvgVol20 = mean VOLUME of those sessions; VolNow = the session's
--- VOLUME; CHG = change from the previous close in %; Stop = lowest LOW of the 5 closed sessions before the session;
+-- VOLUME; Change = LAST − the previous close, CHG = that change in %; Stop = lowest LOW of the 5 closed sessions before the session;
 -- Target1 = Entry + 2 × (Entry − Stop). Signal: over Entry with VolNow ≥ @VolSurgeFactor × AvgVol20 → اختراق مع حجم,
 -- over Entry → اختراق مقاومة, else اقتراب من المقاومة.
 CREATE PROCEDURE dbo.sp_ScanBreakouts
@@ -51,6 +51,7 @@ BEGIN
         HAVING COUNT(*) = 20
     )
     SELECT l.ID, l.NAME, l.LAST, l.OPEN_Price AS [Open], l.HIGH, l.LOW,
+           CAST(l.LAST - b.PrevClose AS DECIMAL(18,4)) AS Change,
            CAST(ROUND((l.LAST - b.PrevClose) * 100.0 / b.PrevClose, 2) AS DECIMAL(18,2)) AS CHG,
            CAST(b.AvgVol20 AS DECIMAL(18,2)) AS AvgVol20, l.VOLUME AS VolNow,
            CAST(b.High20 * @PrevHighFactor AS DECIMAL(18,4)) AS Entry,

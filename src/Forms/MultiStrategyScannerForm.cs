@@ -946,6 +946,7 @@ ORDER BY [History_date];", conn);
                 var previous = _bsAll.DataSource as DataTable;
                 // اربط الجدول مباشرة.
                 _bsAll.DataSource = dt;
+                dgvAll.DataSource = null; dgvAll.DataSource = _bsAll; // في Mono لا تُربط الأعمدة المعرّفة إلا عند تعيين مصدر الجدول
                 ApplyFilters();
                 Text = $"📊 راصد — {dt.Rows.Count} صف";
                 lblRefreshStatus.Text = $"آخر تحديث ناجح: {DateTime.Now:HH:mm:ss} | تلقائي كل 20 ثانية";

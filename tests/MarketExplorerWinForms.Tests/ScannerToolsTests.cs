@@ -174,6 +174,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
         Assert.Equal(29.7m, Math.Round(Convert.ToDecimal(row["وقف الخسارة"], System.Globalization.CultureInfo.InvariantCulture), 4)); // the 5-session low
         Assert.Equal(31.5m, Math.Round(Convert.ToDecimal(row["الهدف 1"], System.Globalization.CultureInfo.InvariantCulture), 4));
         Assert.Equal("3.0×", Convert.ToString(row["قوة الحجم"]));
+        Assert.Equal("1", Cell(RowOf(Get<DataGridView>(form, "dgvAll"), "رقم الشركة", "9751"), "التغير")); // the grid shows the scan: 31 − 30
         Assert.Equal(20000, Get<System.Windows.Forms.Timer>(form, "_timer").Interval);
     }
 

@@ -88,6 +88,7 @@ namespace MarketExplorerWinForms
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Padding = new Padding(3),
+                    ForeColor = Color.Black, // Mono لا يكمل لون النص الفارغ في نمط الخلية المستبدل
                     SelectionBackColor = Color.LightSteelBlue,
                     SelectionForeColor = Color.Black,
                     Font = new Font("Segoe UI", 9)
