@@ -87,6 +87,13 @@ public class SmartPortfolioForm : Form
         save.Click+=async(_,_)=>{save.Enabled=amount.Enabled=false;f.ControlBox=false;var ok=await ExecuteMutationAsync(new PortfolioCommand{Action="capital",Capital=amount.Value});f.ControlBox=true;save.Enabled=amount.Enabled=true;if(ok)f.Close();};
         f.FormClosing+=(_,e)=>{if(busy)e.Cancel=true;};dialogOpen=true;try{f.ShowDialog(this);}finally{dialogOpen=false;}
     }
+    // The order-book buy dialog records its buy through the same command as the trade dialog.
+    private void OpenBuyStockForm()
+    {
+        if(!ready||busy||dialogOpen)return;
+        using var f=new BuyStockForm(async(symbol,qty,price)=>await ExecuteMutationAsync(new PortfolioCommand{Action="buy",Symbol=StockKey(symbol),Quantity=qty,Price=price,Date=DateTime.SpecifyKind(DateTime.Now,DateTimeKind.Unspecified)}));
+        dialogOpen=true;try{f.ShowDialog(this);}finally{dialogOpen=false;}
+    }
     // Quote cells may arrive as native numbers or as text written in the
     // current or the invariant culture.
     private static decimal QuoteNumber(object? value)
@@ -194,6 +201,7 @@ public class SmartPortfolioForm : Form
             else OpenLots(true);
         },red);
         AddAction(actionsHost,"رأس مال المحفظة",OpenCapitalDialog,green);
+        AddAction(actionsHost,"🛒 شراء من دفتر الأوامر",OpenBuyStockForm,green);
         cashSummary=new Label{AutoSize=true,Margin=new Padding(10),ForeColor=green};
         actionsHost.Controls.Add(cashSummary);
         root.Controls.Add(actionsHost,0,2);
@@ -324,7 +332,7 @@ public class SmartPortfolioForm : Form
     {
         var g = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows=false, MultiSelect=false, SelectionMode=DataGridViewSelectionMode.FullRowSelect, RowHeadersVisible=false, BackgroundColor=Color.White, BorderStyle=BorderStyle.None, AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.None, EnableHeadersVisualStyles=false, ColumnHeadersVisible=true, ColumnHeadersHeight=44, ColumnHeadersHeightSizeMode=DataGridViewColumnHeadersHeightSizeMode.DisableResizing, RightToLeft=RightToLeft.Yes, AllowUserToOrderColumns=true };
         g.ColumnHeadersDefaultCellStyle=new DataGridViewCellStyle{BackColor=ink,ForeColor=Color.White,SelectionBackColor=ink,SelectionForeColor=Color.White,Font=Font,Alignment=DataGridViewContentAlignment.MiddleCenter};
-        g.DefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.White,ForeColor=ink,SelectionBackColor=Color.FromArgb(218,234,248),SelectionForeColor=ink,Padding=new Padding(4),NullValue="—",Alignment=DataGridViewContentAlignment.MiddleCenter};
+        g.DefaultCellStyle=new DataGridViewCellStyle{Font=Font,BackColor=Color.White,ForeColor=ink,SelectionBackColor=Color.FromArgb(218,234,248),SelectionForeColor=ink,Padding=new Padding(4),NullValue="—",Alignment=DataGridViewContentAlignment.MiddleCenter};
         g.AlternatingRowsDefaultCellStyle.BackColor=Color.FromArgb(246,249,252);g.RowTemplate.Height=37;
         g.CellFormatting += (_, e) =>
         {
@@ -644,7 +652,7 @@ public class SmartPortfolioForm : Form
         // Never persist against the index of a list rebuilt during refresh.
         // The command names the exact buy lot identifier chosen here.
         System.Func<StockTransaction?> chosen=()=>list.SelectedIndex>=0?lots[list.SelectedIndex]:null;
-        edit.Click+=async(_,_)=>{var p=chosen();if(p==null)return;if(p.Quantity!=p.RemainingQuantity){MessageBox.Show(f,"لا يمكن تعديل دفعة بيع منها جزء.");return;}using var d=Dialog("تصحيح دفعة الشراء",280);var t=Fields(d);var q=Number(p.Quantity,true),u=Number(p.PurchasePrice,false);var s=new Button{Text="حفظ التصحيح",Dock=DockStyle.Fill,DialogResult=DialogResult.OK};Field(t,"الكمية",q);Field(t,"سعر الشراء",u);Field(t,"",s);if(d.ShowDialog(f)!=DialogResult.OK)return;
+        edit.Click+=async(_,_)=>{var p=chosen();if(p==null)return;if(p.Quantity!=p.RemainingQuantity){MessageBox.Show(f,"لا يمكن تعديل دفعة بيع منها جزء.");return;}using var d=Dialog("تصحيح دفعة الشراء",280);var t=Fields(d);var q=Number(p.Quantity,true);var u=Number(p.PurchasePrice,false);var s=new Button{Text="حفظ التصحيح",Dock=DockStyle.Fill,DialogResult=DialogResult.OK};Field(t,"الكمية",q);Field(t,"سعر الشراء",u);Field(t,"",s);if(d.ShowDialog(f)!=DialogResult.OK)return;
             edit.Enabled=delete.Enabled=false;f.ControlBox=false;var ok=await ExecuteMutationAsync(new PortfolioCommand{Action="edit-lot",Id=p.TransactionId,Quantity=(int)q.Value,Price=u.Value});f.ControlBox=true;if(ok)f.Close();else {edit.Enabled=delete.Enabled=true;}
         };
         delete.Click+=async(_,_)=>{var p=chosen();if(p==null)return;if(p.Quantity!=p.RemainingQuantity){MessageBox.Show(f,"لا يمكن حذف دفعة بيع منها جزء.");return;}
