@@ -41,6 +41,5 @@ MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
-ChartHistoryRoutes.Map(app);
 ScannerToolsRoutes.Map(app);
 app.Run();

@@ -75,138 +75,156 @@ public sealed class ScannerToolsTests(ServerFixture server)
     [Fact]
     public void WeeklyTraderOpensFromTheMainWindowAndFiltersItsTable()
     {
-        server.LoginAs(2);
-        server.WritePrices("9711", "أسبوعي صاعد", Series(30, 20m, 0.2m));
-        server.WritePrices("9712", "أسبوعي هابط", Series(30, 30m, -0.2m));
-        using var main = OpenMainWindow("9712");
-        ClickMenu(main, "📈 المضارب الأسبوعي");
-        using var weekly = Application.OpenForms.OfType<WeeklyTraderForm>().Single();
-        var grid = Get<DataGridView>(weekly, "dgv");
-        var rising = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "9711");
-        Assert.Equal(Math.Round(25.8m * 1.01m, 4), Math.Round(Convert.ToDecimal(rising.Cells["أعلى"].Value), 4)); // the high the main window hands over
-        Get<CheckBox>(weekly, "chkDaily").Checked = true; // سيولة يومية > 0: the rising candle closes at its top, the falling one at its bottom
-        var shown = grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["📌 الرمز"].Value)).ToList();
-        Assert.Contains("9711", shown);
-        Assert.DoesNotContain("9712", shown);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            server.WritePrices("9711", "أسبوعي صاعد", Series(30, 20m, 0.2m));
+            server.WritePrices("9712", "أسبوعي هابط", Series(30, 30m, -0.2m));
+            using var main = OpenMainWindow("9712");
+            ClickMenu(main, "📈 المضارب الأسبوعي");
+            using var weekly = Application.OpenForms.OfType<WeeklyTraderForm>().Single();
+            var grid = Get<DataGridView>(weekly, "dgv");
+            var rising = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "9711");
+            Assert.Equal(Math.Round(25.8m * 1.01m, 4), Math.Round(Convert.ToDecimal(rising.Cells["أعلى"].Value), 4)); // the high the main window hands over
+            Get<CheckBox>(weekly, "chkDaily").Checked = true; // سيولة يومية > 0: the rising candle closes at its top, the falling one at its bottom
+            var shown = grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["📌 الرمز"].Value)).ToList();
+            Assert.Contains("9711", shown);
+            Assert.DoesNotContain("9712", shown);
+        });
     }
 
     [Fact]
     public void CandleControlListsBuyersControlWithItsPlan()
     {
-        server.LoginAs(2);
-        WriteSeries("9721", "سيطرة شموع", Bars(20m, 21m, 22m, 21.5m, 21.8m, 22.5m)); // 21.5 is the last bearish candle (high 22.22); 22.5 closes over it
-        using var form = new CandleControlForm();
-        form.Show();
-        var grid = Get<DataGridView>(form, "grid");
-        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "9721") != null);
-        var row = RowOf(grid, "Symbol", "9721");
-        Assert.Equal("1", Cell(row, "Signal"));
-        Assert.Equal("1", Cell(row, "Direction"));
-        Assert.Equal("0", Cell(row, "Age"));
-        Assert.Equal(22.22m, Math.Round(Convert.ToDecimal(row.Cells["EntryPrice"].Value), 4));
-        Assert.Equal(21.582m, Math.Round(Convert.ToDecimal(row.Cells["StopPrice"].Value), 4));   // the low of the last bullish candle (open 21.8 − 1%)
-        Assert.Equal(22.858m, Math.Round(Convert.ToDecimal(row.Cells["Target1"].Value), 4));     // entry + risk
-        Assert.Equal("نشطة", Cell(row, "PlanState"));
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            WriteSeries("9721", "سيطرة شموع", Bars(20m, 21m, 22m, 21.5m, 21.8m, 22.5m)); // 21.5 is the last bearish candle (high 22.22); 22.5 closes over it
+            using var form = new CandleControlForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "grid");
+            ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "9721") != null);
+            var row = RowOf(grid, "Symbol", "9721");
+            Assert.Equal("1", Cell(row, "Signal"));
+            Assert.Equal("1", Cell(row, "Direction"));
+            Assert.Equal("0", Cell(row, "Age"));
+            Assert.Equal(22.22m, Math.Round(Convert.ToDecimal(row.Cells["EntryPrice"].Value), 4));
+            Assert.Equal(21.582m, Math.Round(Convert.ToDecimal(row.Cells["StopPrice"].Value), 4));   // the low of the last bullish candle (open 21.8 − 1%)
+            Assert.Equal(22.858m, Math.Round(Convert.ToDecimal(row.Cells["Target1"].Value), 4));     // entry + risk
+            Assert.Equal("نشطة", Cell(row, "PlanState"));
 
-        Get<CheckBox>(form, "includeLive").Checked = false; // the closed candles alone: no bearish high broken yet
-        ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "9721") is { } r && Cell(r, "Direction") == "0");
+            Get<CheckBox>(form, "includeLive").Checked = false; // the closed candles alone: no bearish high broken yet
+            ServerFixture.WaitFor(() => RowOf(grid, "Symbol", "9721") is { } r && Cell(r, "Direction") == "0");
+        });
     }
 
     [Fact]
     public void AlModarebShowsTheCandleBreakoutWithEntryStopAndTarget()
     {
-        server.LoginAs(2);
-        var closes = Enumerable.Range(0, 25).Select(i => 20m + i * 0.1m).Concat(new[] { 22.2m, 22.3m, 22.9m }).ToArray();
-        WriteSeries("9731", "المضارب", Bars(closes));
-        using var form = new AlModarebForm();
-        Get<CheckBox>(form, "showAll").Checked = true;
-        Get<ComboBox>(form, "strategy").SelectedIndex = 0;
-        form.Show();
-        var grid = Get<DataGridView>(form, "grid");
-        ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9731") != null, 40);
-        var row = RowOf(grid, "الرمز", "9731");
-        Assert.Contains("سيطرة المشترين", Cell(row, "إشارة الشموع"));
-        Assert.Contains("غير مؤكدة", Cell(row, "إشارة الشموع"));          // the session's candle is still open
-        Assert.Equal(22.624m, Math.Round(Convert.ToDecimal(row.Cells["الاختراق"].Value), 4)); // high of the bearish 22.2 candle
-        Assert.Equal(22.9m, Convert.ToDecimal(row.Cells["الدخول"].Value));
-        Assert.Equal(22.077m, Math.Round(Convert.ToDecimal(row.Cells["الوقف"].Value), 4));   // low of the bullish session candle
-        Assert.Equal(24.1345m, Math.Round(Convert.ToDecimal(row.Cells["هدف 1.5R"].Value), 4));
-        Assert.NotEqual("", Cell(row, "التقييم"));
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var closes = Enumerable.Range(0, 25).Select(i => 20m + i * 0.1m).Concat(new[] { 22.2m, 22.3m, 22.9m }).ToArray();
+            WriteSeries("9731", "المضارب", Bars(closes));
+            using var form = new AlModarebForm();
+            Get<CheckBox>(form, "showAll").Checked = true;
+            Get<ComboBox>(form, "strategy").SelectedIndex = 0;
+            form.Show();
+            var grid = Get<DataGridView>(form, "grid");
+            ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9731") != null, 40);
+            var row = RowOf(grid, "الرمز", "9731");
+            Assert.Contains("سيطرة المشترين", Cell(row, "إشارة الشموع"));
+            Assert.Contains("غير مؤكدة", Cell(row, "إشارة الشموع"));          // the session's candle is still open
+            Assert.Equal(22.624m, Math.Round(Convert.ToDecimal(row.Cells["الاختراق"].Value), 4)); // high of the bearish 22.2 candle
+            Assert.Equal(22.9m, Convert.ToDecimal(row.Cells["الدخول"].Value));
+            Assert.Equal(22.077m, Math.Round(Convert.ToDecimal(row.Cells["الوقف"].Value), 4));   // low of the bullish session candle
+            Assert.Equal(24.1345m, Math.Round(Convert.ToDecimal(row.Cells["هدف 1.5R"].Value), 4));
+            Assert.NotEqual("", Cell(row, "التقييم"));
+        });
     }
 
     [Fact]
     public void FilterReaderWeighsTheMatchedFilters()
     {
-        server.LoginAs(2);
-        var closes = Enumerable.Range(0, 34).Select(i => 20m + i * 0.1m).Append(24.5m).ToArray();
-        WriteSeries("9741", "قارئ الفلاتر", Bars(closes));
-        using var form = new FilterReaderForm();
-        form.Show();
-        var grid = Get<DataGridView>(form, "dgvFilters");
-        Get<ComboBox>(form, "cboViewMode").SelectedItem = "جميع الأسهم";
-        ServerFixture.WaitFor(() => RowOf(grid, "الرقم", "9741") != null);
-        var row = RowOf(grid, "الرقم", "9741");
-        Assert.Equal(24.5m, Convert.ToDecimal(row.Cells["سعر الإغلاق"].Value));
-        foreach (var matched in new[] { "سيولة يومية", "سيولة أسبوعية", "سيولة شهرية", "اختراق جديد", "مؤشر دخول", "فوق متوسط 20", "إغلاق أعلى" })
-            Assert.True(Cell(row, matched) == "مطابق", matched);
-        Assert.Equal("غير مطابق", Cell(row, "شراء فوري")); // RSI is 100 after closes that only rise
-        Assert.Equal("7", Cell(row, "عدد الفلاتر المطابقة"));
-        Assert.Equal("13", Cell(row, "نقاط القوة"));        // 1+2+2 liquidity, +2 all three, 2 breakout, 2 entry, 1+1 others
-        Assert.Equal("فرصة قوية", Cell(row, "التصنيف"));
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var closes = Enumerable.Range(0, 34).Select(i => 20m + i * 0.1m).Append(24.5m).ToArray();
+            WriteSeries("9741", "قارئ الفلاتر", Bars(closes));
+            using var form = new FilterReaderForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgvFilters");
+            Get<ComboBox>(form, "cboViewMode").SelectedItem = "جميع الأسهم";
+            ServerFixture.WaitFor(() => RowOf(grid, "الرقم", "9741") != null);
+            var row = RowOf(grid, "الرقم", "9741");
+            Assert.Equal(24.5m, Convert.ToDecimal(row.Cells["سعر الإغلاق"].Value));
+            foreach (var matched in new[] { "سيولة يومية", "سيولة أسبوعية", "سيولة شهرية", "اختراق جديد", "مؤشر دخول", "فوق متوسط 20", "إغلاق أعلى" })
+                Assert.True(Cell(row, matched) == "مطابق", matched);
+            Assert.Equal("غير مطابق", Cell(row, "شراء فوري")); // RSI is 100 after closes that only rise
+            Assert.Equal("7", Cell(row, "عدد الفلاتر المطابقة"));
+            Assert.Equal("13", Cell(row, "نقاط القوة"));        // 1+2+2 liquidity, +2 all three, 2 breakout, 2 entry, 1+1 others
+            Assert.Equal("فرصة قوية", Cell(row, "التصنيف"));
+        });
     }
 
     [Fact]
     public void MultiStrategyScannerListsTheBreakoutWithVolume()
     {
-        server.LoginAs(2);
-        var bars = Enumerable.Repeat((30m, 100_000L), 21).Append((31m, 300_000L)).ToList();
-        WriteSeries("9751", "راصد الاختراق", bars);
-        var boxes = new List<string>();
-        using var closer = CloseMessageBoxes(boxes);
-        using var form = new MultiStrategyScannerForm();
-        form.Show();
-        var source = Get<BindingSource>(form, "_bsAll");
-        ServerFixture.WaitFor(() => boxes.Count > 0 || source.DataSource is DataTable t && t.AsEnumerable().Any(r => Convert.ToString(r["رقم الشركة"]) == "9751"));
-        Assert.Empty(boxes);
-        var row = ((DataTable)source.DataSource).AsEnumerable().First(r => Convert.ToString(r["رقم الشركة"]) == "9751");
-        Assert.Equal("اختراق مع حجم", Convert.ToString(row["Signal"]));
-        Assert.Equal(30.3m, Math.Round(Convert.ToDecimal(row["سعر الدخول"], System.Globalization.CultureInfo.InvariantCulture), 4));  // the 20-session high
-        Assert.Equal(29.7m, Math.Round(Convert.ToDecimal(row["وقف الخسارة"], System.Globalization.CultureInfo.InvariantCulture), 4)); // the 5-session low
-        Assert.Equal(31.5m, Math.Round(Convert.ToDecimal(row["الهدف 1"], System.Globalization.CultureInfo.InvariantCulture), 4));
-        Assert.Equal("3.0×", Convert.ToString(row["قوة الحجم"]));
-        Assert.Equal("1", Cell(RowOf(Get<DataGridView>(form, "dgvAll"), "رقم الشركة", "9751"), "التغير")); // the grid shows the scan: 31 − 30
-        Assert.Equal(20000, Get<System.Windows.Forms.Timer>(form, "_timer").Interval);
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var bars = Enumerable.Repeat((30m, 100_000L), 21).Append((31m, 300_000L)).ToList();
+            WriteSeries("9751", "راصد الاختراق", bars);
+            var boxes = new List<string>();
+            using var closer = CloseMessageBoxes(boxes);
+            using var form = new MultiStrategyScannerForm();
+            form.Show();
+            var source = Get<BindingSource>(form, "_bsAll");
+            ServerFixture.WaitFor(() => boxes.Count > 0 || source.DataSource is DataTable t && t.AsEnumerable().Any(r => Convert.ToString(r["رقم الشركة"]) == "9751"));
+            Assert.Empty(boxes);
+            var row = ((DataTable)source.DataSource).AsEnumerable().First(r => Convert.ToString(r["رقم الشركة"]) == "9751");
+            Assert.Equal("اختراق مع حجم", Convert.ToString(row["Signal"]));
+            Assert.Equal(30.3m, Math.Round(Convert.ToDecimal(row["سعر الدخول"], System.Globalization.CultureInfo.InvariantCulture), 4));  // the 20-session high
+            Assert.Equal(29.7m, Math.Round(Convert.ToDecimal(row["وقف الخسارة"], System.Globalization.CultureInfo.InvariantCulture), 4)); // the 5-session low
+            Assert.Equal(31.5m, Math.Round(Convert.ToDecimal(row["الهدف 1"], System.Globalization.CultureInfo.InvariantCulture), 4));
+            Assert.Equal("3.0×", Convert.ToString(row["قوة الحجم"]));
+            Assert.Equal("1", Cell(RowOf(Get<DataGridView>(form, "dgvAll"), "رقم الشركة", "9751"), "التغير")); // the grid shows the scan: 31 − 30
+            Assert.Equal(20000, Get<System.Windows.Forms.Timer>(form, "_timer").Interval);
+        });
     }
 
     [Fact]
     public void StrategyFilterFiltersTheMarketTableAndSavesAndLoadsItsConditions()
     {
-        server.LoginAs(2);
-        server.WritePrices("9761", "استراتيجية صاعدة", Series(30, 60m, 0.2m));
-        server.WritePrices("9762", "استراتيجية هابطة", Series(30, 70m, -0.2m));
-        using var main = OpenMainWindow("9762");
-        ClickMenu(main, "🔎 فلترة الاستراتيجيات المتقدمة");
-        using var filter = Application.OpenForms.OfType<AdvancedStrategyFilter>().Single();
-        var conditions = Get<DataGridView>(filter, "dgvConditions");
-        var results = Get<DataGridView>(filter, "dgvResults");
-        conditions.Rows.Add("سيولة يومية", ">", "0");
-        conditions.Rows.Add("الإغلاق", ">", "50");
-        conditions.Rows.Add("VWAP", ">");                 // no value: refused, neither applied nor saved
-        Get<Button>(filter, "btnApplyFilter").PerformClick();
-        List<string> Shown() => results.Rows.Cast<DataGridViewRow>().Select(r => Cell(r, "📌 الرمز")).ToList();
-        Assert.Contains("9761", Shown());
-        Assert.DoesNotContain("9762", Shown());
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            server.WritePrices("9761", "استراتيجية صاعدة", Series(30, 60m, 0.2m));
+            server.WritePrices("9762", "استراتيجية هابطة", Series(30, 70m, -0.2m));
+            using var main = OpenMainWindow("9762");
+            ClickMenu(main, "🔎 فلترة الاستراتيجيات المتقدمة");
+            using var filter = Application.OpenForms.OfType<AdvancedStrategyFilter>().Single();
+            var conditions = Get<DataGridView>(filter, "dgvConditions");
+            var results = Get<DataGridView>(filter, "dgvResults");
+            conditions.Rows.Add("سيولة يومية", ">", "0");
+            conditions.Rows.Add("الإغلاق", ">", "50");
+            conditions.Rows.Add("VWAP", ">");                 // no value: refused, neither applied nor saved
+            Get<Button>(filter, "btnApplyFilter").PerformClick();
+            List<string> Shown() => results.Rows.Cast<DataGridViewRow>().Select(r => Cell(r, "📌 الرمز")).ToList();
+            Assert.Contains("9761", Shown());
+            Assert.DoesNotContain("9762", Shown());
 
-        var boxes = new List<string>();
-        using var closer = CloseMessageBoxes(boxes);
-        var strategies = Get<ComboBox>(filter, "cmbStrategies");
-        string name = "سيولة فوق 50 " + Guid.NewGuid().ToString("N").Substring(0, 4);
-        strategies.Text = name;
-        Get<Button>(filter, "btnSaveStrategy").PerformClick();
-        conditions.Rows.Clear();
-        strategies.SelectedItem = name;
-        Assert.Equal(new[] { "سيولة يومية|>|0", "الإغلاق|>|50" },
-            conditions.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}|{r.Cells[1].Value}|{r.Cells[2].Value}"));
+            var boxes = new List<string>();
+            using var closer = CloseMessageBoxes(boxes);
+            var strategies = Get<ComboBox>(filter, "cmbStrategies");
+            string name = "سيولة فوق 50 " + Guid.NewGuid().ToString("N").Substring(0, 4);
+            strategies.Text = name;
+            Get<Button>(filter, "btnSaveStrategy").PerformClick();
+            conditions.Rows.Clear();
+            strategies.SelectedItem = name;
+            Assert.Equal(new[] { "سيولة يومية|>|0", "الإغلاق|>|50" },
+                conditions.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value}|{r.Cells[1].Value}|{r.Cells[2].Value}"));
+        });
     }
 
     /// <summary>An uptrend (+1%, +1%, −0.5% on high/high/low volume), then a tight base just under its top, then the session's candle.</summary>
@@ -223,38 +241,41 @@ public sealed class ScannerToolsTests(ServerFixture server)
     [Fact]
     public void PreMoveScannerScoresTheBaseAndSavesTheStockToItsList()
     {
-        server.LoginAs(2);
-        var bars = PreMoveSeries();
-        WriteSeries("9771", "قبل التحرك", bars);
-        string home = Path.Combine(Path.GetTempPath(), "premove-" + Guid.NewGuid().ToString("N"));
-        string? userHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        var boxes = new List<string>();
-        using var closer = CloseMessageBoxes(boxes);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home); // the form keeps its list under LocalApplicationData, read when it is made
-        using var form = new PreMoveStockScannerForm();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", userHome);
-        form.Show();
-        var grid = Get<DataGridView>(form, "dgv");
-        Get<ComboBox>(form, "cmbResultMode").SelectedItem = "كل النتائج";
-        Get<NumericUpDown>(form, "nudMinimumScore").Value = 0;
-        try { ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9771") != null, 40); }
-        catch (Exception) { Assert.Fail(Get<Label>(form, "lblStatus").Text + " rows=" + grid.Rows.Count + " boxes=" + string.Join(",", boxes)); }
-        var row = RowOf(grid, "الرمز", "9771");
-        Assert.Equal("True", Cell(row, "مؤهل"));
-        Assert.Equal("قبل التحرك", Cell(row, "التصنيف"));
-        Assert.InRange(int.Parse(Cell(row, "الدرجة")), 65, 100);
-        Assert.Equal(bars[^2].Item1, Math.Round(Convert.ToDecimal(row.Cells["الإغلاق"].Value), 4));      // the last closed session
-        Assert.Equal(bars[^1].Item1, Math.Round(Convert.ToDecimal(row.Cells["السعر الحالي"].Value), 4)); // the session's live price
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            var bars = PreMoveSeries();
+            WriteSeries("9771", "قبل التحرك", bars);
+            string home = Path.Combine(Path.GetTempPath(), "premove-" + Guid.NewGuid().ToString("N"));
+            string? userHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            var boxes = new List<string>();
+            using var closer = CloseMessageBoxes(boxes);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home); // the form keeps its list under LocalApplicationData, read when it is made
+            using var form = new PreMoveStockScannerForm();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", userHome);
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgv");
+            Get<ComboBox>(form, "cmbResultMode").SelectedItem = "كل النتائج";
+            Get<NumericUpDown>(form, "nudMinimumScore").Value = 0;
+            try { ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9771") != null, 40); }
+            catch (Exception) { Assert.Fail(Get<Label>(form, "lblStatus").Text + " rows=" + grid.Rows.Count + " boxes=" + string.Join(",", boxes)); }
+            var row = RowOf(grid, "الرمز", "9771");
+            Assert.Equal("True", Cell(row, "مؤهل"));
+            Assert.Equal("قبل التحرك", Cell(row, "التصنيف"));
+            Assert.InRange(int.Parse(Cell(row, "الدرجة")), 65, 100);
+            Assert.Equal(bars[^2].Item1, Math.Round(Convert.ToDecimal(row.Cells["الإغلاق"].Value), 4));      // the last closed session
+            Assert.Equal(bars[^1].Item1, Math.Round(Convert.ToDecimal(row.Cells["السعر الحالي"].Value), 4)); // the session's live price
 
-        Get<Button>(form, "btnBestCandidates").PerformClick();
-        ServerFixture.WaitFor(() => Application.OpenForms.OfType<BestCandidatesForm>().Any(), 40);
-        using var best = Application.OpenForms.OfType<BestCandidatesForm>().Single();
-        Assert.NotNull(RowOf(Get<DataGridView>(best, "dgvCandidates"), "الرمز", "9771"));
+            Get<Button>(form, "btnBestCandidates").PerformClick();
+            ServerFixture.WaitFor(() => Application.OpenForms.OfType<BestCandidatesForm>().Any(), 40);
+            using var best = Application.OpenForms.OfType<BestCandidatesForm>().Single();
+            Assert.NotNull(RowOf(Get<DataGridView>(best, "dgvCandidates"), "الرمز", "9771"));
 
-        form.GetType().GetField("contextStockId", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, 9771); // the row under the right click
-        form.GetType().GetField("contextStockName", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, "قبل التحرك");
-        Get<ContextMenuStrip>(form, "stockContextMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "📥 حفظ في المحفظة").PerformClick();
-        Assert.Equal(new[] { "9771\tقبل التحرك" }, File.ReadAllLines(Path.Combine(home, "MarketExplorer", "Portfolio", "stocks.tsv")));
-        Assert.Equal(new[] { "تم الحفظ" }, boxes);
+            form.GetType().GetField("contextStockId", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, 9771); // the row under the right click
+            form.GetType().GetField("contextStockName", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, "قبل التحرك");
+            Get<ContextMenuStrip>(form, "stockContextMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "📥 حفظ في المحفظة").PerformClick();
+            Assert.Equal(new[] { "9771\tقبل التحرك" }, File.ReadAllLines(Path.Combine(home, "MarketExplorer", "Portfolio", "stocks.tsv")));
+            Assert.Equal(new[] { "تم الحفظ" }, boxes);
+        });
     }
 }
