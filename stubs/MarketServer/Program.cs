@@ -41,5 +41,6 @@ MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
+TrendRoutes.Map(app);
 ScannerToolsRoutes.Map(app);
 app.Run();
