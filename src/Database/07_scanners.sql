@@ -14,11 +14,12 @@ GO
 CREATE INDEX IX_StrategyFilters_Name ON dbo.StrategyFilters(StrategyName);
 GO
 
--- Stocks whose session high reached within 2.5% of the resistance: the highest HIGH of the 20 closed sessions
--- before the session, times @PrevHighFactor (Entry). AvgVol20 = mean VOLUME of those sessions; VolNow = the session's
--- VOLUME; Change = LAST − the previous close, CHG = that change in %; Stop = lowest LOW of the 5 closed sessions before the session;
--- Target1 = Entry + 2 × (Entry − Stop). Signal: over Entry with VolNow ≥ @VolSurgeFactor × AvgVol20 → اختراق مع حجم,
--- over Entry → اختراق مقاومة, else اقتراب من المقاومة.
+-- Stocks whose session high reached within 2.5% of the resistance, under the column names its callers
+-- (MultiStrategyScannerForm, WolfeWatchlistForm) read: سعر الدخول = the highest HIGH of the 20 closed sessions before the
+-- session × @PrevHighFactor; متوسط حجم 20 (AvgVolume20, as the Wolfe list names it) = mean VOLUME of those sessions; Volume = the session's;
+-- التغير = LAST − the previous close, التغير% = that change in %; وقف الخسارة = lowest LOW of the 5 closed sessions
+-- before the session; Target = entry + 2 × (entry − stop). Signal: over the entry with Volume ≥ @VolSurgeFactor ×
+-- متوسط حجم 20 → اختراق مع حجم, over the entry → اختراق مقاومة, else اقتراب من المقاومة.
 CREATE PROCEDURE dbo.sp_ScanBreakouts
     @VolSurgeFactor DECIMAL(10,4) = 1.5,
     @PrevHighFactor DECIMAL(10,4) = 1.0
@@ -50,13 +51,14 @@ BEGIN
         GROUP BY ID
         HAVING COUNT(*) = 20
     )
-    SELECT l.ID, l.NAME, l.LAST, l.OPEN_Price AS [Open], l.HIGH, l.LOW,
-           CAST(l.LAST - b.PrevClose AS DECIMAL(18,4)) AS Change,
-           CAST(ROUND((l.LAST - b.PrevClose) * 100.0 / b.PrevClose, 2) AS DECIMAL(18,2)) AS CHG,
-           CAST(b.AvgVol20 AS DECIMAL(18,2)) AS AvgVol20, l.VOLUME AS VolNow,
-           CAST(b.High20 * @PrevHighFactor AS DECIMAL(18,4)) AS Entry,
-           CAST(b.High20 * @PrevHighFactor + 2 * (b.High20 * @PrevHighFactor - b.Low5) AS DECIMAL(18,4)) AS Target1,
-           CAST(b.Low5 AS DECIMAL(18,4)) AS Stop,
+    SELECT l.ID AS [رقم الشركة], l.ID AS Symbol, l.NAME AS [اسم الشركة], l.LAST AS [الإغلاق], l.OPEN_Price AS [الافتتاح],
+           l.HIGH AS [الاعلى], l.LOW AS [الادنى],
+           CAST(l.LAST - b.PrevClose AS DECIMAL(18,4)) AS [التغير],
+           CAST(ROUND((l.LAST - b.PrevClose) * 100.0 / b.PrevClose, 2) AS DECIMAL(18,2)) AS [التغير%],
+           CAST(b.AvgVol20 AS DECIMAL(18,2)) AS [متوسط حجم 20], CAST(b.AvgVol20 AS DECIMAL(18,2)) AS AvgVolume20, l.VOLUME AS Volume,
+           CAST(b.High20 * @PrevHighFactor AS DECIMAL(18,4)) AS [سعر الدخول],
+           CAST(b.High20 * @PrevHighFactor + 2 * (b.High20 * @PrevHighFactor - b.Low5) AS DECIMAL(18,4)) AS Target,
+           CAST(b.Low5 AS DECIMAL(18,4)) AS [وقف الخسارة],
            CASE WHEN l.LAST > b.High20 * @PrevHighFactor AND l.VOLUME >= @VolSurgeFactor * b.AvgVol20 THEN N'اختراق مع حجم'
                 WHEN l.LAST > b.High20 * @PrevHighFactor THEN N'اختراق مقاومة'
                 ELSE N'اقتراب من المقاومة' END AS Signal

@@ -26,10 +26,10 @@ public sealed class ScannerToolsTests(ServerFixture server)
     }
 
     /// <summary>Closed candles on the trading days before the session and the session's live row; open = previous close, high/low ±1%.</summary>
-    void WriteSeries(string id, string name, IReadOnlyList<(decimal Close, long Volume)> bars)
+    void WriteSeries(string id, string name, IReadOnlyList<(decimal Close, long Volume)> bars, DateTime? lastClosed = null)
     {
         var days = new List<DateTime>();
-        for (var day = SessionDay().AddDays(-1); days.Count < bars.Count - 1; day = day.AddDays(-1))
+        for (var day = lastClosed ?? SessionDay().AddDays(-1); days.Count < bars.Count - 1; day = day.AddDays(-1))
             if (day.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday)) days.Insert(0, day);
         for (int i = 0; i < bars.Count; i++)
         {
@@ -245,7 +245,10 @@ public sealed class ScannerToolsTests(ServerFixture server)
         {
             server.LoginAs(2);
             var bars = PreMoveSeries();
-            WriteSeries("9771", "قبل التحرك", bars);
+            // the scanner wants the stock's last closed session to be the market's latest one, whatever other tests wrote
+        using var latest = MarketExplorer.Database.ExecuteQuery("SELECT MAX(History_date) FROM dbo.DailyPrice_History");
+        var lastClosed = latest.Rows[0][0] is DateTime d && d.Date > SessionDay().AddDays(-1) ? d.Date : SessionDay().AddDays(-1);
+        WriteSeries("9771", "قبل التحرك", bars, lastClosed);
             string home = Path.Combine(Path.GetTempPath(), "premove-" + Guid.NewGuid().ToString("N"));
             string? userHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             var boxes = new List<string>();
@@ -260,7 +263,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
             try { ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9771") != null, 40); }
             catch (Exception) { Assert.Fail(Get<Label>(form, "lblStatus").Text + " rows=" + grid.Rows.Count + " boxes=" + string.Join(",", boxes)); }
             var row = RowOf(grid, "الرمز", "9771");
-            Assert.Equal("True", Cell(row, "مؤهل"));
+            Assert.True(Cell(row, "مؤهل") == "True", Cell(row, "تحذير"));
             Assert.Equal("قبل التحرك", Cell(row, "التصنيف"));
             Assert.InRange(int.Parse(Cell(row, "الدرجة")), 65, 100);
             Assert.Equal(bars[^2].Item1, Math.Round(Convert.ToDecimal(row.Cells["الإغلاق"].Value), 4));      // the last closed session
