@@ -271,7 +271,7 @@ namespace MarketExplorerWinForms
             }
 
             var first = dgvAll.FirstDisplayedScrollingRowIndex;
-            if (first >= 0)
+            if (first >= 0 && first < dgvAll.Rows.Count) // Mono gives 0 for an empty grid
             {
                 _firstRowBefore = first;
                 _topRowKeyBefore = RowKey(dgvAll.Rows[first]);
@@ -946,6 +946,7 @@ ORDER BY [History_date];", conn);
                 var previous = _bsAll.DataSource as DataTable;
                 // اربط الجدول مباشرة.
                 _bsAll.DataSource = dt;
+                dgvAll.DataSource = null; dgvAll.DataSource = _bsAll; // في Mono لا تُربط الأعمدة المعرّفة إلا عند تعيين مصدر الجدول
                 ApplyFilters();
                 Text = $"📊 راصد — {dt.Rows.Count} صف";
                 lblRefreshStatus.Text = $"آخر تحديث ناجح: {DateTime.Now:HH:mm:ss} | تلقائي كل 20 ثانية";
