@@ -59,3 +59,26 @@ internal static class HttpStatusCompat
         public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
     }
 }
+
+internal static class EnvironmentCompat
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // The compiler's helper for array[a..b] (net48 lacks it).
+    internal static class RuntimeHelpers
+    {
+        public static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(array.Length);
+            var result = new T[length];
+            Array.Copy(array, offset, result, 0, length);
+            return result;
+        }
+    }
+}

@@ -14,7 +14,7 @@ public sealed partial class LiquidityWave15Form : Form
             .Select( r => new Sample( Convert.ToDateTime( r["ObservedAt"], CultureInfo.InvariantCulture ), Convert.ToInt64( r["SampleId"], CultureInfo.InvariantCulture ),
                 Convert.ToDecimal( r["Price"], CultureInfo.InvariantCulture ), Convert.ToDecimal( r["Daily"], CultureInfo.InvariantCulture ), ReadTradeCount( r ) ) )
             .Where( s => s.At.Date == day.Date ).OrderBy( s => s.At ).ThenBy( s => s.Id ).GroupBy( s => s.At ).Select( g => g.Last() ).ToArray();
-        var bars = candles.AsEnumerable().Where( r => !r.IsNull( "CandleStart" ) && !r.IsNull( "Open" ) && !r.IsNull( "High" ) && !r.IsNull( "Low" ) && !r.IsNull( "Close" ) )
+        var bars = candles.AsEnumerable().Where( r => Convert.ToString( r["Symbol"] )?.Trim() == symbol && !r.IsNull( "CandleStart" ) && !r.IsNull( "Open" ) && !r.IsNull( "High" ) && !r.IsNull( "Low" ) && !r.IsNull( "Close" ) )
             .Select( r => new Bar( Convert.ToDateTime( r["CandleStart"], CultureInfo.InvariantCulture ), Convert.ToDecimal( r["Open"], CultureInfo.InvariantCulture ), Convert.ToDecimal( r["High"], CultureInfo.InvariantCulture ), Convert.ToDecimal( r["Low"], CultureInfo.InvariantCulture ), Convert.ToDecimal( r["Close"], CultureInfo.InvariantCulture ) ) )
             .Where( b => b.Start.Date == day.Date ).OrderBy( b => b.Start ).GroupBy( b => b.Start ).Select( g => g.First() ).ToArray();
         var waves = new List<Wave>(); var pending = new List<int>(); var barIndex = 0; var state = 0; Sample? extreme = null, previous = null;
@@ -99,4 +99,30 @@ public sealed partial class LiquidityWave15Form : Form
     private sealed record MarketReading( decimal? Close, decimal? High, decimal? Low, decimal? Trades );
 
     private sealed partial record Sample( DateTime At, long Id, decimal Price, decimal Flow, decimal? Trades = null );
+
+    private sealed record Bar(DateTime Start, decimal Open, decimal High, decimal Low, decimal Close)
+    {
+        public DateTime End => Start.AddMinutes(15);
+    }
+
+    private sealed record Wave(
+        bool Profit,
+        Sample Extreme,
+        Sample Observed,
+        DateTime? ConfirmedAt = null,
+        decimal? Williams = null,
+        bool Expired = false,
+        decimal? ObservedWilliams = null);
+
+    private sealed record Result(
+        Bar[] Bars,
+        Wave[] Waves,
+        Sample[] Recent,
+        decimal? Williams,
+        decimal? ObservedHigh,
+        decimal? ObservedLow,
+        Sample[] AllReadings)
+    {
+        public Sample? LastSample => Recent.LastOrDefault();
+    }
 }

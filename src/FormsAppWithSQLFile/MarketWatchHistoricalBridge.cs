@@ -2,6 +2,7 @@ using Microsoft.Data.SqlClient;
 using System.Data;
 using System.Globalization;
 using System.Net.Http;
+using MarketExplorerWinForms.Services;
 
 namespace MarketExplorerWinForms;
 

@@ -38,4 +38,6 @@ MonitorRoutes.Map(app);
 VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
+VolumeProfileRoutes.Map(app);
+WyckoffRoutes.Map(app);
 app.Run();

@@ -36,7 +36,7 @@ public sealed partial class LiquidityWave15Form:Form
         if(disposing&&!closing){closing=true;timer.Dispose();lifetime.Cancel();lifetime.Dispose();}
         base.Dispose(disposing);
     }
-    async Task LoadAsync(bool lookup)
+    async Task LoadAsync(bool lookup=false)
     {
         if(closing||loading)return;
         var requested=lookup?search.Text.Trim():symbol;
@@ -68,7 +68,7 @@ public sealed partial class LiquidityWave15Form:Form
             var result=await Task.Run(()=>Analyze(
                 samples,candles, requested,day,now,token),token);
             token.ThrowIfCancellationRequested();
-            symbol=requested;this.stockName=stockName;
+            symbol=requested;this.stockName=stockName;shown=result;
             Render(day,result);
             RenderLive(day,now,result,market);
             RenderSignals(day,now,result);
