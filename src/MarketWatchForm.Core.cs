@@ -52,6 +52,7 @@ namespace MarketExplorerWinForms
             try
             {
                 originalData = await MarketDataApi.ReadTableAsync("api/market/watch");
+                await MarketWatchHistoricalBridge.ApplyAsync(originalData);
                 bindingSource.DataSource = originalData;
                 dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
                 dgvMarket.DataSource = bindingSource;
