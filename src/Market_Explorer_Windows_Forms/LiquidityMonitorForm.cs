@@ -230,13 +230,14 @@ public sealed class LiquidityMonitorForm : Form
         emptyLabel.Visible = data.DefaultView.Count == 0;
     }
 
+    private static readonly Font ReportRegular = new("Tahoma", 11, FontStyle.Regular), ReportBold = new("Tahoma", 11, FontStyle.Bold);
+
     private void AppendReport(string text, Color color, bool bold)
     {
         details.SelectionStart = details.TextLength;
         details.SelectionLength = 0;
         details.SelectionColor = color;
-        using var font = new Font("Tahoma", 11, bold ? FontStyle.Bold : FontStyle.Regular);
-        details.SelectionFont = font;
+        details.SelectionFont = bold ? ReportBold : ReportRegular;   // kept alive: Mono's RichTextBox draws with the font later
         details.AppendText(text);
     }
 

@@ -48,6 +48,37 @@ public sealed class LiquidityToolsTests(ServerFixture server)
     }
 
     [Fact]
+    public void LiquidityMonitorListsABreakoutAndOpensItsChart()
+    {
+        server.LoginAs(2);
+        // 30 falling sessions to a swing low, then a steady climb; today closes at its high above the low's trigger
+        var today = DateTime.UtcNow.AddHours(3).Date;
+        var closes = Enumerable.Range(0, 30).Select(i => 20 - i * 0.2).Concat(Enumerable.Range(1, 20).Select(i => 14.2 + i * 0.25)).ToList();
+        for (int i = 0; i < closes.Count; i++)
+            server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES ('1550', @d, @o, @h, @l, @c, 5000)",
+                ("@d", today.AddDays(i - closes.Count)), ("@o", closes[i] + (i < 30 ? 0.1 : -0.1)), ("@h", closes[i] + (i < 30 ? 0.15 : i % 2 == 1 ? 0.05 : 0.3)), ("@l", closes[i] - (i < 30 ? 0.05 : 0.15)), ("@c", closes[i]));
+        double last = closes[^1];
+        server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, OPEN_Price, HIGH, LOW, LAST, VOLUME, go1m_1) VALUES ('1550', N'مراقب الاختراق', @o, @h, @l, @h, 9000, @t)",
+            ("@o", last), ("@h", last + 0.4), ("@l", last - 0.1), ("@t", today.AddHours(11)));
+        ServerFixture.OnUi(() =>
+        {
+            using var form = new LiquidityMonitorForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "grid");
+            var status = Get<Label>(form, "status");
+            ServerFixture.WaitFor(() => Row(grid, "Symbol", "1550") != null || status.Text.StartsWith("تعذر"), 40);
+            var row = Row(grid, "Symbol", "1550");
+            Assert.True(row != null, status.Text);
+            Assert.Equal("اختراق مؤكد بالإغلاق", row!.Cells["EntryStatus"].Value);
+            Assert.Equal(last + 0.4, Convert.ToDouble(row.Cells["Last"].Value), 6);
+            grid.CurrentCell = row.Cells["Name"];
+            form.GetType().GetMethod("OpenChart", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
+            Assert.Single(form.OwnedForms.OfType<AdvancedStockChartForm>());
+            form.Close();
+        });
+    }
+
+    [Fact]
     public void VolumeProfilePointOfControlIsThePriceWithTheMostVolume()
     {
         server.LoginAs(2);
