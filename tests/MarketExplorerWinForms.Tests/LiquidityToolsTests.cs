@@ -93,6 +93,9 @@ public sealed class LiquidityToolsTests(ServerFixture server)
             ServerFixture.WaitFor(() => grid.Columns.Contains("الرمز") && Row(grid, "الرمز", "1520") != null, 40);
             var poc = Convert.ToDouble(Row(grid, "الرمز", "1520")!.Cells["POC"].Value);
             Assert.InRange(poc, 13.86, 14.14);   // inside the heavy sessions' candles (14 ± 1%)
+            grid.CurrentCell = Row(grid, "الرمز", "1520")!.Cells[0];
+            form.GetType().GetMethod("OpenChart", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
+            Assert.Single(form.OwnedForms.OfType<VolumeProfileChartForm>());
             form.Close();
         });
     }
@@ -130,7 +133,7 @@ public sealed class LiquidityToolsTests(ServerFixture server)
     public void MarketMemoryListsTheArchivedLiquidityPicks()
     {
         server.LoginAs(2);
-        var window = DateTime.Today.AddHours(11).AddMinutes(30);
+        var window = DateTime.UtcNow.AddHours(3).Date.AddHours(11).AddMinutes(30);
         // (symbol, previous window's net and price or none, this window's net, liquidity %, price)
         foreach (var (symbol, prevNet, prevPrice, net, percent, price) in new (int, decimal?, decimal, decimal, decimal, decimal)[]
             { (1540, -100m, 10m, 500m, 60m, 10.05m), (1541, 200m, 20m, 400m, 70m, 20.1m), (1542, null, 0m, 300m, 55m, 30m), (1543, null, 0m, 300m, 40m, 40m), (1544, 100m, 10m, 300m, 80m, 10.5m) })
@@ -149,6 +152,16 @@ public sealed class LiquidityToolsTests(ServerFixture server)
             // turned positive first, then growing positive (a move under 1%), then first seen; 40% liquidity and a 5% jump are left out
             Assert.Equal(new[] { ("1540", "ذاكرة السوق", "تحولت إلى موجبة"), ("1541", "غير متوفر", "سيولة موجبة تتزايد"), ("1542", "غير متوفر", "مراقبة أولية") }, picks);
             Assert.Contains(window.ToString("yyyy-MM-dd HH:mm"), Get<Label>(form, "lblStatus").Text);
+            // the one-minute watcher's query ran through (it reads live rows only during the session)
+            static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+            var watcher = All(form).OfType<Label>().Single(l => l.Text.StartsWith("راصد الدقيقة"));
+            Assert.DoesNotContain("تعذر", watcher.Text);
+            // the stock's memory: its archived windows of today, newest first
+            Get<TextBox>(form, "txtSymbol").Text = "1540";
+            Get<Button>(form, "btnLoad").PerformClick();
+            ServerFixture.WaitFor(() => grid.Columns.Contains("صافي_السيولة"));
+            Assert.Equal(new[] { 500m, -100m }, grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToDecimal(r.Cells["صافي_السيولة"].Value)));
+            Assert.Contains("صافي السيولة: 500", Get<Label>(form, "lblSummary").Text);
             form.Close();
         });
     }
