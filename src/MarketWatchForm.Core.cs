@@ -15,6 +15,7 @@ namespace MarketExplorerWinForms
         private bool recommendationUpdateBusy;
         private DataTable originalData = new();
         private readonly ComboBox cmbFilter = new() { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly MarketBar marketBar = new() { Dock = DockStyle.Top, Height = 58 };
         private readonly Label lblStatus = new() { Name = "lblStatus", Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleRight };
 
         // خيارات التصفية: عناوين المجموعات بلا شرط، وكل خيار شرط على جدول السوق.
@@ -35,6 +36,12 @@ namespace MarketExplorerWinForms
             dgvMarket.ContextMenuStrip = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
             dgvMarket.ContextMenuStrip.Items.Add("🧭 المرشد الذكي للسهم", null, OpenStockGuideForm);
             dgvMarket.ContextMenuStrip.Items.Add("💧 راصد انعكاس السيولة", null, (_, _) => { if (dgvMarket.CurrentRow is DataGridViewRow row) LiquidityWatcherForm.OpenForStock(this, Convert.ToString(row.Cells["📌 الرمز"].Value) ?? "", Convert.ToString(row.Cells["الاسم"].Value) ?? ""); });
+            dgvMarket.ContextMenuStrip.Items.Add("📡 رادار وليامز — ارتداد وجني أرباح", null, (_, _) => new WilliamsRadarForm().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🚀 الدخول المبكر — Atomic Analyzer", null, (_, _) => new AtomicAnalyzerForm().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🏝️ استراتيجية الجزيرة السفلية", null, (_, _) => new IslandBottom().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("📈 التداول الاحترافي — الاتجاه والاختراق", null, (_, _) => new ProfessionalTradingForm().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("📊 مراقب السوق", null, (_, _) => new MarketMonitorForm().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🧮 التحليل المتقدم — TradeAdvisor 5", null, (_, _) => new TradeAdvisor5ControlPanelForm().Show());
             cmbFilter.Items.AddRange(filterOptions);
             cmbFilter.SelectedIndex = 0;
             cmbFilter.SelectedIndexChanged += (_, _) => ApplyFilter();
@@ -43,6 +50,7 @@ namespace MarketExplorerWinForms
             timer1.Start();
             Controls.Add(cmbFilter);
             Controls.Add(lblStatus);
+            Controls.Add(marketBar);
             Text += " — " + Session.CurrentUserName + " (" + Session.SubscriptionType + ")";
         }
 
@@ -56,6 +64,7 @@ namespace MarketExplorerWinForms
                 dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
                 dgvMarket.DataSource = bindingSource;
                 ApplyFilter();
+                marketBar.UpdateDataFromRow((await MarketExplorer.Database.ExecuteQueryAsync("SELECT * FROM dbo.MarketSummary"))?.Rows.Cast<DataRow>().FirstOrDefault());
                 GenerateDailyRecommendationsFromMarketWatch();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);

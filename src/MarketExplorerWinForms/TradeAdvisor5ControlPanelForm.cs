@@ -426,7 +426,7 @@ WITH BASE AS (
          TRY_CAST([EMA20] AS decimal(18,4)) AS [EMA20],
          TRY_CAST([R1] AS decimal(18,4)) AS [R1],
          TRY_CAST([MarketCap] AS decimal(18,2)) AS [MarketCap]
-  FROM dbo.DailyPrice_History
+  FROM dbo.DailyPriceHistoryIndicators
   WHERE 1=1 {dateWhere}
 ),
 LATEST AS (
@@ -508,7 +508,7 @@ VALUES (@s, @side, @q, @p);", conn);
             using var conn = new SqlConnection(_cs);
             using var cmd = new SqlCommand(@"
 SELECT TOP 1 TRY_CAST([Close] AS decimal(18,4))
-FROM dbo.DailyPrice_History
+FROM dbo.DailyPriceHistoryIndicators
 WHERE Symbol = @s AND [Close] IS NOT NULL
 ORDER BY [Date] DESC;", conn);
             cmd.Parameters.AddWithValue("@s", symbol);

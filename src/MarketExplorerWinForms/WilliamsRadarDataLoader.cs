@@ -18,7 +18,7 @@ SELECT {topClause}
     Advice AS [النصيحة],
     Arrow_case AS [حالة السهم],
     CHG AS [التغير]
-FROM DailyPrice
+FROM dbo.DailyPriceIndicators
 ";
 
     if (!string.IsNullOrWhiteSpace(whereClause))

@@ -232,6 +232,7 @@ namespace Microsoft.Data.SqlClient
             int End(int start)
             {
                 string kind = t[start].Text.ToUpperInvariant();
+                if (kind == "CREATE" && At(start + 1, "VIEW")) return t.Count; // CREATE VIEW stands alone in its batch
                 bool main = !(kind == "INSERT" || kind == "WITH" || kind == "CREATE");
                 int depth = 0, cases = 0;
                 for (int j = start + 1; j < t.Count; j++)

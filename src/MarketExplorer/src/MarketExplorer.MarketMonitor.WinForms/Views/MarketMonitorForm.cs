@@ -199,7 +199,7 @@ namespace MarketExplorerWinForms
         TRY_CAST(RSI AS decimal(18,2)) AS RSI,
         TRY_CAST(WilliamsR AS decimal(18,2)) AS Williams,
         Advice
-    FROM dbo.DailyPrice
+    FROM dbo.DailyPriceIndicators
     WHERE [Close] IS NOT NULL
     ORDER BY ChangePct DESC;", conn))
             {
