@@ -129,6 +129,7 @@ namespace MarketExplorerWinForms
             dgv.DefaultCellStyle.Font = new Font("Tahoma", 9F);
             dgv.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             Controls.Add(dgv);
+            dgv.BringToFront(); // the grid fills what the top bar leaves
 
             MinimumSize = new Size(1000, 600);
         }

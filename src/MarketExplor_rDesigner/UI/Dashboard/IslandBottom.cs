@@ -374,6 +374,7 @@ namespace MarketExplorerWinForms
                 );
 
                 _bs.DataSource = dt.DefaultView;
+                dgvResults.DataSource = null; dgvResults.DataSource = _bs; // Mono ties the columns to the fields only when the grid's source is set
                 ApplyFilters(); // يحسب العدد ويحدّث الحالة
                 lblStatus.Text = "اكتمل";
             }
