@@ -201,6 +201,7 @@ namespace MarketExplorerWinForms
             // Results
             resultsPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 0, 10, 10) };
             card.Controls.Add(resultsPanel);
+            resultsPanel.BringToFront(); // النتائج تملأ ما تتركه الأشرطة
 
             dgvResults = new DataGridView
             {

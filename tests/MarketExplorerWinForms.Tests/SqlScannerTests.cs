@@ -22,9 +22,11 @@ public sealed class SqlScannerTests(ServerFixture server)
         return Application.OpenForms.OfType<T>().Last();
     }
 
-    static DataRow RowOf(DataGridView grid, string column, string value) =>
-        grid.Rows.Cast<DataGridViewRow>().Select(r => (r.DataBoundItem as DataRowView)?.Row)
-            .FirstOrDefault(r => r != null && Convert.ToString(r[column]) == value)!;
+    /// <summary>The values the grid shows in the row whose column holds value, by the columns' field names.</summary>
+    static Dictionary<string, object?> RowOf(DataGridView grid, string column, string value) =>
+        grid.Rows.Cast<DataGridViewRow>()
+            .Select(r => r.Cells.Cast<DataGridViewCell>().ToDictionary(c => c.OwningColumn.DataPropertyName is { Length: > 0 } p ? p : c.OwningColumn.Name, c => c.Value))
+            .FirstOrDefault(r => r.TryGetValue(column, out var v) && Convert.ToString(v) == value)!;
 
     [Fact]
     public void WilliamsRadarShowsTheWilliamsOfAFallingStockAndConfirmsTheRebound()

@@ -28,7 +28,7 @@ namespace MarketExplorerWinForms
             InitializeComponent();
             BuildUI();
             InitTimer();
-            _ = RefreshAllAsync(); // تحميل أولي
+            Shown += async (_, __) => await RefreshAllAsync(); // تحميل أولي بعد إنشاء النافذة (التحديث يعود إليها بـ BeginInvoke)
         }
 
         private void BuildUI()
@@ -100,6 +100,7 @@ namespace MarketExplorerWinForms
             // تنسيق مشروط
             dgvSnapshot.CellFormatting += DgvSnapshot_CellFormatting;
             Controls.Add(dgvSnapshot);
+            dgvSnapshot.BringToFront(); // الجدول يملأ ما تتركه الأشرطة
 
             // شريط الحالة
             statusPanel = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Color.FromArgb(245, 248, 252), Padding = new Padding(10, 4, 10, 4) };
