@@ -246,9 +246,11 @@ public sealed class ScannerToolsTests(ServerFixture server)
             server.LoginAs(2);
             var bars = PreMoveSeries();
             // the scanner wants the stock's last closed session to be the market's latest one, whatever other tests wrote
-        using var latest = MarketExplorer.Database.ExecuteQuery("SELECT MAX(History_date) FROM dbo.DailyPrice_History");
-        var lastClosed = latest.Rows[0][0] is DateTime d && d.Date > SessionDay().AddDays(-1) ? d.Date : SessionDay().AddDays(-1);
-        WriteSeries("9771", "قبل التحرك", bars, lastClosed);
+            using var latest = MarketExplorer.Database.ExecuteQuery("SELECT MAX(History_date) FROM dbo.DailyPrice_History");
+            var lastClosed = SessionDay().AddDays(-1);
+            if (latest.Rows[0][0] != DBNull.Value && Convert.ToDateTime(latest.Rows[0][0], System.Globalization.CultureInfo.InvariantCulture).Date > lastClosed)
+                lastClosed = Convert.ToDateTime(latest.Rows[0][0], System.Globalization.CultureInfo.InvariantCulture).Date;
+            WriteSeries("9771", "قبل التحرك", bars, lastClosed);
             string home = Path.Combine(Path.GetTempPath(), "premove-" + Guid.NewGuid().ToString("N"));
             string? userHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             var boxes = new List<string>();
