@@ -46,6 +46,7 @@ namespace MarketExplorerWinForms
             timer1.Interval = 60000;
             timer1.Tick += (_, _) => LoadMarketDataAsync(autoPickFirst: false);
             timer1.Start();
+            Disposed += (_, _) => backgroundTimer?.Dispose();
             Controls.Add(cmbFilter);
             Controls.Add(lblStatus);
             Text += " — " + Session.CurrentUserName + " (" + Session.SubscriptionType + ")";
