@@ -35,6 +35,8 @@ namespace MarketExplorerWinForms
             dgvMarket.CellFormatting += DgvMarket_CellFormatting;
             dgvMarket.ContextMenuStrip = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
             dgvMarket.ContextMenuStrip.Items.Add("🧭 المرشد الذكي للسهم", null, OpenStockGuideForm);
+            dgvMarket.ContextMenuStrip.Items.Add("📈 المضارب الأسبوعي", null, (_, _) => OpenWeeklyTraderForm());
+            dgvMarket.ContextMenuStrip.Items.Add("🔎 فلترة الاستراتيجيات المتقدمة", null, (_, _) => new AdvancedStrategyFilter { OriginalData = originalData }.Show());
             dgvMarket.ContextMenuStrip.Items.Add("🛠️ إظهار/إخفاء الأعمدة", null, (_, _) => { using var chooser = new ColumnChooserForm(dgvMarket); chooser.ShowDialog(this); });
             dgvMarket.ContextMenuStrip.Items.Add("🤖 روبوت التداول الأسبوعي", null, (_, _) => new WeeklyRobotForm().Show());
             dgvMarket.ContextMenuStrip.Items.Add("🔐 إعدادات الحساب", null, (_, _) => { using var settings = new AccountSettingsForm(); settings.ShowDialog(this); });
@@ -51,6 +53,7 @@ namespace MarketExplorerWinForms
             timer1.Interval = 60000;
             timer1.Tick += (_, _) => LoadMarketDataAsync(autoPickFirst: false);
             timer1.Start();
+            Disposed += (_, _) => backgroundTimer?.Dispose();
             Controls.Add(cmbFilter);
             Controls.Add(lblStatus);
             Controls.Add(marketBar);

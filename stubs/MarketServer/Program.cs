@@ -42,4 +42,6 @@ VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
 TrendRoutes.Map(app);
+GannRoutes.Map(app);
+ScannerToolsRoutes.Map(app);
 app.Run();
