@@ -42,6 +42,8 @@ VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
 TrendRoutes.Map(app);
+GannRoutes.Map(app);
+ScannerToolsRoutes.Map(app);
 VolumeProfileRoutes.Map(app);
 WyckoffRoutes.Map(app);
 app.Run();
