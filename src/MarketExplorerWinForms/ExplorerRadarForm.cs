@@ -411,7 +411,7 @@ namespace MarketExplorerWinForms
             if (bestOnly.Checked) filteredRows = filteredRows.Where(r => r.Field<bool>("Risk") || r.Field<bool>("Profit") || topKeys.Contains(r.Field<string>("الرقم"))).ToList();
             DataTable projection = results.Clone();
             foreach (var row in filteredRows) projection.ImportRow(row);
-            projection.DefaultView.Sort = sort; var oldView = binding.DataSource as DataView; binding.DataSource = projection.DefaultView; oldView?.Table.Dispose();
+            projection.DefaultView.Sort = sort; var oldView = binding.DataSource as DataView; binding.DataSource = projection.DefaultView; grid.DataSource = null; grid.DataSource = binding; oldView?.Table.Dispose();
             foreach (DataGridViewColumn c in grid.Columns) c.HeaderCell.SortGlyphDirection = sort.StartsWith("[" + c.DataPropertyName + "] ASC", StringComparison.Ordinal) ? System.Windows.Forms.SortOrder.Ascending : sort.StartsWith("[" + c.DataPropertyName + "] DESC", StringComparison.Ordinal) ? System.Windows.Forms.SortOrder.Descending : System.Windows.Forms.SortOrder.None;
             for (int i = 0; i < grid.Rows.Count; i++) if (RowKey(i) == selected) { grid.CurrentCell = grid.Rows[i].Cells[currentColumn != null && grid.Columns.Contains(currentColumn) && grid.Columns[currentColumn].Visible ? currentColumn : "الرقم"]; break; }
             for (int i = 0; i < grid.Rows.Count; i++) if (RowKey(i) == displayedKey) { grid.FirstDisplayedScrollingRowIndex = i; break; }

@@ -931,7 +931,7 @@ namespace MarketExplorerWinForms
             var selectedRows = view.ToList();
             if (bestOnly.Checked) selectedRows = selectedRows.OrderByDescending(r => r.Field<int>("قوة الإشارة")).ThenBy(r => r.Field<double>("عن الدعم %")).ThenBy(r => r.Field<string>("الرقم")).Take(10).ToList();
             var ordered = results.Clone(); foreach (var r in selectedRows) ordered.ImportRow(r); ordered.DefaultView.Sort = sort;
-            var previousView = binding.DataSource as DataView; binding.DataSource = ordered.DefaultView; previousView?.Table.Dispose();
+            var previousView = binding.DataSource as DataView; binding.DataSource = ordered.DefaultView; grid.DataSource = null; grid.DataSource = binding; previousView?.Table.Dispose();
             foreach (DataGridViewColumn c in grid.Columns) c.HeaderCell.SortGlyphDirection = sort.StartsWith("[" + c.DataPropertyName + "] ASC", StringComparison.Ordinal) ? SortOrder.Ascending : sort.StartsWith("[" + c.DataPropertyName + "] DESC", StringComparison.Ordinal) ? SortOrder.Descending : SortOrder.None;
             for (int i = 0; i < grid.Rows.Count; i++) if (RowKey(i) == selectedKey) { grid.CurrentCell = grid.Rows[i].Cells[selectedColumn != null && grid.Columns.Contains(selectedColumn) ? selectedColumn : "الرقم"]; break; }
             for (int i = 0; i < grid.Rows.Count; i++) if (RowKey(i) == topKey) { grid.FirstDisplayedScrollingRowIndex = i; break; }

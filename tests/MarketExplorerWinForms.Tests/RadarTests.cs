@@ -47,6 +47,7 @@ public sealed class RadarTests(ServerFixture server)
             Assert.Equal("فرصة", row["تصنيف الرادار"]);
             Assert.True((bool)row["Opportunity"]);
             Assert.DoesNotContain("6102", Column(results, "الرقم"));
+            Assert.Contains(Get<DataGridView>(radar, "grid").Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["الرقم"].Value) == "6101");
             radar.Close();
         });
     }
@@ -118,6 +119,7 @@ public sealed class RadarTests(ServerFixture server)
                 Assert.Contains("كيلتنر", Convert.ToString(row["نوع الإشارة"]));
                 Assert.StartsWith("تنبيه السوق", Convert.ToString(row["التحذير"]));
                 Assert.Contains("هبوط يومي للمؤشر", Get<Label>(monitor, "marketStatus").Text);
+                Assert.Contains(Get<DataGridView>(monitor, "grid").Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["الرقم"].Value) == "6131");
                 monitor.Close();
             });
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MarketExplorer", "TripleRebound",
@@ -205,6 +207,7 @@ public sealed class RadarTests(ServerFixture server)
             Assert.Equal("ارتداد الدعم", signal.Symbol);
             Assert.Equal(Math.Round(10.12 * 1.01 * 1.001, 4), Math.Round(signal.Entry, 4));
             Assert.DoesNotContain(signals, s => s.CompanyId == 6152);
+            Assert.Contains(Get<DataGridView>(form, "dgvResults").Rows.Cast<DataGridViewRow>(), r => Convert.ToInt32(r.Cells["CompanyId"].Value) == 6151);
             form.Close();
         });
     }

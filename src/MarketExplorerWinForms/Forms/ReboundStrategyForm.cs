@@ -467,7 +467,7 @@ public class ReboundStrategyForm : Form
             .Where(x => !chkConfirmedOnly.Checked || x.Confirmation == "مؤكد")
             .Where(x => query.Length == 0 || x.CompanyId.ToString().Contains(query) || x.Symbol.Contains(query, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.Confirmation == "مؤكد").ThenByDescending(x => x.Score).ThenByDescending(x => x.RR).ToList();
-        _bs.DataSource = filtered;
+        _bs.DataSource = filtered; dgvResults.DataSource = null; dgvResults.DataSource = _bs;
         RestoreSelection(savedCompanyId);
         if (firstVisible >= 0 && firstVisible < dgvResults.Rows.Count)
             dgvResults.FirstDisplayedScrollingRowIndex = firstVisible;
