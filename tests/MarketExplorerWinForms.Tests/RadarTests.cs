@@ -53,6 +53,27 @@ public sealed class RadarTests(ServerFixture server)
     }
 
     [Fact]
+    public void StockGuideReadsTheExplorerRadarVerdict()
+    {
+        server.LoginAs(2);
+        // a steady 1% daily fall, then today a 3% drop through the 20-session support
+        var closes = Enumerable.Range(0, 59).Select(i => Math.Round(30m * (1 - 0.01m * i), 2)).ToList();
+        closes.Add(Math.Round(closes[^1] * 0.97m, 2));
+        server.WritePrices("6103", "مرشد المستكشف", closes);
+        ServerFixture.OnUi(() =>
+        {
+            using var guide = new StockGuideForm("6103");
+            guide.Show();
+            var signals = Get<DataGridView>(guide, "gridSignals");
+            ServerFixture.WaitFor(() => signals.Rows.Count > 0);
+            var radar = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "رادار مستكشف");
+            Assert.StartsWith("تحذير", Convert.ToString(radar.Cells[1].Value));
+            Assert.Contains("كسر دعم 20 جلسة", Convert.ToString(radar.Cells[4].Value));
+            guide.Close();
+        });
+    }
+
+    [Fact]
     public void ReboundRadarListsAKeltnerReboundAndStoresItsTarget()
     {
         server.LoginAs(2);
