@@ -44,6 +44,15 @@ internal static class TextBoxCompat
     }
 }
 
+internal static class HttpRequestExceptionCompat
+{
+    extension(HttpRequestException ex)
+    {
+        // رمز حالة HTTP الذي حفظه مرسل الطلب في Data (خاصية net48 غير موجودة).
+        public System.Net.HttpStatusCode? StatusCode => ex.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
+}
+
 internal static class NumberCompat
 {
     extension(double)
@@ -57,5 +66,13 @@ internal static class HttpStatusCompat
     extension(System.Net.HttpStatusCode)
     {
         public static System.Net.HttpStatusCode TooManyRequests => (System.Net.HttpStatusCode)429;
+    }
+}
+
+internal static class EnvironmentCompat
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
     }
 }

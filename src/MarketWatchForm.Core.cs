@@ -34,6 +34,11 @@ namespace MarketExplorerWinForms
             dgvMarket.CellFormatting += DgvMarket_CellFormatting;
             dgvMarket.ContextMenuStrip = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
             dgvMarket.ContextMenuStrip.Items.Add("🧭 المرشد الذكي للسهم", null, OpenStockGuideForm);
+            dgvMarket.ContextMenuStrip.Items.Add("📈 المضارب الأسبوعي", null, (_, _) => OpenWeeklyTraderForm());
+            dgvMarket.ContextMenuStrip.Items.Add("🔎 فلترة الاستراتيجيات المتقدمة", null, (_, _) => new AdvancedStrategyFilter { OriginalData = originalData }.Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🛠️ إظهار/إخفاء الأعمدة", null, (_, _) => { using var chooser = new ColumnChooserForm(dgvMarket); chooser.ShowDialog(this); });
+            dgvMarket.ContextMenuStrip.Items.Add("🤖 روبوت التداول الأسبوعي", null, (_, _) => new WeeklyRobotForm().Show());
+            dgvMarket.ContextMenuStrip.Items.Add("🔐 إعدادات الحساب", null, (_, _) => { using var settings = new AccountSettingsForm(); settings.ShowDialog(this); });
             dgvMarket.ContextMenuStrip.Items.Add("💧 راصد انعكاس السيولة", null, (_, _) => { if (dgvMarket.CurrentRow is DataGridViewRow row) LiquidityWatcherForm.OpenForStock(this, Convert.ToString(row.Cells["📌 الرمز"].Value) ?? "", Convert.ToString(row.Cells["الاسم"].Value) ?? ""); });
             cmbFilter.Items.AddRange(filterOptions);
             cmbFilter.SelectedIndex = 0;
@@ -41,6 +46,7 @@ namespace MarketExplorerWinForms
             timer1.Interval = 60000;
             timer1.Tick += (_, _) => LoadMarketDataAsync(autoPickFirst: false);
             timer1.Start();
+            Disposed += (_, _) => backgroundTimer?.Dispose();
             Controls.Add(cmbFilter);
             Controls.Add(lblStatus);
             Text += " — " + Session.CurrentUserName + " (" + Session.SubscriptionType + ")";
@@ -56,6 +62,7 @@ namespace MarketExplorerWinForms
                 dgvMarket.DataSource = null; // يعاد ربط الجدول ليبني أعمدته من الجدول الجديد
                 dgvMarket.DataSource = bindingSource;
                 ApplyFilter();
+                GenerateDailyRecommendationsFromMarketWatch();
                 if (autoPickFirst && dgvMarket.Rows.Count > 0)
                     dgvMarket.CurrentCell = dgvMarket.Rows[0].Cells.Cast<DataGridViewCell>().First(c => c.Visible);
                 lblStatus.Text = $"عدد الأسهم: {originalData.Rows.Count} — آخر تحديث {DateTime.Now:HH:mm:ss}";

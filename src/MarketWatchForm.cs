@@ -306,6 +306,7 @@ namespace MarketExplorerWinForms
             }
 
             DataTable dtToSend = currentData.DefaultView.ToTable(false, columnsToShow);
+            if (dtToSend.Columns.Contains("الاعلى")) dtToSend.Columns["الاعلى"].ColumnName = "أعلى"; // النافذة تقرأ عمود "أعلى"
 
             var weeklyForm = new WeeklyTraderForm(dtToSend);
             weeklyForm.StartPosition = FormStartPosition.CenterScreen;
@@ -368,8 +369,8 @@ namespace MarketExplorerWinForms
 
             foreach (var row in recommendations)
             {
-                string symbol = GetSafeValue(row, "StockName");
-                if (!double.TryParse(GetSafeValue(row, "Close"), out double closePrice))
+                string symbol = GetSafeValue(row, "📌 الرمز");
+                if (!double.TryParse(GetSafeValue(row, "الإغلاق"), out double closePrice))
                     continue;
 
                 try
@@ -450,6 +451,7 @@ namespace MarketExplorerWinForms
         {
             this.bindingSource.DataSource = this.originalData;
             this.dgvMarket.DataSource = this.bindingSource;
+            AddMarketRequestBox();
 
             LoadMarketDataAsync(autoPickFirst: true);
             StartRecommendationUpdater(); // يعمل بالخلفية فوراً عند الدخول

@@ -7,15 +7,22 @@ internal static class VisualRoutes
 {
     public static void Map(WebApplication app)
     {
-        // The stock's latest dbo.DailyPrice row (its live quote; go1m_1 = time of the row).
+        // The stock's latest dbo.DailyPrice row (its live quote; go1m_1 = time of the row). Advice (GannPriceTimeForm):
+        // LAST above the highest HIGH of the 5 closed sessions before its day → شراء فوري; below their lowest LOW → بيع; else انتظار.
         app.MapGet("/api/visual/quote", async (string symbol) =>
         {
             var rows = await Db.QueryAsync("SELECT TOP 1 ID, NAME, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG, TRADES, go1m_1 FROM dbo.DailyPrice WHERE ID = @id ORDER BY go1m_1 DESC", ("@id", symbol.Trim()));
             var t = new TableAnswer().Column("ID", "String").Column("NAME", "String").Column("OPEN_Price", "Decimal").Column("HIGH", "Decimal")
-                .Column("LOW", "Decimal").Column("LAST", "Decimal").Column("VOLUME", "Int64").Column("CHG", "Decimal").Column("TRADES", "Int32").Column("go1m_1", "DateTime");
+                .Column("LOW", "Decimal").Column("LAST", "Decimal").Column("VOLUME", "Int64").Column("CHG", "Decimal").Column("TRADES", "Int32").Column("go1m_1", "DateTime").Column("Advice", "String");
+            var bars = await GannRoutes.HistoryAsync(symbol);
             foreach (var r in rows)
+            {
+                var prior = bars.Where(b => b.Date.Date < Db.Date(r["go1m_1"])!.Value.Date).TakeLast(5).ToList();
+                string? advice = Db.Dec(r["LAST"]) is not decimal last || prior.Count == 0 ? null
+                    : last > prior.Max(b => b.High) ? "شراء فوري" : last < prior.Min(b => b.Low) ? "بيع" : "انتظار";
                 t.Row(Convert.ToString(r["ID"])!.Trim(), r["NAME"], Db.Dec(r["OPEN_Price"]), Db.Dec(r["HIGH"]), Db.Dec(r["LOW"]), Db.Dec(r["LAST"]),
-                    Db.Long(r["VOLUME"]), Db.Dec(r["CHG"]), r["TRADES"] is null ? null : Convert.ToInt32(r["TRADES"]), Db.Date(r["go1m_1"]));
+                    Db.Long(r["VOLUME"]), Db.Dec(r["CHG"]), r["TRADES"] is null ? null : Convert.ToInt32(r["TRADES"]), Db.Date(r["go1m_1"]), advice);
+            }
             return t.ToResult();
         });
 
@@ -29,13 +36,14 @@ internal static class VisualRoutes
             return t.ToResult();
         });
 
-        // The stock's closed daily candles, oldest first; callers read by position: date, open, high, low, close, volume.
+        // The stock's closed daily candles, oldest first; callers read by position: date, open, high, low, close, volume
+        // (VOLUME typed Decimal: GannPriceTimeForm reads every column after the date with GetDecimal).
         app.MapGet("/api/visual/history", async (string symbol) =>
         {
             var t = new TableAnswer().Column("History_date", "DateTime").Column("OPEN_Price", "Decimal").Column("HIGH", "Decimal")
-                .Column("LOW", "Decimal").Column("LAST", "Decimal").Column("VOLUME", "Int64");
+                .Column("LOW", "Decimal").Column("LAST", "Decimal").Column("VOLUME", "Decimal");
             foreach (var r in await Db.QueryAsync("SELECT History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME FROM dbo.DailyPrice_History WHERE ID = @id ORDER BY History_date", ("@id", symbol.Trim())))
-                t.Row(Db.Date(r["History_date"]), Db.Dec(r["OPEN_Price"]), Db.Dec(r["HIGH"]), Db.Dec(r["LOW"]), Db.Dec(r["LAST"]), Db.Long(r["VOLUME"]));
+                t.Row(Db.Date(r["History_date"]), Db.Dec(r["OPEN_Price"]), Db.Dec(r["HIGH"]), Db.Dec(r["LOW"]), Db.Dec(r["LAST"]), Db.Dec(r["VOLUME"]));
             return t.ToResult();
         });
 
