@@ -46,4 +46,5 @@ GannRoutes.Map(app);
 ScannerToolsRoutes.Map(app);
 VolumeProfileRoutes.Map(app);
 WyckoffRoutes.Map(app);
+RadarRoutes.Map(app);
 app.Run();
