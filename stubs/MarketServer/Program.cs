@@ -42,4 +42,8 @@ VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
 TrendRoutes.Map(app);
+RadarRoutes.Map(app);
+ScannerToolsRoutes.Map(app);
+WaveRoutes.Map(app);
+EarlyLaunchRoutes.Map(app);
 app.Run();
