@@ -39,6 +39,7 @@ namespace MarketExplorerWinForms
             dgvMarket.ContextMenuStrip.Items.Add("🔐 إعدادات الحساب", null, (_, _) => { using var settings = new AccountSettingsForm(); settings.ShowDialog(this); });
             dgvMarket.ContextMenuStrip.Items.Add("📈 المضارب الأسبوعي", null, (_, _) => OpenWeeklyTraderForm());
             dgvMarket.ContextMenuStrip.Items.Add("🔎 فلترة الاستراتيجيات المتقدمة", null, (_, _) => new AdvancedStrategyFilter { OriginalData = originalData }.Show());
+            dgvMarket.ContextMenuStrip.Items.Add("📊 مراحل وينشتاين", null, (_, _) => new WeinsteinStageForm().Show());
             dgvMarket.ContextMenuStrip.Items.Add("💧 راصد انعكاس السيولة", null, (_, _) => { if (dgvMarket.CurrentRow is DataGridViewRow row) LiquidityWatcherForm.OpenForStock(this, Convert.ToString(row.Cells["📌 الرمز"].Value) ?? "", Convert.ToString(row.Cells["الاسم"].Value) ?? ""); });
             cmbFilter.Items.AddRange(filterOptions);
             cmbFilter.SelectedIndex = 0;

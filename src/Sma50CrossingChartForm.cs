@@ -88,7 +88,7 @@ public sealed class Sma50CrossingChartForm : Form
                 "رصد مركزي"));
         }
         targets = updated;
-        if (row.Table.Columns.Contains("أعلى رصد بعد الإشارة") && row["أعلى رصد بعد الإشارة"] is decimal high)
+        if (row.Table.Columns.Contains("أعلى سعر بعد الإشارة") && row["أعلى سعر بعد الإشارة"] is decimal high)
             observedHigh = high;
     }
 

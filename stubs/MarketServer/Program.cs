@@ -46,4 +46,5 @@ RadarRoutes.Map(app);
 ScannerToolsRoutes.Map(app);
 WaveRoutes.Map(app);
 EarlyLaunchRoutes.Map(app);
+ExplorerScalperRoutes.Map(app);
 app.Run();
