@@ -151,10 +151,10 @@ public sealed class RadarTests(ServerFixture server)
     [Fact]
     public void Rebound20StagesFollowTheCrossingAndTheTarget()
     {
-        static Candle[] Bars(params decimal[] closes) => closes.Select((c, i) =>
+        static Rebound20Scanner.Candle[] Bars(params decimal[] closes) => closes.Select((c, i) =>
         {
             decimal open = i > 0 ? closes[i - 1] : c;
-            return new Candle(new DateTime(2026, 1, 1).AddDays(i), open, Math.Max(open, c) * 1.01m, Math.Min(open, c) * 0.99m, c, 100000m);
+            return new Rebound20Scanner.Candle(new DateTime(2026, 1, 1).AddDays(i), open, Math.Max(open, c) * 1.01m, Math.Min(open, c) * 0.99m, c, 100000m);
         }).ToArray();
         var start = Flat(40, 20m);
 
