@@ -47,4 +47,5 @@ ScannerToolsRoutes.Map(app);
 WaveRoutes.Map(app);
 EarlyLaunchRoutes.Map(app);
 ExplorerScalperRoutes.Map(app);
+GannRoutes.Map(app);
 app.Run();
