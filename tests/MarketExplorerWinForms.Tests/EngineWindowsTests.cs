@@ -21,7 +21,7 @@ public sealed class EngineWindowsTests(ServerFixture server)
 
     static DataRow RowOf(DataTable table, string column, string symbol) => table.Rows.Cast<DataRow>().Single(r => Convert.ToString(r[column]) == symbol);
 
-    static DailyScanForm.StockBars StoredBars(string symbol) => DailyScanForm.ReadDailyBarsAsync().GetAwaiter().GetResult().Single(s => s.Symbol == symbol);
+    static DailyScanForm.StockBars StoredBars(string symbol) => Task.Run(DailyScanForm.ReadDailyBarsAsync).GetAwaiter().GetResult().Single(s => s.Symbol == symbol);
 
     /// <summary>Rises 30 sessions by step, falls 20 by 0.8 × step, repeated.</summary>
     static decimal[] Zigzag(int count)
