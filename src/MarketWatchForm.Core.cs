@@ -40,6 +40,7 @@ namespace MarketExplorerWinForms
             dgvMarket.ContextMenuStrip.Items.Add("🛠️ إظهار/إخفاء الأعمدة", null, (_, _) => { using var chooser = new ColumnChooserForm(dgvMarket); chooser.ShowDialog(this); });
             dgvMarket.ContextMenuStrip.Items.Add("🤖 روبوت التداول الأسبوعي", null, (_, _) => new WeeklyRobotForm().Show());
             dgvMarket.ContextMenuStrip.Items.Add("🔐 إعدادات الحساب", null, (_, _) => { using var settings = new AccountSettingsForm(); settings.ShowDialog(this); });
+            dgvMarket.ContextMenuStrip.Items.Add("📊 مراحل وينشتاين", null, (_, _) => new WeinsteinStageForm().Show());
             dgvMarket.ContextMenuStrip.Items.Add("💧 راصد انعكاس السيولة", null, (_, _) => { if (dgvMarket.CurrentRow is DataGridViewRow row) LiquidityWatcherForm.OpenForStock(this, Convert.ToString(row.Cells["📌 الرمز"].Value) ?? "", Convert.ToString(row.Cells["الاسم"].Value) ?? ""); });
             dgvMarket.ContextMenuStrip.Items.Add("📡 رادار وليامز — ارتداد وجني أرباح", null, (_, _) => new WilliamsRadarForm().Show());
             dgvMarket.ContextMenuStrip.Items.Add("🚀 الدخول المبكر — Atomic Analyzer", null, (_, _) => new AtomicAnalyzerForm().Show());
