@@ -47,7 +47,29 @@ public sealed class RadarTests(ServerFixture server)
             Assert.Equal("فرصة", row["تصنيف الرادار"]);
             Assert.True((bool)row["Opportunity"]);
             Assert.DoesNotContain("6102", Column(results, "الرقم"));
+            Assert.Contains(Get<DataGridView>(radar, "grid").Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["الرقم"].Value) == "6101");
             radar.Close();
+        });
+    }
+
+    [Fact]
+    public void StockGuideReadsTheExplorerRadarVerdict()
+    {
+        server.LoginAs(2);
+        // a steady 1% daily fall, then today a 3% drop through the 20-session support
+        var closes = Enumerable.Range(0, 59).Select(i => Math.Round(30m * (1 - 0.01m * i), 2)).ToList();
+        closes.Add(Math.Round(closes[^1] * 0.97m, 2));
+        server.WritePrices("6103", "مرشد المستكشف", closes);
+        ServerFixture.OnUi(() =>
+        {
+            using var guide = new StockGuideForm("6103");
+            guide.Show();
+            var signals = Get<DataGridView>(guide, "gridSignals");
+            ServerFixture.WaitFor(() => signals.Rows.Count > 0);
+            var radar = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "رادار مستكشف");
+            Assert.StartsWith("تحذير", Convert.ToString(radar.Cells[1].Value));
+            Assert.Contains("كسر دعم 20 جلسة", Convert.ToString(radar.Cells[4].Value));
+            guide.Close();
         });
     }
 
@@ -118,6 +140,7 @@ public sealed class RadarTests(ServerFixture server)
                 Assert.Contains("كيلتنر", Convert.ToString(row["نوع الإشارة"]));
                 Assert.StartsWith("تنبيه السوق", Convert.ToString(row["التحذير"]));
                 Assert.Contains("هبوط يومي للمؤشر", Get<Label>(monitor, "marketStatus").Text);
+                Assert.Contains(Get<DataGridView>(monitor, "grid").Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["الرقم"].Value) == "6131");
                 monitor.Close();
             });
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MarketExplorer", "TripleRebound",
@@ -159,10 +182,10 @@ public sealed class RadarTests(ServerFixture server)
     [Fact]
     public void Rebound20StagesFollowTheCrossingAndTheTarget()
     {
-        static Candle[] Bars(params decimal[] closes) => closes.Select((c, i) =>
+        static Rebound20Scanner.Candle[] Bars(params decimal[] closes) => closes.Select((c, i) =>
         {
             decimal open = i > 0 ? closes[i - 1] : c;
-            return new Candle(new DateTime(2026, 1, 1).AddDays(i), open, Math.Max(open, c) * 1.01m, Math.Min(open, c) * 0.99m, c, 100000m);
+            return new Rebound20Scanner.Candle(new DateTime(2026, 1, 1).AddDays(i), open, Math.Max(open, c) * 1.01m, Math.Min(open, c) * 0.99m, c, 100000m);
         }).ToArray();
         var start = Flat(40, 20m);
 
@@ -205,6 +228,7 @@ public sealed class RadarTests(ServerFixture server)
             Assert.Equal("ارتداد الدعم", signal.Symbol);
             Assert.Equal(Math.Round(10.12 * 1.01 * 1.001, 4), Math.Round(signal.Entry, 4));
             Assert.DoesNotContain(signals, s => s.CompanyId == 6152);
+            Assert.Contains(Get<DataGridView>(form, "dgvResults").Rows.Cast<DataGridViewRow>(), r => Convert.ToInt32(r.Cells["CompanyId"].Value) == 6151);
             form.Close();
         });
     }
