@@ -42,4 +42,5 @@ VisualRoutes.Map(app);
 ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
 TrendRoutes.Map(app);
+RadarRoutes.Map(app);
 app.Run();
