@@ -43,4 +43,7 @@ ChartRoutes.Map(app);
 AdvisorRoutes.Map(app);
 TrendRoutes.Map(app);
 RadarRoutes.Map(app);
+ScannerToolsRoutes.Map(app);
+WaveRoutes.Map(app);
+EarlyLaunchRoutes.Map(app);
 app.Run();
