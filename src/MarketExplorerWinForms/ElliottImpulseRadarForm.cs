@@ -2,7 +2,7 @@ using MarketExplorerWinForms.Services;
 using System.Data;
 using System.Globalization;
 namespace MarketExplorerWinForms;
-public sealed class ElliottImpulseRadarForm : Form
+public class ElliottImpulseRadarForm : Form
 {
     static readonly Color Bg = Color.FromArgb(18, 25, 36), Surface = Color.FromArgb(35, 49, 65), Up = Color.MediumAquamarine, Down = Color.Salmon;
     readonly CancellationTokenSource life = new();

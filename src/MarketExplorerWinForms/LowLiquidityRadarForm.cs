@@ -1,7 +1,7 @@
 using System.Data;
 namespace MarketExplorerWinForms
 {
-    public sealed class LowLiquidityRadarForm : Form
+    public class LowLiquidityRadarForm : Form
     {
         readonly string[]? suppliedSymbols;
         public LowLiquidityRadarForm() : this(null) { }
