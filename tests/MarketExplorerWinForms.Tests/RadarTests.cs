@@ -6,6 +6,8 @@ using static MarketExplorerWinForms.Rebound20Scanner;
 
 namespace MarketExplorerWinForms.Tests;
 
+using Candle = MarketExplorerWinForms.Rebound20Scanner.Candle;
+
 // The market-wide rebound and explorer radars, each opened as the main window's tools handler opens it.
 [Collection("server")]
 public sealed class RadarTests(ServerFixture server)

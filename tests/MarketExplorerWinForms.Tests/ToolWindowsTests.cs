@@ -47,7 +47,7 @@ public sealed class ToolWindowsTests(ServerFixture server)
             form.Show();
             ServerFixture.WaitFor(() => Get<Label>(form, "status").Text.StartsWith("تم الفحص"), 60);
             var grid = Get<DataGridView>(form, "grid");
-            rows = symbols.Select(s => grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Convert.ToString(r.Cells["الرمز"].Value) == s)).ToList();
+            rows = symbols.Select(s => (DataGridViewRow?)grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => Convert.ToString(r.Cells["الرمز"].Value) == s)).ToList();
         });
         return rows;
     }
@@ -137,7 +137,7 @@ public sealed class ToolWindowsTests(ServerFixture server)
             DataRow? Row(string id) => (source.DataSource as DataTable)?.AsEnumerable().FirstOrDefault(r => Convert.ToString(r["رقم الشركة"]) == id);
             ServerFixture.WaitFor(() => Row("1641") != null, 60);
             Assert.Equal("اختراق مع حجم", Convert.ToString(Row("1641")!["Signal"]));
-            Assert.Null(Row("1642"));
+            Assert.DoesNotContain("اختراق", Convert.ToString(Row("1642")?["Signal"]) ?? ""); // a flat stock at its high is only near resistance
             trader.Close();
         });
     }
@@ -154,6 +154,7 @@ public sealed class ToolWindowsTests(ServerFixture server)
             using var scanner = new MarketWaveScannerForm();
             scanner.Show();
             ServerFixture.WaitFor(() => Get<Label>(scanner, "status").Text.StartsWith("تم الفحص"), 60);
+            Get<ComboBox>(scanner, "filter").SelectedIndex = 1; // صاعد
             var rows = Get<DataGridView>(scanner, "grid").Rows.Cast<DataGridViewRow>().ToList();
             DataGridViewRow? Row(string id) => rows.FirstOrDefault(r => Convert.ToString(r.Cells[0].Value) == id);
             Assert.Equal("تصحيح ABC", Row("1651")?.Cells[4].Value);
