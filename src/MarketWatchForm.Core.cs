@@ -57,6 +57,7 @@ namespace MarketExplorerWinForms
             Disposed += (_, _) => backgroundTimer?.Dispose();
             Controls.Add(cmbFilter);
             Controls.Add(lblStatus);
+            InitializeMarketTools();
             Controls.Add(marketBar);
             Text += " — " + Session.CurrentUserName + " (" + Session.SubscriptionType + ")";
         }
