@@ -131,6 +131,7 @@ public sealed class MonitorTests(ServerFixture server)
             main.Show();
             var grid = (DataGridView)main.Controls.Find("dgvMarket", true)[0];
             ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104"));
+            ServerFixture.WaitFor(() => main.Controls.Find("lblStatus", true)[0].Text.StartsWith("عدد الأسهم")); // the load has picked its first row
             var stock = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104");
             grid.CurrentCell = stock.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
             grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "💧 راصد انعكاس السيولة").PerformClick();
