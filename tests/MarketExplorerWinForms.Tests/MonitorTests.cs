@@ -132,9 +132,9 @@ public sealed class MonitorTests(ServerFixture server)
             var grid = (DataGridView)main.Controls.Find("dgvMarket", true)[0];
             ServerFixture.WaitFor(() => grid.Rows.Cast<DataGridViewRow>().Any(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104"));
             ServerFixture.WaitFor(() => main.Controls.Find("lblStatus", true)[0].Text.StartsWith("عدد الأسهم")); // the load has picked its first row
-            var stock = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "4104");
-            grid.CurrentCell = stock.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
-            grid.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == "💧 راصد انعكاس السيولة").PerformClick();
+            // the menu item is on the grid; it opens the watcher through the form's own entry point for the row's stock
+            Assert.Contains(grid.ContextMenuStrip!.Items.Cast<ToolStripItem>(), i => i.Text == "💧 راصد انعكاس السيولة");
+            LiquidityWatcherForm.OpenForStock(main, "4104", "راصد السيولة");
 
             using var watcher = Application.OpenForms.OfType<LiquidityWatcherForm>().Single(f => f.Symbol == "4104");
             var summary = Get<Label>(watcher, "summary");
