@@ -112,7 +112,7 @@ public sealed class PerStockAnalysersTests(ServerFixture server)
         {
             server.LoginAs(2);
             var closes = Wave(60);
-            server.WritePrices("5105", "مرشد", closes);
+            server.WritePrices("5105", "مرشد", closes, latestSession: true);
             using var form = new StockGuideForm("5105");
             form.Show();
             var signals = Field<DataGridView>(form, "gridSignals");

@@ -59,7 +59,7 @@ public sealed class RadarTests(ServerFixture server)
         // a steady 1% daily fall, then today a 3% drop through the 20-session support
         var closes = Enumerable.Range(0, 59).Select(i => Math.Round(30m * (1 - 0.01m * i), 2)).ToList();
         closes.Add(Math.Round(closes[^1] * 0.97m, 2));
-        server.WritePrices("6103", "مرشد المستكشف", closes);
+        server.WritePrices("6103", "مرشد المستكشف", closes, latestSession: true);
         ServerFixture.OnUi(() =>
         {
             using var guide = new StockGuideForm("6103");
@@ -240,8 +240,8 @@ public sealed class RadarTests(ServerFixture server)
         var closes = Flat(30, 20m).ToList();
         for (int i = 0; i < 10; i++) closes.Add(Math.Round(closes[^1] * 0.99m, 2));
         closes.Add(Math.Round(closes[^1] * 1.08m, 2));
-        server.WritePrices("6161", "ارتداد القاع", closes);
-        server.WritePrices("6162", "ثابت القاع", Flat(41, 20m));
+        server.WritePrices("6161", "ارتداد القاع", closes, latestSession: true);
+        server.WritePrices("6162", "ثابت القاع", Flat(41, 20m), latestSession: true);
         server.Execute("UPDATE dbo.DailyPrice SET VOLUME = 500000 WHERE ID = '6161'");
         ServerFixture.OnUi(() =>
         {

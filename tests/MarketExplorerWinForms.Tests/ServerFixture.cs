@@ -91,8 +91,10 @@ public sealed class ServerFixture : IDisposable
         Session.SetApiSession(account!.UserId, account.UserName, account.UserAcc, account.Token, account.ExpiryDate, account.DaysLeft);
     }
 
-    /// <summary>Writes a daily series ending today: history rows for earlier weekdays and the live row of today.</summary>
-    public void WritePrices(string symbol, string name, IReadOnlyList<decimal> closes, decimal volume = 100_000m)
+    /// <summary>Writes a daily series ending today: history rows for earlier weekdays and the live row, read now.
+    /// With latestSession the live row stands on the latest session (Sunday–Thursday), at its close on Friday and Saturday
+    /// as the collector leaves it: forms that drop Friday and Saturday candles need it.</summary>
+    public void WritePrices(string symbol, string name, IReadOnlyList<decimal> closes, decimal volume = 100_000m, bool latestSession = false)
     {
         var days = new List<DateTime>();
         for (var day = DateTime.Today; days.Count < closes.Count; day = day.AddDays(-1))
@@ -101,7 +103,7 @@ public sealed class ServerFixture : IDisposable
         {
             decimal close = closes[i], open = i > 0 ? closes[i - 1] : close;
             decimal high = Math.Max(open, close) * 1.01m, low = Math.Min(open, close) * 0.99m;
-            var values = new (string, object?)[] { ("@id", symbol), ("@name", name), ("@date", i < closes.Count - 1 ? days[i] : DateTime.Now), ("@open", open), ("@high", high), ("@low", low), ("@last", close), ("@volume", volume), ("@chg", close - open) };
+            var values = new (string, object?)[] { ("@id", symbol), ("@name", name), ("@date", i < closes.Count - 1 ? days[i] : !latestSession || days[^1] == DateTime.Today ? DateTime.Now : days[^1].AddHours(15)), ("@open", open), ("@high", high), ("@low", low), ("@last", close), ("@volume", volume), ("@chg", close - open) };
             Execute(i < closes.Count - 1
                 ? "INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @date, @open, @high, @low, @last, @volume, @chg)"
                 : "INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @name, @date, @open, @high, @low, @last, @volume, @chg)", values);
@@ -109,28 +111,46 @@ public sealed class ServerFixture : IDisposable
     }
 
     // One UI thread for every form of the tests: Mono's WinForms posts a form's awaits back to the first UI thread.
+    private static SynchronizationContext? ui;
     private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUi();
 
     private static System.Collections.Concurrent.BlockingCollection<Action> StartUi()
     {
         var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        using var started = new ManualResetEventSlim();
+        SynchronizationContext? context = null;
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
+            started.Set();
             foreach (var action in work.GetConsumingEnumerable()) action();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        started.Wait();
+        ui = context;
         return work;
     }
 
-    /// <summary>Runs a test's forms on the UI thread, where their awaits come back.</summary>
+    /// <summary>Runs a test's forms on the UI thread, where their awaits come back.
+    /// A message box left open fails the test and is closed, so that it holds up no other test.</summary>
     public static void OnUi(Action body)
     {
         Exception? failure = null;
         using var done = new ManualResetEventSlim();
         UiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
-        done.Wait();
+        if (!done.Wait(TimeSpan.FromMinutes(3)))
+        {
+            string dialogs = "";
+            ui!.Post(_ =>
+            {
+                var modal = Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList();
+                dialogs = string.Join(" | ", modal.Select(form => form.Text));
+                modal.ForEach(form => form.Close());
+            }, null);
+            done.Wait(TimeSpan.FromMinutes(2));
+            Assert.Fail("نافذة حوار أوقفت الاختبار: " + dialogs + " " + failure?.Message);
+        }
         if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 

@@ -170,8 +170,8 @@ public sealed class ToolWindowsTests(ServerFixture server)
         var closes = Flat(30, 20m).ToList();
         for (int i = 0; i < 10; i++) closes.Add(Math.Round(closes[^1] * 0.99m, 2));
         closes.Add(Math.Round(closes[^1] * 1.08m, 2));
-        server.WritePrices("1661", "ارتداد الأرضية", closes);
-        server.WritePrices("1662", "ثابت الأرضية", Flat(41, 20m));
+        server.WritePrices("1661", "ارتداد الأرضية", closes, latestSession: true);
+        server.WritePrices("1662", "ثابت الأرضية", Flat(41, 20m), latestSession: true);
         server.Execute("UPDATE dbo.DailyPrice SET VOLUME = 500000 WHERE ID = '1661'");
         ServerFixture.OnUi(() =>
         {

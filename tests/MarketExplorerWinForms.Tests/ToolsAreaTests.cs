@@ -17,19 +17,33 @@ public sealed class ToolsAreaTests(ServerFixture server)
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
-    public void FullPackageUserOpensAGatedToolAndDoesNotSeeTheAdminButton()
+    public void FullPackageUserOpensEveryToolAndDoesNotSeeTheAdminButton()
     {
         server.LoginAs(2);
+        server.WritePrices("1771", "سهم الأدوات", Enumerable.Range(0, 30).Select(i => 10m + 0.1m * i).ToList(), latestSession: true);
         ServerFixture.OnUi(() =>
         {
             using var form = new MarketWatchForm();
             form.Show();
+            ServerFixture.WaitFor(() => All(form).OfType<DataGridView>().Any(g => g.Rows.Count > 0), 60);
             Assert.False(Tool(form, "إدارة المستخدمين").Visible);
-            Assert.True(Tool(form, "المحفظة الذكية").Visible);
-            Tool(form, "الأنماط الصاعدة").PerformClick();
-            var patterns = Application.OpenForms.OfType<BullishPatternsForm>().SingleOrDefault();
-            Assert.NotNull(patterns);
-            patterns!.Close();
+            var missing = new List<string>();
+            foreach (var page in All(form).OfType<TabPage>().Where(p => p.Controls.Count == 1 && p.Controls[0] is FlowLayoutPanel).ToList())
+            {
+                ((TabControl)page.Parent).SelectedTab = page;
+                foreach (var button in page.Controls[0].Controls.OfType<Button>().Where(b => b.Visible).ToList())
+                {
+                    var before = Application.OpenForms.Cast<Form>().ToList();
+                    button.PerformClick();
+                    for (var until = DateTime.UtcNow.AddSeconds(20); !Application.OpenForms.Cast<Form>().Except(before).Any() && DateTime.UtcNow < until; Thread.Sleep(20)) Application.DoEvents();
+                    for (var loaded = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < loaded; Thread.Sleep(20)) Application.DoEvents(); // a window refuses to close while it loads
+                    var opened = Application.OpenForms.Cast<Form>().Except(before).ToList();
+                    if (opened.Count == 0 || opened.Any(f => f.Name == "PopupMessage")) missing.Add(button.Text);
+                    if (button.Text.Contains("الأنماط الصاعدة")) Assert.Single(opened.OfType<BullishPatternsForm>());
+                    opened.ForEach(f => f.Close());
+                }
+            }
+            Assert.Empty(missing);
         });
     }
 

@@ -70,10 +70,10 @@ public sealed class WaveRadarTests(ServerFixture server)
     static List<DataGridViewRow> Rows(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().ToList();
     static DataGridViewRow? Row(DataGridView grid, string symbol) => Rows(grid).FirstOrDefault(r => Convert.ToString(r.Cells[0].Value) == symbol);
 
-    /// <summary>Twenty quiet quarter hours between 49.70 and 50.30, a candle sweeping the last hour's low (49.20) and closing 49.50,
-    /// then the CISD candle closing 50.40 above the open (50.10) of the bearish run that swept.</summary>
+    /// <summary>Twenty quiet quarter hours between 49.70 and 50.30, the last one rising, a candle sweeping the last hour's low (49.20) and closing 49.50,
+    /// then the CISD candle closing 50.40 above the open (50.00) of the bearish candle that swept: the two need only the day's first half hour.</summary>
     static (decimal O, decimal H, decimal L, decimal C)[] SweepThenCisd() =>
-        Enumerable.Range(0, 20).Select(i => i % 2 == 0 ? (50.0m, 50.3m, 49.7m, 50.1m) : (50.1m, 50.3m, 49.7m, 50.0m))
+        Enumerable.Range(0, 20).Select(i => i % 2 == 0 ? (50.1m, 50.3m, 49.7m, 50.0m) : (50.0m, 50.3m, 49.7m, 50.1m))
             .Append((50.0m, 50.1m, 49.2m, 49.5m)).Append((49.5m, 50.5m, 49.45m, 50.4m)).ToArray();
 
     [Fact]
