@@ -1011,36 +1011,20 @@ FROM DailyPrice
 
     async Task<DataTable> GetActiveTradesAsync()
     {
-        using var conn = new SqlConnection(_cs);
-        await conn.OpenAsync();
-
-        using SqlCommand cmd = new(@"
+        return await Helpers.SqlHelper.ExecuteQueryAsync(@"
         SELECT *
         FROM WeeklyRobotPortfolio
         WHERE ExitDate IS NULL
-        ORDER BY EntryDate DESC", conn);
-
-        var dt = new DataTable();
-        using var reader = await cmd.ExecuteReaderAsync();
-        dt.Load(reader);
-        return dt;
+        ORDER BY EntryDate DESC");
     }
 
     async Task<DataTable> GetClosedTradesAsync()
     {
-        using var conn = new SqlConnection(_cs);
-        await conn.OpenAsync();
-
-        using SqlCommand cmd = new(@"
+        return await Helpers.SqlHelper.ExecuteQueryAsync(@"
         SELECT *
         FROM WeeklyRobotPortfolio
         WHERE Status = 'Closed'
-        ORDER BY ExitDate DESC", conn);
-
-        var dt = new DataTable();
-        using var reader = await cmd.ExecuteReaderAsync();
-        dt.Load(reader);
-        return dt;
+        ORDER BY ExitDate DESC");
     }
 
 

@@ -130,6 +130,7 @@ namespace MarketExplorerWinForms
             dgv.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             Controls.Add(dgv);
             dgv.BringToFront(); // the grid fills what the top bar leaves
+            dgv.CellDoubleClick += async (s, e) => await ShowMiniChartAsync(e.RowIndex);
 
             MinimumSize = new Size(1000, 600);
         }
@@ -324,6 +325,18 @@ namespace MarketExplorerWinForms
                 _isScanning = false;
                 btnScan.Enabled = true; btnCancel.Enabled = false;
             }
+        }
+
+        // double-click on a result: its closes/highs/lows with EMA50/EMA200 and the entry price as the level line
+        private async Task ShowMiniChartAsync(int rowIndex)
+        {
+            if (rowIndex < 0 || dgv.Rows[rowIndex].DataBoundItem is not DataRowView r) return;
+            try
+            {
+                var hist = await LoadHistoryAsync(r.Row.Field<string>("ID"), (int)nudHistBars.Value, CancellationToken.None);
+                if (hist != null) new MiniChartForm($"{r["الاسم"]} ({r["ID"]})", hist.Closes, hist.Highs, hist.Lows, (double)r.Row.Field<decimal>("السعر"), (int)nudHistBars.Value).Show(this);
+            }
+            catch (Exception ex) { lblStatus.Text = "خطأ: " + ex.Message; }
         }
 
         // ============ DB LOADERS ============

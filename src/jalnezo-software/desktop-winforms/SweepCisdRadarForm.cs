@@ -87,7 +87,7 @@ public sealed class SweepCisdRadarForm : Form
         {
             grid.Columns.Add("RadarScore", "القوة /100");
             grid.Columns.Add("Best", "أفضل سعر بعد التأكيد");
-            grid.Columns.Add("Progress", "تقدم الهدف 1");
+            grid.Columns.Add(new DataGridViewProgressBarColumn { Name = "Progress", HeaderText = "تقدم الهدف 1" });
             grid.Columns[13].DisplayIndex = 2; grid.Columns["RadarScore"].DisplayIndex = 3;
             grid.ColumnHeadersHeight = 48;
             grid.Columns[1].MinimumWidth = 125; grid.Columns[13].MinimumWidth = 170;
@@ -332,10 +332,11 @@ public sealed class SweepCisdRadarForm : Form
         if (RadarNear(x)) return "مؤكدة وقريبة من الدخول";
         return x.Direction * (p - x.Entry) < 0 ? "دون الدخول في اتجاه الخطة" : "ابتعد عن الدخول";
     }
-    private string RadarProgress(Opportunity x)
+    private string RadarProgress(Opportunity x) => RadarProgressValue(x)?.ToString("0%") ?? "—";
+    private double? RadarProgressValue(Opportunity x)
     {
-        if (!RadarActive(x) || RadarPrice(x) is not { } price || x.Target(1) == x.Entry) return "—";
-        return Math.Clamp((price - x.Entry) / (x.Target(1) - x.Entry), 0, 1).ToString("0%");
+        if (!RadarActive(x) || RadarPrice(x) is not { } price || x.Target(1) == x.Entry) return null;
+        return Math.Clamp((price - x.Entry) / (x.Target(1) - x.Entry), 0, 1);
     }
     private void ShowSelected()
     {
@@ -444,7 +445,7 @@ public sealed class SweepCisdRadarForm : Form
             {
                 state = RadarState(opportunity);
                 values[13] = state;
-                values = values.Concat(new object[] { RadarActive(opportunity) ? (object)RadarScore(opportunity) : "—", RadarBest(opportunity) is { } best ? Price(best) : "—", RadarProgress(opportunity) }).ToArray();
+                values = values.Concat(new object[] { RadarActive(opportunity) ? (object)RadarScore(opportunity) : "—", RadarBest(opportunity) is { } best ? Price(best) : "—", RadarProgressValue(opportunity) is { } progress ? progress : "—" }).ToArray();
             }
             var row = reusable ? grid.Rows[rowIndex] : grid.Rows[grid.Rows.Add(values)];
             if (reusable) row.SetValues(values);
