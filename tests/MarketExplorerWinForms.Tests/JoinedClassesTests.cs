@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 
 namespace MarketExplorerWinForms.Tests;
@@ -36,6 +37,33 @@ public sealed class JoinedClassesTests(ServerFixture server)
             Assert.Equal((double)closes[^2], history[^1]);                           // the last stored session
             Assert.Equal((double)closes[^1], Get<double>(chart, "_level"));          // the result's entry price
             chart.Close();
+        });
+    }
+
+    [Fact]
+    public void SweepRadarShowsTheLivePricesShareOfTheWayToTarget1AsAProgressBar()
+    {
+        server.LoginAs(2);
+        // quarter hours ending at the latest one: 20 quiet candles, a sweep of their low (49.20) closing 49.50, the CISD candle
+        // closing 50.40 (entry; stop 49.20, target 1 at 51.60), each as four readings; then a live 51.00 in the running quarter: half way
+        var now = DateTime.UtcNow.AddHours(3);
+        var end = now.Date.AddMinutes((int)now.TimeOfDay.TotalMinutes / 15 * 15);
+        var bars = Enumerable.Range(0, 20).Select(i => i % 2 == 0 ? new[] { 50.0m, 50.3m, 49.7m, 50.1m } : new[] { 50.1m, 50.3m, 49.7m, 50.0m })
+            .Append(new[] { 50.0m, 50.1m, 49.2m, 49.5m }).Append(new[] { 49.5m, 50.5m, 49.45m, 50.4m }).ToList();
+        var readings = bars.SelectMany((b, i) => b.Select((price, k) => (At: end.AddMinutes(-15 * (bars.Count - i) + k), Price: price))).Append((At: end, Price: 51.0m)).ToList();
+        for (int j = 0; j < readings.Count; j++)
+            server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, LAST, VOLUME) VALUES ('5971', N'تقدم الهدف', @at, @price, @volume)",
+                ("@at", readings[j].At.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)), ("@price", readings[j].Price), ("@volume", 1000 * (j + 1)));
+
+        ServerFixture.OnUi(() =>
+        {
+            using var radar = new SweepCisdRadarForm();
+            radar.Show();
+            ServerFixture.WaitFor(() => Get<Label>(radar, "status").Text.StartsWith("المؤكدة"), 60);
+            var row = Get<DataGridView>(radar, "grid").Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "5971");
+            Assert.IsType<DataGridViewProgressBarCell>(row.Cells["Progress"]);
+            Assert.Equal(0.5, (double)row.Cells["Progress"].Value, 6);
+            radar.Close();
         });
     }
 }
