@@ -67,8 +67,13 @@ public sealed class RadarTests(ServerFixture server)
             var signals = Get<DataGridView>(guide, "gridSignals");
             ServerFixture.WaitFor(() => signals.Rows.Count > 0);
             var radar = signals.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells[0].Value) == "رادار مستكشف");
-            Assert.StartsWith("تحذير", Convert.ToString(radar.Cells[1].Value));
-            Assert.Contains("كسر دعم 20 جلسة", Convert.ToString(radar.Cells[4].Value));
+            if (DateTime.Today.DayOfWeek is DayOfWeek.Friday or DayOfWeek.Saturday) // no session today: the radar speaks only of the current one
+                Assert.Contains("مخصص للجلسة الحالية", Convert.ToString(radar.Cells[4].Value));
+            else
+            {
+                Assert.StartsWith("تحذير", Convert.ToString(radar.Cells[1].Value));
+                Assert.Contains("كسر دعم 20 جلسة", Convert.ToString(radar.Cells[4].Value));
+            }
             guide.Close();
         });
     }

@@ -122,7 +122,7 @@ public sealed class SqlScannerTests(ServerFixture server)
     {
         server.LoginAs(2);
         var closes = Series(130, 40m, 0.0005m);
-        server.WritePrices("9204", "اتجاه صاعد", closes);
+        server.WritePrices("9204", "اتجاه صاعد", closes, volume: 50_000_000m); // among the most traded: the scan reads the top stocks by volume
 
         ServerFixture.OnUi(() =>
         {
@@ -137,6 +137,15 @@ public sealed class SqlScannerTests(ServerFixture server)
             Assert.Equal(closes[^1], Convert.ToDecimal(row["السعر"]));
             Assert.True(Convert.ToDecimal(row["الوقف"]) < closes[^1] && Convert.ToDecimal(row["الهدف"]) > closes[^1]);
             Assert.True(Convert.ToDecimal(row["RR"]) >= 1.5m);
+            // a double-click opens the mini chart of the stock's history, its level at the entry price
+            typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToString(r.Cells["ID"].Value) == "9204").Index) });
+            ServerFixture.WaitFor(() => Application.OpenForms.OfType<MiniChartForm>().Any(), 30);
+            using var chart = Application.OpenForms.OfType<MiniChartForm>().Single();
+            var history = Get<List<double>>(chart, "_closes");
+            Assert.Equal(120, history.Count);                               // the form's 120 history bars, oldest first
+            Assert.Equal((double)closes[^2], history[^1]);                  // the last stored session
+            Assert.Equal((double)closes[^1], Get<double>(chart, "_level")); // the result's entry price
         });
     }
 

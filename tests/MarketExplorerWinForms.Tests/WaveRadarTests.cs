@@ -53,10 +53,11 @@ public sealed class WaveRadarTests(ServerFixture server)
     }
 
     /// <summary>15-minute candles ending at the latest quarter hour: four readings each (open, high, low, close).</summary>
+    static DateTime LatestQuarter => RiyadhNow.Date.AddMinutes((int)RiyadhNow.TimeOfDay.TotalMinutes / 15 * 15);
+
     void WriteIntraday(string symbol, string name, (decimal O, decimal H, decimal L, decimal C)[] bars)
     {
-        var now = RiyadhNow;
-        var end = now.Date.AddMinutes((int)now.TimeOfDay.TotalMinutes / 15 * 15);
+        var end = LatestQuarter;
         var rows = bars.SelectMany((b, i) =>
         {
             var start = end.AddMinutes(-15 * (bars.Length - i));
@@ -81,6 +82,8 @@ public sealed class WaveRadarTests(ServerFixture server)
     {
         server.LoginAs(2);
         WriteIntraday("5901", "سحب ثم CISD", SweepThenCisd());
+        // then a live 51.00 in the running quarter: half way to target 1
+        server.Execute($"INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, LAST, VOLUME) VALUES ('5901', N'سحب ثم CISD', {Sql(LatestQuarter)}, 51.0, 100000)");
         WriteIntraday("5902", "ثابت السحب", Flat(22, 30m));
         ServerFixture.OnUi(() =>
         {
@@ -92,6 +95,8 @@ public sealed class WaveRadarTests(ServerFixture server)
             Assert.NotNull(row);
             Assert.Equal("صاعد", row!.Cells[3].Value);
             Assert.Equal(new object[] { "50.40", "49.20", "51.60" }, new[] { 5, 6, 7 }.Select(i => row.Cells[i].Value).ToArray()); // entry, stop at the swept low, target 1R
+            Assert.IsType<DataGridViewProgressBarCell>(row.Cells["Progress"]);
+            Assert.Equal(0.5, (double)row.Cells["Progress"].Value, 6);
             Assert.Null(Row(grid, "5902"));
             radar.Close();
         });
