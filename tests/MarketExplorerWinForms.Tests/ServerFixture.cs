@@ -123,7 +123,8 @@ public sealed class ServerFixture : IDisposable
         {
             SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
             started.Set();
-            foreach (var action in work.GetConsumingEnumerable()) action();
+            while (true) // between tests the thread keeps pumping, as a program's message loop does
+                if (work.TryTake(out var action, 20)) action(); else Application.DoEvents();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
