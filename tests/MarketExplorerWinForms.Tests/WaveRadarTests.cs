@@ -52,9 +52,10 @@ public sealed class WaveRadarTests(ServerFixture server)
             ("@id", symbol), ("@name", name));
     }
 
-    /// <summary>15-minute candles ending at the latest quarter hour: four readings each (open, high, low, close).</summary>
-    static DateTime LatestQuarter => RiyadhNow.Date.AddMinutes((int)RiyadhNow.TimeOfDay.TotalMinutes / 15 * 15);
+    static DateTime LatestQuarter => Quarter(RiyadhNow);
+    static DateTime Quarter(DateTime now) => now.Date.AddMinutes((int)now.TimeOfDay.TotalMinutes / 15 * 15);
 
+    /// <summary>15-minute candles ending at the latest quarter hour: four readings each (open, high, low, close).</summary>
     void WriteIntraday(string symbol, string name, (decimal O, decimal H, decimal L, decimal C)[] bars)
     {
         var end = LatestQuarter;
