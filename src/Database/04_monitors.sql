@@ -47,7 +47,8 @@ END
 GO
 
 -- The stock's session row as the central collector observed it, one row per observation (dbo.DailyPrice
--- keeps only the latest). api/market/monitor-tools/watcher-samples computes the watcher's readings from them.
+-- keeps only the latest). The server computes the watcher's readings (api/market/monitor-tools/watcher-samples),
+-- the intraday candles (api/chart/swing-intraday, msb-intraday-5m) and the latest trading day from them.
 CREATE TABLE dbo.LiquidityWatcherSample
 (
     SampleId    BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,

@@ -17,14 +17,10 @@ public sealed class LiquidityToolsTests(ServerFixture server)
     {
         server.LoginAs(2);
         var day = DateTime.Today;
-        // the collector's session rows: four 15-minute candles of 1510 and, at other times, a far dearer stock
-        foreach (var (id, minute, price) in new[] { ("1510", 0, 10m), ("1510", 15, 10.1m), ("1510", 30, 10.2m), ("1510", 45, 10.05m), ("1511", 5, 50m), ("1511", 60, 51m), ("1511", 75, 52m) })
-            server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @name, @at, @p, @p, @p, @p, 1000)",
-                ("@id", id), ("@name", id == "1510" ? "موجة السيولة" : "سهم آخر"), ("@at", day.AddHours(10).AddMinutes(minute)), ("@p", price));
-        // the watcher's readings: price and money flow rise together to 10.20, then both fall back: a profit-taking wave
-        foreach (var (minute, high, close, volume) in new[] { (46, 10m, 10m, 1000), (47, 10.1m, 10.1m, 2000), (48, 10.2m, 10.2m, 3000), (49, 10.2m, 10.05m, 3500) })
-            server.Execute("INSERT INTO dbo.LiquidityWatcherSample (ID, ObservedAt, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES ('1510', @at, 10, @h, 9.9, @c, @v)",
-                ("@at", day.AddHours(10).AddMinutes(minute)), ("@h", high), ("@c", close), ("@v", volume));
+        // the collector's readings, a quarter hour apart: price and money flow rise together to 10.20, then both fall back (a
+        // profit-taking wave); a far dearer stock read at other times
+        server.WriteReadings("1510", "موجة السيولة", new[] { (0, 10m, 1000L), (15, 10.1m, 2000L), (30, 10.2m, 3000L), (45, 10.05m, 3500L) }.Select(r => (day.AddHours(10).AddMinutes(r.Item1), r.Item2, r.Item3)).ToList());
+        server.WriteReadings("1511", "سهم آخر", new[] { (5, 50m), (60, 51m), (75, 52m) }.Select(r => (day.AddHours(10).AddMinutes(r.Item1), r.Item2, 1000L)).ToList());
         ServerFixture.OnUi(() =>
         {
             using var form = new LiquidityWave15Form();
@@ -37,7 +33,7 @@ public sealed class LiquidityToolsTests(ServerFixture server)
             ServerFixture.WaitFor(() => grid.Rows.Count > 0);
             Assert.Equal(1, grid.Rows.Count);
             Assert.StartsWith("جني أرباح", Convert.ToString(grid.Rows[0].Cells[0].Value));
-            Assert.Equal("10:49:00", grid.Rows[0].Cells[1].Value);
+            Assert.Equal("10:45:00", grid.Rows[0].Cells[1].Value);
             Assert.Equal("10.20", grid.Rows[0].Cells[3].Value);
             Assert.Equal("10.05", grid.Rows[0].Cells[4].Value);
             Assert.Contains("موجة السيولة (1510)", Get<Label>(form, "status").Text);

@@ -42,6 +42,8 @@ public sealed class MonitorTests(ServerFixture server)
         server.LoginAs(2);
         var closes = Rising(40, 20m);
         WriteSeries("4101", "مراقبة صاعدة", closes);
+        // the session's readings: a dip under the previous close, then the live price, at which the indicators are taken
+        server.WriteReadings("4101", "مراقبة صاعدة", new[] { (SessionDay().AddHours(10), closes[^2] * 0.98m, 50_000L), (SessionDay().AddHours(11), closes[^1], 100_000L) });
         ServerFixture.OnUi(() =>
         {
             using var form = new Speculation_Monitor("4101");

@@ -110,6 +110,18 @@ public sealed class ServerFixture : IDisposable
         }
     }
 
+    /// <summary>Writes the collector's readings of one session, as it leaves them: each an observation in dbo.LiquidityWatcherSample
+    /// (the session's open, high and low so far, the price, the day's volume so far), the latest one the stock's live row in dbo.DailyPrice.</summary>
+    public void WriteReadings(string symbol, string name, IReadOnlyList<(DateTime At, decimal Last, long Volume)> readings)
+    {
+        decimal open = readings[0].Last, high = open, low = open;
+        var rows = readings.Select(r => FormattableString.Invariant($"(@id, '{r.At:yyyy-MM-dd HH:mm:ss.fff}', {open}, {high = Math.Max(high, r.Last)}, {low = Math.Min(low, r.Last)}, {r.Last}, {r.Volume})")).ToList();
+        Execute("INSERT INTO dbo.LiquidityWatcherSample (ID, ObservedAt, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES " + string.Join(",", rows), ("@id", symbol));
+        Execute("DELETE FROM dbo.DailyPrice WHERE ID = @id", ("@id", symbol));
+        Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @name, @at, @open, @high, @low, @last, @volume, @chg)",
+            ("@id", symbol), ("@name", name), ("@at", readings[^1].At), ("@open", open), ("@high", high), ("@low", low), ("@last", readings[^1].Last), ("@volume", readings[^1].Volume), ("@chg", readings[^1].Last - open));
+    }
+
     // One UI thread for every form of the tests: Mono's WinForms posts a form's awaits back to the first UI thread.
     private static SynchronizationContext? ui;
     private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUi();

@@ -22,8 +22,9 @@ public sealed class SmartAdvisorTests(ServerFixture server)
         WriteLive(id, name, 12.05m, 12.25m, 12.03m, 12.24m, todayVolume);
     }
 
+    /// <summary>The stock's live row, rewritten as the collector rewrites it.</summary>
     private void WriteLive(string id, string name, decimal open, decimal high, decimal low, decimal last, long volume, int secondsLater = 0) =>
-        server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG, TRADES) VALUES (@id, @name, @at, @open, @high, @low, @last, @volume, 0, 100)",
+        server.Execute("DELETE FROM dbo.DailyPrice WHERE ID = @id; INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG, TRADES) VALUES (@id, @name, @at, @open, @high, @low, @last, @volume, 0, 100)",
             ("@id", id), ("@name", name), ("@at", DateTime.Now.AddSeconds(secondsLater)), ("@open", open), ("@high", high), ("@low", low), ("@last", last), ("@volume", volume));
 
     private static T Run<T>(Task<T> task)

@@ -56,8 +56,6 @@ public sealed class TrendPatternTests(ServerFixture server)
         ServerFixture.OnUi(() =>
         {
             server.LoginAs(2);
-            // the analyser reads one live row per stock, as the collector keeps it: other tests' intraday readings go
-            server.Execute("DELETE FROM dbo.DailyPrice WHERE rowid NOT IN (SELECT MAX(rowid) FROM dbo.DailyPrice GROUP BY ID)");
             var bars = Breakout();
             WriteBars("8801", "اتجاه صاعد", bars);
             using var form = new TrendAnalyzerForm();

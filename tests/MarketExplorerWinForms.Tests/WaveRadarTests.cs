@@ -5,7 +5,7 @@ namespace MarketExplorerWinForms.Tests;
 
 // Adaptive trend, Elliott, Fibonacci–Elliott, sweep/CISD (radar and scalping robot) and market structure break,
 // each created as its tools handler creates it, scanning bars that the test writes.
-// Intraday candles are written as the collector's readings of dbo.DailyPrice (open, high, low, close a minute apart),
+// Intraday candles are written as the collector's readings (open, high, low, close a minute apart, ServerFixture.WriteReadings),
 // the last one closing at the latest quarter hour of Riyadh time: the forms read only closed candles of the latest session.
 [Collection("server")]
 public sealed class WaveRadarTests(ServerFixture server)
@@ -55,16 +55,15 @@ public sealed class WaveRadarTests(ServerFixture server)
     static DateTime LatestQuarter => Quarter(RiyadhNow);
     static DateTime Quarter(DateTime now) => now.Date.AddMinutes((int)now.TimeOfDay.TotalMinutes / 15 * 15);
 
-    /// <summary>15-minute candles ending at the latest quarter hour: four readings each (open, high, low, close).</summary>
-    void WriteIntraday(string symbol, string name, (decimal O, decimal H, decimal L, decimal C)[] bars)
+    /// <summary>15-minute candles ending at the latest quarter hour: four readings each (open, high, low, close); then a reading
+    /// at the latest quarter hour (the running quarter) when given.</summary>
+    void WriteIntraday(string symbol, string name, (decimal O, decimal H, decimal L, decimal C)[] bars, decimal? running = null)
     {
         var end = LatestQuarter;
-        var rows = bars.SelectMany((b, i) =>
-        {
-            var start = end.AddMinutes(-15 * (bars.Length - i));
-            return new[] { b.O, b.H, b.L, b.C }.Select((price, k) => $"(@id, @name, {Sql(start.AddMinutes(k))}, {Sql(price)}, {1000 * (4 * i + k + 1)})");
-        });
-        server.Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, LAST, VOLUME) VALUES " + string.Join(",", rows), ("@id", symbol), ("@name", name));
+        var readings = bars.SelectMany((b, i) => new[] { b.O, b.H, b.L, b.C }
+            .Select((price, k) => (end.AddMinutes(-15 * (bars.Length - i) + k), price, 1000L * (4 * i + k + 1)))).ToList();
+        if (running is decimal last) readings.Add((end, last, 1000L * (4 * bars.Length + 1)));
+        server.WriteReadings(symbol, name, readings);
     }
 
     static (decimal O, decimal H, decimal L, decimal C)[] Flat(int count, decimal price) => Enumerable.Repeat((price, price, price, price), count).ToArray();
@@ -82,9 +81,8 @@ public sealed class WaveRadarTests(ServerFixture server)
     public void SweepCisdRadarListsASweepConfirmedByCisdWithItsPlan()
     {
         server.LoginAs(2);
-        WriteIntraday("5901", "سحب ثم CISD", SweepThenCisd());
         // then a live 51.00 in the running quarter: half way to target 1
-        server.Execute($"INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, LAST, VOLUME) VALUES ('5901', N'سحب ثم CISD', {Sql(LatestQuarter)}, 51.0, 100000)");
+        WriteIntraday("5901", "سحب ثم CISD", SweepThenCisd(), running: 51.0m);
         WriteIntraday("5902", "ثابت السحب", Flat(22, 30m));
         ServerFixture.OnUi(() =>
         {

@@ -61,13 +61,13 @@ internal static class ChartRoutes
         .Column("Low", "Decimal").Column("Close", "Decimal").Column("Volume", "Int64");
 
     /// <summary>
-    /// Intraday candles from the live rows the collector rewrites during the session (one row per reading, time go1m_1):
-    /// per stock and bucket, Open = first LAST, High/Low = extremes of LAST (and the row's HIGH/LOW), Close = last LAST,
-    /// Volume = growth of the day's cumulative VOLUME over the bucket.
+    /// Intraday candles from the collector's observations of the session (dbo.LiquidityWatcherSample, one row per reading,
+    /// time ObservedAt; NAME from the stock's live row): per stock and bucket, Open = first LAST, High/Low = extremes of LAST,
+    /// Close = last LAST, Volume = growth of the day's cumulative VOLUME over the bucket.
     /// </summary>
     static async Task<TableAnswer> Intraday(int minutes)
     {
-        var rows = await Db.QueryAsync("SELECT ID, NAME, LAST, VOLUME, go1m_1 FROM dbo.DailyPrice WHERE LAST IS NOT NULL ORDER BY ID, go1m_1");
+        var rows = await Db.QueryAsync("SELECT s.ID, p.NAME, s.LAST, s.VOLUME, s.ObservedAt AS go1m_1 FROM dbo.LiquidityWatcherSample s LEFT JOIN dbo.DailyPrice p ON p.ID = s.ID WHERE s.LAST IS NOT NULL ORDER BY s.ID, s.ObservedAt, s.SampleId");
         var t = new TableAnswer().Column("Symbol", "String").Column("NAME", "String").Column("CandleStart", "DateTime").Column("Open", "Decimal")
             .Column("High", "Decimal").Column("Low", "Decimal").Column("Close", "Decimal").Column("Volume", "Int64");
         foreach (var stock in rows.GroupBy(r => Convert.ToString(r["ID"])!.Trim()).OrderBy(g => g.Key, StringComparer.Ordinal))

@@ -26,11 +26,11 @@ internal static class VisualRoutes
             return t.ToResult();
         });
 
-        // SessionDate: the market's current session = the latest go1m_1 day over all dbo.DailyPrice rows that falls on a
-        // trading day, Sunday–Thursday (a quote of an earlier day is a stale quote, not today's candle).
+        // SessionDate: the market's current session = the latest day of the live rows (go1m_1) and the collector's observations
+        // (ObservedAt) that falls on a trading day, Sunday–Thursday (a quote of an earlier day is a stale quote, not today's candle).
         app.MapGet("/api/visual/session", async (string? symbol) =>
         {
-            var rows = await Db.QueryAsync("SELECT go1m_1 FROM dbo.DailyPrice");
+            var rows = await Db.QueryAsync("SELECT CAST(go1m_1 AS DATE) AS go1m_1 FROM dbo.DailyPrice UNION SELECT CAST(ObservedAt AS DATE) FROM dbo.LiquidityWatcherSample");
             var t = new TableAnswer().Column("SessionDate", "DateTime");
             var days = rows.Select(r => Db.Date(r["go1m_1"])).OfType<DateTime>().Where(d => d.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday)).ToList();
             if (days.Count > 0) t.Row(days.Max().Date);
