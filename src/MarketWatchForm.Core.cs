@@ -33,6 +33,7 @@ namespace MarketExplorerWinForms
         {
             InitializeComponent();
             dgvMarket.CellFormatting += DgvMarket_CellFormatting;
+            dgvMarket.DataBindingComplete += (_, _) => new ColumnChooserControl(dgvMarket).Dispose(); // منتقي الأعمدة يعيد الاختيار المحفوظ بعد كل ربط
             dgvMarket.ContextMenuStrip = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
             dgvMarket.ContextMenuStrip.Items.Add("🧭 المرشد الذكي للسهم", null, OpenStockGuideForm);
             dgvMarket.ContextMenuStrip.Items.Add("🛠️ إظهار/إخفاء الأعمدة", null, (_, _) => { using var chooser = new ColumnChooserForm(dgvMarket); chooser.ShowDialog(this); });
