@@ -19,10 +19,13 @@ GO
 -- session × @PrevHighFactor; متوسط حجم 20 (AvgVolume20, as the Wolfe list names it) = mean VOLUME of those sessions; Volume = the session's;
 -- التغير = LAST − the previous close, التغير% = that change in %; وقف الخسارة = lowest LOW of the 5 closed sessions
 -- before the session; Target = entry + 2 × (entry − stop). Signal: over the entry with Volume ≥ @VolSurgeFactor ×
--- متوسط حجم 20 → اختراق مع حجم, over the entry → اختراق مقاومة, else اقتراب من المقاومة.
+-- متوسط حجم 20 → اختراق مع حجم, over the entry → اختراق مقاومة, else اقتراب من المقاومة. For TradeAdvisor 5, as its own
+-- query gives them, from the stock's closed sessions of the last @DaysBack days (all when NULL): Date = the latest,
+-- Score = its close's change in % over the one before, Description = Breakout ↑ when that close reaches R1, else Wave to Long.
 CREATE PROCEDURE dbo.sp_ScanBreakouts
     @VolSurgeFactor DECIMAL(10,4) = 1.5,
-    @PrevHighFactor DECIMAL(10,4) = 1.0
+    @PrevHighFactor DECIMAL(10,4) = 1.0,
+    @DaysBack       INT           = NULL
 AS
 BEGIN
     SET NOCOUNT ON;
@@ -50,6 +53,12 @@ BEGIN
         WHERE k <= 20
         GROUP BY ID
         HAVING COUNT(*) = 20
+    ),
+    adv AS
+    (
+        SELECT Symbol, [Date], [Close], R1, ROW_NUMBER() OVER (PARTITION BY Symbol ORDER BY [Date] DESC) AS rn
+        FROM dbo.DailyPriceHistoryIndicators
+        WHERE @DaysBack IS NULL OR [Date] >= DATEADD(DAY, -@DaysBack, CAST(GETDATE() AS DATE))
     )
     SELECT l.ID AS [رقم الشركة], l.ID AS Symbol, l.NAME AS [اسم الشركة], l.LAST AS [الإغلاق], l.OPEN_Price AS [الافتتاح],
            l.HIGH AS [الاعلى], l.LOW AS [الادنى],
@@ -61,9 +70,14 @@ BEGIN
            CAST(b.Low5 AS DECIMAL(18,4)) AS [وقف الخسارة],
            CASE WHEN l.LAST > b.High20 * @PrevHighFactor AND l.VOLUME >= @VolSurgeFactor * b.AvgVol20 THEN N'اختراق مع حجم'
                 WHEN l.LAST > b.High20 * @PrevHighFactor THEN N'اختراق مقاومة'
-                ELSE N'اقتراب من المقاومة' END AS Signal
+                ELSE N'اقتراب من المقاومة' END AS Signal,
+           CASE WHEN a.[Close] >= COALESCE(a.R1, a.[Close]) THEN N'Breakout ↑' ELSE N'Wave to Long' END AS [Description],
+           CAST(a.[Date] AS DATE) AS [Date],
+           CAST(100 * (a.[Close] / NULLIF(p.[Close], 0) - 1.0) AS DECIMAL(18,2)) AS Score
     FROM live l
     JOIN base b ON b.ID = l.ID
+    JOIN adv a ON a.Symbol = l.ID AND a.rn = 1
+    LEFT JOIN adv p ON p.Symbol = l.ID AND p.rn = 2
     WHERE l.rn = 1 AND l.HIGH >= b.High20 * @PrevHighFactor * 0.975
     ORDER BY l.ID;
 END

@@ -183,12 +183,20 @@ public sealed class SqlScannerTests(ServerFixture server)
             using var main = new MarketWatchForm();
             using var advisor = OpenFromMenu<TradeAdvisor5ControlPanelForm>(main, "🧮 التحليل المتقدم — TradeAdvisor 5");
             var grid = Get<DataGridView>(advisor, "dgvResults");
-            Get<Button>(advisor, "btnScan").PerformClick();
-            ServerFixture.WaitFor(() => grid.DataSource is DataTable && RowOf(grid, "Symbol", "9206") != null);
-            var row = RowOf(grid, "Symbol", "9206");
-            // the latest closed session against the one before it
-            Assert.Equal(Math.Round(100 * (closes[^2] / closes[^3] - 1), 2), Convert.ToDecimal(row["Score"]));
-            Assert.Equal(Convert.ToDateTime(MarketExplorer.Database.ExecuteScalar("SELECT MAX(History_date) FROM dbo.DailyPrice_History WHERE ID = '9206'")), Convert.ToDateTime(row["Date"]));
+            foreach (bool allDays in new[] { false, true })   // a day count (250), then "All Days"
+            {
+                ((CheckBox)advisor.Controls.Find("chkAllDays", true)[0]).Checked = allDays;
+                Get<Button>(advisor, "btnScan").PerformClick();
+                ServerFixture.WaitFor(() => advisor.Text.EndsWith(allDays ? "All days" : "250 days") && RowOf(grid, "Symbol", "9206") != null);
+                var row = RowOf(grid, "Symbol", "9206");
+                // through dbo.sp_ScanBreakouts: today's high within 2.5% of the 20-session high, its close under it
+                // (the advisor's own query would say Watch)
+                Assert.Equal("اقتراب من المقاومة", row["Signal"]);
+                // the latest closed session against the one before it; its close 64 under that session's R1, 2 × (H + L + C) / 3 − L = 64.3
+                Assert.Equal(Math.Round(100 * (closes[^2] / closes[^3] - 1), 2), Convert.ToDecimal(row["Score"]));
+                Assert.Equal(Convert.ToDateTime(MarketExplorer.Database.ExecuteScalar("SELECT MAX(History_date) FROM dbo.DailyPrice_History WHERE ID = '9206'")), Convert.ToDateTime(row["Date"]));
+                Assert.Equal("Wave to Long", row["Description"]);
+            }
 
             grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["Symbol"].Value) == "9206").Cells["Symbol"];
             var boxes = new List<string>();
