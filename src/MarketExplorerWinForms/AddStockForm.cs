@@ -60,6 +60,7 @@ namespace MarketExplorerWinForms
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Font = new System.Drawing.Font("Arial", 11),
+                    ForeColor = System.Drawing.Color.Black, // Mono لا يكمل لون النص الفارغ في نمط الخلية المستبدل
                     Alignment = DataGridViewContentAlignment.MiddleCenter,
                     Padding = new Padding(5),
                     SelectionBackColor = System.Drawing.Color.FromArgb(41, 128, 185),

@@ -430,7 +430,7 @@ namespace MarketExplorerWinForms
                     .Cast<DataGridViewColumn>()
                     .ToDictionary(c => c.Name, c => c.Width);
 
-                string? topSymbol = firstVisibleRow >= 0 && dgvFilters.Columns.Contains("الرقم")
+                string? topSymbol = firstVisibleRow >= 0 && firstVisibleRow < dgvFilters.Rows.Count && dgvFilters.Columns.Contains("الرقم") // في Mono يبقى فهرس أول صف معروض بعد إعادة الربط بصفوف أقل
                     ? dgvFilters.Rows[firstVisibleRow].Cells["الرقم"].Value?.ToString()
                     : null;
                 bool hadRows = dgvFilters.Rows.Count > 0;

@@ -168,6 +168,34 @@ public sealed class ScannerToolsTests(ServerFixture server)
     }
 
     [Fact]
+    public void FilterReaderRefreshesAfterScrollingAndShrinkingToOneRow()
+    {
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            for (int i = 0; i < 12; i++) WriteSeries($"97{60 + i}", "قارئ التمرير", Bars(10m + i));
+            var boxes = new List<string>();
+            using var closer = CloseMessageBoxes(boxes);
+            using var form = new FilterReaderForm();
+            form.Show();
+            var grid = Get<DataGridView>(form, "dgvFilters");
+            var refresh = Get<Button>(form, "btnRefresh");
+            Get<ComboBox>(form, "cboViewMode").SelectedItem = "جميع الأسهم";
+            ServerFixture.WaitFor(() => grid.Rows.Count >= 12 && refresh.Enabled);
+            grid.FirstDisplayedScrollingRowIndex = 6;
+            Get<TextBox>(form, "txtSearch").Text = "9771";
+            for (int i = 0; i < 2; i++) // the first refresh shrinks the grid to one row, the second reads it again
+            {
+                refresh.PerformClick();
+                ServerFixture.WaitFor(() => refresh.Enabled);
+                Assert.Equal(1, grid.Rows.Count);
+            }
+            Assert.Empty(boxes);
+            Assert.StartsWith("آخر تحديث", Get<Label>(form, "lblStatus").Text);
+        });
+    }
+
+    [Fact]
     public void MultiStrategyScannerListsTheBreakoutWithVolume()
     {
         ServerFixture.OnUi(() =>

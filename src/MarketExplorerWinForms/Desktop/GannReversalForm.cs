@@ -1112,6 +1112,7 @@ namespace MarketExplorerWinForms
                 grid.DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Font = new Font("Tahoma", 9, FontStyle.Regular),
+                    ForeColor = _ink, // Mono لا يكمل لون النص الفارغ في نمط الخلية المستبدل
                     Alignment = DataGridViewContentAlignment.MiddleCenter,
                     SelectionBackColor = Color.FromArgb(205, 225, 248),
                     SelectionForeColor = _ink

@@ -226,8 +226,8 @@ internal sealed class AdminUsersForm : Form
         fields.ColumnStyles.Add(new(SizeType.Absolute, 260));
         root.Controls.Add(fields);
         var actions = new FlowLayoutPanel { AutoSize = true };
-        var ok = new Button { Text = "حفظ", DialogResult = DialogResult.OK };
-        var cancel = new Button { Text = "إلغاء", DialogResult = DialogResult.Cancel };
+        var ok = new Button { Text = "حفظ", DialogResult = DialogResult.OK, AutoSize = true, MinimumSize = new(0, 33) }; // كما في AddButton: في Mono لا يظهر نص الزر بارتفاعه الافتراضي 23 بخط Tahoma 10
+        var cancel = new Button { Text = "إلغاء", DialogResult = DialogResult.Cancel, AutoSize = true, MinimumSize = new(0, 33) };
         actions.Controls.AddRange([ok, cancel]);
         root.Controls.Add(actions);
         form.Controls.Add(root);
