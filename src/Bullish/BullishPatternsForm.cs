@@ -594,7 +594,7 @@ MessageBox.Show("تعذر قراءة بيانات السهم المحدد.", "خ
             if (st == "ملغي") view = view.Where(r => r.StatusCode == "VOID");
             if (st == "أهداف مرصودة") view = view.Where(r => r.HitTarget);
             var filtered = view.ToList();
-            _bs.DataSource = filtered;
+            dgv.DataSource = null; _bs.DataSource = filtered; dgv.DataSource = _bs; // في Mono لا تُربط الأعمدة إلا عند تعيين مصدر الجدول، والجدول المربوط يتعطل بنقل خليته الحالية إلى ما بعد قائمة أقصر
             RestoreGridPosition(preservedSymbol, preservedScrollTop);
             lblStatus.Text = $"المعروض {filtered.Count} / {_rows.Count} نمط | {_scanMessage}";
             UpdateDetails();

@@ -137,6 +137,7 @@ namespace MarketExplorerWinForms
                 DefaultCellStyle = new DataGridViewCellStyle()
                 {
                     Font = new Font("Tahoma", 9),
+                    ForeColor = Color.Black, // Mono لا يكمل لون النص الفارغ في نمط الخلية المستبدل
                     SelectionBackColor = Color.LightSkyBlue,
                     SelectionForeColor = Color.Black,
 

@@ -538,6 +538,7 @@ public class WeeklyRobotForm : Form
             {
                 SelectionBackColor = Color.LightSkyBlue,
                 SelectionForeColor = Color.Black,
+                Font = new Font("Tahoma", 9), ForeColor = Color.Black, // Mono لا يرث خط الجدول ولونه في نمط الخلية المستبدل
                 Alignment = DataGridViewContentAlignment.MiddleCenter
             },
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells,

@@ -1,6 +1,8 @@
 using MarketExplorerWinForms.Helpers;
 using MarketExplorerWinForms.Services;
 using static MarketExplorerWinForms.Tests.PortfolioTests;
+using static MarketExplorerWinForms.Tests.ScannerToolsTests;
+using static MarketExplorerWinForms.Tests.ToolsAreaTests;
 
 namespace MarketExplorerWinForms.Tests;
 
@@ -35,6 +37,35 @@ public sealed class RobotAndAccountTests(ServerFixture server)
             Assert.Equal(3, ((DataTable)grid.DataSource).Rows.Count);
             var counts = report.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Label>().Single(l => l.Text.Contains("حذر"));
             Assert.Equal("✔️ ربح: 1 | ❌ خسارة: 1 | ⚠️ حذر: 1", counts.Text);
+        });
+    }
+
+    [Fact]
+    public void RobotOpenedFromTheMainWindowPaintsItsCandidatesAndOpensItsReport()
+    {
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            WriteRobotStock("7004", 10m);
+            using var main = OpenMainWindow("7004");
+            ClickMenu(main, "🤖 روبوت التداول الأسبوعي");
+            using var robot = Application.OpenForms.OfType<WeeklyRobotForm>().Single();
+            ServerFixture.WaitFor(() => Get<System.Windows.Forms.Timer?>(robot, "_timer") != null); // loaded: candidates, active and closed trades
+            Get<System.Windows.Forms.Timer>(robot, "_timer").Stop(); // its timer runs on after the window closes
+            foreach (var name in new[] { "dgvOpportunities", "dgvActive", "dgvClosed" })
+            {
+                var grid = Get<DataGridView>(robot, name);
+                using var bitmap = new System.Drawing.Bitmap(grid.Width, grid.Height);
+                grid.DrawToBitmap(bitmap, grid.ClientRectangle); // painted as shown; Mono throws on a cell style without a font
+            }
+            ServerFixture.WaitFor(() => Application.OpenForms.OfType<ToastForm>().Any()); // its welcome, 0.8 s after it opens
+            Assert.Contains(robot, Application.OpenForms.Cast<Form>());
+            Assert.Contains(Get<DataGridView>(robot, "dgvOpportunities").Rows.Cast<DataGridViewRow>(), r => Convert.ToString(r.Cells["📌 الرمز"].Value) == "7004");
+
+            All(robot).OfType<Button>().Single(b => b.Text == "📊 تقرير ربح الروبوت الأسبوعي").PerformClick();
+            using var report = Application.OpenForms.OfType<WeeklyProfitReportForm>().Single();
+            Assert.True(report.Visible);
+            foreach (var toast in Application.OpenForms.OfType<ToastForm>().ToList()) toast.Close();
         });
     }
 

@@ -7,7 +7,7 @@ namespace MarketExplorerWinForms.Tests;
 [Collection("server")]
 public sealed class ScannerToolsTests(ServerFixture server)
 {
-    static T Get<T>(object form, string field) =>
+    internal static T Get<T>(object form, string field) =>
         (T)form.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.GetValue(form)!;
 
     static decimal[] Series(int count, decimal first, decimal step) => Enumerable.Range(0, count).Select(i => first + i * step).ToArray();
@@ -60,7 +60,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
         return timer;
     }
 
-    static MarketWatchForm OpenMainWindow(string symbol)
+    internal static MarketWatchForm OpenMainWindow(string symbol)
     {
         var form = new MarketWatchForm();
         form.Show();
@@ -69,7 +69,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
         return form;
     }
 
-    static void ClickMenu(MarketWatchForm form, string text) =>
+    internal static void ClickMenu(MarketWatchForm form, string text) =>
         ((DataGridView)form.Controls.Find("dgvMarket", true)[0]).ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
 
     [Fact]
@@ -127,9 +127,9 @@ public sealed class ScannerToolsTests(ServerFixture server)
             var closes = Enumerable.Range(0, 25).Select(i => 20m + i * 0.1m).Concat(new[] { 22.2m, 22.3m, 22.9m }).ToArray();
             WriteSeries("9731", "المضارب", Bars(closes));
             using var form = new AlModarebForm();
+            form.Show(); // the view chosen in the open window, as a user does
             Get<CheckBox>(form, "showAll").Checked = true;
             Get<ComboBox>(form, "strategy").SelectedIndex = 0;
-            form.Show();
             var grid = Get<DataGridView>(form, "grid");
             ServerFixture.WaitFor(() => RowOf(grid, "الرمز", "9731") != null, 40);
             var row = RowOf(grid, "الرمز", "9731");

@@ -13,7 +13,7 @@ public sealed class ToolsAreaTests(ServerFixture server)
         return button;
     }
 
-    private static IEnumerable<Control> All(Control root) =>
+    internal static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]

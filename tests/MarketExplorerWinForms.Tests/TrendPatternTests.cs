@@ -141,9 +141,10 @@ public sealed class TrendPatternTests(ServerFixture server)
             // archive only: falling sessions ending yesterday in a bullish engulfing on double volume
             var bars = Then(40, (80.8, 82.0, 80.6, 81.95));
             var today = DateTime.UtcNow.AddHours(3).Date;
-            for (int i = 0; i < bars.Count; i++)
-                server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES ('8803', @d, @o, @h, @l, @c, @v)",
-                    ("@d", today.AddDays(i - bars.Count)), ("@o", bars[i].Open), ("@h", bars[i].High), ("@l", bars[i].Low), ("@c", bars[i].Close), ("@v", i == bars.Count - 1 ? 200_000 : 100_000));
+            foreach (var symbol in new[] { "8803", "8893" })
+                for (int i = 0; i < bars.Count; i++)
+                    server.Execute("INSERT INTO dbo.DailyPrice_History (ID, History_date, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES (@id, @d, @o, @h, @l, @c, @v)", ("@id", symbol),
+                        ("@d", today.AddDays(i - bars.Count)), ("@o", bars[i].Open), ("@h", bars[i].High), ("@l", bars[i].Low), ("@c", bars[i].Close), ("@v", i == bars.Count - 1 ? 200_000 : 100_000));
             using var form = new BullishPatternsForm();
             form.Show();
             // searched by symbol: the session filters leave it out once another test archives a later session
@@ -154,6 +155,15 @@ public sealed class TrendPatternTests(ServerFixture server)
             var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string?)Prop(r, "Symbol") == "8803");
             Assert.Equal("الابتلاع الصاعد", Prop(row, "Pattern"));
             Assert.Equal("SETUP", Prop(row, "StatusCode"));
+            Assert.Equal("8803", Convert.ToString(row.Cells["Symbol"].FormattedValue)); // the cells show their fields
+
+            // the last of the listed rows selected, then an unknown symbol typed over the search: fewer rows, then none
+            Get<TextBox>(form, "txtSearch").Text = "88";
+            grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells["Symbol"];
+            foreach (var typed in new[] { "889", "8899" }) Get<TextBox>(form, "txtSearch").Text = typed;
+            Application.DoEvents();
+            Assert.Empty(grid.Rows.Cast<DataGridViewRow>());
+            Assert.StartsWith("لا توجد نتيجة محددة", Get<TextBox>(form, "txtDetails").Text);
             form.Close();
         });
     }

@@ -93,6 +93,7 @@ namespace MarketExplorerWinForms
                     SelectionForeColor = Color.Black,
                     Font = new Font("Segoe UI", 9)
                 },
+                RowTemplate = { Height = 28 }, // يتسع للنص مع الحشوة (Mono لا يرسم النص المقصوص)
                 ScrollBars = ScrollBars.Both
             };
             dgv.AdvancedCellBorderStyle.Left = DataGridViewAdvancedCellBorderStyle.None;
