@@ -1126,7 +1126,7 @@ FROM DailyPrice
     bool IsMarketOpen()
     {
         //يتم تطبيق التداول في السعودية من الساعة 10:00 إلى 15:00
-        DateTime now = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Arab Standard Time");
+        DateTime now = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, Environment.OSVersion.Platform == PlatformID.Win32NT ? "Arab Standard Time" : "Asia/Riyadh"); // Mono على لينكس يعرف المنطقة باسمها في IANA
         bool isTradingHours = now.Hour >= 10 && now.Hour < 15;
         bool isWeekday = now.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday);
         return isTradingHours && isWeekday;

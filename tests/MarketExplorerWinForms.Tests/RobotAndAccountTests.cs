@@ -52,6 +52,10 @@ public sealed class RobotAndAccountTests(ServerFixture server)
             using var robot = Application.OpenForms.OfType<WeeklyRobotForm>().Single();
             ServerFixture.WaitFor(() => Get<System.Windows.Forms.Timer?>(robot, "_timer") != null); // loaded: candidates, active and closed trades
             Get<System.Windows.Forms.Timer>(robot, "_timer").Stop(); // its timer runs on after the window closes
+            // its tick trades while the market is open by Riyadh's clock (10:00–15:00, Sunday–Thursday)
+            var riyadh = DateTime.UtcNow.AddHours(3);
+            Assert.Equal(riyadh.Hour is >= 10 and < 15 && riyadh.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday),
+                (bool)typeof(WeeklyRobotForm).GetMethod("IsMarketOpen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(robot, null)!);
             foreach (var name in new[] { "dgvOpportunities", "dgvActive", "dgvClosed" })
             {
                 var grid = Get<DataGridView>(robot, name);
