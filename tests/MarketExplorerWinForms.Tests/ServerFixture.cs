@@ -115,7 +115,12 @@ public sealed class ServerFixture : IDisposable
     public void WriteReadings(string symbol, string name, IReadOnlyList<(DateTime At, decimal Last, long Volume)> readings)
     {
         decimal open = readings[0].Last, high = open, low = open;
-        var rows = readings.Select(r => FormattableString.Invariant($"(@id, '{r.At:yyyy-MM-dd HH:mm:ss.fff}', {open}, {high = Math.Max(high, r.Last)}, {low = Math.Min(low, r.Last)}, {r.Last}, {r.Volume})")).ToList();
+        var rows = new List<string>();
+        foreach (var (at, last, volume) in readings)
+        {
+            high = Math.Max(high, last); low = Math.Min(low, last);
+            rows.Add(FormattableString.Invariant($"(@id, '{at:yyyy-MM-dd HH:mm:ss.fff}', {open}, {high}, {low}, {last}, {volume})"));
+        }
         Execute("INSERT INTO dbo.LiquidityWatcherSample (ID, ObservedAt, OPEN_Price, HIGH, LOW, LAST, VOLUME) VALUES " + string.Join(",", rows), ("@id", symbol));
         Execute("DELETE FROM dbo.DailyPrice WHERE ID = @id", ("@id", symbol));
         Execute("INSERT INTO dbo.DailyPrice (ID, NAME, go1m_1, OPEN_Price, HIGH, LOW, LAST, VOLUME, CHG) VALUES (@id, @name, @at, @open, @high, @low, @last, @volume, @chg)",
