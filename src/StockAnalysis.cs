@@ -29,6 +29,7 @@ namespace MarketExplorerWinForms
 
         private NotifyIcon notificationIcon;
         private ContextMenuStrip notificationMenu;
+        private readonly Action<string> connectionError;
 
         private IContainer components = null;
 
@@ -44,7 +45,8 @@ namespace MarketExplorerWinForms
             SetupUI();
             SetupNotifications();
 
-            MarketExplorer.Database.OnConnectionError += (msg) => ShowNotification("خطأ في الاتصال", msg);
+            connectionError = (msg) => ShowNotification("خطأ في الاتصال", msg);
+            MarketExplorer.Database.OnConnectionError += connectionError;
         }
 
         private void SetupUI()
@@ -358,6 +360,9 @@ namespace MarketExplorerWinForms
             if (disposing && components != null)
             {
                 components.Dispose();
+                refreshTimer.Dispose();
+                notificationIcon.Dispose();
+                MarketExplorer.Database.OnConnectionError -= connectionError;
             }
             base.Dispose(disposing);
         }

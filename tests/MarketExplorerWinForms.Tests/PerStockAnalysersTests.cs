@@ -52,6 +52,28 @@ public sealed class PerStockAnalysersTests(ServerFixture server)
     }
 
     [Fact]
+    public void SmartAnalyserStopsRefreshingWhenClosed()
+    {
+        ServerFixture.OnUi(() =>
+        {
+            server.LoginAs(2);
+            server.WritePrices("5107", "إغلاق المحلل", Wave(70));
+            var form = new StockVisualAnalysisForm("5107");
+            form.Show();
+            ServerFixture.WaitFor(() => Field<Label>(form, "lblStatus").Text.StartsWith("تم تحليل السهم 5107"));
+            var timer = Field<System.Windows.Forms.Timer>(form, "refreshTimer");
+            var icon = Field<NotifyIcon>(form, "notificationIcon");
+            Assert.True(timer.Enabled);
+            form.Close();
+            Assert.False(timer.Enabled);
+            Assert.Null(icon.Icon);
+            // a later database failure no longer reaches the closed window's tray balloon
+            var connectionError = (Delegate?)typeof(MarketExplorer.Database).GetField("OnConnectionError", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null);
+            Assert.DoesNotContain(form, connectionError?.GetInvocationList().Select(d => d.Target) ?? []);
+        });
+    }
+
+    [Fact]
     public void SmartAnalyserWarnsWhenHistoryIsShort()
     {
         ServerFixture.OnUi(() =>
