@@ -469,12 +469,24 @@ $@"فحص السوق الآن
         enterForm.Show(this);
     }
 
-    private void ShowStockChart(object? sender, EventArgs e)
+    private async void ShowStockChart(object? sender, EventArgs e)
     {
         if (!TryGetSelectedStock(out var symbol, out var name))
             return;
 
-        var dataTable = LoadStockHistoryForContextMenu(symbol);
+        DataTable dataTable;
+        try
+        {
+            dataTable = await MarketDataApi.ReadTableAsync(
+                $"api/chart/history?symbol={Uri.EscapeDataString(symbol)}");
+        }
+        catch (Exception ex)
+        {
+            if (_closing || IsDisposed) return;
+            MessageBox.Show("تعذر تحميل بيانات الشارت:\n" + ex.Message, "الشارت", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+        if (_closing || IsDisposed) return;
 
         var chartForm = new StockChartUI
         {
