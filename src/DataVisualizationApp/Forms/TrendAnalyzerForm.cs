@@ -2684,7 +2684,9 @@ WHERE [ID] = @id2;", conn))
                 }
                 else
                 {
-                    superTrend[i] = Math.Min(upperBand[i], superTrend[i - 1]);
+                    superTrend[i] = (i >= 2 && !uptrend[i - 2])
+                        ? Math.Min(upperBand[i], superTrend[i - 1])
+                        : upperBand[i];
                     uptrend[i] = ohlcs[i].Close >= superTrend[i];
                 }
             }
