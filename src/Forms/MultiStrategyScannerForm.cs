@@ -1041,10 +1041,14 @@ ORDER BY [History_date];", conn);
             return "";
         }
 
+        private static readonly string[] NUMERIC_COLS = { "الإغلاق", "الافتتاح", "الاعلى", "الادنى", "التغير", "متوسط حجم 20", "الحجم الآن", "سعر الدخول", "الهدف 1", "وقف الخسارة", "درجة الثقة" };
+
+        private static Type ColType(string name) => NUMERIC_COLS.Contains(name) ? typeof(double) : typeof(string);
+
         private static void EnsureCol(DataTable dt, string name)
         {
             if (!dt.Columns.Contains(name))
-                dt.Columns.Add(name, typeof(string));
+                dt.Columns.Add(name, ColType(name));
         }
 
         private void NormalizeColumns(DataTable dt)
@@ -1056,12 +1060,14 @@ ORDER BY [History_date];", conn);
                 if (col == null) continue;
 
                 if (!dt.Columns.Contains(dst))
-                    dt.Columns.Add(dst, typeof(string));
+                    dt.Columns.Add(dst, ColType(dst));
 
                 foreach (DataRow r in dt.Rows)
                 {
                     if (r[dst] == DBNull.Value || string.IsNullOrWhiteSpace(r[dst]?.ToString()))
-                        r[dst] = r[col]?.ToString();
+                        r[dst] = dt.Columns[dst].DataType == typeof(double)
+                            ? (TryParseNumber(r[col], out var n) ? n : (object)DBNull.Value)
+                            : r[col]?.ToString();
                 }
             }
         }
@@ -1093,12 +1099,12 @@ ORDER BY [History_date];", conn);
                 if (stop <= 0 && entry > 0)
                 {
                     stop = entry * (1.0 - STOP_PCT_BELOW_ENTRY);
-                    r["وقف الخسارة"] = stop.ToString("F2", CultureInfo.InvariantCulture);
+                    r["وقف الخسارة"] = Math.Round(stop, 2);
                 }
                 if (target1 <= 0 && entry > 0)
                 {
                     target1 = entry * (1.0 + TARGET1_PCT_ABOVE_ENTRY);
-                    r["الهدف 1"] = target1.ToString("F2", CultureInfo.InvariantCulture);
+                    r["الهدف 1"] = Math.Round(target1, 2);
                 }
 
                 bool targetReached = target1 > 0 && (hi >= target1 || close >= target1);
@@ -1158,7 +1164,7 @@ ORDER BY [History_date];", conn);
                 string reason = inZone && volumeOk && rrOk ? "السعر داخل منطقة الشراء مع حجم مؤكد وعائد جيد" : (inZone && !volumeOk ? "السعر مناسب لكن يحتاج تأكيد حجم التداول" : (nearZone ? "قريبة من منطقة الشراء قبل التفعيل" : (distanceFromEntryPct > 1.5 ? "السهم تجاوز الحد الأعلى للدخول الآمن" : "الفرصة لم تكتمل شروطها بعد")));
                 string warning = tooLate ? "انتهت فرصة الدخول الحالية" : (dayMovePct > MAX_DAY_EXTENSION_PCT ? "ارتفاع يومي مبالغ فيه؛ تجنب المطاردة" : (distanceFromEntryPct > 1.5 ? "لا تطارد السعر؛ انتظر إعادة اختبار منطقة الشراء" : (volx > 0 && volx < 1.0 ? "حجم التداول دون المتوسط" : (!riskOk && riskPct > 0 ? "المخاطرة أعلى من الحد المقبول" : (!rrOk && rr > 0 ? "العائد إلى المخاطرة أقل من 1:1.5" : "—")))));
 
-                r["درجة الثقة"] = confidence.ToString(CultureInfo.InvariantCulture);
+                r["درجة الثقة"] = confidence;
                 r["جاهزية الدخول"] = readiness;
                 r["تأكيد الدخول"] = confirmation;
                 r["قوة النموذج"] = $"{patternStrength}%";
