@@ -1108,7 +1108,7 @@ namespace MarketExplorerWinForms
             graphics.DrawString(reference.ToString("0.####"), Font, accentBrush, 8f, referenceY - 9f);
             graphics.DrawString(FormatDate(anchor.Value), Font, textBrush, left - 40, bottom + 8);
             graphics.DrawString("المرجع", Font, accentBrush, left - 22, bottom + 25);
-            double span = (reviews.Last().Theory - anchor.Value.Date).TotalDays;
+            double span = reviews.Length == 0 ? 1d : (reviews.Last().Theory - anchor.Value.Date).TotalDays;
             foreach (AngleReview review in reviews)
             {
                 float x = left + (right - left) * (float)((review.Theory - anchor.Value.Date).TotalDays / span);
