@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 public static class TradingHelper
@@ -55,7 +56,7 @@ public static class TradingHelper
 
     private static double TryParseDouble(object value)
     {
-        double.TryParse(value?.ToString(), out double result);
+        double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result);
         return result;
     }
 

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -140,7 +142,7 @@ namespace MarketExplorerWinForms.Helpers
 
         public static double TryParseDouble(object? value)
         {
-            double.TryParse(value?.ToString(), out double result);
+            double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result);
             return result;
         }
     }
