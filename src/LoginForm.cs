@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using MarketExplorerWinForms.Helpers;
 using MarketExplorerWinForms.Properties;
 using MarketExplorerWinForms.Services;
@@ -39,7 +41,7 @@ namespace MarketExplorerWinForms
             if (chkRememberMe.Checked)
             {
                 txtUserName.Text = Settings.Default.SavedUserName;
-                txtPassword.Text = Settings.Default.SavedPassword;
+                txtPassword.Text = UnprotectPassword(Settings.Default.SavedPassword);
             }
         }
 
@@ -77,10 +79,34 @@ namespace MarketExplorerWinForms
 
             Settings.Default.RememberMe = chkRememberMe.Checked;
             Settings.Default.SavedUserName = chkRememberMe.Checked ? userName : "";
-            Settings.Default.SavedPassword = chkRememberMe.Checked ? password : "";
+            Settings.Default.SavedPassword = chkRememberMe.Checked ? ProtectPassword(password) : "";
             Settings.Default.Save();
             DialogResult = DialogResult.OK;
             Close();
+        }
+
+        internal static string ProtectPassword(string value)
+        {
+            byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser);
+            return Convert.ToBase64String(data);
+        }
+
+        private static string UnprotectPassword(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return "";
+            try
+            {
+                byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser);
+                return Encoding.UTF8.GetString(data);
+            }
+            catch (FormatException)
+            {
+                return value;
+            }
+            catch (CryptographicException)
+            {
+                return "";
+            }
         }
     }
 }

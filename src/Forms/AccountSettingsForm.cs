@@ -181,7 +181,7 @@ namespace MarketExplorerWinForms
                         {
                             if (Settings.Default.RememberMe)
                             {
-                                Settings.Default.SavedPassword = newPass;
+                                Settings.Default.SavedPassword = LoginForm.ProtectPassword(newPass);
                                 Settings.Default.Save();
                             }
 

@@ -39,6 +39,24 @@ public sealed class LoginTests(ServerFixture server)
     }
 
     [Fact]
+    public void RememberedPasswordIsFilledInButNotStoredReadable()
+    {
+        server.AddAccount("trader-remembered", "pass-r", 2, DateTime.Today.AddDays(30));
+        Properties.Settings.Default.RememberMe = true;
+        try
+        {
+            Assert.Equal(DialogResult.OK, TryLogin("trader-remembered", "pass-r").Result);
+            Assert.NotEqual("pass-r", Properties.Settings.Default.SavedPassword);
+            ServerFixture.OnUi(() =>
+            {
+                using var login = new LoginForm();
+                Assert.Equal("pass-r", login.Controls.Find("txtPassword", true)[0].Text);
+            });
+        }
+        finally { Properties.Settings.Default.RememberMe = false; Properties.Settings.Default.SavedUserName = Properties.Settings.Default.SavedPassword = ""; Properties.Settings.Default.Save(); }
+    }
+
+    [Fact]
     public void RefusedLoginsLeaveTheWindowOpenWithAMessage()
     {
         server.AddAccount("trader-wrong", "right", 2, DateTime.Today.AddDays(30));

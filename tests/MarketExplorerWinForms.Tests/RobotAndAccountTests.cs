@@ -93,7 +93,9 @@ public sealed class RobotAndAccountTests(ServerFixture server)
                     form.Controls.OfType<Button>().Single().PerformClick();
                     ServerFixture.WaitFor(() => form.IsDisposed || !form.Visible);
                 }
-                Assert.Equal("new-secret", Properties.Settings.Default.SavedPassword);
+                Assert.NotEqual("new-secret", Properties.Settings.Default.SavedPassword); // not stored readable
+                using var login = new LoginForm();
+                Assert.Equal("new-secret", login.Controls.Find("txtPassword", true)[0].Text);
             }
             finally { Properties.Settings.Default.RememberMe = false; Properties.Settings.Default.SavedPassword = ""; Properties.Settings.Default.Save(); }
 
