@@ -16,6 +16,7 @@ namespace MarketExplorerWinForms
     {
         // إلغاء أي فحص سابق إذا بدأ فحص جديد
         private CancellationTokenSource _cts;
+        private bool _reapplyingFilters;
 
         // عناصر التحكم
         private DataGridView dgvResults;
@@ -211,7 +212,10 @@ namespace MarketExplorerWinForms
             dgvResults.DataBindingComplete += (s, e) =>
             {
                 dgvResults.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);
-                ApplyFilters(); // إعادة تطبيق الفلاتر بعد أي Rebind
+                if (_reapplyingFilters) return;
+                _reapplyingFilters = true;
+                try { ApplyFilters(); } // إعادة تطبيق الفلاتر بعد أي Rebind
+                finally { _reapplyingFilters = false; }
             };
 
 
