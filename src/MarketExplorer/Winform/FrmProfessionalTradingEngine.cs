@@ -182,7 +182,7 @@ namespace MarketExplorerWinForms
 
                     if (!cache.TryGetValue(id, out var hist))
                     {
-                        hist = await LoadHistoryAsync(id, histBars, _cts.Token);
+                        hist = await LoadHistoryAsync(id, strategy == 0 ? Math.Max(histBars, 200) : histBars, _cts.Token);
                         if (hist == null || hist.Closes.Count < Math.Min(60, histBars / 2))
                         {
                             continue;
