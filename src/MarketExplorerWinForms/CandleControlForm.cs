@@ -129,7 +129,7 @@ namespace MarketExplorerWinForms
         private void ApplyView()
         {
             if (results.Columns.Count == 0) return;
-            string text = search.Text.Trim().Replace("'", "''");
+            string text = System.Text.RegularExpressions.Regex.Replace(search.Text.Trim(), @"[\[\]%*]", "[$0]").Replace("'", "''");
             List<string> filters = new();
             if (buyersOnly.Checked) filters.Add("Direction = 1");
             if (text.Length > 0) filters.Add($"(Symbol LIKE '%{text}%' OR Name LIKE '%{text}%')");
