@@ -295,7 +295,7 @@ namespace MarketExplorerWinForms
             if (Contains(row, "TUESDAY4", "شراء")) score += 5;
             bool opportunity = score >= 65 && trend && liquidity;
             if (!opportunity && !rebound && !risk && !profit) return null;
-            double confirm = rebound ? b.High : resistance;
+            double confirm = rebound ? p.High : resistance;
             bool confirmed = b.Close > confirm * 1.001, extended = b.Close > confirm * 1.015, staleSession = b.Date.Date < RiyadhNow().Date;
             string ready = staleSession ? "بيانات قديمة" : risk || profit ? "تجنب الدخول" : extended ? "متأخر عن الدخول" : confirmed ? "جاهز مبدئياً" : "انتظار";
             var reasons = new List<string>();

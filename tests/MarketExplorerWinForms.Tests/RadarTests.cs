@@ -53,6 +53,27 @@ public sealed class RadarTests(ServerFixture server)
     }
 
     [Fact]
+    public void ExplorerRadarConfirmsAReboundAboveThePreviousSessionHigh()
+    {
+        server.LoginAs(2);
+        // a steady 0.5% daily fall, then today a 2% bounce off the 20-session support that closes above yesterday's high
+        var closes = Enumerable.Range(0, 59).Select(i => Math.Round(30m * (1 - 0.005m * i), 2)).ToList();
+        closes.Add(Math.Round(closes[^1] * 1.02m, 2));
+        server.WritePrices("6104", "ارتداد المستكشف", closes);
+        ServerFixture.OnUi(() =>
+        {
+            using var radar = new ExplorerRadarForm();
+            Maximize(radar);
+            radar.Show();
+            ServerFixture.WaitFor(() => Get<Label>(radar, "status").Text.StartsWith("تم الفحص"));
+            var row = Get<DataTable>(radar, "results").Rows.Cast<DataRow>().Single(r => (string)r["الرقم"] == "6104");
+            Assert.Equal((double)(Math.Max(closes[^3], closes[^2]) * 1.01m) * 1.001, (double)row["التأكيد"], 6);
+            Assert.Equal("جاهز مبدئياً", row["جاهزية الدخول"]);
+            radar.Close();
+        });
+    }
+
+    [Fact]
     public void StockGuideReadsTheExplorerRadarVerdict()
     {
         server.LoginAs(2);
