@@ -407,6 +407,8 @@ WHERE DP.LAST > 0.1;", conn))
             dt.Columns.Add("الأولوية", typeof(int));
 
             // لكل سهم: اجلب التاريخ وقم بحساب المؤشرات محليًا
+            await Task.Run(() =>
+            {
             foreach (DataRow row in dt.Rows)
             {
                 ct.ThrowIfCancellationRequested();
@@ -471,6 +473,7 @@ WHERE DP.LAST > 0.1;", conn))
                 row["RR"] = (entry > stop && target > entry) ? (target - entry) / (entry - stop) : 0;
                 row["الأولوية"] = priority;
             }
+            }, ct);
 
             return dt;
         }
@@ -785,7 +788,7 @@ ORDER BY History_date DESC;", conn))
 
             double denominator = n * sumX2 - sumX * sumX;
             double slope = denominator == 0 ? 0 : (n * sumXY - sumX * sumY) / denominator;
-            double strength = trendScore + (Math.Abs(slope) * 1000); // تطبيع
+            double strength = trendScore + (sumY > 0 ? Math.Abs(slope / (sumY / n)) * 1000 : 0); // تطبيع
 
             return strength;
         }
