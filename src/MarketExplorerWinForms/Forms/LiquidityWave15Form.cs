@@ -25,7 +25,7 @@ public sealed partial class LiquidityWave15Form:Form
             {
                 var h=new Label{Text="•  "+items[i],Dock=DockStyle.Top,AutoSize=true,ForeColor=Color.Gold,Font=new("Segoe UI",12,FontStyle.Bold),Padding=new(0,(i==0?0:12),0,4),TextAlign=ContentAlignment.MiddleRight};
                 var b=new Label{Text=items[i+1],Dock=DockStyle.Top,AutoSize=true,MaximumSize=new(520,0),ForeColor=ForeColor,Font=new("Segoe UI",11),Padding=new(0,0,0,2),TextAlign=ContentAlignment.MiddleRight};
-                t.Controls.Add(b);t.Controls.Add(h);
+                t.Controls.Add(h);t.Controls.Add(b);
             }
             holder.Controls.Add(t);tab.Controls.Add(holder);tabs.TabPages.Add(tab);
         }
