@@ -35,7 +35,7 @@ internal sealed class StructureVwapChart : Form
         Controls.Add(alert);
         var bar = new Label { Dock = DockStyle.Bottom, Height = 55, Padding = new Padding(8), ForeColor = Color.Gold, TextAlign = ContentAlignment.MiddleRight, RightToLeft = RightToLeft.Yes };
         if (data.Rows.Count > 0) { var last = data.Rows[^1]; double c = N(last, "Close"), v = N(last, "VWAP"); bar.Text = $"آخر إغلاق/قراءة {c:0.00} | VWAP {v:0.00} | " + (double.IsFinite(v) && v > 0 ? $"البعد {(c / v - 1) * 100:0.00}%" : "لا يتوفر VWAP") + "\nراجع تاريخ الإشارة وحالة الصفقة قبل استخدام أهدافها."; }
-        Controls.Add(bar); bar.BringToFront();
+        Controls.Add(bar); bar.BringToFront(); plot.BringToFront();
         start = Math.Max(0, data.Rows.Count - count);
         scroll.Maximum = Math.Max(0, data.Rows.Count - 1); scroll.Value = start;
         scroll.ValueChanged += (_, __) => { start = scroll.Value; plot.Invalidate(); };
