@@ -374,7 +374,7 @@ namespace MarketExplorerWinForms
         private async Task<DataTable> LoadScanResultsAsync(CancellationToken ct)
         {
             using var conn = new SqlConnection(_cs);
-            await conn.OpenAsync(ct).ConfigureAwait(false);
+            await conn.OpenAsync(ct);
 
             // ===== 1) استدعاء SP نفسه من الويندوز =====
             try
@@ -395,7 +395,7 @@ namespace MarketExplorerWinForms
                     cmd.Parameters.Add(new SqlParameter("@DaysBack", SqlDbType.Int) { Value = daysBack });
 
                 var dt = new DataTable();
-                using (var rd = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false))
+                using (var rd = await cmd.ExecuteReaderAsync(ct))
                 {
                     dt.Load(rd);
                     EnsureColumn(dt, "Description", typeof(string));
