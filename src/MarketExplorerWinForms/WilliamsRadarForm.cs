@@ -333,7 +333,9 @@ namespace MarketExplorerWinForms
                         break;
 
                     case RadarState.ReboundConfirmed:
-                        if (curr > -80 && curr < -20) { state = RadarState.Neutral; radar = "عادي"; action = "—"; row[StreakCol] = 1; }
+                        if (curr >= -10) { state = RadarState.ProfitConfirmed; radar = "جني ارباح مؤكد"; action = "بيع/تقليل كميات"; row[StreakCol] = 1; }
+                        else if (curr >= -20) { state = RadarState.WatchProfit; radar = "جني ارباح محتمل"; action = "راقب إشارات الضعف"; row[StreakCol] = 1; }
+                        else if (curr > -80 && curr < -20) { state = RadarState.Neutral; radar = "عادي"; action = "—"; row[StreakCol] = 1; }
                         else { radar = "ارتداد مؤكد"; action = "تجميع بحذر / وقف مناسب"; row[StreakCol] = Convert.ToInt32(row[StreakCol]) + 1; }
                         break;
 
@@ -465,6 +467,10 @@ namespace MarketExplorerWinForms
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                timer?.Dispose();
+            }
             if (disposing && components != null)
             {
                 components.Dispose();
