@@ -35,6 +35,7 @@ namespace MarketExplorerWinForms
             Width = 900;
             Height = 500;
             DoubleBuffered = true;
+            ResizeRedraw = true;
             BackColor = Color.White;
             Padding = new Padding(50, 30, 20, 40);
 
