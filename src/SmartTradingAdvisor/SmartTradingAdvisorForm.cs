@@ -124,7 +124,7 @@ namespace MarketExplorerWinForms
 
         internal async Task FollowSelectedAsync()
         {
-            int index = gridCandidates.CurrentRow?.Index ?? -1;
+            int index = gridCandidates.CurrentRow?.DataBoundItem is DataRowView view ? view.Row.Table.Rows.IndexOf(view.Row) : -1;
             if (index < 0 || index >= candidates.Count)
             {
                 lblStatus.Text = "حدد فرصة من القائمة أولًا.";

@@ -64,6 +64,7 @@ public sealed class SmartAdvisorTests(ServerFixture server)
     {
         server.LoginAs(2);
         WriteBreakout("2101", "سهم المتابعة", 300_000);
+        WriteBreakout("2102", "سهم يسبقه الفرز", 120_000);
         ServerFixture.OnUi(() =>
         {
             using var form = new SmartTradingAdvisorForm();
@@ -71,11 +72,13 @@ public sealed class SmartAdvisorTests(ServerFixture server)
             form.SelectedMode = AdvisorTradingMode.ConfirmedBuy;
             Run(form.ScanAsync());
             var grid = form.gridCandidates;
+            grid.Sort(grid.Columns["الرمز"], System.ComponentModel.ListSortDirection.Descending); // 2102 now shows above 2101
             grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["الرمز"].Value) == "2101").Cells["الاسم"];
             decimal target1 = decimal.Parse(Convert.ToString(Row(grid, "الرمز", "2101")["الهدف 1"]), System.Globalization.CultureInfo.InvariantCulture);
 
             Run(form.FollowSelectedAsync());
             Assert.Equal("بانتظار الدخول", Row(form.gridFollows, "الرمز", "2101")["الحالة"]);
+            Assert.DoesNotContain(((DataTable)form.gridFollows.DataSource).Rows.Cast<DataRow>(), r => Convert.ToString(r["الرمز"]) == "2102");
 
             Run(form.LoadFollowsAsync(updateStatuses: true));          // 12.24 lies inside the entry zone
             Assert.Equal("مفعلة", Row(form.gridFollows, "الرمز", "2101")["الحالة"]);
