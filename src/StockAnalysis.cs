@@ -320,8 +320,15 @@ namespace MarketExplorerWinForms
                     ws.Cell(i + 2, 3).Value = dgvResults.Rows[i].Cells[2].Value?.ToString();
                 }
 
-                workbook.SaveAs(saveDialog.FileName);
-                ShowNotification("تم التصدير", "تم حفظ الملف بنجاح ✅");
+                try
+                {
+                    workbook.SaveAs(saveDialog.FileName);
+                    ShowNotification("تم التصدير", "تم حفظ الملف بنجاح ✅");
+                }
+                catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+                {
+                    ShowNotification("خطأ في التصدير", ex.Message);
+                }
             }
         }
 
