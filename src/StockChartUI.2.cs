@@ -313,8 +313,8 @@ public partial class StockChartUI : Form
         filter.SelectedIndexChanged += (_, _) => _ = reload();
         search.TextChanged += (_, _) => show();
         var timer = new System.Windows.Forms.Timer { Interval = 5000 };
-        timer.Tick += (_, _) => _ = reload();
-        form.Shown += (_, _) => _ = reload();    form.FormClosed += (_, _) => { timer.Stop(); timer.Dispose(); pageCancel.Cancel(); };
+        timer.Tick += (_, _) => { if (automatic.Checked) _ = reload(); };
+        form.Shown += (_, _) => { _ = reload(); timer.Start(); };    form.FormClosed += (_, _) => { timer.Stop(); timer.Dispose(); pageCancel.Cancel(); };
         grid.CellDoubleClick += (_, e) => { if (e.RowIndex < 0) return; string symbol = grid.Rows[e.RowIndex].Cells["الرمز"]?.Value?.ToString() ?? ""; if (symbol.Length == 0) return; form.Close(); TradeDashboardView.OpenSymbolChart(symbol); };
         return form;
     }
