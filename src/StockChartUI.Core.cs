@@ -171,10 +171,11 @@ public partial class StockChartUI : Form
     {
         if (loading || currentSymbol.Length == 0) return;
         loading = true; ShowStatus("جارٍ تحميل بيانات " + currentSymbol + " …");
+        string symbol = currentSymbol; int minutes = timeframeMinutes;
         try
         {
-            var result = await LoadBarsAsync(currentSymbol, timeframeMinutes);
-            if (closed) return;
+            var result = await LoadBarsAsync(symbol, minutes);
+            if (closed || symbol != currentSymbol || minutes != timeframeMinutes) return;
             if (timeframeMinutes == 1440) dailyData = result.Data;
             int previous = rawChartBars.Count;
             var loaded = Normalize(result.Data, out int skipped);
@@ -183,8 +184,12 @@ public partial class StockChartUI : Form
             else ShowBars(loaded, result.Note + (skipped == 0 ? "" : " | تم استبعاد " + skipped + " شمعة غير صالحة"));
             CheckAlerts();
         }
-        catch (Exception ex) { if (!closed) ShowStatus("تعذر تحميل البيانات: " + ex.Message); }
-        finally { loading = false; }
+        catch (Exception ex) { if (!closed && symbol == currentSymbol && minutes == timeframeMinutes) ShowStatus("تعذر تحميل البيانات: " + ex.Message); }
+        finally
+        {
+            loading = false;
+            if (!closed && currentSymbol.Length > 0 && (symbol != currentSymbol || minutes != timeframeMinutes)) _ = ReloadAsync();
+        }
     }
 
     /// <summary>Daily history from api/chart/history; intraday candles from the 15- or 5-minute routes, grouped into the chosen frame.</summary>
