@@ -274,7 +274,8 @@ namespace MarketExplorerWinForms
                 MarketHistoricalAnalysisEngine.Candle? live = null;
                 if (s.Session.HasValue && IsTradingDay(s.Session.Value) && s.Session.Value.Date <= now.Date && s.Open > 0 && s.High >= Math.Max(s.Open, s.Price) && s.Low > 0 && s.Low <= Math.Min(s.Open, s.Price))
                 {
-                    if (!bars.Any(b => b.Date.Date == s.Session.Value.Date)) live = new MarketHistoricalAnalysisEngine.Candle { Date = s.Session.Value.Date, Open = s.Open, High = s.High, Low = s.Low, Close = s.Price, Volume = s.Volume };
+                    bars = bars.Where(b => b.Date.Date != s.Session.Value.Date).ToList();
+                    live = new MarketHistoricalAnalysisEngine.Candle { Date = s.Session.Value.Date, Open = s.Open, High = s.High, Low = s.Low, Close = s.Price, Volume = s.Volume };
                 }
                 try { s.Analysis = MarketHistoricalAnalysisEngine.Calculate(bars, live); Evaluate(s, now); EvaluateCandleLiquidity(s, bars, live); }
                 catch (Exception ex) { s.State = "غير متاح"; s.Warning = "تعذر تحليل السهم: " + ex.Message; }
