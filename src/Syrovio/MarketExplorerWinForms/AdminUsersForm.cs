@@ -134,7 +134,7 @@ internal sealed class AdminUsersForm : Form
     {
         try
         {
-            actions.Enabled = next.Enabled = previous.Enabled = search.Enabled = grid.Enabled = false;
+            actions.Enabled = toolbar.Enabled = grid.Enabled = false;
             status.ForeColor = dark ? Color.WhiteSmoke : Color.FromArgb(25, 43, 63);
             status.Text = "جارٍ تنفيذ الطلب...";
             await operation().WaitAsync(lifetime.Token);
@@ -151,7 +151,7 @@ internal sealed class AdminUsersForm : Form
         {
             if (!IsDisposed)
             {
-                actions.Enabled = next.Enabled = previous.Enabled = search.Enabled = grid.Enabled = true;
+                actions.Enabled = toolbar.Enabled = grid.Enabled = true;
             }
         }
     }
