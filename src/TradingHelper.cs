@@ -32,7 +32,7 @@ public static class TradingHelper
         var filtered =
              data.AsEnumerable()
             .Where(row =>
-                TryParseDouble(row["RSI"]) is var rsi && rsi < 30 &&
+                double.TryParse(Convert.ToString(row["RSI"], CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double rsi) && rsi < 30 &&
                 TryParseDouble(row["سيولة أسبوعية"]) is var wLiq && wLiq > 0 &&
                 TryParseDouble(row["سيولة شهرية"]) is var mLiq && mLiq > 0 &&
                 TryParseDouble(row["Williams %R"]) is var willi && willi < -90);
@@ -48,10 +48,17 @@ public static class TradingHelper
         var filtered =
              data.AsEnumerable()
             .Where(row =>
-                (row.Table.Columns.Contains("RSI") || row.Table.Columns.Contains("MACD")) ||
-                row.Table.Columns.Contains("Williams %R"));
+                (HasValue(row, "RSI") || HasValue(row, "MACD")) ||
+                HasValue(row, "Williams %R"));
 
         return CopyToDataTableOrNull(filtered);
+    }
+
+    private static bool HasValue(DataRow row, string column)
+    {
+        return row.Table.Columns.Contains(column) &&
+               !row.IsNull(column) &&
+               !string.IsNullOrWhiteSpace(row[column].ToString());
     }
 
     private static double TryParseDouble(object value)

@@ -128,7 +128,7 @@ namespace MarketExplorerWinForms.Helpers
                 return new List<DataRow>();
 
             return data.AsEnumerable().Where(row =>
-                TryParseDouble(row["RSI"]) < 30 &&
+                double.TryParse(Convert.ToString(row["RSI"], CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double rsi) && rsi < 30 &&
                 TryParseDouble(row["سيولة أسبوعية"]) > 0 &&
                 TryParseDouble(row["سيولة شهرية"]) > 0 &&
                 TryParseDouble(row["Williams %R"]) < -90

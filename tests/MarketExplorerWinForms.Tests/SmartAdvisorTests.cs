@@ -132,6 +132,8 @@ public sealed class SmartAdvisorTests(ServerFixture server)
         table.Rows.Add("3001", "سهم المضاربة", "شراء فوري", "تجميع لحظي", "تم الاختراق", "12.50", "62", "-30", "1000", "5000");
         table.Rows.Add("3002", "سهم الهدف المحقق", "شراء فوري", "تجميع لحظي", "تم الاختراق", "تحقق الهدف", "70", "-10", "2000", "6000");
         table.Rows.Add("3003", "سهم هادئ", "انتظار", "هادئ", "11.20", "12.00", "45", "-60", "-500", "-900");
+        table.Rows.Add("3004", "سهم الاستثمار", "انتظار", "هادئ", "11.20", "12.00", "25.5", "-95", "1000", "5000");
+        table.Rows.Add("3005", "سهم بلا قراءة", "انتظار", "هادئ", "11.20", "12.00", "", "-95", "1000", "5000");
 
         string answer = TradeStrategyEngine.ClassifyAndExecute(table, "فرصة اليوم");
         Assert.Contains("سهم المضاربة", answer);
@@ -139,6 +141,11 @@ public sealed class SmartAdvisorTests(ServerFixture server)
         Assert.DoesNotContain("سهم هادئ", answer);
         Assert.Equal("مضاربة", TradeStrategyEngine.LastCategory);
         Assert.Equal("3001", Assert.Single(TradingHelper.FindSpeculationCandidates(table).Rows.Cast<DataRow>())["📌 الرمز"]);
+
+        answer = TradeStrategyEngine.ClassifyAndExecute(table, "استثمار");
+        Assert.Contains("سهم الاستثمار", answer);
+        Assert.DoesNotContain("سهم بلا قراءة", answer);    // no RSI reading is no RSI below 30
+        Assert.Equal("3004", Assert.Single(TradingHelper.FindInvestmentCandidates(table).Rows.Cast<DataRow>())["📌 الرمز"]);
 
         answer = TradeStrategyEngine.ClassifyAndExecute(table, "كيف حال الطقس");
         Assert.DoesNotContain("سهم المضاربة", answer);
