@@ -122,7 +122,7 @@ public static class MarketHistoricalAnalysisEngine
         var denom = last.Volume * (last.High + last.Low + last.Close) / 3m;
         r.FlowPercent = denom > 0 ? 100 * r.DailyFlow.Value / denom : null;
 
-        var ph = clean.Count > 0 ? clean[^1] : null;
+        var ph = r.LiveIncluded ? (candidate.Count > 1 ? candidate[^2] : null) : (clean.Count > 0 ? clean[^1] : null);
         if (ph != null)
         {
             var p = (ph.High + ph.Low + ph.Close) / 3m; var span = ph.High - ph.Low;
