@@ -51,7 +51,7 @@ namespace MarketExplorerWinForms
             Controls.Add(content); Controls.Add(bar); Controls.Add(title);
             SetButtonState(structureButton, true);
             SetButtonState(picksButton, false);
-            Shown += (_, __) => SelectPage(false);
+            Shown += (_, __) => { if (structure.Controls.Count == 0 && picks.Controls.Count == 0) SelectPage(false); };
             FormClosed += (_, __) => { if (instance == this) instance = null; };
         }
 
