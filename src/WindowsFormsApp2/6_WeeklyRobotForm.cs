@@ -258,6 +258,7 @@ public class WeeklyRobotForm : Form
     private void DgvMarket_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
     {
         var dgv = sender as DataGridView;
+        if (e.RowIndex < 0) return;
         var row = dgv.Rows[e.RowIndex];
         if (row.IsNewRow) return;
 
@@ -1081,7 +1082,8 @@ FROM DailyPrice
             }
             finally
             {
-                _timer.Enabled = true;
+                if (!IsDisposed)
+                    _timer.Enabled = true;
             }
         };
 
@@ -1307,6 +1309,8 @@ FROM DailyPrice
     {
         if (disposing && components != null)
             components.Dispose();
+        if (disposing)
+            _timer?.Dispose();
         base.Dispose(disposing);
     }
     private void InitializeComponent()

@@ -51,7 +51,8 @@ public sealed class RobotAndAccountTests(ServerFixture server)
             ClickMenu(main, "🤖 روبوت التداول الأسبوعي");
             using var robot = Application.OpenForms.OfType<WeeklyRobotForm>().Single();
             ServerFixture.WaitFor(() => Get<System.Windows.Forms.Timer?>(robot, "_timer") != null); // loaded: candidates, active and closed trades
-            Get<System.Windows.Forms.Timer>(robot, "_timer").Stop(); // its timer runs on after the window closes
+            var timer = Get<System.Windows.Forms.Timer>(robot, "_timer");
+            timer.Stop(); // no tick trades while the test looks
             // its tick trades while the market is open by Riyadh's clock (10:00–15:00, Sunday–Thursday)
             var riyadh = DateTime.UtcNow.AddHours(3);
             Assert.Equal(riyadh.Hour is >= 10 and < 15 && riyadh.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday),
@@ -70,6 +71,9 @@ public sealed class RobotAndAccountTests(ServerFixture server)
             using var report = Application.OpenForms.OfType<WeeklyProfitReportForm>().Single();
             Assert.True(report.Visible);
             foreach (var toast in Application.OpenForms.OfType<ToastForm>().ToList()) toast.Close();
+            timer.Start();
+            robot.Close();
+            Assert.False(timer.Enabled); // a closed robot trades no more
         });
     }
 
