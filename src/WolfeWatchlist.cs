@@ -755,7 +755,11 @@ namespace MarketExplorerWinForms
                     }
                 });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Debug.WriteLine($"EnrichAsync error: {ex}");
+                throw;
+            }
         }
 
         // مساعد حقن مجمّع — يجلب آخر (bars) شمعة (يوم) لكل ID
