@@ -962,6 +962,7 @@ namespace MarketExplorerWinForms
                 bars = bars.OrderBy(x => x.Date).ToList();
                 var analysis = Analyze(bars);
                 await UpdateTargetsAsync(symbol, analysis, name);
+                if (_closed || !string.Equals(symbol, _selectedSymbol, StringComparison.OrdinalIgnoreCase)) return;
                 bool targetNow = analysis.KeltnerTarget?.Achieved == true || analysis.VwapTarget?.Achieved == true || analysis.FibTarget?.Achieved == true;
                 bool supportNow = Finite(analysis.NearestSupport) && (analysis.SupportDistancePercent <= .5 || (liveBar.Low <= analysis.NearestSupport && liveBar.High >= analysis.NearestSupport));
                 bool supportWasTouched = priorSupportNear || (cached.Bars.Last().Date.Date == liveBar.Date.Date && Finite(analysis.NearestSupport) && cached.Bars.Last().Low <= analysis.NearestSupport && cached.Bars.Last().High >= analysis.NearestSupport);
