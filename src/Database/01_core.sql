@@ -1,6 +1,6 @@
--- Market Explorer database, part 1: accounts, sign-in sessions and the market price tables.
+-- Market Explorer database: accounts, sign-in sessions and the market price tables.
 -- T-SQL for SQL Server; the program and the back end read it through connection string MarketDB.
--- Ships empty: no rows, no accounts. Later parts add their tables in 02_… .sql and on.
+-- Ships empty: no rows, no accounts. The other files add their tables; they run in name order.
 
 -- Accounts. UserAcc: 1 basic, 2 full package, 3 admin. [Password] is compared as stored
 -- (AccountSettingsForm reads it back and shows it). ExpiryDate ends the subscription.

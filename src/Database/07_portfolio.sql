@@ -1,4 +1,4 @@
--- Market Explorer database, part 13: saved stocks, the smart portfolio's commands, and the robots' trades.
+-- Market Explorer database: saved stocks, the smart portfolio's commands, and the robots' trades.
 
 -- The user's saved stocks (api/favorites; PortfolioService reads them by UserId).
 CREATE TABLE dbo.UserPortfolio

@@ -1,4 +1,4 @@
--- Market Explorer database, part 6: the rebound radar's first targets, one row per stock, method
+-- Market Explorer database: the rebound radar's first targets, one row per stock, method
 -- (KELTNER, VWAP, FIB) and confirmation session, written by api/radars/rebound/targets and read back by it.
 CREATE TABLE dbo.ReboundRadarTarget
 (

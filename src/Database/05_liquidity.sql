@@ -1,4 +1,4 @@
--- Market Explorer database, part 10: the intraday liquidity tables the market collector fills during the
+-- Market Explorer database: the intraday liquidity tables the market collector fills during the
 -- session, read by MarketHistoryForm (liquidity picks, market memory and the one-minute watcher).
 -- The real system keeps MarketLiveData in the live database (manager-q-test) and MarketLiquidityHistory5m
 -- in MarketExplorer_History; here both live in the one database (the stand-in drops the database name).

@@ -1,4 +1,4 @@
--- Market Explorer database, part 4: the per-stock monitors' data: the daily technical snapshot of
+-- Market Explorer database: the per-stock monitors' data: the daily technical snapshot of
 -- each stock and the intraday observations that the liquidity reversal watcher reads.
 -- CentralTechnicalPublisher computes it from dbo.DailyPrice (the session row, dated go1m_1) and the
 -- closed candles of dbo.DailyPrice_History before it, and saves it through dbo.SaveStockTechnicalSnapshot;

@@ -1,4 +1,4 @@
--- Market Explorer database, part 11: what the SQL scanners and panels read beside the core price tables.
+-- Market Explorer database: what the SQL scanners and panels read beside the core price tables.
 -- The Williams radar and the market monitor read today's row with its indicators (dbo.DailyPriceIndicators),
 -- TradeAdvisor 5 reads the closed sessions with theirs (dbo.DailyPriceHistoryIndicators), the island-bottom
 -- strategy runs dbo.sp_FindIslandBottoms_Live, TradeAdvisor 5 writes its orders into dbo.TradeLog, and the

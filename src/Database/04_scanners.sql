@@ -1,4 +1,4 @@
--- Market Explorer database, part 7: the strategy filter's saved strategies (AdvancedStrategyFilter)
+-- Market Explorer database: the strategy filter's saved strategies (AdvancedStrategyFilter)
 -- and the breakout scan of the multi-strategy scanner (MultiStrategyScannerForm).
 
 -- One row per condition of a saved strategy, in the order the user wrote them.
