@@ -4,7 +4,7 @@ using MarketExplorerWinForms.Helpers;
 
 namespace MarketExplorerWinForms.Tests;
 
-// The windows written on existing engines (issue 15), each created as its opener creates it.
+// The windows written on existing engines, each created as its opener creates it.
 [Collection("server")]
 public sealed class EngineWindowsTests(ServerFixture server)
 {

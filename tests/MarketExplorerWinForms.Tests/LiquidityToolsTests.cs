@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace MarketExplorerWinForms.Tests;
 
-// Issue 10's tools: the 15-minute liquidity wave monitor, the volume profile scanner, the Wyckoff range scan and market memory.
+// The liquidity tools: the 15-minute liquidity wave monitor, the volume profile scanner, the Wyckoff range scan and market memory.
 [Collection("server")]
 public sealed class LiquidityToolsTests(ServerFixture server)
 {

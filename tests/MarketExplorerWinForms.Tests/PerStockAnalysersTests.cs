@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace MarketExplorerWinForms.Tests;
 
-/// <summary>The per-stock windows of issue 5: the smart analyser, the targets window and the stock guide.</summary>
+/// <summary>The per-stock windows: the smart analyser, the targets window and the stock guide.</summary>
 [Collection("server")]
 public sealed class PerStockAnalysersTests(ServerFixture server)
 {

@@ -3,7 +3,7 @@ using System.Reflection;
 
 namespace MarketExplorerWinForms.Tests;
 
-// Issue 7: weekly trader, pre-move scanner, filter reader, Al-Modareb, candle control, multi-strategy scanner, strategy filter.
+// The scanner tools: weekly trader, pre-move scanner, filter reader, Al-Modareb, candle control, multi-strategy scanner, strategy filter.
 [Collection("server")]
 public sealed class ScannerToolsTests(ServerFixture server)
 {

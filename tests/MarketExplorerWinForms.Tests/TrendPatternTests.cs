@@ -3,7 +3,7 @@ using ScottPlot.Plottable;
 
 namespace MarketExplorerWinForms.Tests;
 
-// Issue 8: the trend analyser and its chart, the smart-opportunity (fibo) scanner, the bullish candle scanner and its
+// The trend analyser and its chart, the smart-opportunity (fibo) scanner, the bullish candle scanner and its
 // pattern detector, the Wolfe watchlist.
 [Collection("server")]
 public sealed class TrendPatternTests(ServerFixture server)
