@@ -98,7 +98,7 @@ sealed class Rebound20Form : Form
         "كل الإشارات"
       });
       this.view.SelectedIndex = 0;
-      foreach (string str in new string[15]
+      foreach (string header in new string[15]
       {
         "الرمز",
         "الشركة",
@@ -116,7 +116,7 @@ sealed class Rebound20Form : Form
         "التراجع %",
         "الحالة"
       })
-        this.grid.Columns.Add(str, str);
+        this.grid.Columns.Add(header, header);
       foreach (int index in new int[8]
       {
         3,
@@ -147,35 +147,35 @@ sealed class Rebound20Form : Form
       });
       this.Controls.Add(this.grid);
       this.Controls.Add(input);
-      this.refresh.Click += (EventHandler) (async (_, _) =>
+      this.refresh.Click += async (_, _) =>
      {
       await RefreshAsync().ConfigureAwait(true);
-     });
-      this.autoRefresh.Tick += (EventHandler) (async (_, _) =>
+     };
+      this.autoRefresh.Tick += async (_, _) =>
      {
       await RefreshAsync().ConfigureAwait(true);
-     });
-      this.Shown += (EventHandler) (async (_, _) =>
+     };
+      this.Shown += async (_, _) =>
      {
       this.autoRefresh.Start();
       await RefreshAsync().ConfigureAwait(true);
-     });
-      this.view.SelectedIndexChanged += (EventHandler) ((_, _) => Bind());
-      this.grid.CellDoubleClick += (DataGridViewCellEventHandler) ((_, e) =>
+     };
+      this.view.SelectedIndexChanged += (_, _) => Bind();
+      this.grid.CellDoubleClick += (_, e) =>
      {
       Rebound20Form.ScanRow scanRow = null;
-      bool flag;
+      bool found;
       if (e.RowIndex >= 0)
       {
         scanRow = this.grid.Rows[e.RowIndex].Tag as Rebound20Form.ScanRow;
-        flag = scanRow != null;
+        found = scanRow != null;
       }
       else
-        flag = false;
-      if (!flag)
+        found = false;
+      if (!found)
         return;
       ShowChart(scanRow);
-     });
+     };
     }
 
     protected override void Dispose(bool disposing)
@@ -183,7 +183,7 @@ sealed class Rebound20Form : Form
       if (disposing && !this.lifetimeDisposed)
       {
         this.lifetimeDisposed = true;
-        ((System.ComponentModel.Component) this.autoRefresh).Dispose();
+        this.autoRefresh.Dispose();
         this.lifetime.Cancel();
         this.lifetime.Dispose();
       }
@@ -253,7 +253,7 @@ sealed class Rebound20Form : Form
               Convert.ToDecimal(row[2], CultureInfo.InvariantCulture),
               Convert.ToDecimal(row[3], CultureInfo.InvariantCulture),
               Convert.ToDecimal(row[4], CultureInfo.InvariantCulture),
-              row.IsNull(5) ? new Decimal?() : new Decimal?(Convert.ToDecimal(row[5], CultureInfo.InvariantCulture))))
+              row.IsNull(5) ? (decimal?) null : new decimal?(Convert.ToDecimal(row[5], CultureInfo.InvariantCulture))))
             .Where(bar => bar.Date <= today
               && bar.Date.DayOfWeek != DayOfWeek.Friday
               && bar.Date.DayOfWeek != DayOfWeek.Saturday
@@ -294,29 +294,29 @@ sealed class Rebound20Form : Form
       }).ThenBy(r => r.Code))
       {
         Rebound20Scanner.Signal signal = scanRow.Signal;
-        Rebound20Scanner.Candle candle1 = scanRow.Candles[signal.LowIndex];
+        Rebound20Scanner.Candle lowCandle = scanRow.Candles[signal.LowIndex];
         Rebound20Scanner.Candle[] candles = scanRow.Candles;
         decimal close = candles[candles.Length - 1].Close;
-        bool flag1 = close > candle1.High;
-        bool flag2 = signal.State == Rebound20Scanner.Stage.Confirmed;
-        bool flag3 = signal.State == Rebound20Scanner.Stage.Reached || signal.State == Rebound20Scanner.Stage.Breakout;
+        bool aboveCrossing = close > lowCandle.High;
+        bool confirmed = signal.State == Rebound20Scanner.Stage.Confirmed;
+        bool reachedTarget = signal.State == Rebound20Scanner.Stage.Reached || signal.State == Rebound20Scanner.Stage.Breakout;
         bool condition;
         switch (this.view.SelectedIndex)
         {
           case 0:
-            condition = flag2 && flag1 && (scanRow.Support?.Supported ?? false) && scanRow.Motion?.Retreating == false;
+            condition = confirmed && aboveCrossing && (scanRow.Support?.Supported ?? false) && scanRow.Motion?.Retreating == false;
             break;
           case 1:
-            condition = flag2 && scanRow.Motion?.Retreating == true;
+            condition = confirmed && scanRow.Motion?.Retreating == true;
             break;
           case 2:
-            condition = flag2 && !flag1;
+            condition = confirmed && !aboveCrossing;
             break;
           case 3:
-            condition = flag3;
+            condition = reachedTarget;
             break;
           case 4:
-            condition = flag2 && flag1 && scanRow.Warning != null;
+            condition = confirmed && aboveCrossing && scanRow.Warning != null;
             break;
           default:
             condition = true;
@@ -324,20 +324,20 @@ sealed class Rebound20Form : Form
         }
         if (!condition)
           continue;
-        string str1 = signal.ConfirmationIndex.HasValue ? scanRow.Candles[signal.ConfirmationIndex.GetValueOrDefault()].Date.ToString("yyyy-MM-dd") : "—";
+        string confirmationDate = signal.ConfirmationIndex.HasValue ? scanRow.Candles[signal.ConfirmationIndex.GetValueOrDefault()].Date.ToString("yyyy-MM-dd") : "—";
         decimal? relativeVolume = scanRow.Support?.RelativeVolume;
         string volumeText = relativeVolume.HasValue ? $"{relativeVolume.GetValueOrDefault():0.00}×" : "—";
         decimal? rsi = scanRow.Support?.Rsi;
         string rsiText = rsi.HasValue ? $"{rsi.GetValueOrDefault():0.0}" : "—";
-        int index = this.grid.Rows.Add(scanRow.Code, scanRow.Name, candle1.Date.ToString("yyyy-MM-dd"), signal.ReferenceLow, candle1.Low, candle1.High, str1, close, signal.Target, Math.Max(0M, (signal.Target / close - 1M) * 100M), volumeText, rsiText, scanRow.Motion?.Peak, scanRow.Motion != null ? scanRow.Motion.Giveback * 100M : new Decimal?(), Rebound20Form.RowStatus(scanRow));
+        int index = this.grid.Rows.Add(scanRow.Code, scanRow.Name, lowCandle.Date.ToString("yyyy-MM-dd"), signal.ReferenceLow, lowCandle.Low, lowCandle.High, confirmationDate, close, signal.Target, Math.Max(0M, (signal.Target / close - 1M) * 100M), volumeText, rsiText, scanRow.Motion?.Peak, scanRow.Motion != null ? scanRow.Motion.Giveback * 100M : (decimal?) null, Rebound20Form.RowStatus(scanRow));
         DataGridViewRow row = this.grid.Rows[index];
         row.Tag = scanRow;
         row.Cells["الهدف الثابت"].Style.ForeColor = this.dark ? System.Drawing.Color.Aquamarine : System.Drawing.Color.DarkGreen;
         if (scanRow.Support != null)
           row.Cells["حجم نسبي"].ToolTipText = Rebound20Form.EvidenceText(scanRow.Support);
-        if (!flag2)
+        if (!confirmed)
           continue;
-        bool weak = !flag1 || scanRow.Motion?.Retreating == true || scanRow.Warning != null;
+        bool weak = !aboveCrossing || scanRow.Motion?.Retreating == true || scanRow.Warning != null;
         row.Cells["الحالة"].Style.ForeColor = weak ? (this.dark ? System.Drawing.Color.SandyBrown : System.Drawing.Color.DarkRed) : (this.dark ? System.Drawing.Color.DeepSkyBlue : System.Drawing.Color.DarkBlue);
       }
       this.count.Text = $"النتائج {this.grid.Rows.Count}";
@@ -362,12 +362,12 @@ sealed class Rebound20Form : Form
     private static string EvidenceText(Rebound20Scanner.Evidence evidence)
     {
       decimal? relativeVolume = evidence.RelativeVolume;
-      string str1 = relativeVolume.HasValue ? $"{relativeVolume.GetValueOrDefault():0.00}×" : "غير متاح";
+      string volumeText = relativeVolume.HasValue ? $"{relativeVolume.GetValueOrDefault():0.00}×" : "غير متاح";
       decimal? macdHistogram = evidence.MacdHistogram;
-      string str2 = macdHistogram.HasValue ? $"{macdHistogram.GetValueOrDefault():+0.000;-0.000;0.000}" : "غير متاح";
+      string macdText = macdHistogram.HasValue ? $"{macdHistogram.GetValueOrDefault():+0.000;-0.000;0.000}" : "غير متاح";
       decimal? rsi = evidence.Rsi;
-      string str3 = rsi.HasValue ? $"{rsi.GetValueOrDefault():0.0}" : "غير متاح";
-      return $"يوم الاختراق • الحجم النسبي {str1} • فرق MACD {str2} • RSI {str3}";
+      string rsiText = rsi.HasValue ? $"{rsi.GetValueOrDefault():0.0}" : "غير متاح";
+      return $"يوم الاختراق • الحجم النسبي {volumeText} • فرق MACD {macdText} • RSI {rsiText}";
     }
 
     private static string StatusText(Rebound20Scanner.Stage stage)
@@ -396,14 +396,14 @@ sealed class Rebound20Form : Form
       double? d)
     {
       Rebound20Scanner.Signal signal = row.Signal;
-      Rebound20Scanner.Candle candle1 = row.Candles[signal.LowIndex];
-      Rebound20Scanner.Candle candle2 = row.Candles[last];
+      Rebound20Scanner.Candle lowCandle = row.Candles[signal.LowIndex];
+      Rebound20Scanner.Candle lastCandle = row.Candles[last];
       string statusText = Rebound20Form.RowStatus(row);
       Color color = Color.LightSkyBlue;
-      string str1 = "مستوى العبور " + candle1.High.ToString("0.00");
+      string levelText = "مستوى العبور " + lowCandle.High.ToString("0.00");
       bool failed = signal.State == Rebound20Scanner.Stage.Failed
         || (row.Warning != null && row.Warning.PriceBreakIndex.HasValue)
-        || (signal.State == Rebound20Scanner.Stage.Confirmed && candle2.Close <= candle1.High);
+        || (signal.State == Rebound20Scanner.Stage.Confirmed && lastCandle.Close <= lowCandle.High);
       if (failed)
         color = Color.LightCoral;
       else if (row.Warning != null || (row.Motion?.Retreating ?? false))
@@ -414,26 +414,26 @@ sealed class Rebound20Form : Form
       Rebound20Scanner.Movement motion = row.Motion;
       if (motion != null)
       {
-        Decimal num1 = (motion.Peak - candle1.High) / (signal.Target - candle1.High);
-        string str2 = $"أعلى رصد {motion.Peak:0.00} مقابل هدف {signal.Target:0.00}";
-        string str3 = $" • غطّى {num1:P0} من المسافة بين العبور والهدف";
-        str1 = str2 + str3;
-        if (signal.State == Rebound20Scanner.Stage.Confirmed && candle2.Close > candle1.High && row.Warning == null && !motion.Retreating)
-          str1 += $" • متابعة تجاوز {motion.Peak:0.00}";
+        decimal covered = (motion.Peak - lowCandle.High) / (signal.Target - lowCandle.High);
+        string peakText = $"أعلى رصد {motion.Peak:0.00} مقابل هدف {signal.Target:0.00}";
+        string coverText = $" • غطّى {covered:P0} من المسافة بين العبور والهدف";
+        levelText = peakText + coverText;
+        if (signal.State == Rebound20Scanner.Stage.Confirmed && lastCandle.Close > lowCandle.High && row.Warning == null && !motion.Retreating)
+          levelText += $" • متابعة تجاوز {motion.Peak:0.00}";
       }
-      string str4 = "Stochastic غير مكتمل";
+      string stochasticText = "Stochastic غير مكتمل";
       if (k.HasValue && d.HasValue)
       {
-        double num3 = k.Value;
-        double num4 = d.Value;
-        string str9 = num3 > num4 ? "فوق" : (num3 < num4 ? "تحت" : "يساوي");
-        str4 = $"Stochastic \u200F%K {num3:0.00} {str9} \u200F%D {num4:0.00}";
-        if (num3 >= 80.0 && num3 > num4)
-          str4 += " • زخم مرتفع";
-        else if (num3 < num4)
-          str4 += " • زخم أضعف";
+        double kValue = k.Value;
+        double dValue = d.Value;
+        string relation = kValue > dValue ? "فوق" : (kValue < dValue ? "تحت" : "يساوي");
+        stochasticText = $"Stochastic \u200F%K {kValue:0.00} {relation} \u200F%D {dValue:0.00}";
+        if (kValue >= 80.0 && kValue > dValue)
+          stochasticText += " • زخم مرتفع";
+        else if (kValue < dValue)
+          stochasticText += " • زخم أضعف";
       }
-      string str10 = row.Support == null ? "" : System.Environment.NewLine + Rebound20Form.EvidenceText(row.Support);
+      string evidenceText = row.Support == null ? "" : System.Environment.NewLine + Rebound20Form.EvidenceText(row.Support);
       return new Label
       {
         Dock = DockStyle.Bottom,
@@ -444,7 +444,7 @@ sealed class Rebound20Form : Form
         Font = new System.Drawing.Font("Tahoma", 10f, FontStyle.Bold),
         RightToLeft = RightToLeft.Yes,
         TextAlign = ContentAlignment.MiddleRight,
-        Text = row.Name + " • " + statusText + System.Environment.NewLine + str1 + System.Environment.NewLine + str4 + str10
+        Text = row.Name + " • " + statusText + System.Environment.NewLine + levelText + System.Environment.NewLine + stochasticText + evidenceText
       };
     }
 
@@ -455,9 +455,9 @@ sealed class Rebound20Form : Form
       Rebound20Scanner.Candle breakout = signal.ConfirmationIndex.HasValue ? row.Candles[signal.ConfirmationIndex.GetValueOrDefault()] : null;
       int first = Math.Max(0, signal.LowIndex - 20);
       Rebound20Scanner.Stage state = signal.State;
-      bool flag = state == Rebound20Scanner.Stage.NearLow || state == Rebound20Scanner.Stage.Confirmed;
+      bool inProgress = state == Rebound20Scanner.Stage.NearLow || state == Rebound20Scanner.Stage.Confirmed;
       int last;
-      if (!flag)
+      if (!inProgress)
       {
         int? outcomeIndex = signal.OutcomeIndex;
         last = Math.Min(row.Candles.Length - 1, Math.Max(outcomeIndex.HasValue ? outcomeIndex.GetValueOrDefault() : signal.LowIndex, signal.LowIndex + 20));
@@ -467,10 +467,10 @@ sealed class Rebound20Form : Form
       Rebound20Scanner.Candle[] candles = row.Candles.Skip(first).Take(last + 1 - first).ToArray();
       (double?[] k, double?[] d) = Rebound20Scanner.CalculateStochastic(row.Candles);
       Rebound20Scanner.ExitWatch warning = row.Warning;
-      string str1 = warning == null ? "" : $"تنبيه {row.Candles[warning.Index].Date:MM-dd} • قاع شمعة التنبيه {row.Candles[warning.Index].Low:0.00}";
+      string warningText = warning == null ? "" : $"تنبيه {row.Candles[warning.Index].Date:MM-dd} • قاع شمعة التنبيه {row.Candles[warning.Index].Low:0.00}";
       int? priceBreakIndex = warning?.PriceBreakIndex;
       if (priceBreakIndex.HasValue)
-        str1 += $" • تأكد الضعف {row.Candles[priceBreakIndex.GetValueOrDefault()].Date:MM-dd}";
+        warningText += $" • تأكد الضعف {row.Candles[priceBreakIndex.GetValueOrDefault()].Date:MM-dd}";
       Form chart = new Form();
       chart.Text = $"{row.Code} | {row.Name} | {Rebound20Form.RowStatus(row)}";
       chart.Width = 1120;
@@ -488,14 +488,14 @@ sealed class Rebound20Form : Form
           Padding = new System.Windows.Forms.Padding(10),
           BackColor = System.Drawing.Color.FromArgb(33, 47, 65),
           TextAlign = ContentAlignment.MiddleRight,
-          Text = (breakout != null ? $"الاختراق {breakout.Date:yyyy-MM-dd} • إغلاق {breakout.Close:0.00}" + "      " : "") + $"القاع {low.Date:yyyy-MM-dd}      العبور {low.High:0.00}      الهدف {signal.Target:0.00}" + (warning == null ? string.Empty : System.Environment.NewLine + str1)
+          Text = (breakout != null ? $"الاختراق {breakout.Date:yyyy-MM-dd} • إغلاق {breakout.Close:0.00}" + "      " : "") + $"القاع {low.Date:yyyy-MM-dd}      العبور {low.High:0.00}      الهدف {signal.Target:0.00}" + (warning == null ? string.Empty : System.Environment.NewLine + warningText)
         };
         Panel plot = new Panel()
         {
           Dock = DockStyle.Fill
         };
-        plot.Resize += (EventHandler) ((_, _) => plot.Invalidate());
-        plot.Paint += (PaintEventHandler) ((_, e) =>
+        plot.Resize += (_, _) => plot.Invalidate();
+        plot.Paint += (_, e) =>
        {
         Rebound20Form.ChartScale scale = default;
         System.Drawing.Graphics graphics = e.Graphics;
@@ -525,11 +525,11 @@ sealed class Rebound20Form : Form
         }
         for (int index = 0; index <= 4; ++index)
         {
-          Decimal level = scale.min + (scale.max - scale.min) * index / 4M;
+          decimal level = scale.min + (scale.max - scale.min) * index / 4M;
           graphics.DrawLine(gridPen, 36f, Rebound20Form.PriceY(level, ref scale), plotRight, Rebound20Form.PriceY(level, ref scale));
           graphics.DrawString(level.ToString("0.00"), chart.Font, Brushes.LightSlateGray, 1f, Rebound20Form.PriceY(level, ref scale) - 6f);
         }
-        foreach ((Decimal value, string name, Pen pen) in new (Decimal, string, Pen)[2]
+        foreach ((decimal value, string name, Pen pen) in new (decimal, string, Pen)[2]
         {
           (low.High, "العبور", crossingPen),
           (signal.Target, "الهدف", targetPen)
@@ -612,7 +612,7 @@ sealed class Rebound20Form : Form
         graphics.DrawString("Stochastic (14,3,3)", chart.Font, Brushes.White, 36f, scale.stochasticTop - 22f);
         graphics.DrawString($"%K  {k[last]:0.00}", chart.Font, breakoutBrush, 161f, scale.stochasticTop - 22f);
         graphics.DrawString($"%D  {d[last]:0.00}", chart.Font, Brushes.Orange, 241f, scale.stochasticTop - 22f);
-       });
+       };
         chart.Controls.Add(plot);
         chart.Controls.Add(label);
         chart.Controls.Add(Rebound20Form.CreateChartSummary(row, last, k[last], d[last]));
