@@ -1677,7 +1677,7 @@ ORDER BY ID, DT ASC;";
                             {
                                 this.BeginInvoke(new System.Action(() =>
                                 {
-                                    if (_closing || ((Control)this).IsDisposed) return;
+                                    if (_closing || IsDisposed) return;
                                     lblStatus.Text = $"تحليل {p} / {total}...";
                                 }));
                             }
