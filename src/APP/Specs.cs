@@ -1137,8 +1137,7 @@ $@"فحص السوق الآن
     {
         // من الأحد كبداية
         int idx = (int)d.DayOfWeek; // Sunday = 0
-        int shift = idx;
-        return d.Date.AddDays(-shift);
+        return d.Date.AddDays(-idx);
     }
 
     private static DateTime MonthStart(DateTime d) => new DateTime(d.Year, d.Month, 1);
