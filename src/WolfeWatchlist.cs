@@ -692,10 +692,10 @@ namespace MarketExplorerWinForms
                     var analysis = AnalyzeBreakout(row, h, rsi, macd, macdPrev, williams);
 
                     var sets = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    if (row.Table.Columns.Contains("ATR_14")) sets["ATR_14"] = double.IsNaN(atr) ? (object)DBNull.Value : atr;
-                    if (row.Table.Columns.Contains("RSI_14")) sets["RSI_14"] = double.IsNaN(rsi) ? (object)DBNull.Value : rsi;
-                    if (row.Table.Columns.Contains("MACD_Hist")) sets["MACD_Hist"] = double.IsNaN(macd) ? (object)DBNull.Value : macd;
-                    if (row.Table.Columns.Contains("WilliamsR")) sets["WilliamsR"] = double.IsNaN(williams) ? (object)DBNull.Value : Math.Round(williams, 2);
+                    if (row.Table.Columns.Contains("ATR_14")) sets["ATR_14"] = double.IsNaN(atr) ? DBNull.Value : atr;
+                    if (row.Table.Columns.Contains("RSI_14")) sets["RSI_14"] = double.IsNaN(rsi) ? DBNull.Value : rsi;
+                    if (row.Table.Columns.Contains("MACD_Hist")) sets["MACD_Hist"] = double.IsNaN(macd) ? DBNull.Value : macd;
+                    if (row.Table.Columns.Contains("WilliamsR")) sets["WilliamsR"] = double.IsNaN(williams) ? DBNull.Value : Math.Round(williams, 2);
                     sets["حالة الهدف"] = analysis.TargetState;
                     sets["أعلى الجلسة"] = Db(analysis.SessionHigh);
                     sets["أداء من الدخول%"] = Db(analysis.ExtensionPct);
@@ -998,13 +998,11 @@ ORDER BY X.[ID], X.ord, X.[History_date] ASC;";
         {
             string priceCol = FindExistingColumn(dt, "الإغلاق", "الاغلاق", "Close", "LAST");
             string entryCol = FindExistingColumn(dt, "سعر الدخول", "EntryPrice", "ENTRY_PRICE", "rate_under");
-            string stopCol = FindExistingColumn(dt, "إيقاف الخسارة", "ايقاف الخسارة", "Stop", "StopLoss", "dam2_yster", "Stop_Price");
 
             foreach (DataRow row in dt.Rows)
             {
                 double price = GetDouble(priceCol != null ? row[priceCol] : null);
                 double entry = GetDouble(entryCol != null ? row[entryCol] : null);
-                double stop = GetDouble(stopCol != null ? row[stopCol] : null);
 
                 if (!double.IsNaN(price) && !double.IsNaN(entry) && entry > 0)
                 {
@@ -1837,7 +1835,7 @@ FROM [DailyPrice_History] WHERE [ID] = @symbol ORDER BY [History_date]", conn))
             return -100.0 * (maxH - lastC) / range;
         }
 
-        private static object Db(double value) => double.IsNaN(value) || double.IsInfinity(value) ? DBNull.Value : (object)Math.Round(value, 2);
+        private static object Db(double value) => double.IsNaN(value) || double.IsInfinity(value) ? DBNull.Value : Math.Round(value, 2);
 
         private static double GetByAliases(DataRow row, params string[] aliases)
         {
