@@ -252,7 +252,7 @@ namespace MarketExplorerWinForms
         {
             if (!row.Table.Columns.Contains(column) || row[column] == DBNull.Value) return null;
             if (row[column] is DateTime value) return value;
-            return DateTime.TryParse(TextOf(row, column), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out value) ? (DateTime?)value : null;
+            return DateTime.TryParse(TextOf(row, column), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out value) ? value : null;
         }
         private static bool Contains(DataRow row, string column, string word) => TextOf(row, column).IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
         private static double Mean(IEnumerable<double> values) => values.Average();
@@ -343,7 +343,7 @@ namespace MarketExplorerWinForms
             DataRow row = table.NewRow();
             row["الرقم"] = s.Symbol; row["اسم الشركة"] = s.Name; row["السعر"] = s.Price; row["التغير %"] = s.Change; row["تصنيف الرادار"] = s.Kind; row["قوة الإشارة"] = s.Score; row["حالة الفرصة"] = s.State; row["جاهزية الدخول"] = s.Ready; row["سبب الإشارة"] = s.Reason; row["التحذير"] = s.Warning;
             row["التأكيد"] = s.Confirm * 1.001; row["الإلغاء"] = s.Invalid; row["Support"] = s.Support; row["Resistance"] = s.Resistance; double toConfirm = Math.Max(0, (s.Confirm * 1.001 / s.Price - 1) * 100); bool eligible = !s.Risk && !s.Profit && s.Date.Date == RiyadhNow().Date && (s.Opportunity || s.Rebound);
-            row["للتأكيد %"] = toConfirm; row["مسافة الفرز"] = eligible && s.Ready == "انتظار" ? toConfirm : 1000000000; row["درجة الجاهزية"] = eligible && s.Ready != "متأخر عن الدخول" ? s.Ready == "جاهز مبدئياً" ? 100 : (int)Math.Round(Math.Max(0, 90 - toConfirm * 20)) : 0; row["السيولة اليومية"] = double.IsNaN(s.Daily) ? (object)DBNull.Value : s.Daily; row["السيولة الأسبوعية"] = double.IsNaN(s.Weekly) ? (object)DBNull.Value : s.Weekly; row["السيولة الشهرية"] = double.IsNaN(s.Monthly) ? (object)DBNull.Value : s.Monthly; row["تاريخ البيانات"] = s.Date; row["آخر تغير"] = changed; row["Detail"] = s.Detail; row["Opportunity"] = s.Opportunity; row["Rebound"] = s.Rebound; row["Risk"] = s.Risk; row["Profit"] = s.Profit; table.Rows.Add(row);
+            row["للتأكيد %"] = toConfirm; row["مسافة الفرز"] = eligible && s.Ready == "انتظار" ? toConfirm : 1000000000; row["درجة الجاهزية"] = eligible && s.Ready != "متأخر عن الدخول" ? s.Ready == "جاهز مبدئياً" ? 100 : (int)Math.Round(Math.Max(0, 90 - toConfirm * 20)) : 0; row["السيولة اليومية"] = double.IsNaN(s.Daily) ? DBNull.Value : s.Daily; row["السيولة الأسبوعية"] = double.IsNaN(s.Weekly) ? DBNull.Value : s.Weekly; row["السيولة الشهرية"] = double.IsNaN(s.Monthly) ? DBNull.Value : s.Monthly; row["تاريخ البيانات"] = s.Date; row["آخر تغير"] = changed; row["Detail"] = s.Detail; row["Opportunity"] = s.Opportunity; row["Rebound"] = s.Rebound; row["Risk"] = s.Risk; row["Profit"] = s.Profit; table.Rows.Add(row);
         }
         private void MarkPriceChange(string symbol, double price)
         {
@@ -460,7 +460,7 @@ namespace MarketExplorerWinForms
             var r = Selected(); if (r == null) return;
             try
             {
-                if (!chartBars.TryGetValue(r["الرقم"].ToString(), out List<Bar> bars)) return; DataTable table = new DataTable(); table.Columns.Add("Date", typeof(DateTime)); foreach (string c in new[] { "Open", "High", "Low", "Close", "Volume" }) table.Columns.Add(c, typeof(double)); foreach (var b in bars) table.Rows.Add(b.Date, b.Open, b.High, b.Low, b.Close, double.IsNaN(b.Volume) ? (object)DBNull.Value : b.Volume); var chart = new StockChartUI(); chart.LoadChartForSymbol(r["اسم الشركة"].ToString(), r["الرقم"].ToString(), table); chart.FormClosed += (s, e) => table.Dispose(); chart.Show();
+                if (!chartBars.TryGetValue(r["الرقم"].ToString(), out List<Bar> bars)) return; DataTable table = new DataTable(); table.Columns.Add("Date", typeof(DateTime)); foreach (string c in new[] { "Open", "High", "Low", "Close", "Volume" }) table.Columns.Add(c, typeof(double)); foreach (var b in bars) table.Rows.Add(b.Date, b.Open, b.High, b.Low, b.Close, double.IsNaN(b.Volume) ? DBNull.Value : b.Volume); var chart = new StockChartUI(); chart.LoadChartForSymbol(r["اسم الشركة"].ToString(), r["الرقم"].ToString(), table); chart.FormClosed += (s, e) => table.Dispose(); chart.Show();
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "تعذر فتح الشارت"); }
         }
