@@ -420,7 +420,7 @@ public partial class StockChartUI : Form
             quotes.Remove(symbol);
             output.Rows.Add(symbol, Convert.ToString(row["NAME"]), confirmed ? "اختراق مؤكد بالإغلاق" : "اختراق لحظي — غير مؤكد بالإغلاق", "صاعد",
                 last.Close, flow, trigger, ema[n - 1], st[n - 1], k[n - 1], d[n - 1], (last.Close / trigger - 1) * 100,
-                last.Date, confirmed ? b[breakAt].Date : (object)DBNull.Value, b[superCross].Date, b[emaCross].Date);
+                last.Date, confirmed ? b[breakAt].Date : DBNull.Value, b[superCross].Date, b[emaCross].Date);
         }
         return output;
     }
