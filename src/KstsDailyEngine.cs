@@ -95,7 +95,7 @@ internal static class KstsDailyEngine
                 active = new(side, i, close, close - side * pendingRisk, pendingRisk);
             }
             double confirmedBreak = side == 1 ? lower : upper, breakOver = level + 5 * trend - side * .75 * width(5), brk = side == 1 ? Math.Max(breakOver, confirmedBreak) : Math.Min(breakOver, confirmedBreak);
-            result[i] = new(level, confirmedBreak, side, newSignal, score, trend * Math.Sqrt(21) / sd, vr, longRun, vhat, level + 20 * trend, width(ForecastSessions), brk, active);
+            result[i] = new(level, confirmedBreak, side, newSignal, score, trend * Math.Sqrt(21) / sd, vr, longRun, vhat, level + ForecastSessions * trend, width(ForecastSessions), brk, active);
         }
         return result;
     }
