@@ -393,11 +393,11 @@ public class SmartPortfolioForm : Form
         decimal profit=tradeLog.Sum(x=>x.Profit);
         SetMetric(0,cost); SetMetric(1,missing==0?marketValue:null); SetMetric(2,missing==0?marketValue-cost:null);
         SetMetric(3,tradeLog.Where(x=>x.Profit>0).Sum(x=>x.Profit)); SetMetric(4,tradeLog.Where(x=>x.Profit<0).Sum(x=>x.Profit)); SetMetric(5,missing==0?profit+marketValue-cost:null);
-        if(missing>0) { ((Label)metrics[1]).Text="التقييم غير مكتمل"; ((Label)metrics[2]).Text=$"سعر {missing} سهم غير متاح"; ((Label)metrics[5]).Text="التقييم غير مكتمل"; }
+        if(missing>0) { metrics[1].Text="التقييم غير مكتمل"; metrics[2].Text=$"سعر {missing} سهم غير متاح"; metrics[5].Text="التقييم غير مكتمل"; }
         cashSummary.Text=portfolioCapital==null?"حدد رأس مال المحفظة لتفعيل الشراء":$"رأس المال: {portfolioCapital:N2} | المتاح للشراء: {AvailableCash:N2} ريال";
         ApplyFilters();
     }
-    private void SetMetric(int i,decimal? n){var l=(Label)metrics[i];l.Text=n.HasValue?n.Value.ToString("N2")+" ريال":"—";l.ForeColor=n<0?red:i>=2?green:ink;}
+    private void SetMetric(int i,decimal? n){var l=metrics[i];l.Text=n.HasValue?n.Value.ToString("N2")+" ريال":"—";l.ForeColor=n<0?red:i>=2?green:ink;}
     private void ApplyFilters()
     {
         if (holdingsTable == null) return;
@@ -664,7 +664,7 @@ public class SmartPortfolioForm : Form
     {
         var sb=new StringBuilder(); sb.AppendLine("مستكشف السوق — تقرير المحفظة"); sb.AppendLine("تاريخ التقرير: "+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")); sb.AppendLine("آخر جلب ناجح: "+(lastUpdate?.ToString("yyyy-MM-dd HH:mm:ss")??"غير متاح"));
         sb.AppendLine("الأرباح قبل الرسوم والضرائب. القيمة السوقية للأسهم لا تشمل النقد. البيع بطريقة FIFO.");
-        var labels=new[]{"تكلفة المراكز","القيمة السوقية","غير المحقق","أرباح المبيعات","خسائر المبيعات","النتيجة الإجمالية"}; for(int i=0;i<labels.Length;i++)sb.AppendLine($"{labels[i]}: {((Label)metrics[i]).Text}");
+        var labels=new[]{"تكلفة المراكز","القيمة السوقية","غير المحقق","أرباح المبيعات","خسائر المبيعات","النتيجة الإجمالية"}; for(int i=0;i<labels.Length;i++)sb.AppendLine($"{labels[i]}: {metrics[i].Text}");
         sb.AppendLine(cashSummary.Text);sb.AppendLine("صافي المحقق: "+tradeLog.Sum(x=>x.Profit).ToString("N2")+" ريال");
         foreach(var table in new[]{holdingsTable,historyTable}){sb.AppendLine();sb.AppendLine(table==holdingsTable?"المراكز المفتوحة":"سجل المبيعات (قد يتوزع البيع على عدة دفعات)");var cols=table.Columns.Cast<DataColumn>().Where(c=>c.ColumnName!="معرف البيع").ToArray();sb.AppendLine(string.Join("\t",cols.Select(c=>c.ColumnName)));foreach(DataRow r in table.Rows)sb.AppendLine(string.Join("\t",cols.Select(c=>r[c]==DBNull.Value?"غير متاح":r[c] is decimal v?v.ToString("0.####",CultureInfo.InvariantCulture):r[c] is DateTime d?d.ToString("yyyy-MM-dd HH:mm"):r[c].ToString())));}
         return sb.ToString();
