@@ -96,7 +96,7 @@ public class ReboundStrategyForm : Form
         {
             Minimum = 40M,
             Maximum = 95M,
-            Value = (decimal)_params.MinScore,
+            Value = _params.MinScore,
             Width = 70
         };
         var lblScore = new Label { Text = "الحد الأدنى للنقاط", AutoSize = true, ForeColor = Color.FromArgb(30, 51, 73), Padding = new Padding(0, 8, 0, 0) };
