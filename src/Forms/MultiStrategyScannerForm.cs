@@ -1150,7 +1150,7 @@ ORDER BY [History_date];", conn);
                 if (riskOk) confidence += 7;
                 if (priceNotJustStarting) confidence += 4;
                 if (strongClosePosition) confidence += 4;
-                if (distanceFromEntryPct > 1.5) confidence -= 25;
+                if (distanceFromEntryPct > BUY_ZONE_ABOVE_ENTRY * 100) confidence -= 25;
                 if (distanceFromEntryPct > 4.0 || dayMovePct > MAX_DAY_EXTENSION_PCT) confidence -= 15;
                 if (volx > 0 && volx < 0.8) confidence -= 10;
                 if (tooLate) confidence -= 45;
@@ -1158,11 +1158,11 @@ ORDER BY [History_date];", conn);
                 confidence = Math.Max(0, Math.Min(100, confidence));
 
                 bool breakoutQuality = inZone && volumeOk && rrOk && riskOk && priceNotJustStarting && strongClosePosition && notExtended;
-                string readiness = tooLate ? "منتهية" : (distanceFromEntryPct > 1.5 || dayMovePct > MAX_DAY_EXTENSION_PCT ? "غير مناسبة" : (breakoutQuality && confidence >= 75 ? "جاهزة الآن" : (inZone ? "جاهزة بشرط التأكيد" : (nearZone ? "قريبة من الدخول" : "مراقبة"))));
+                string readiness = tooLate ? "منتهية" : (distanceFromEntryPct > BUY_ZONE_ABOVE_ENTRY * 100 || dayMovePct > MAX_DAY_EXTENSION_PCT ? "غير مناسبة" : (breakoutQuality && confidence >= 75 ? "جاهزة الآن" : (inZone ? "جاهزة بشرط التأكيد" : (nearZone ? "قريبة من الدخول" : "مراقبة"))));
                 string confirmation = breakoutQuality ? "مؤكد بالسعر والحجم" : (!inZone ? "انتظار وصول السعر" : (!volumeOk ? "انتظار ارتفاع الحجم" : (!strongClosePosition ? "انتظار إغلاق قوي" : (!riskOk ? "المخاطرة غير مناسبة" : (!rrOk ? "العائد غير كاف" : "يحتاج تأكيد")))));
                 string qualityLabel = tooLate ? "🏁 حققت الهدف" : (readiness == "غير مناسبة" ? "⛔ ممتدة سعريًا" : (readiness == "جاهزة الآن" ? "✅ السعر مناسب الآن" : (readiness == "جاهزة بشرط التأكيد" ? "🟡 جاهزة بشرط التأكيد" : (readiness == "قريبة من الدخول" ? "👁 قريبة من الدخول" : "⏳ تحت المراقبة"))));
-                string reason = inZone && volumeOk && rrOk ? "السعر داخل منطقة الشراء مع حجم مؤكد وعائد جيد" : (inZone && !volumeOk ? "السعر مناسب لكن يحتاج تأكيد حجم التداول" : (nearZone ? "قريبة من منطقة الشراء قبل التفعيل" : (distanceFromEntryPct > 1.5 ? "السهم تجاوز الحد الأعلى للدخول الآمن" : "الفرصة لم تكتمل شروطها بعد")));
-                string warning = tooLate ? "انتهت فرصة الدخول الحالية" : (dayMovePct > MAX_DAY_EXTENSION_PCT ? "ارتفاع يومي مبالغ فيه؛ تجنب المطاردة" : (distanceFromEntryPct > 1.5 ? "لا تطارد السعر؛ انتظر إعادة اختبار منطقة الشراء" : (volx > 0 && volx < 1.0 ? "حجم التداول دون المتوسط" : (!riskOk && riskPct > 0 ? "المخاطرة أعلى من الحد المقبول" : (!rrOk && rr > 0 ? "العائد إلى المخاطرة أقل من 1:1.5" : "—")))));
+                string reason = inZone && volumeOk && rrOk ? "السعر داخل منطقة الشراء مع حجم مؤكد وعائد جيد" : (inZone && !volumeOk ? "السعر مناسب لكن يحتاج تأكيد حجم التداول" : (nearZone ? "قريبة من منطقة الشراء قبل التفعيل" : (distanceFromEntryPct > BUY_ZONE_ABOVE_ENTRY * 100 ? "السهم تجاوز الحد الأعلى للدخول الآمن" : "الفرصة لم تكتمل شروطها بعد")));
+                string warning = tooLate ? "انتهت فرصة الدخول الحالية" : (dayMovePct > MAX_DAY_EXTENSION_PCT ? "ارتفاع يومي مبالغ فيه؛ تجنب المطاردة" : (distanceFromEntryPct > BUY_ZONE_ABOVE_ENTRY * 100 ? "لا تطارد السعر؛ انتظر إعادة اختبار منطقة الشراء" : (volx > 0 && volx < 1.0 ? "حجم التداول دون المتوسط" : (!riskOk && riskPct > 0 ? "المخاطرة أعلى من الحد المقبول" : (!rrOk && rr > 0 ? "العائد إلى المخاطرة أقل من 1:1.5" : "—")))));
 
                 r["درجة الثقة"] = confidence;
                 r["جاهزية الدخول"] = readiness;
