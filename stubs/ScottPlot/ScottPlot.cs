@@ -1,5 +1,5 @@
 // Stand-in for ScottPlot 4 (ScottPlot + ScottPlot.WinForms 4.1), which is not served here: only the members that
-// TrendAnalyzerForm and FiboTrendAnalyzerForm (src/APP/Specs.cs) call, drawn with System.Drawing on a plain control.
+// TrendAnalyzerForm and FiboTrendAnalyzerForm (src/FiboTrendAnalyzerForm.cs) call, drawn with System.Drawing on a plain control.
 // Compiled into the program (see src/MarketExplorerWinForms.csproj).
 using System.Drawing.Drawing2D;
 using ScottPlot.Plottable;
