@@ -30,7 +30,7 @@ public sealed class ScannerToolsTests(ServerFixture server)
     {
         var days = new List<DateTime>();
         for (var day = lastClosed ?? SessionDay().AddDays(-1); days.Count < bars.Count - 1; day = day.AddDays(-1))
-            if (day.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday)) days.Insert(0, day);
+            if (day == lastClosed || day.DayOfWeek is not (DayOfWeek.Friday or DayOfWeek.Saturday)) days.Insert(0, day); // the given last day even if others wrote a Friday
         for (int i = 0; i < bars.Count; i++)
         {
             decimal close = bars[i].Close, open = i > 0 ? bars[i - 1].Close : close;
