@@ -1066,7 +1066,7 @@ ORDER BY [History_date];", conn);
                 {
                     if (r[dst] == DBNull.Value || string.IsNullOrWhiteSpace(r[dst]?.ToString()))
                         r[dst] = dt.Columns[dst].DataType == typeof(double)
-                            ? (TryParseNumber(r[col], out var n) ? n : (object)DBNull.Value)
+                            ? (TryParseNumber(r[col], out var n) ? n : DBNull.Value)
                             : r[col]?.ToString();
                 }
             }
