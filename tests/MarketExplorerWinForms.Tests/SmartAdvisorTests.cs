@@ -124,7 +124,7 @@ public sealed class SmartAdvisorTests(ServerFixture server)
     }
 
     [Fact]
-    public void TypedRequestAnswersWithItsCategorysCandidates()
+    public void TypedRequestAnswersWithTheCandidatesOfItsCategory()
     {
         var table = new DataTable();
         foreach (var column in new[] { "📌 الرمز", "الاسم", "النصيحة", "حالة السهم", "مقاومة فيبو", "هدف الاختراق", "RSI", "Williams %R", "سيولة أسبوعية", "سيولة شهرية" })
