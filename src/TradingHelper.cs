@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
+using MarketExplorerWinForms.Helpers;
 
 public static class TradingHelper
 {
@@ -32,7 +32,7 @@ public static class TradingHelper
         var filtered =
              data.AsEnumerable()
             .Where(row =>
-                double.TryParse(Convert.ToString(row["RSI"], CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double rsi) && rsi < 30 &&
+                TradeStrategyEngine.TryParseInvariant(row["RSI"], out double rsi) && rsi < 30 &&
                 TryParseDouble(row["سيولة أسبوعية"]) is var wLiq && wLiq > 0 &&
                 TryParseDouble(row["سيولة شهرية"]) is var mLiq && mLiq > 0 &&
                 TryParseDouble(row["Williams %R"]) is var willi && willi < -90);
@@ -63,8 +63,7 @@ public static class TradingHelper
 
     private static double TryParseDouble(object value)
     {
-        double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result);
-        return result;
+        return TradeStrategyEngine.TryParseDouble(value);
     }
 
     public static DataTable CopyToDataTableOrNull(this IEnumerable<DataRow> rows)

@@ -128,7 +128,7 @@ namespace MarketExplorerWinForms.Helpers
                 return new List<DataRow>();
 
             return data.AsEnumerable().Where(row =>
-                double.TryParse(Convert.ToString(row["RSI"], CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double rsi) && rsi < 30 &&
+                TryParseInvariant(row["RSI"], out double rsi) && rsi < 30 &&
                 TryParseDouble(row["سيولة أسبوعية"]) > 0 &&
                 TryParseDouble(row["سيولة شهرية"]) > 0 &&
                 TryParseDouble(row["Williams %R"]) < -90
@@ -142,8 +142,11 @@ namespace MarketExplorerWinForms.Helpers
 
         public static double TryParseDouble(object? value)
         {
-            double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result);
+            TryParseInvariant(value, out double result);
             return result;
         }
+
+        public static bool TryParseInvariant(object? value, out double result) =>
+            double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
     }
 }
