@@ -172,10 +172,11 @@ public partial class StockChartUI : Form
         if (loading || currentSymbol.Length == 0) return;
         loading = true; ShowStatus("جارٍ تحميل بيانات " + currentSymbol + " …");
         string symbol = currentSymbol; int minutes = timeframeMinutes;
+        bool Superseded() => symbol != currentSymbol || minutes != timeframeMinutes;
         try
         {
             var result = await LoadBarsAsync(symbol, minutes);
-            if (closed || symbol != currentSymbol || minutes != timeframeMinutes) return;
+            if (closed || Superseded()) return;
             if (timeframeMinutes == 1440) dailyData = result.Data;
             int previous = rawChartBars.Count;
             var loaded = Normalize(result.Data, out int skipped);
@@ -184,11 +185,11 @@ public partial class StockChartUI : Form
             else ShowBars(loaded, result.Note + (skipped == 0 ? "" : " | تم استبعاد " + skipped + " شمعة غير صالحة"));
             CheckAlerts();
         }
-        catch (Exception ex) { if (!closed && symbol == currentSymbol && minutes == timeframeMinutes) ShowStatus("تعذر تحميل البيانات: " + ex.Message); }
+        catch (Exception ex) { if (!closed && !Superseded()) ShowStatus("تعذر تحميل البيانات: " + ex.Message); }
         finally
         {
             loading = false;
-            if (!closed && currentSymbol.Length > 0 && (symbol != currentSymbol || minutes != timeframeMinutes)) _ = ReloadAsync();
+            if (!closed && currentSymbol.Length > 0 && Superseded()) _ = ReloadAsync();
         }
     }
 
