@@ -193,6 +193,8 @@ public sealed class WaveRadarTests(ServerFixture server)
             var symbols = Rows(grid).Select(r => Convert.ToString(r.Cells["الرمز"].Value)).ToList();
             Assert.Contains("5909", symbols);
             Assert.DoesNotContain("5910", symbols);
+            Get<TextBox>(filter, "search").Text = "فيبوناتشي"; // both names: the search keeps the chosen filter
+            Assert.Equal(new[] { "5909" }, Rows(grid).Select(r => Convert.ToString(r.Cells["الرمز"].Value)));
             var row = Rows(grid).Single(r => Convert.ToString(r.Cells["الرمز"].Value) == "5909");
             Assert.Equal(115d, row.Cells["السعر الحالي"].Value);
             Assert.NotNull(Get<FibonacciElliottChart?>(filter, "embedded"));
