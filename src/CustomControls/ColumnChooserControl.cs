@@ -29,8 +29,8 @@ namespace MarketExplorerWinForms
         {
             _targetGrid = targetGrid;
             InitializeComponent();
-            InitUI();
             LoadColumnSettingsFromXml();
+            InitUI();
         }
 
         // ===== UI =====

@@ -56,6 +56,12 @@ public sealed class MainWindowTests(ServerFixture server)
                 Assert.NotSame(hidden, grid.Columns["التغير%"]);
                 Assert.False(grid.Columns["التغير%"].Visible);
                 Assert.True(grid.Columns["الإغلاق"].Visible);
+
+                grid.Columns["التغير%"].Visible = true; // shown for now ("🔧 مؤقتًا"): reopened, the chooser applies the saved choice and lists it so
+                using var reopened = new ColumnChooserForm(grid);
+                var items = (CheckedListBox)reopened.Controls[0].Controls[0];
+                Assert.False(grid.Columns["التغير%"].Visible);
+                Assert.False(items.GetItemChecked(items.Items.IndexOf("التغير%")));
             });
         }
         finally
