@@ -104,6 +104,8 @@ public sealed class GannTests(ServerFixture server)
         server.LoginAs(2);
         // today +3% from yesterday and closing near its high: score 2 (change ≥ 2%) + 2 (near the high) + 1 (above mid-range)
         server.WritePrices("7123", "شركة الانعكاس", Enumerable.Range(0, 19).Select(i => 90m + i % 4).Append(100m).Append(103m).ToArray());
+        var pins = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MarketExplorerWinForms", "pinned_angles.json");
+        var saved = File.Exists(pins) ? File.ReadAllText(pins) : null;
         ServerFixture.OnUi(() =>
         {
             var master = OpenMaster();
@@ -127,8 +129,14 @@ public sealed class GannTests(ServerFixture server)
                 Assert.NotNull(listed);
                 Assert.Equal(5, Convert.ToInt32(listed!["قوة الإشارة"]));
                 Assert.Equal("تغير إيجابي + قرب القمة + فوق منتصف النطاق", listed["السبب"]);
+
+                // another stock's pinned line stays when the pins file cannot be read at the moment this one's are saved
+                Directory.CreateDirectory(Path.GetDirectoryName(pins)!);
+                File.WriteAllText(pins, "[{\"Symbol\":\"7124\",\"Angle\":45}]");
+                using (new FileStream(pins, FileMode.Open, FileAccess.Read, FileShare.Write)) master.Close();
+                Assert.Contains("7124", File.ReadAllText(pins));
             }
-            finally { master.Close(); }
+            finally { master.Close(); if (saved == null) File.Delete(pins); else File.WriteAllText(pins, saved); }
         });
     }
 

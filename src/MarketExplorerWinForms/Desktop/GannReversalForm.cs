@@ -910,7 +910,7 @@ namespace MarketExplorerWinForms
             {
                 var dir = Path.GetDirectoryName(_pinnedAnglesFile);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                var existing = LoadAllPinnedAngles();
+                var existing = LoadAllPinnedAngles(forSave: true);
                 existing.RemoveAll(x => x.Symbol == _symbol);
                 foreach (var p in _pinnedAngles)
                 {
@@ -932,7 +932,7 @@ namespace MarketExplorerWinForms
             catch { }
         }
 
-        private List<SerializedPinnedAngle> LoadAllPinnedAngles()
+        private List<SerializedPinnedAngle> LoadAllPinnedAngles(bool forSave = false)
         {
             try
             {
@@ -941,7 +941,7 @@ namespace MarketExplorerWinForms
                 var result = JsonSerializer.Deserialize<List<SerializedPinnedAngle>>(json);
                 return result ?? new List<SerializedPinnedAngle>();
             }
-            catch { return new List<SerializedPinnedAngle>(); }
+            catch (Exception ex) when (!forSave || ex is JsonException) { return new List<SerializedPinnedAngle>(); } // عند الحفظ لا يُستبدل ملف تعذرت قراءته الآن بخطوط هذا السهم وحدها
         }
 
         private void LoadPinnedAnglesForSymbol()
