@@ -4,7 +4,7 @@ namespace MarketExplorerWinForms;
 
 public sealed partial class LiquidityWave15Form : Form
 {
-    private sealed partial record Sample(DateTime At, long Id, decimal Price, decimal Flow, decimal? Trades);
+    private sealed partial record Sample;
 
     private sealed record Bar(DateTime Start, decimal Open, decimal High, decimal Low, decimal Close)
     {

@@ -99,30 +99,4 @@ public sealed partial class LiquidityWave15Form : Form
     private sealed record MarketReading( decimal? Close, decimal? High, decimal? Low, decimal? Trades );
 
     private sealed partial record Sample( DateTime At, long Id, decimal Price, decimal Flow, decimal? Trades = null );
-
-    private sealed record Bar(DateTime Start, decimal Open, decimal High, decimal Low, decimal Close)
-    {
-        public DateTime End => Start.AddMinutes(15);
-    }
-
-    private sealed record Wave(
-        bool Profit,
-        Sample Extreme,
-        Sample Observed,
-        DateTime? ConfirmedAt = null,
-        decimal? Williams = null,
-        bool Expired = false,
-        decimal? ObservedWilliams = null);
-
-    private sealed record Result(
-        Bar[] Bars,
-        Wave[] Waves,
-        Sample[] Recent,
-        decimal? Williams,
-        decimal? ObservedHigh,
-        decimal? ObservedLow,
-        Sample[] AllReadings)
-    {
-        public Sample? LastSample => Recent.LastOrDefault();
-    }
 }

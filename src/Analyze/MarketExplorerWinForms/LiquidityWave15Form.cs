@@ -7,7 +7,7 @@ namespace MarketExplorerWinForms;
 
 public sealed partial class LiquidityWave15Form : Form
 {
-    private sealed partial record TradePlan(Sample Entry, decimal Atr, decimal First, decimal Second, decimal Stop, bool Hit1, bool Hit2, bool Stopped, bool Ended, bool Near, DateTime? Hit1At, DateTime? Hit2At, DateTime? StopAt);
+    private sealed partial record TradePlan;
 
     private sealed class ScoreBar : Control
     {
