@@ -74,7 +74,7 @@ public static class UpdateManager
     {
         try
         {
-            string tempPath = Path.Combine(Path.GetTempPath(), "MarketExplorerInstaller.exe");
+            string tempPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, "MarketExplorerInstaller.exe");
 
             using WebClient wc = new WebClient();
             wc.DownloadFile(InstallerUrl, tempPath);
